@@ -1,0 +1,33 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace Dalriria.Launcher
+{
+    internal class Program
+    {
+        private static void Main(string[] args)
+        {
+            var dalririaPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Dalriria.exe");
+            // A missing executable ends the launcher silently.
+            if (!File.Exists(dalririaPath))
+            {
+                return;
+            }
+
+            var demuxProcess = new Process();
+            demuxProcess.StartInfo.FileName = dalririaPath;
+            // Aggregate throws on an empty sequence, so arguments are only set when at least one
+            // was passed.
+            if (args.Length > 0)
+            {
+                demuxProcess.StartInfo.Arguments = args.Aggregate((i, j) => i + " " + j);
+            }
+            // CreateNoWindow only takes effect when the shell is not used to start the process.
+            demuxProcess.StartInfo.UseShellExecute = false;
+            demuxProcess.StartInfo.CreateNoWindow = true;
+            demuxProcess.Start();
+        }
+    }
+}

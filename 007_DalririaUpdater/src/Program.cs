@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace Dalriria.Updater
+{
+    internal class Program
+    {
+        private static void Main(string[] args)
+        {
+            Thread.Sleep(2000);
+            try
+            {
+                var updateDir = Directory.GetCurrentDirectory() + @"\update\";
+                var targetDir = Directory.GetCurrentDirectory();
+
+                var installer = Directory.GetFiles(updateDir, "Dalriria.exe");
+                if (installer.Length > 0)
+                {
+                    copyFile(targetDir, installer[0]);
+                }
+
+                var files = Directory.GetFiles(updateDir);
+
+                foreach (var file in files)
+                {
+                    if (!Path.GetFileName(file).Equals("Dalriria.Updater.exe"))
+                        copyFile(targetDir, file);
+                }
+
+                if (args.Length != 0 && args[0] == "True")
+                    restartApp();
+            }
+            catch
+            {
+                // ignored
+            }
+        }
+
+        private static void copyFile(string targetDir, string file)
+        {
+            try
+            {
+                var destFile = Path.Combine(targetDir, Path.GetFileName(file));
+
+                File.Delete(destFile);
+                File.Copy(file, destFile, true);
+                File.Delete(file);
+            }
+            catch
+            {
+                // ignored
+            }
+        }
+
+        private static void restartApp()
+        {
+            try
+            {
+                new Process
+                {
+                    StartInfo =
+                    {
+                        FileName = "Dalriria.exe",
+                        Arguments = "/minimized"
+                    }
+                }.Start();
+            }
+            catch
+            {
+                // ignored
+            }
+        }
+    }
+}

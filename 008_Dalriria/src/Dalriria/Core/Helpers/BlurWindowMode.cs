@@ -1,0 +1,15 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum BlurWindowMode
+    {
+        HideAll,
+        ShowAll,
+        HideBackgroundOnly,
+        ShowBackgroundOnly,
+        Recording,
+        NonRecording,
+        InActive,
+        BlurMode,
+        NonBlurMode
+    }
+}

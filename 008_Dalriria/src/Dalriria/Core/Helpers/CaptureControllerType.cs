@@ -1,0 +1,10 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum CaptureControllerType
+    {
+        VideoWithAudio,
+        VideoWithoutAudio,
+        GIF,
+        Audio
+    }
+}

@@ -1,0 +1,4 @@
+namespace Dalriria.Core.Helpers
+{
+    public delegate void DelegateMessage(string Reply);
+}

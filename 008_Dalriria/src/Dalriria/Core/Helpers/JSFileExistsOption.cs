@@ -1,0 +1,10 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum JSFileExistsOption
+    {
+        ALWAYSASK,
+        REPLACE, 
+        DUPLICATE
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum JSProxySetting
+    {
+        NoProxy,
+        AutoDetect,
+        Manual
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum JSProxyType
+    {
+        HTTP,
+        SOCKS4,
+        SOCKS5
+    }
+}

@@ -1,0 +1,10 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum JSRecordingErrorCodes
+    {
+        None,
+        FFmpegNotFound,
+        AudioDeviceNotFound,
+        Unknown,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum JSSettingsType
+    {
+        Application,
+        User
+    }
+}

@@ -1,0 +1,6 @@
+using System.Net.NetworkInformation;
+
+namespace Dalriria.Core.Helpers
+{
+    public delegate void NetworkChangedEventHandler(object sender, NetworkChangedEventArgs e);
+}

@@ -1,0 +1,9 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum RecordingTypes
+    {
+        Video,
+        Gif,
+        Audio
+    }
+}

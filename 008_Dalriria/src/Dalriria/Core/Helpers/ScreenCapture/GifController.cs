@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using Dalriria.Core.Messenger;
+
+namespace Dalriria.Core.Helpers.ScreenCapture
+{
+    /// <summary>
+    /// Converts a finished recording to a GIF by running ffmpeg and/or gifsicle through cmd.exe.
+    /// Only one conversion process is tracked at a time.
+    /// </summary>
+    class GifController
+    {
+        private static Process aviToGifProcess;
+       
+
+        internal static void Convert(string filename, bool isNativeRecording, EventHandler onFinish)
+        {
+            // The output path replaces "mp4" with "gif" in the input name.
+            aviToGifProcess = GetGIFProcess(isNativeRecording, Settings.Default.GifQuality, filename, filename.Replace("mp4", "gif"), ProcessOutputHandler, onFinish);
+            if (isNativeRecording)
+            {
+                StartGifProcess(filename);
+            }
+            else
+            {
+                // ffmpeg output may still be written, so the conversion waits for the file to
+                // become available; the 60 is passed along unchanged.
+                FilesHelper.WaitForFileThenDo(filename, delegate
+                {
+                    StartGifProcess(filename);
+                }, null, 60);
+            }
+        }
+
+        internal static void StartGifProcess(string filename)
+        {
+            // One-second pause before the converter is launched.
+            Thread.Sleep(1000);
+            aviToGifProcess.Start();
+            aviToGifProcess.BeginOutputReadLine();
+            aviToGifProcess.BeginErrorReadLine();
+            MessageManager.Shared.SendMessage(new Messenger.JSMessage(JSMessageNames.ShowNotification, new JSNotifyMessage(JSNotifyMessageNames.ProcessGIF, ToolTipIcon.Info)));
+            MessageManager.Shared.SendMessage(new Messenger.JSMessage(JSMessageNames.FileIsBeingProcessed, filename.Replace("mp4", "gif")));
+        }
+
+        private static Process GetGIFProcess(bool isNativeRecording, int gifQuality, string inputName, string outputName, Action<object, DataReceivedEventArgs> processOutputHandler, EventHandler onFinish)
+        {
+            string outputName2 = outputName;
+            Process process = new Process();
+            process.StartInfo.FileName = "cmd.exe";
+            if (isNativeRecording)
+            {
+                string gifFolderPath = JSPaths.ConvertGifFolderName(inputName) + @"\*.gif";
+                // Native recordings are joined from the per-frame GIFs in a folder; gifsicle
+                // writes to stdout, and cmd redirects that into the output file.
+                process.StartInfo.Arguments = " /c gifsicle.exe --colors=256 --optimize=2 --color-method=blend-diversity --gamma=srgb --loopcount=forever  --no-conserve-memory \"" + gifFolderPath + "\" > \"" + outputName2 + "\" ";
+            }
+            else if ((bool)UserData.GetSettingsForKey("GifOptimization"))
+            {
+                // Palette generation followed by paletteuse gives better colors. setpts=0.8 plays
+                // the clip 1.25× faster, and the quality setting serves as the GIF fps. After
+                // that, gifsicle shrinks the result in place.
+                process.StartInfo.Arguments = string.Format(" /c {4} -i \"{0}\" -vf \"setpts=0.8*PTS,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y && ", inputName, gifQuality, outputName2, outputName, FilesHelper.GetFFMPEGFileName()) + "gifsicle.exe -O3 --lossy=30 -i -o \"" + outputName + "\" \"" + outputName2 + "\" ";
+            }
+            else
+            {
+                process.StartInfo.Arguments = string.Format(" /c {4} -i \"{0}\" -vf \"setpts=0.8*PTS,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y ", inputName, gifQuality, outputName, outputName2, FilesHelper.GetFFMPEGFileName());
+            }
+            JSLog.Log("Starting GIF Conversion with arguments : " + Environment.NewLine + process.StartInfo.Arguments + Environment.NewLine, JSLog.LogType.Recorder);
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.CreateNoWindow = true;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.RedirectStandardError = true;
+            process.OutputDataReceived += processOutputHandler.Invoke;
+            process.ErrorDataReceived += processOutputHandler.Invoke;
+            // Needed so that Exited, and with it onFinish, fires.
+            process.EnableRaisingEvents = true;
+            process.Exited += onFinish;
+            return process;
+        }
+
+        private static void ProcessOutputHandler(object sendingProcess, DataReceivedEventArgs outLine)
+        {
+            if (outLine.Data == null) return;
+            JSLog.Log("ProcessOutputHandler : " + Environment.NewLine + outLine.Data, JSLog.LogType.Recorder, JSLog.LogLevel.Debug);
+        }
+
+        internal static void Dispose()
+        {
+            aviToGifProcess?.Kill();
+        }
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum StepsCompletedFunctions
+    {
+        Screenshot,
+        Screencast,
+        DragAndDrop,
+        ViewFilePreview,
+        VisitWebDashboard,
+        SetupDalriria
+    }
+}

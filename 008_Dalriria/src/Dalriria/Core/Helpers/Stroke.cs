@@ -1,0 +1,7 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum Stroke
+    {
+        small, medium, large
+    }
+}

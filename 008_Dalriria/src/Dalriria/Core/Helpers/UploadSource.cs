@@ -1,0 +1,14 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum UploadSource
+    {
+        ManualUpload,
+        Screenshot,
+        ScrollingScreenshot,
+        ScreenRecording,
+        GifRecording,
+        AudioRecording,
+        ComposeNote,
+        UploadLink
+    }
+}

@@ -1,0 +1,13 @@
+namespace Dalriria.Core.Helpers
+{
+    public enum WebCamType
+    {
+        Rect,
+        FullScreen,
+        Circle,
+        Square,
+        Portrait,
+        Landscape,
+        None
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace Dalriria.UI
+{
+    /// <summary>
+    /// Intensity is passed through without any range check.
+    /// </summary>
+    public class WebcamLightingChangedEventArgs : EventArgs
+    {
+        public bool IsEnabled { get; set; }
+        public float Intensity { get; set; }
+
+        public WebcamLightingChangedEventArgs(bool isEnabled, float intensity)
+        {
+            IsEnabled = isEnabled;
+            Intensity = intensity;
+        }
+    }
+}
