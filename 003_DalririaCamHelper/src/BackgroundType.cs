@@ -8,6 +8,7 @@ namespace Dalriria.CamHelper
         None,
         Blur,
         Image,
-        Color
+        Color,
+        Custom = Image
     }
 }

@@ -7,6 +7,11 @@ namespace Dalriria.CamHelper
     {
         Info,
         Error,
-        General
+        General,
+        Verbose,
+        Warning,
+        INFO = Info,
+        ERROR = Error,
+        DEBUG = Verbose
     }
 }
