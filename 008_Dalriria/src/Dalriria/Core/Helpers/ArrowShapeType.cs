@@ -6,6 +6,12 @@ namespace Dalriria.Core.Helpers
         fancy,
         curved,
         double_header,
-        none
+        none,
+        Default = standard,
+        Fancy = fancy,
+        Curved = curved,
+        Arc = curved,
+        DoubleHead = double_header,
+        NoArrow = none
     }
 }

@@ -10,6 +10,7 @@ namespace Dalriria.Core.Helpers
         NonRecording,
         InActive,
         BlurMode,
-        NonBlurMode
+        NonBlurMode,
+        MASKED
     }
 }

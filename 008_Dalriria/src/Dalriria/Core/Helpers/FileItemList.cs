@@ -1,4 +1,3 @@
-using Dalriria.Core.Models;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

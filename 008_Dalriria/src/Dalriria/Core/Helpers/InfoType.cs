@@ -2,6 +2,15 @@ namespace Dalriria.Core.Helpers
 {
     public enum InfoType
     {
-        None, Email, CreditCard, IPAddress, Password, APIKey
+        None,
+        Email,
+        CreditCard,
+        IPAddress,
+        Password,
+        APIKey,
+        Name,
+        Phone,
+        Address,
+        Time
     }
 }

@@ -3,6 +3,8 @@ namespace Dalriria.Core.Helpers
     public enum JSErrorCodes
     {
         SUCCESS,
-        FAILURE
+        FAILURE,
+        ok = SUCCESS,
+        error = FAILURE
     }
 }

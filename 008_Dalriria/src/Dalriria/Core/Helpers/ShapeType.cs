@@ -1,5 +1,9 @@
 namespace Dalriria.Core.Helpers
 {
+    /// <summary>
+    /// Annotation tools. Names that mean the same tool share a value, so ToString of such a value
+    /// may give any of its names: compare values, not their text.
+    /// </summary>
     public enum ShapeType
     {
         pencil,
@@ -20,6 +24,44 @@ namespace Dalriria.Core.Helpers
         text,
         crop,
         numberBadge,
-        none
+        none,
+        connectedarrow,
+        obscure,
+        Pen,
+        PixelatePen,
+        PixelateErase,
+        Polyline,
+        MarkerLine,
+        MarkerRectangle,
+        Mark,
+        Redact,
+        Image,
+        Background,
+        CompositionMask,
+        Pencil = pencil,
+        Freehand = pencil,
+        Highlight = highlight,
+        Highlighter = highlight,
+        HighlightCircle = highlightCircle,
+        HighlightRect = highlightRect,
+        Line = line,
+        Arrow = arrow,
+        Circle = circle,
+        Ellipse = circle,
+        Rectangle = rectangle,
+        Rect = rectangle,
+        SolidRectangle = solidRectangle,
+        SolidRect = solidRectangle,
+        RoundRect = roundedRectangle,
+        Blur = blur,
+        GBlur = gblur,
+        Magnify = magnify,
+        Zoom = magnify,
+        zoomin = magnify,
+        Text = text,
+        TextBox = text,
+        Crop = crop,
+        NumberBadge = numberBadge,
+        Numbers = numberBadge
     }
 }

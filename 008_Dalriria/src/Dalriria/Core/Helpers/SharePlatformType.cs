@@ -3,6 +3,8 @@ namespace Dalriria.Core.Helpers
     public enum SharePlatformType
     {
         EMAIL,
-        ADVANCE_LINK
+        ADVANCE_LINK,
+        Email = EMAIL,
+        CopyLink = ADVANCE_LINK
     }
 }

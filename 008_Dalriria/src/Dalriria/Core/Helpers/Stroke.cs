@@ -2,6 +2,11 @@ namespace Dalriria.Core.Helpers
 {
     public enum Stroke
     {
-        small, medium, large
+        small,
+        medium,
+        large,
+        Thin = small,
+        Medium = medium,
+        Thick = large
     }
 }

@@ -9,6 +9,11 @@ namespace Dalriria.Core.Helpers
         GifRecording,
         AudioRecording,
         ComposeNote,
-        UploadLink
+        UploadLink,
+        Default = ManualUpload,
+        SELF = Screenshot,
+        RecordAudioWindow = AudioRecording,
+        TextComposer = ComposeNote,
+        BookmarkLink = UploadLink
     }
 }

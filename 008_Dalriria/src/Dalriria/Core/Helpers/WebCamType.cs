@@ -8,6 +8,7 @@ namespace Dalriria.Core.Helpers
         Square,
         Portrait,
         Landscape,
-        None
+        None,
+        Full = FullScreen
     }
 }

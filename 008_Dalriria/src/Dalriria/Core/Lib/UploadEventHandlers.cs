@@ -29,10 +29,6 @@ namespace Dalriria.Core.Lib
 
     public delegate void NewMultipartInformationGenerated(string uploadID, string uploadKey);
 
-    /// <summary>
-    /// Differs from the one-argument UploadCompletedEventHandler in Dalriria.Core.Utils, so a file
-    /// importing both namespaces must qualify the name.
-    /// </summary>
     public delegate void UploadCompletedEventHandler(object sender, UploadCompletedEventArgs e);
 
     public delegate void UploadProgressChangedEventHandler(object sender, UploadProgressChangedEventArgs e);

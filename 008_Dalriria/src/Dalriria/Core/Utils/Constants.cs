@@ -79,10 +79,29 @@ namespace Dalriria.Core.Utils
         RecordingToggleSpeakerNotes = 8388608,
         RecordingBlurMode = 16777216,
 
+        RecordingConfetti = 33554432,
+
         /// <summary>
-        /// The highest bit in use is 33554432 (1 &lt;&lt; 25), which fits well within a uint.
+        /// The highest bit in use is 67108864 (1 &lt;&lt; 26), which fits well within a uint.
         /// </summary>
-        RecordingConfetti = 33554432
+        RECORDING_RESUME_EVENT = 67108864,
+
+        /// <summary>
+        /// The names the shortcut messages are read by: each is the shortcut it stands for.
+        /// Snapshot is the screenshot key (UploadScreenshot).
+        /// </summary>
+        Snapshot = UploadScreenshot,
+        ANNOTATE_SAVE_EVENT = SaveScreenshotShortcut,
+        ANNOTATE_COPY_EVENT = CopyScreenshotShortcut,
+        ANNOTATE_UPLOAD_EVENT = UploadScreenshotShortcut,
+        RECORDING_PAUSE_EVENT = RecordingPauseResume,
+        RECORDING_RESTART_EVENT = RecordingRestart,
+        RECORDING_DISCARD_EVENT = RecordingCancel,
+        RECORDING_DRAW_EVENT = RecordingDraw,
+        RECORDING_SPEAKER_NOTES_PLAY_PAUSE_EVENT = RecordingPlayPauseSpeakerNotes,
+        RECORDING_SPEAKER_NOTES_TOGGLE_EVENT = RecordingToggleSpeakerNotes,
+        RECORDING_BLUR_EVENT = RecordingBlurMode,
+        RECORDING_CONFETTI_EVENT = RecordingConfetti
     }
 
     /// <summary>
@@ -130,11 +149,4 @@ namespace Dalriria.Core.Utils
 
     #endregion Enums
 
-    /// <summary>
-    /// Duplicates the delegate of the same name in Dalriria.Core.Lib; a file importing both
-    /// namespaces must qualify it.
-    /// </summary>
-    public delegate void ProgressChangedDoubleEventHandler(object sender, double progressChange);
-
-    public delegate void UploadCompletedEventHandler(JSWebApiResponse response);
 }

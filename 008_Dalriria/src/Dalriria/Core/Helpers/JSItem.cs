@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Windows.Media.Imaging;
+using Dalriria.Core.Messenger;
+
+namespace Dalriria.Core.Helpers
+{
+    /// <summary>
+    /// A file or folder of a list. Two items are equal when their Code is equal.
+    /// </summary>
+    [Serializable]
+    public class JSItem : INotifyPropertyChanged
+    {
+        [field: NonSerialized]
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        private string _code;
+        private string _name;
+        private JSListItemType _type;
+        private JSItemState _state;
+        private string _parent;
+        private string _fileExt;
+        private string _originalFileExt;
+        private string _fileType;
+        private string _shareURL;
+        private string _statsURL;
+        private string _downloadURL;
+        private string _embedThumbUrl;
+        private bool _isStreamingManifest;
+        private bool _isFavorite;
+        private bool _isBucketLocked;
+        private DateTime? _scheduleTime;
+        private string _emailAddresses;
+        private string _emailMessage;
+
+        /// <summary>
+        /// The item's id on the server; "queued" or "processing" while it waits or uploads.
+        /// </summary>
+        public string Code
+        {
+            get { return _code; }
+            set { SetField(ref _code, value); }
+        }
+
+        public string Name
+        {
+            get { return _name; }
+            set { SetField(ref _name, value); }
+        }
+
+        public JSListItemType Type
+        {
+            get { return _type; }
+            set { SetField(ref _type, value); }
+        }
+
+        public JSItemState State
+        {
+            get { return _state; }
+            set { SetField(ref _state, value); }
+        }
+
+        /// <summary>
+        /// The id of the folder or list the item is in.
+        /// </summary>
+        public string Parent
+        {
+            get { return _parent; }
+            set { SetField(ref _parent, value); }
+        }
+
+        public string FileExt
+        {
+            get { return _fileExt; }
+            set { SetField(ref _fileExt, value); }
+        }
+
+        public string OriginalFileExt
+        {
+            get { return _originalFileExt; }
+            set { SetField(ref _originalFileExt, value); }
+        }
+
+        public string FileType
+        {
+            get { return _fileType; }
+            set { SetField(ref _fileType, value); }
+        }
+
+        public string ShareURL
+        {
+            get { return _shareURL; }
+            set { SetField(ref _shareURL, value); }
+        }
+
+        public string StatsURL
+        {
+            get { return _statsURL; }
+            set { SetField(ref _statsURL, value); }
+        }
+
+        public string DownloadURL
+        {
+            get { return _downloadURL; }
+            set { SetField(ref _downloadURL, value); }
+        }
+
+        public string EmbedThumbUrl
+        {
+            get { return _embedThumbUrl; }
+            set { SetField(ref _embedThumbUrl, value); }
+        }
+
+        /// <summary>
+        /// True for a streamed (HLS) recording.
+        /// </summary>
+        public bool IsStreamingManifest
+        {
+            get { return _isStreamingManifest; }
+            set { SetField(ref _isStreamingManifest, value); }
+        }
+
+        public bool IsFavorite
+        {
+            get { return _isFavorite; }
+            set { SetField(ref _isFavorite, value); }
+        }
+
+        public bool IsBucketLocked
+        {
+            get { return _isBucketLocked; }
+            set { SetField(ref _isBucketLocked, value); }
+        }
+
+        public DateTime? ScheduleTime
+        {
+            get { return _scheduleTime; }
+            set { SetField(ref _scheduleTime, value); }
+        }
+
+        public string EmailAddresses
+        {
+            get { return _emailAddresses; }
+            set { SetField(ref _emailAddresses, value); }
+        }
+
+        public string EmailMessage
+        {
+            get { return _emailMessage; }
+            set { SetField(ref _emailMessage, value); }
+        }
+
+        /// <summary>
+        /// Images of the item downloaded for its preview, by their URL.
+        /// </summary>
+        public List<KeyValuePair<string, BitmapImage>> DownloadedImages { get; set; } = new List<KeyValuePair<string, BitmapImage>>();
+
+        /// <summary>
+        /// Share messages waiting until the item is done processing.
+        /// </summary>
+        public List<JSMessage> ShareQueue { get; set; } = new List<JSMessage>();
+
+        public JSItem Copy()
+        {
+            var copy = (JSItem)MemberwiseClone();
+            copy.PropertyChanged = null;
+            copy.DownloadedImages = new List<KeyValuePair<string, BitmapImage>>(DownloadedImages);
+            copy.ShareQueue = new List<JSMessage>(ShareQueue);
+            return copy;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is JSItem other && other.Code == Code;
+        }
+
+        public override int GetHashCode()
+        {
+            return Code == null ? 0 : Code.GetHashCode();
+        }
+
+        protected void SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return;
+            field = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}
