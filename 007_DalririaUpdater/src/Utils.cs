@@ -40,6 +40,32 @@ namespace Dalriria.Updater
             return downloadedContent;
         }
 
+        /// <summary>
+        /// Downloads baseUrl + fileToDownload as text, or from the update source when baseUrl is
+        /// empty. Answers "" when nothing could be read.
+        /// </summary>
+        public static string DownloadString(string fileToDownload, string baseUrl)
+        {
+            if (string.IsNullOrEmpty(baseUrl))
+                return DownloadString(fileToDownload);
+
+            var httpRequest = (HttpWebRequest) WebRequest.Create(baseUrl + fileToDownload);
+            httpRequest.Timeout = 1000 * 60;
+            httpRequest.Proxy = Proxy;
+            try
+            {
+                using (var response = httpRequest.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (WebException)
+            {
+                return "";
+            }
+        }
+
         private static void CreateDownloadFolder(string downloadFolder)
         {
             try

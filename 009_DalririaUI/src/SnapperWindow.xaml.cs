@@ -388,7 +388,7 @@ namespace Dalriria.UI
             // The overlay is made transparent only for the WindowFromPoint call, so the hit test
             // finds the window beneath it rather than the overlay itself, and is made opaque again
             // right after.
-            IntPtr windowUnderCursorhWnd = NativeMethods.WindowFromPoint((Dalriria.Core.Helpers.Point)point);
+            IntPtr windowUnderCursorhWnd = NativeMethods.WindowFromPoint(point);
             ChangeWindowsTransparency(false);
 
             if (windowUnderCursorhWnd != IntPtr.Zero)

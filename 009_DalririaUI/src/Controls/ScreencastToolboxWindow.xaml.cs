@@ -7,7 +7,6 @@ using Dalriria.Core.Utils;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Timers;
-using Dalriria.Core.Properties;
 using Dalriria.UI.Helpers;
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using Dalriria.Interop;
 using Newtonsoft.Json;
 
 namespace Dalriria.Updater

@@ -12,7 +12,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using WinWindowManipulator;
 using System.Windows.Forms;
 
 namespace Dalriria.Core.Helpers

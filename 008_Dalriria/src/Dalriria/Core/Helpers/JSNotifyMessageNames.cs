@@ -48,6 +48,21 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Download started", "Downloading [FILENAME]..."); }
         }
 
+        public static JSNotifyMessageItem DownloadNotAllowed
+        {
+            get { return new JSNotifyMessageItem("Downloads are off", "Downloading files is not allowed in this workspace.", JSMessageNames.DialogWindow); }
+        }
+
+        public static JSNotifyMessageItem UploadNotAllowed
+        {
+            get { return new JSNotifyMessageItem("Uploads are off", "Uploading files is not allowed in this workspace.", JSMessageNames.DialogWindow); }
+        }
+
+        public static JSNotifyMessageItem UploadsLimitReached
+        {
+            get { return new JSNotifyMessageItem("Upload limit reached", "You have used all the uploads of your plan. Upgrade to upload more."); }
+        }
+
         public static JSNotifyMessageItem EmailInvalid
         {
             get { return new JSNotifyMessageItem("Invalid e-mail address", "These e-mail addresses are not valid: [INVALID_EMAIL]"); }

@@ -38,6 +38,7 @@ namespace Dalriria.Core.Helpers
         Image,
         Background,
         CompositionMask,
+        OL,
         Pencil = pencil,
         Freehand = pencil,
         Highlight = highlight,

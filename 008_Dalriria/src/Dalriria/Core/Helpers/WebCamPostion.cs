@@ -1,5 +1,8 @@
 namespace Dalriria.Core.Helpers
 {
+    /// <summary>
+    /// Where the webcam window sits. The long names are synonyms of the short ones.
+    /// </summary>
     public enum WebCamPostion
     {
         LT,
@@ -8,6 +11,13 @@ namespace Dalriria.Core.Helpers
         RB,
         L,
         R,
-        FREE
+        FREE,
+        TopLeft = LT,
+        BottomLeft = LB,
+        TopRight = RT,
+        BottomRight = RB,
+        PanelLeft = L,
+        PanelRight = R,
+        Free = FREE
     }
 }

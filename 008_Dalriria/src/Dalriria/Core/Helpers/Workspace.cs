@@ -13,6 +13,12 @@ namespace Dalriria.Core.Helpers
         public string Name { get; set; }
         public string Uri { get; set; }
         public string Plan { get; set; }
+
+        /// <summary>
+        /// The workspace chosen when the user has not picked one.
+        /// </summary>
+        public bool Default { get; set; }
+
         public string Trial_Type { get; set; }
         public long Max_File_Size { get; set; }
         public int Uploads_Available { get; set; }
@@ -25,7 +31,7 @@ namespace Dalriria.Core.Helpers
         public int Unread_Activities_Count { get; set; }
 
         /// <summary>
-        /// Fills this workspace from the server's object (keys id, name, uri, plan, trial_type,
+        /// Fills this workspace from the server's object (keys id, name, uri, plan, default, trial_type,
         /// max_file_size, uploads_available, upload_allowed, download_allowed,
         /// free_actions_available, percentage_used, total_storage, storage_used,
         /// unread_activities_count) and returns it. Missing keys keep their defaults; the plan
@@ -37,6 +43,7 @@ namespace Dalriria.Core.Helpers
             Name = json.Value<string>("name") ?? "";
             Uri = json.Value<string>("uri") ?? "";
             Plan = json.Value<string>("plan") ?? "free";
+            Default = json.Value<bool?>("default") ?? false;
             Trial_Type = json.Value<string>("trial_type");
             Max_File_Size = json.Value<long?>("max_file_size") ?? 0;
             Uploads_Available = json.Value<int?>("uploads_available") ?? 0;

@@ -91,6 +91,8 @@ namespace Dalriria.Core.Utils
         /// Snapshot is the screenshot key (UploadScreenshot).
         /// </summary>
         Snapshot = UploadScreenshot,
+        SaveScreenshot = SaveScreenshotShortcut,
+        CopyScreenshot = CopyScreenshotShortcut,
         ANNOTATE_SAVE_EVENT = SaveScreenshotShortcut,
         ANNOTATE_COPY_EVENT = CopyScreenshotShortcut,
         ANNOTATE_UPLOAD_EVENT = UploadScreenshotShortcut,

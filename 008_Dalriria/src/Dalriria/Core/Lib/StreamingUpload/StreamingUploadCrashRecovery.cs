@@ -280,11 +280,11 @@ namespace Dalriria.Core.Lib.StreamingUpload
             
             ScanFolder(JSPaths.GetTempFolder(), dirs);
             
-            if (Properties.Settings.Default.SaveRecordings && 
-                !string.IsNullOrEmpty(Properties.Settings.Default.SaveRecordingsLoc) && 
-                Directory.Exists(Properties.Settings.Default.SaveRecordingsLoc))
+            if (Settings.Default.SaveRecordings && 
+                !string.IsNullOrEmpty(Settings.Default.SaveRecordingsLoc) && 
+                Directory.Exists(Settings.Default.SaveRecordingsLoc))
             {
-                ScanFolder(Properties.Settings.Default.SaveRecordingsLoc, dirs);
+                ScanFolder(Settings.Default.SaveRecordingsLoc, dirs);
             }
 
             // Sort by creation time ascending (older first)

@@ -1,0 +1,43 @@
+using System;
+using Microsoft.Win32;
+
+namespace Dalriria.Core.Helpers
+{
+    /// <summary>
+    /// What the running Windows offers. The build number is read from the registry, because
+    /// Environment.OSVersion reports Windows 8 to programs without a manifest.
+    /// </summary>
+    public static class Compatibility
+    {
+        /// <summary>
+        /// The Windows build number (19041 is Windows 10 2004); 0 when not on Windows.
+        /// </summary>
+        public static int WindowsBuild
+        {
+            get
+            {
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    return 0;
+                try
+                {
+                    using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                    {
+                        return int.TryParse(key?.GetValue("CurrentBuildNumber") as string, out int build) ? build : 0;
+                    }
+                }
+                catch (Exception)
+                {
+                    return 0;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Windows 10 and later start at build 10240.
+        /// </summary>
+        public static bool IsWindows10Plus
+        {
+            get { return WindowsBuild >= 10240; }
+        }
+    }
+}

@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using Dalriria.Core.Messenger;
+
+namespace Dalriria.Core.Helpers
+{
+    /// <summary>
+    /// Helpers shared by the app's parts: file names for new captures, the plan's upload and
+    /// download limits, the proxy, the app and Windows versions.
+    /// </summary>
+    public static class JSHelperFuncs
+    {
+        /// <summary>
+        /// Set when the app was started in developer mode.
+        /// </summary>
+        public static bool DEV_MODE = false;
+
+        public static string GetAppVersion()
+        {
+            var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            return assembly.GetName().Version.ToString();
+        }
+
+        public static string GetWindowsVersion()
+        {
+            int build = Compatibility.WindowsBuild;
+            return build > 0 ? "Windows build " + build : Environment.OSVersion.VersionString;
+        }
+
+        /// <summary>
+        /// The system proxy (as set in Windows), for the app's web requests.
+        /// </summary>
+        public static IWebProxy GetProxySettings()
+        {
+            IWebProxy proxy = WebRequest.GetSystemWebProxy();
+            proxy.Credentials = CredentialCache.DefaultCredentials;
+            return proxy;
+        }
+
+        /// <summary>
+        /// True for an absolute http or https address.
+        /// </summary>
+        public static bool ValidateUrl(string text)
+        {
+            return !string.IsNullOrWhiteSpace(text)
+                && Uri.TryCreate(text.Trim(), UriKind.Absolute, out Uri uri)
+                && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+        }
+
+        public static string GetValidName(string name)
+        {
+            return JSPaths.ValidateFileName(name);
+        }
+
+        public static string GetScreenshotName()
+        {
+            return NewTempFileName("Screenshot", ".png");
+        }
+
+        public static string GetNoteFileName()
+        {
+            return NewTempFileName("Note", ".txt");
+        }
+
+        public static string GetCodeFileName()
+        {
+            return NewTempFileName("Code", ".txt");
+        }
+
+        public static string GetMarkdownFileName()
+        {
+            return NewTempFileName("Markdown", ".md");
+        }
+
+        public static string GetAudioFileName()
+        {
+            return NewTempFileName("Audio", ".mp3");
+        }
+
+        /// <summary>
+        /// A path in the temp folder named after the kind and the time, e.g.
+        /// "Screenshot 2024-05-01 at 10.15.30.png".
+        /// </summary>
+        private static string NewTempFileName(string kind, string extension)
+        {
+            return Path.Combine(JSPaths.GetTempFolder(), string.Format("{0} {1:yyyy-MM-dd} at {1:HH.mm.ss}{2}", kind, DateTime.Now, extension));
+        }
+
+        /// <summary>
+        /// Puts the file on the clipboard as a file drop, as Explorer's Copy does.
+        /// </summary>
+        public static void CopyFileToClipboard(string path)
+        {
+            var files = new StringCollection { path };
+            System.Windows.Forms.Clipboard.SetFileDropList(files);
+        }
+
+        /// <summary>
+        /// Copies every public property that can be read and written from source to destination.
+        /// A property whose copy fails keeps its value.
+        /// </summary>
+        public static void CopyPropertiesTo<T>(T source, T destination)
+        {
+            if (source == null || destination == null)
+                return;
+            foreach (PropertyInfo property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                if (!property.CanRead || !property.CanWrite || property.GetIndexParameters().Length > 0)
+                    continue;
+                try
+                {
+                    property.SetValue(destination, property.GetValue(source));
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// The free plan has a limited number of uploads.
+        /// </summary>
+        public static bool ShouldEnforceUploadsLimit()
+        {
+            return UserData.IsFreeUser();
+        }
+
+        public static int GetRemainingUploadSlots()
+        {
+            return UserSettings.Default.UploadsAvailable;
+        }
+
+        /// <summary>
+        /// Shows the upgrade prompt for a plan with no uploads left.
+        /// </summary>
+        public static void NotifyUploadsLimitReached()
+        {
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UIShowConfirmationWindow, JSNotifyMessageNames.UploadsLimitReached));
+        }
+
+        /// <summary>
+        /// False, with a notice, when the selected workspace does not allow uploads.
+        /// </summary>
+        public static bool CheckUploadAllowed()
+        {
+            if (UserSettings.Default.UploadAllowed)
+                return true;
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UIShowConfirmationWindow, JSNotifyMessageNames.UploadNotAllowed));
+            return false;
+        }
+
+        /// <summary>
+        /// False, with a notice, when the workspace does not allow uploads or the plan has none
+        /// left.
+        /// </summary>
+        public static bool CheckUploadsAvailability()
+        {
+            if (!CheckUploadAllowed())
+                return false;
+            if (ShouldEnforceUploadsLimit() && GetRemainingUploadSlots() <= 0)
+            {
+                NotifyUploadsLimitReached();
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// False, with a notice, when the selected workspace does not allow downloads.
+        /// </summary>
+        public static bool CheckDownloadAllowed()
+        {
+            if (UserSettings.Default.DownloadAllowed)
+                return true;
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UIShowConfirmationWindow, JSNotifyMessageNames.DownloadNotAllowed));
+            return false;
+        }
+    }
+}
