@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Windows.Media.Imaging;
 using Dalriria.Core.Messenger;
 
 namespace Dalriria.Core.Helpers
@@ -153,9 +152,9 @@ namespace Dalriria.Core.Helpers
         }
 
         /// <summary>
-        /// Images of the item downloaded for its preview, by their URL.
+        /// Images of the item downloaded for its preview: their URL and the local file.
         /// </summary>
-        public List<KeyValuePair<string, BitmapImage>> DownloadedImages { get; set; } = new List<KeyValuePair<string, BitmapImage>>();
+        public List<KeyValuePair<string, string>> DownloadedImages { get; set; } = new List<KeyValuePair<string, string>>();
 
         /// <summary>
         /// Share messages waiting until the item is done processing.
@@ -166,7 +165,7 @@ namespace Dalriria.Core.Helpers
         {
             var copy = (JSItem)MemberwiseClone();
             copy.PropertyChanged = null;
-            copy.DownloadedImages = new List<KeyValuePair<string, BitmapImage>>(DownloadedImages);
+            copy.DownloadedImages = new List<KeyValuePair<string, string>>(DownloadedImages);
             copy.ShareQueue = new List<JSMessage>(ShareQueue);
             return copy;
         }
