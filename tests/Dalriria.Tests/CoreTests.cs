@@ -90,14 +90,13 @@ namespace Dalriria.Tests
         [Fact]
         public void StateSetUnderOneName_IsSeenUnderItsSynonyms()
         {
-            var state = JSApplicationState.None;
             var listener = new StateListener();
             MessageManager.Shared.AddMessageListener(listener);
 
             JSApplicationStateHelper.UpdateStateRecording(true);
             JSApplicationStateHelper.UpdateStateRecordingPaused(true);
-            TestFolders.WaitFor(() => listener.Count == 2);
-            state = listener.State;
+            TestFolders.WaitFor(() => listener.Count >= 2);
+            var state = listener.State;
 
             Assert.True(state.HasOneOfFlags(JSApplicationState.ScreenRecording));
             Assert.True(state.HasFlag(JSApplicationState.IsRecordingScreen) && state.HasFlag(JSApplicationState.RECORDING));
@@ -120,9 +119,12 @@ namespace Dalriria.Tests
             public void ReceiveMessage(JSMessage msg)
             {
                 var data = (Dictionary<string, object>)msg.Data;
+                var flag = (JSApplicationState)data["AppStateEnum"];
+                // Only the two states this test sets are counted; other tests may send others.
+                if (flag != JSApplicationState.Recording && flag != JSApplicationState.RecordingPaused)
+                    return;
                 lock (this)
                 {
-                    var flag = (JSApplicationState)data["AppStateEnum"];
                     State = (bool)data["AppStateValue"] ? State | flag : State & ~flag;
                     Count++;
                 }

@@ -33,11 +33,12 @@ namespace Dalriria.Core.Helpers
         }
 
         /// <summary>
-        /// Windows 10 and later start at build 10240.
+        /// False only on a Windows older than 10 (Windows 10 starts at build 10240); the runtime on
+        /// another system (Mono) has no older Windows to leave out.
         /// </summary>
         public static bool IsWindows10Plus
         {
-            get { return WindowsBuild >= 10240; }
+            get { return Environment.OSVersion.Platform != PlatformID.Win32NT || WindowsBuild >= 10240; }
         }
     }
 }
