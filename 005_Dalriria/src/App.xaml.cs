@@ -12,6 +12,13 @@ namespace Dalriria
     {
         private IDisposable _sentry;
 
+        public App()
+        {
+            // App.xaml is built as a page (Program.Main is the entry point), so nothing else loads
+            // its resources.
+            InitializeComponent();
+        }
+
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
