@@ -22,7 +22,6 @@ using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.UI.Annotations;
 using Newtonsoft.Json;
-using WindowsInput;
 using Point = System.Windows.Point;
 using JSPaths = Dalriria.Core.Helpers.JSPaths;
 
@@ -210,11 +209,11 @@ namespace Dalriria.UI
                 // stays empty and the toggles keep their XAML state.
                 RedactOptions = new Dictionary<InfoType, bool>()
                 {
-                    { InfoType.Time, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.Time) || _RedactOptions[InfoType.Time] },
-                    { InfoType.Name, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.Name) || _RedactOptions[InfoType.Name] },
-                    { InfoType.Phone, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.Phone) || _RedactOptions[InfoType.Phone] },
                     { InfoType.Email, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.Email) || _RedactOptions[InfoType.Email] },
-                    { InfoType.Address, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.Address) || _RedactOptions[InfoType.Address] },
+                    { InfoType.Password, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.Password) || _RedactOptions[InfoType.Password] },
+                    { InfoType.CreditCard, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.CreditCard) || _RedactOptions[InfoType.CreditCard] },
+                    { InfoType.IPAddress, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.IPAddress) || _RedactOptions[InfoType.IPAddress] },
+                    { InfoType.APIKey, _RedactOptions == null || !_RedactOptions.ContainsKey(InfoType.APIKey) || _RedactOptions[InfoType.APIKey] },
                 };
             }
             catch { }
@@ -658,7 +657,7 @@ namespace Dalriria.UI
                         }
                         catch (Exception ex)
                         {
-                            JSLog.Log("DrawCanvas MouseDown Exception: " + ex.ToString(), type: JSLog.LogType.System, level: JSLog.LogLevel.Error);
+                            JSLog.Log("DrawCanvas MouseDown Exception: " + ex.ToString(), JSLog.LogType.System, JSLog.LogLevel.Error);
                         }
                     }
                 }

@@ -1,11 +1,7 @@
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
-using Dalriria.Core.Helpers.Api;
-using Dalriria.Core.Helpers.Api.Transport;
 using Dalriria.Core.Messenger;
 using Dalriria.UI.Annotations;
-using Dalriria.UI.Blur;
-using Dalriria.UI.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;
@@ -547,7 +543,7 @@ namespace Dalriria.UI
 
                 using (JSBitmapHelper helper = new JSBitmapHelper(FileToAnnotate))
                 {
-                    OriginalImage = helper.GetImageSource();
+                    OriginalImage = helper.GetImageSource() as System.Windows.Media.Imaging.BitmapSource;
                     OriginalImageBitmap = helper.GetBitmap();
 
                     if (IsNewImage)
@@ -569,7 +565,7 @@ namespace Dalriria.UI
                 if (!_AutoBalancedImageGenerated)
                     using (JSBitmapHelper helper = new JSBitmapHelper(FileToAnnotate))
                     {
-                        OriginalImage = helper.GetImageSource();
+                        OriginalImage = helper.GetImageSource() as System.Windows.Media.Imaging.BitmapSource;
                         OriginalImageBitmap = helper.GetBitmap();
                         OriginalImageAutoBalanced = helper.BalanceBorders();
                         OriginalImageAutoBalancedBitmap = helper.GetBalancedBitmap();
@@ -719,7 +715,7 @@ namespace Dalriria.UI
             {
                 this.Dispatcher.BeginInvoke(() =>
                 {
-                    AutoFitImage(newWindowSize: false);
+                    AutoFitImage(false);
                 }, DispatcherPriority.Loaded);
             }
             else
@@ -770,7 +766,7 @@ namespace Dalriria.UI
 
             // The image is fitted only when a screen limit cut the window down.
             if (resized)
-                this.Dispatcher.BeginInvoke(() => { AutoFitImage(newWindowSize: false); }, DispatcherPriority.Loaded);
+                this.Dispatcher.BeginInvoke(() => { AutoFitImage(false); }, DispatcherPriority.Loaded);
         }
 
         public void CenterWindowOnScreen()

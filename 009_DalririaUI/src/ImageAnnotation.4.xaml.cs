@@ -1,7 +1,6 @@
 using Emoji.Wpf;
 using Dalriria.Core.Helpers;
 using Dalriria.UI.Annotations;
-using Dalriria.UI.ToolWindows;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -21,7 +20,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using UI.Capture;
 
 namespace Dalriria.UI
 {

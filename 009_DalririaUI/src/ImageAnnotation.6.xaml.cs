@@ -226,19 +226,19 @@ namespace Dalriria.UI
 
             Tools.Children.Add(NewButton(BackgroundOptions_Click));
 
-            RBArrow = new RadioButton();
-            RBPencil = new RadioButton();
-            RBLine = new RadioButton();
-            RBRect = new RadioButton();
-            RBSolidRect = new RadioButton();
-            RBCircle = new RadioButton();
-            RBText = new RadioButton();
-            RBBlur = new RadioButton();
-            RBMagnify = new RadioButton();
-            RBHighlight = new RadioButton();
-            RBHighlightCircle = new RadioButton();
-            RBHighlightRect = new RadioButton();
-            RBNumberBadge = new RadioButton();
+            RBArrow = NewTool("Arrow");
+            RBPencil = NewTool("Pencil");
+            RBLine = NewTool("Line");
+            RBRect = NewTool("Rect");
+            RBSolidRect = NewTool("SolidRect");
+            RBCircle = NewTool("Circle");
+            RBText = NewTool("Text");
+            RBBlur = NewTool("Blur");
+            RBMagnify = NewTool("Magnify");
+            RBHighlight = NewTool("Highlight");
+            RBHighlightCircle = NewTool("HighlightCircle");
+            RBHighlightRect = NewTool("HighlightRect");
+            RBNumberBadge = NewTool("NumberBadge");
             AddChildren(Tools, RBArrow, RBPencil, RBLine, RBRect, RBSolidRect, RBCircle, RBText, RBBlur, RBMagnify, RBHighlight, RBHighlightCircle, RBHighlightRect, RBNumberBadge);
 
             txtEmoji = new TextBox();
@@ -251,26 +251,29 @@ namespace Dalriria.UI
             AddChildren(Tools, txtEmoji, RBEmoji, toolOptionsSeparator);
 
             colorPickerButton = NewButton(Color_Click);
-            colorPicker = NewPopup(colorPickerButton, NewButton(CustomColor_Click));
+            colorPicker = NewPopup(colorPickerButton, NewColorButton(Colors.Red), NewColorButton(Colors.Orange), NewColorButton(Colors.Yellow),
+                NewColorButton(Colors.LimeGreen), NewColorButton(Colors.DodgerBlue), NewColorButton(Colors.Purple), NewColorButton(Colors.Black),
+                NewColorButton(Colors.White), NewButton(CustomColor_Click));
 
             strokePickerButton = NewButton(Stroke_Click);
-            strokePicker = NewPopup(strokePickerButton);
+            strokePicker = NewPopup(strokePickerButton, NewButton(StrokeSelected, "1"), NewButton(StrokeSelected, "2"), NewButton(StrokeSelected, "3"),
+                NewButton(StrokeSelected, "4"), NewButton(StrokeSelected, "5"), NewButton(StrokeSelected, "6"));
 
             BlurStylePickerButton = NewButton(BlurStyle_Click);
             // Both options share BlurStyleSelected, which must identify the choice from the
             // sender.
             BlurStylePicker = NewPopup(BlurStylePickerButton,
-                NewButton(BlurStyleSelected),
-                NewButton(BlurStyleSelected));
+                NewButton(BlurStyleSelected, "pixelate"),
+                NewButton(BlurStyleSelected, "blur"));
 
             ArrowStylePickerButton = NewButton(ArrowStyle_Click);
             // All four options share ArrowStyleSelected, which must identify the choice from the
             // sender.
             ArrowStylePicker = NewPopup(ArrowStylePickerButton,
-                NewButton(ArrowStyleSelected),
-                NewButton(ArrowStyleSelected),
-                NewButton(ArrowStyleSelected),
-                NewButton(ArrowStyleSelected));
+                NewButton(ArrowStyleSelected, "standard"),
+                NewButton(ArrowStyleSelected, "fancy"),
+                NewButton(ArrowStyleSelected, "curved"),
+                NewButton(ArrowStyleSelected, "double-head"));
 
             AddChildren(Tools, colorPickerButton, colorPicker, strokePickerButton, strokePicker, BlurStylePickerButton, BlurStylePicker, ArrowStylePickerButton, ArrowStylePicker);
 
@@ -280,21 +283,21 @@ namespace Dalriria.UI
             // The increase and decrease buttons share CustomFontSizeButton_Click, so the handler
             // must use the sender to pick the direction. RepeatButton keeps raising Click while it
             // is held down.
-            var increaseFontSize = new RepeatButton();
+            var increaseFontSize = new RepeatButton { Tag = "up" };
             increaseFontSize.Click += CustomFontSizeButton_Click;
-            var decreaseFontSize = new RepeatButton();
+            var decreaseFontSize = new RepeatButton { Tag = "down" };
             decreaseFontSize.Click += CustomFontSizeButton_Click;
 
             FontSizePickerButton = NewButton(FontSizePicker_Click);
             // Six preset sizes share TextSizeSelected, followed by the custom size box and its
             // step buttons.
             FontSizePicker = NewPopup(FontSizePickerButton,
-                NewButton(TextSizeSelected),
-                NewButton(TextSizeSelected),
-                NewButton(TextSizeSelected),
-                NewButton(TextSizeSelected),
-                NewButton(TextSizeSelected),
-                NewButton(TextSizeSelected),
+                NewButton(TextSizeSelected, "14"),
+                NewButton(TextSizeSelected, "18"),
+                NewButton(TextSizeSelected, "24"),
+                NewButton(TextSizeSelected, "30"),
+                NewButton(TextSizeSelected, "36"),
+                NewButton(TextSizeSelected, "48"),
                 txtCustomFontSize,
                 increaseFontSize,
                 decreaseFontSize);
@@ -303,14 +306,14 @@ namespace Dalriria.UI
             // Eight options share TextStyleSelected, which must identify the choice from the
             // sender.
             FontStylePicker = NewPopup(FontStylePickerButton,
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected),
-                NewButton(TextStyleSelected));
+                NewButton(TextStyleSelected, "standard"),
+                NewButton(TextStyleSelected, "rounded"),
+                NewButton(TextStyleSelected, "outlined"),
+                NewButton(TextStyleSelected, "outlined-inverse"),
+                NewButton(TextStyleSelected, "mono"),
+                NewButton(TextStyleSelected, "box"),
+                NewButton(TextStyleSelected, "mono-box"),
+                NewButton(TextStyleSelected, "rounded-box"));
 
             AddChildren(Tools, FontSizePickerButton, FontSizePicker, FontStylePickerButton, FontStylePicker);
 
@@ -319,18 +322,18 @@ namespace Dalriria.UI
             redactPickerButton = NewButton(RedactPicker_Click);
             // Every toggle shares ToggleRedactionFeature, which must identify the feature from the
             // sender.
-            RedactEmail = NewToggle();
-            RedactPassword = NewToggle();
-            RedactCreditCard = NewToggle();
-            RedactIPAddress = NewToggle();
-            RedactAPIKey = NewToggle();
+            RedactEmail = NewToggle("Email");
+            RedactPassword = NewToggle("Password");
+            RedactCreditCard = NewToggle("CreditCard");
+            RedactIPAddress = NewToggle("IPAddress");
+            RedactAPIKey = NewToggle("APIKey");
             btnRedact = NewButton(Redact_Click);
             redactPicker = NewPopup(redactPickerButton, RedactEmail, RedactPassword, RedactCreditCard, RedactIPAddress, RedactAPIKey, btnRedact);
 
             zoomPickerButton = NewButton(Zoom_Click);
             zoomPicker = NewZoomPopup(zoomPickerButton);
 
-            RBCrop = new RadioButton();
+            RBCrop = NewTool("Crop");
 
             AddChildren(Tools, redactPickerButton, redactPicker, zoomPickerButton, zoomPicker, RBCrop);
         }
@@ -409,7 +412,7 @@ namespace Dalriria.UI
             lblCropHeight = new Label();
             btnCropCancel = NewButton(CropCancel_Click);
             btnCrop = NewButton(Crop_Click);
-            zoomPickerButtonCrop = NewButton(Zoom_Click);
+            zoomPickerButtonCrop = NewButton(Zoom_Click, "crop");
             zoomPickerCrop = NewZoomPopup(zoomPickerButtonCrop);
             btnResetCrop = NewButton(ResetCrop_Click);
 
@@ -581,31 +584,66 @@ namespace Dalriria.UI
         private Popup NewZoomPopup(UIElement placementTarget)
         {
             return NewPopup(placementTarget,
-                NewButton(ZoomSelected),
-                NewButton(ZoomSelected),
-                NewButton(ZoomSelected),
-                NewButton(ZoomSelected),
-                NewButton(ZoomSelected),
-                NewSlider(ZoomSlider_ValueChanged, null, null),
-                NewSlider(ZoomSlider_ValueChanged, null, null));
+                NewButton(ZoomSelected, "Fit"),
+                NewButton(ZoomSelected, "50"),
+                NewButton(ZoomSelected, "100"),
+                NewButton(ZoomSelected, "150"),
+                NewButton(ZoomSelected, "200"),
+                NewZoomSlider(),
+                NewZoomSlider());
         }
 
         /// <summary>
         /// The click handler must not be null, because adding a null handler to a routed event
         /// throws. NewSlider below checks for null; this method does not.
         /// </summary>
-        private static Button NewButton(RoutedEventHandler click)
+        private static Button NewButton(RoutedEventHandler click, object tag = null)
         {
-            var button = new Button();
+            var button = new Button { Tag = tag };
             button.Click += click;
             return button;
         }
 
-        private ToggleButton NewToggle()
+        /// <summary>
+        /// A colour swatch: ColorSelected takes the colour from its Background.
+        /// </summary>
+        private Button NewColorButton(Color color)
         {
-            var toggle = new ToggleButton();
+            var button = NewButton(ColorSelected);
+            button.Background = new SolidColorBrush(color);
+            button.Width = button.Height = 20;
+            return button;
+        }
+
+        /// <summary>
+        /// A tool button: RadioButton_Checked reads the tool's name from its Content.
+        /// </summary>
+        private RadioButton NewTool(string name)
+        {
+            var tool = new RadioButton { Content = name };
+            tool.Checked += RadioButton_Checked;
+            return tool;
+        }
+
+        /// <summary>
+        /// The Tag names the InfoType that ToggleRedactionFeature switches; the name
+        /// ("Redact" + Tag) lets the constructor find the toggle with FindName.
+        /// </summary>
+        private ToggleButton NewToggle(string infoType)
+        {
+            var toggle = new ToggleButton { Tag = infoType, Content = infoType };
             toggle.Click += ToggleRedactionFeature;
+            if (NameScope.GetNameScope(this) == null)
+                NameScope.SetNameScope(this, new NameScope());
+            RegisterName("Redact" + infoType, toggle);
             return toggle;
+        }
+
+        private Slider NewZoomSlider()
+        {
+            var slider = new Slider { Minimum = 10, Maximum = 200, Value = 100 };
+            slider.ValueChanged += ZoomSlider_ValueChanged;
+            return slider;
         }
 
         /// <summary>
@@ -622,6 +660,12 @@ namespace Dalriria.UI
         }
 
         /// <summary>
+        /// A crop handle: a white square with a dark edge.
+        /// </summary>
+        private static readonly ImageSource CropHandleImage = new DrawingImage(new GeometryDrawing(Brushes.White,
+            new Pen(Brushes.DimGray, 1), new RectangleGeometry(new Rect(0, 0, 10, 10))));
+
+        /// <summary>
         /// Alignment alone pins each handle to an edge or middle of imageGrid's single cell. No
         /// row, column or margin is set here.
         /// </summary>
@@ -630,7 +674,9 @@ namespace Dalriria.UI
             return new Image
             {
                 HorizontalAlignment = horizontal,
-                VerticalAlignment = vertical
+                VerticalAlignment = vertical,
+                Source = CropHandleImage,
+                Visibility = Visibility.Collapsed
             };
         }
 

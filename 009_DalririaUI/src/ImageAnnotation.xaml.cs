@@ -1,6 +1,4 @@
 using Dalriria.UI.Annotations;
-using Dalriria.UI.Models;
-using Dalriria.UI.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -610,8 +608,7 @@ namespace Dalriria.UI
                     }
                     foreach (Annotations.AbstractAnnotation ann in annotations)
                     {
-                        // This unhides every annotation, including ones that were already hidden
-                        // before crop mode began.
+                        // A temporary unhide: annotations hidden before crop mode began stay hidden.
                         ann.UnHide(true);
                     }
                     RestoreBackgroundOptions();

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Dalriria.Core.Helpers;
-using Dalriria.UI.ImageEditor;
 using AnnotationShapeType = Dalriria.Core.Helpers.ShapeType;
 
 namespace Dalriria.UI.Annotations
@@ -41,10 +40,10 @@ namespace Dalriria.UI.Annotations
             typeof(AbstractAnnotationControl), new PropertyMetadata(false));
 
         /// <summary>
-        /// Holds the name of the shape type enum value, set from ShapeData in the constructor.
+        /// Holds the shape type enum value, set from ShapeData in the constructor.
         /// </summary>
-        public static readonly DependencyProperty ShapeTypeProperty = DependencyProperty.Register("ShapeType", typeof(string),
-            typeof(AbstractAnnotationControl), new PropertyMetadata(string.Empty));
+        public static readonly DependencyProperty ShapeTypeProperty = DependencyProperty.Register("ShapeType", typeof(AnnotationShapeType),
+            typeof(AbstractAnnotationControl), new PropertyMetadata(AnnotationShapeType.none));
 
         public static readonly DependencyProperty TopThumbMarginProperty = DependencyProperty.Register("TopThumbMargin", typeof(Thickness),
             typeof(AbstractAnnotationControl), new PropertyMetadata(new Thickness()));
@@ -306,9 +305,9 @@ namespace Dalriria.UI.Annotations
         /// </summary>
         public bool IsLocked { get; set; }
 
-        public string ShapeType 
+        public AnnotationShapeType ShapeType 
         {
-            get => (string) GetValue(ShapeTypeProperty);
+            get => (AnnotationShapeType) GetValue(ShapeTypeProperty);
             set { SetValue(ShapeTypeProperty, value); }
         }
 
@@ -335,7 +334,7 @@ namespace Dalriria.UI.Annotations
             }
             _parent = parent;
             
-            ShapeType = shapeData.shapeType.ToString();
+            ShapeType = shapeData.shapeType;
             ShapeData = shapeData;
 
             // CurrentColor is set before the outline colour, which reads it, and the setter also

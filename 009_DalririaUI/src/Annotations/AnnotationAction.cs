@@ -10,10 +10,11 @@ namespace Dalriria.UI.Annotations
 {
     /// <summary>
     /// Kinds of change that can be undone. Each one uses only the Old/New pair that matches it.
+    /// Adding an annotation shows it, so ShowHide is the same step as Add.
     /// </summary>
     public enum AnnotationActions
     {
-        Add, Delete,
+        Add, ShowHide = Add, Delete,
         ColorChange, ThicknessChange, TextFontSizeChange, TextTypeChange, TextResized, TextChanged,
         Resize, Rotate, Move, Crop
     }

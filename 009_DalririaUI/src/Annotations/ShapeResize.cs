@@ -75,7 +75,7 @@ namespace Dalriria.UI.Annotations {
             startingLocation = parent.GetLocation();
             // Shapes record the canvas's set Width and Height; text records the measured content
             // size past its minimum, together with the font size.
-            if (parent.ShapeType != "text" && canvas != null) {
+            if (parent.ShapeType != ShapeType.text && canvas != null) {
                 startingSize = new Size(canvas.Width, canvas.Height);
             } else {
                 startingSize = new Size(ContentWidth(), ContentHeight());
@@ -110,7 +110,7 @@ namespace Dalriria.UI.Annotations {
         /// value.
         /// </summary>
         private double ContentHeight() {
-            if (parent.ShapeType == "text") {
+            if (parent.ShapeType == ShapeType.text) {
                 if (textblock != null)
                     return Math.Max(0, textblock.ActualHeight - textblock.MinHeight);
                 if (textbox != null)
@@ -130,7 +130,7 @@ namespace Dalriria.UI.Annotations {
         /// Width counterpart of ContentHeight; the same minimums and the same floor of 0 apply.
         /// </summary>
         private double ContentWidth() {
-            if (parent.ShapeType == "text") {
+            if (parent.ShapeType == ShapeType.text) {
                 if (textblock != null)
                     return Math.Max(0, textblock.ActualWidth - textblock.MinWidth);
                 if (textbox != null)
@@ -252,7 +252,7 @@ namespace Dalriria.UI.Annotations {
                         // Prevents resizing canvas body of shapes outside the image. (downwards)
                         var currentLocationY = parent.GetLocation();
                         if (
-                               parent.ShapeType != "text"
+                               parent.ShapeType != ShapeType.text
                                && deltaVertical < 0
                                && (currentLocationY.Y + canvas.Height + Math.Abs(deltaVertical) > containerSize.Height)
                             )
@@ -260,7 +260,7 @@ namespace Dalriria.UI.Annotations {
 
                         // Prevents resizing textblock outside the image. (downwards)
                         if (
-                               parent.ShapeType == "text"
+                               parent.ShapeType == ShapeType.text
                                && deltaVertical < 0
                                && (currentLocationY.Y + ContentHeight() + Math.Abs(deltaVertical) > containerSize.Height)
                             )
@@ -273,7 +273,7 @@ namespace Dalriria.UI.Annotations {
                         // stays where it is.
                         parent.UpdateLocation(new Point(left, top));
 
-                        if (parent.ShapeType == "text") {
+                        if (parent.ShapeType == ShapeType.text) {
                             UpdateFontSize(deltaVertical, containerSize);
                         } else {
                             var canvasHeight = canvas.Height;
@@ -302,7 +302,7 @@ namespace Dalriria.UI.Annotations {
                         // Prevents resizing canvas body of shapes outside the image. (upwards)
                         var currentLocationX = parent.GetLocation();
                         if (
-                               parent.ShapeType != "text"
+                               parent.ShapeType != ShapeType.text
                                && (deltaVertical < 0)
                                && (Math.Abs(deltaVertical) > currentLocationX.Y)
                             )
@@ -310,7 +310,7 @@ namespace Dalriria.UI.Annotations {
 
                         // Prevents resizing textblock outside the image. (upwards)
                         if (
-                               parent.ShapeType == "text"
+                               parent.ShapeType == ShapeType.text
                                && deltaVertical < 0
                                && (currentLocationX.Y <= 5)
                             )
@@ -319,10 +319,10 @@ namespace Dalriria.UI.Annotations {
                         top = currentLocationX.Y + deltaVertical;
                         left = currentLocationX.X;
 
-                        if (parent.ShapeType != "text")
+                        if (parent.ShapeType != ShapeType.text)
                             parent.UpdateLocation(new Point(left, top));
 
-                        if (parent.ShapeType == "text") {
+                        if (parent.ShapeType == ShapeType.text) {
                             var movement = UpdateFontSize(deltaVertical, containerSize);
                             if (movement != 0) {
                                 // After a font change, text moves up by the height it gained (or
@@ -369,7 +369,7 @@ namespace Dalriria.UI.Annotations {
                         left = currentLocationX.X + deltaHorizontal;
                         parent.UpdateLocation(new Point(left, top));
 
-                        if (parent.ShapeType != "text") {
+                        if (parent.ShapeType != ShapeType.text) {
                             var canvasWidth = canvas.Width;
                             canvasWidth -= deltaHorizontal;
                             if (canvasWidth < 0)
@@ -449,16 +449,16 @@ namespace Dalriria.UI.Annotations {
 
                         // Prevents resizing canvas body of shapes outside the image. (downwards)
                         var currentLocationY = parent.GetLocation();
-                        if (parent.ShapeType != "text" && deltaHorizontal < 0 && currentLocationY.X + canvas.Width + Math.Abs(deltaHorizontal) > containerSize.Width)
+                        if (parent.ShapeType != ShapeType.text && deltaHorizontal < 0 && currentLocationY.X + canvas.Width + Math.Abs(deltaHorizontal) > containerSize.Width)
                             deltaHorizontal = -(containerSize.Width - (currentLocationY.X + canvas.Width));
-                        else if (parent.ShapeType == "text" && deltaHorizontal < 0 && currentLocationY.X + ContentWidth() + Math.Abs(deltaHorizontal) > containerSize.Width)
+                        else if (parent.ShapeType == ShapeType.text && deltaHorizontal < 0 && currentLocationY.X + ContentWidth() + Math.Abs(deltaHorizontal) > containerSize.Width)
                             deltaHorizontal = -(containerSize.Width - (currentLocationY.X + ContentWidth()));
 
                         top = currentLocationY.Y;
                         left = currentLocationY.X;
                         parent.UpdateLocation(new Point(left, top));
 
-                        if (parent.ShapeType != "text") {
+                        if (parent.ShapeType != ShapeType.text) {
                             var canvasWidth = canvas.Width;
                             canvasWidth -= deltaHorizontal;
                             if (canvasWidth < 0)

@@ -146,7 +146,7 @@ namespace Dalriria.UI.Annotations
 
 
         public static readonly DependencyProperty TextBoxWidthPropety =
-            DependencyProperty.Register("TextBoxWidth", typeof(double), typeof(AbstractAnnotationControl), new PropertyMetadata(null));
+            DependencyProperty.Register("TextBoxWidth", typeof(double), typeof(AbstractAnnotationControl), new PropertyMetadata(0.0));
 
         /// <summary>
         /// Text at the moment the current edit TextBox loaded. It is compared on focus loss to
