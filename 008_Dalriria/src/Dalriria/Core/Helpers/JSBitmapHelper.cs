@@ -408,6 +408,7 @@ namespace Dalriria.Core.Helpers
 		public static Bitmap GaussianBlur(BitmapSource bitmapSource)
         {
 			var bitmap = ConvertSourceToBitmap(bitmapSource);
+			new JSBitmapEffects(bitmap).GaussianBlur(10);
 			return bitmap;
 		}
 
