@@ -509,7 +509,7 @@ namespace Dalriria.UI
             if (imageElement == null || backgroundPath == null)
                 return;
             double width = imageElement.ActualWidth, height = imageElement.ActualHeight;
-            bool show = CropMode || activeShapeType == ShapeType.Crop;
+            bool show = CropMode;
             if (!show || !CropAreaResized)
             {
                 MaskX = 0;
@@ -672,6 +672,7 @@ namespace Dalriria.UI
             dragAction = resizeAction = false;
             currentHitType = HitType.None;
             ReleaseMouseCapture();
+            AdjustCropMask();
             e.Handled = true;
         }
 

@@ -589,10 +589,11 @@ namespace Dalriria.UI.Annotations
                 line.X2 = newTo.X;
                 line.Y2 = newTo.Y;
             }
-            else if (ShapeData.shapeType == AnnotationShapeType.Arrow) //need to redraw
+            else if (ShapeData.shapeType == AnnotationShapeType.Arrow || ShapeData.shapeType == AnnotationShapeType.connectedarrow) //need to redraw
             {
-                //otherwise redraw the arrow
-                var newArrow = RedrawArrow(newFrom, newTo);
+                //otherwise redraw the arrow, a connected arrow through its middle point
+                ShapeData.middle = points.middle;
+                var newArrow = RedrawArrow(newFrom, newTo, points.middle);
                 // Remove comes before Add, so the canvas never holds both the old and the new
                 // arrow.
                 imageCanvas.Children.Remove(imageCanvas.Children[0]);

@@ -159,12 +159,13 @@ namespace Dalriria.UI.Annotations
         }
 
         /// <summary>
-        /// Only arrows, rectangles and ellipses get corner thumbs; their placement follows the
-        /// direction from the start point to the end point.
+        /// Only arrows, lines, rectangles and ellipses get corner thumbs; their placement follows
+        /// the direction from the start point to the end point.
         /// </summary>
         public override void InitializeThumbs()
         {
-            if (ShapeData.shapeType == ShapeType.Arrow || ShapeData.shapeType == ShapeType.Rectangle || ShapeData.shapeType == ShapeType.Ellipse)
+            if (ShapeData.shapeType == ShapeType.Arrow || ShapeData.shapeType == ShapeType.Rectangle || ShapeData.shapeType == ShapeType.Ellipse
+                || ShapeData.shapeType == ShapeType.Line || ShapeData.shapeType == ShapeType.connectedarrow)
             {
                 if (IsReverseRotateMode())
                 {
