@@ -10,8 +10,8 @@ namespace Dalriria.Tests
 {
     /// <summary>
     /// Starts stubs/server (node) on a free loopback port with a temporary data folder and points the
-    /// app's site and push server settings at it. Tests that use it join its collection, so they run
-    /// one after another.
+    /// app's site and push server settings at it. Tests that use it join its collection; they run one
+    /// after another and apart from all other tests, since they change the shared settings.
     /// </summary>
     public sealed class StandInServer : IDisposable
     {
@@ -53,7 +53,7 @@ namespace Dalriria.Tests
         }
     }
 
-    [CollectionDefinition(StandInServer.Collection)]
+    [CollectionDefinition(StandInServer.Collection, DisableParallelization = true)]
     public sealed class StandInServerCollection : ICollectionFixture<StandInServer>
     {
     }

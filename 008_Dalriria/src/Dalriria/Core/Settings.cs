@@ -304,6 +304,17 @@ namespace Dalriria.Core
             set { this["PreserveRecordingPosition"] = value; }
         }
 
+        /// <summary>
+        /// The push server of the realtime channel.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://push.dalriria.com")]
+        public string PushServerUrl
+        {
+            get { return (string)this["PushServerUrl"]; }
+            set { this["PushServerUrl"] = value; }
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("native")]
         public string RecorderChoice
@@ -534,6 +545,17 @@ namespace Dalriria.Core
         {
             get { return (double)this["WatermarkShadow"]; }
             set { this["WatermarkShadow"] = value; }
+        }
+
+        /// <summary>
+        /// The Dalriria site that WebUrls and WebAPI use; a run or a test points it at the stand-in server.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://dalriria.com")]
+        public string WebBaseUrl
+        {
+            get { return (string)this["WebBaseUrl"]; }
+            set { this["WebBaseUrl"] = value; }
         }
 
         [UserScopedSetting]
