@@ -126,25 +126,25 @@ namespace Dalriria.Core.Lib.Realtime
                 _host.Log.Info("Realtime > no usable access token, not connecting");
                 return;
             }
-            IRealtimeSocket socket = _host.SocketFactory.Create(_host.Credentials.GetServerUrl(),
-                new Dictionary<string, string> { { "Authorization", "Bearer " + token } }, RealtimeConstants.ConnectTimeout);
-            lock (_lock)
-            {
-                if (generation != _generation)
-                {
-                    socket.Dispose();
-                    return;
-                }
-                _socket = socket;
-            }
-            socket.On(RealtimeConstants.EventItemsUpdated, json => PassItems(json, ItemUpdated));
-            socket.On(RealtimeConstants.EventPreviewsUpdated, json => PassItems(json, PreviewUpdated));
-            socket.On(RealtimeConstants.EventNotification, json => Pass(json, NotificationReceived));
-            socket.On(RealtimeConstants.EventUserUpdate, json => MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.RefreshUserInformation)));
-            socket.Disconnected += (sender, reason) => Dropped(generation, reason);
-            socket.Error += (sender, error) => _host.Log.Debug("Realtime > socket error: " + error);
             try
             {
+                IRealtimeSocket socket = _host.SocketFactory.Create(_host.Credentials.GetServerUrl(),
+                    new Dictionary<string, string> { { "Authorization", "Bearer " + token } }, RealtimeConstants.ConnectTimeout);
+                lock (_lock)
+                {
+                    if (generation != _generation)
+                    {
+                        socket.Dispose();
+                        return;
+                    }
+                    _socket = socket;
+                }
+                socket.On(RealtimeConstants.EventItemsUpdated, json => PassItems(json, ItemUpdated));
+                socket.On(RealtimeConstants.EventPreviewsUpdated, json => PassItems(json, PreviewUpdated));
+                socket.On(RealtimeConstants.EventNotification, json => Pass(json, NotificationReceived));
+                socket.On(RealtimeConstants.EventUserUpdate, json => MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.RefreshUserInformation)));
+                socket.Disconnected += (sender, reason) => Dropped(generation, reason);
+                socket.Error += (sender, error) => _host.Log.Debug("Realtime > socket error: " + error);
                 using (CancellationTokenSource timeout = new CancellationTokenSource(RealtimeConstants.ConnectTimeout))
                 {
                     await socket.ConnectAsync(timeout.Token);
