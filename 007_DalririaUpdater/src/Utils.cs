@@ -34,7 +34,7 @@ namespace Dalriria.Updater
             }
             finally
             {
-                if (response != null) downloadedContent = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                if (response != null) using (response) downloadedContent = new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
 
             return downloadedContent;
@@ -88,13 +88,22 @@ namespace Dalriria.Updater
             return DownloadFile(installer.Name, installer.Hash, ct);
         }
 
+        /// <summary>
+        /// Downloads url + name (the update source when url is empty) into the update folder and
+        /// checks its MD5 against hash.
+        /// </summary>
+        public static bool DownloadInstaller(string url, string name, string hash, CancellationToken ct)
+        {
+            return DownloadFile(name, hash, ct, url);
+        }
+
         #region DownloadFile
 
         public static event EventHandler<string> DownloadProgress;
         public static event EventHandler<string> DownloadSuccessfull;
         public static event EventHandler<string> DownloadFailed;
 
-        private static bool DownloadFile(string fileToDownload, string fileHash = null, CancellationToken ct = default)
+        private static bool DownloadFile(string fileToDownload, string fileHash = null, CancellationToken ct = default, string baseUrl = null)
         {
             var downloadFolder = Directory.GetCurrentDirectory() + @"\update\";
             if (!Directory.Exists(downloadFolder))
@@ -113,7 +122,7 @@ namespace Dalriria.Updater
                 {
                     var array = new byte[8192];
 
-                    var builder = new UriBuilder(UpdateSource + fileToDownload);
+                    var builder = new UriBuilder((string.IsNullOrEmpty(baseUrl) ? UpdateSource : baseUrl) + fileToDownload);
                     var httpRequest = (HttpWebRequest) WebRequest.Create(builder.Uri);
                     httpRequest.Timeout = 1000 * 60; // 60 seconds
                     httpRequest.Method = "GET";
@@ -126,6 +135,7 @@ namespace Dalriria.Updater
                     var fileSize = response.ContentLength;
                     double percentage = 0;
 
+                    using (response)
                     using (var readStream = response.GetResponseStream())
                     {
                         while ((bytesSize = readStream.Read(array, 0, array.Length)) != 0)
@@ -145,6 +155,7 @@ namespace Dalriria.Updater
                 }
                 catch (Exception e)
                 {
+                    (e as WebException)?.Response?.Dispose();
                     DownloadFailed?.Invoke(null, "Failed: " + e.Message);
                     return false;
                 }
