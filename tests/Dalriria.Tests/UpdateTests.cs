@@ -63,7 +63,7 @@ namespace Dalriria.Tests
                 "{\"feed_url\":\"" + _server.Url + "/update/\",\"version\":\"" + version + "\",\"installer\":{\"name\":\"DalririaSetup.exe\"}}");
             UpdateManager.Instance = new UpdateManager();
             MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.StartUpdater, "manual"));
-            TestFolders.WaitFor(() => { lock (Ui.Received) return Ui.Received.Count == 1; }, 90000);
+            TestFolders.WaitFor(() => { lock (Ui.Received) return Ui.Received.Count == 1; });
             return Ui.Received[0];
         }
 
@@ -74,7 +74,7 @@ namespace Dalriria.Tests
             Assert.Equal("<p>Faster uploads</p>", offer["Changelog"]);
             Assert.Equal("99.1.0", offer["InstallerVersion"]);
             Assert.Equal("DalririaSetup.exe", offer["InstallerName"]);
-            Assert.Equal(32, offer["InstallerHash"].Length);
+            Assert.Equal(_server.Url + "/update/", offer["InstallerURL"]);
 
             var events = new List<string>();
             EventHandler<string> success = (s, e) => events.Add("ok"), failed = (s, e) => events.Add(e);
@@ -82,7 +82,7 @@ namespace Dalriria.Tests
             Utils.DownloadFailed += failed;
             try
             {
-                // The download window's call, then a retry with a hash that does not match.
+                // The download window's call, then a hash that does not match and a file the server lacks.
                 Assert.True(Utils.DownloadInstaller(offer["InstallerURL"], offer["InstallerName"], offer["InstallerHash"], CancellationToken.None));
                 Assert.Equal(20000, new FileInfo(Path.Combine("update", "DalririaSetup.exe")).Length);
                 Assert.False(Utils.DownloadInstaller(offer["InstallerURL"], offer["InstallerName"], new string('0', 32), CancellationToken.None));
