@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Dalriria.Core;
 using Dalriria.Core.Helpers;
 
 namespace Dalriria.Recorder

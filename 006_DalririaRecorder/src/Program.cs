@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using Dalriria.Core;
+using Dalriria.Core.Helpers;
 
 namespace Dalriria.Recorder
 {

@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
-using Dalriria.Core;
+using Dalriria.Core.Helpers;
 
 namespace Dalriria.Recorder
 {
@@ -22,25 +22,36 @@ namespace Dalriria.Recorder
 
         private void Serve(string pipeName)
         {
+            NamedPipeServerStream pipe = null;
             while (true)
             {
                 try
                 {
-                    using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte))
+                    pipe = pipe ?? NewPipe(pipeName);
+                    pipe.WaitForConnection();
+                    // The next instance listens before this one closes, so a message sent meanwhile waits for it.
+                    var connected = pipe;
+                    pipe = NewPipe(pipeName);
+                    string message;
+                    using (var reader = new StreamReader(connected, Encoding.UTF8))
                     {
-                        pipe.WaitForConnection();
-                        using (var reader = new StreamReader(pipe, Encoding.UTF8))
-                        {
-                            PipeMessage?.Invoke(reader.ReadToEnd());
-                        }
+                        message = reader.ReadToEnd();
                     }
+                    PipeMessage?.Invoke(message);
                 }
                 catch (Exception e)
                 {
                     JSLog.Log("Recorder pipe failed: " + e.Message, JSLog.LogType.Recorder, JSLog.LogLevel.Critical);
+                    pipe?.Dispose();
+                    pipe = null;
                     Thread.Sleep(500);
                 }
             }
+        }
+
+        private static NamedPipeServerStream NewPipe(string pipeName)
+        {
+            return new NamedPipeServerStream(pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte);
         }
     }
 }
