@@ -39,7 +39,7 @@ namespace Dalriria.Recorder
                     }
                     PipeMessage?.Invoke(message);
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is ThreadAbortException))
                 {
                     JSLog.Log("Recorder pipe failed: " + e.Message, JSLog.LogType.Recorder, JSLog.LogLevel.Critical);
                     pipe?.Dispose();

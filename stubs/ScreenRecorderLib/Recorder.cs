@@ -19,6 +19,7 @@ namespace ScreenRecorderLib
         private readonly RecorderOptions _options;
         private readonly object _lock = new object();
         private readonly Stopwatch _recorded = new Stopwatch();
+        private RecorderStatus _status = RecorderStatus.Idle;
         private bool _paused;
         private bool _stopping;
         private string _path;
@@ -202,6 +203,11 @@ namespace ScreenRecorderLib
 
         private void RaiseStatus(RecorderStatus status)
         {
+            if (_status == status)
+            {
+                return;
+            }
+            _status = status;
             OnStatusChanged?.Invoke(this, new RecordingStatusEventArgs(status));
         }
 
