@@ -7,16 +7,12 @@ namespace ScreenRecorderLib
     {
         Video,
         Slideshow,
-        Screenshot,
     }
 
     public enum LogLevel
     {
-        Trace,
-        Debug,
         Info,
-        Warn,
-        Error,
+        Debug,
     }
 
     public enum AudioChannels
@@ -29,21 +25,15 @@ namespace ScreenRecorderLib
     {
         PNG,
         JPEG,
-        TIFF,
-        BMP,
     }
 
     public enum H264BitrateControlMode
     {
-        CBR,
-        Quality,
         UnconstrainedVBR,
     }
 
     public enum H264Profile
     {
-        Baseline,
-        Main,
         High,
     }
 

@@ -90,9 +90,7 @@ namespace ScreenRecorderLib
 
     public enum AudioDeviceSource
     {
-        InputDevices,
         OutputDevices,
-        All,
     }
 
     public class AudioDevice
