@@ -19,9 +19,7 @@ using Dalriria.Core.Helpers;
 using Dalriria.Core.Helpers.ScreenCapture;
 using Dalriria.Core.Messenger;
 using Dalriria.Core.Utils;
-using Dalriria.UI.Animations;
 using Dalriria.UI.Helpers;
-using Dalriria.UI.Notifications.ConfirmationWindow;
 using Microsoft.Win32;
 
 namespace Dalriria.UI

@@ -1,7 +1,5 @@
 using Dalriria.Core;
-using Dalriria.Core.Extensions;
 using Dalriria.Core.Helpers;
-using Dalriria.Core.Helpers.Graphics;
 using Dalriria.Core.Messenger;
 using Microsoft.Win32;
 using System;
@@ -20,7 +18,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using static Dalriria.Core.Helpers.NativeMethods;
-using static Dalriria.UI.SnippingWindow;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
 

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Dalriria.Core.Helpers;
-using Dalriria.Windows.Helpers;
 using System.Windows.Interop;
 using System.Windows.Threading;
 

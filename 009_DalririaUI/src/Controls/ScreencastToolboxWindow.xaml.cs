@@ -301,7 +301,7 @@ namespace Dalriria.UI.Controls
             }
         }
 
-        private void Timer_OnTimerTicked(object sender, ScreenCapture.TimerEventArgs e)
+        private void Timer_OnTimerTicked(object sender, Core.Helpers.ScreenCapture.TimerEventArgs e)
         {
             // This keeps the bound time display in step with the capture controller.
             TimeCountDown = e.TimeSpan;

@@ -45,6 +45,23 @@ namespace Dalriria.Core.Helpers
             FreeActionUsed,
             [Description("Recorder Launched")]
             RecorderLaunched,
+            // The recording toolboxes' names for screen recording actions.
+            [Description("Screen Recording Actions")]
+            CAPTURE_PAUSE = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            CAPTURE_AUDIO_STATUS = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            CAPTURE_CLICK_STATUS = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            CAPTURE_WEBCAM_STATUS = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            CAPTURE_FULLSCREEN = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            ANNOTATIONS = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            PauseRecording = ScreenRecordingActions,
+            [Description("Screen Recording Actions")]
+            ToggleDrawMode = ScreenRecordingActions,
         };
 
         /// <summary>
@@ -57,7 +74,15 @@ namespace Dalriria.Core.Helpers
             [Description("Disabled")]
             Disabled,
             [Description("")]
-            NA
+            NA,
+            [Description("Enabled")]
+            ON = Enabled,
+            [Description("Disabled")]
+            OFF = Disabled,
+            [Description("")]
+            TOOLBOX = NA,
+            [Description("")]
+            Desktop = NA
         }
 
         public static string AppSecret => "YOUR_APP_CENTER_APP_SECRET";
