@@ -1762,6 +1762,19 @@ namespace Dalriria.UI
                     }
                 }
             }
+            else if (msg.Name == JSMessageNames.ShowOnBoard)
+            {
+                _dispatcher.BeginInvoke((Action)(() =>
+                {
+                    // A StepsCompletedStatus shows the onboarding checklist at its steps; null
+                    // (onboarding over or off) hides it.
+                    FilesControl.ShowOnBoard = msg.Data is StepsCompletedStatus;
+                    if (msg.Data is StepsCompletedStatus status)
+                    {
+                        FilesControl.onBoardUC.StepsCompletedStatus = status;
+                    }
+                }));
+            }
             else if (msg.Name == JSMessageNames.ShowNoActivityBoard)
             {
                 _dispatcher.BeginInvoke((Action)(() =>
