@@ -15,6 +15,7 @@ using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
 using Dalriria.Core.Utils;
 using Dalriria.MouseHookLibrary;
+using Dalriria.ShellExtension.Helpers;
 using Dalriria.UI;
 using Dalriria.UI.UIHelper;
 using Microsoft.Win32;
@@ -547,14 +548,14 @@ namespace Dalriria
 
             if (filesArr.Length > 0)
             {
-                // Paths are joined with "::". For example, C:\a.png and C:\b.png are sent as
-                // "C:\a.png::C:\b.png". A path that itself contains "::" would be split wrongly by
-                // the receiver.
+                // Paths are joined with "::" after the "[upload]" tag. For example, C:\a.png and
+                // C:\b.png are sent as "[upload]C:\a.png::C:\b.png". A path that itself contains
+                // "::" would be split wrongly by the receiver.
                 string files = String.Join("::", filesArr);
                 JSPipeClient client = new JSPipeClient();
                 // The pipe name must match the one the running copy listens on. The last argument
                 // is the timeout given to the pipe client.
-                client.Send(files, "Dalriria.WindowsApp.Pipe", 1000);
+                client.Send("[upload]" + files, "Dalriria.WindowsApp.Pipe", 1000);
             }
         }
 

@@ -28,9 +28,9 @@ public class JSPipeClient
 
             byte[] buff = Encoding.UTF8.GetBytes(SendStr);
 
-            // The write finishes asynchronously, and AsyncSend closes the stream afterwards. True
-            // only means the connection succeeded.
-            pipeStream.BeginWrite(buff, 0, buff.Length, AsyncSend, pipeStream);
+            // AsyncSend waits for the write, flushes and closes the stream before Send returns, so
+            // the caller may exit right after. True only means the connection succeeded.
+            AsyncSend(pipeStream.BeginWrite(buff, 0, buff.Length, null, pipeStream));
         }
         catch (TimeoutException)
         {
@@ -48,7 +48,7 @@ public class JSPipeClient
 
             // Close pipestream.
             pipeStream.EndWrite(iar);
-            // Flushed and closed in the callback, once the write has completed.
+            // Flushed and closed once the write has completed.
             pipeStream.Flush();
             pipeStream.Close();
             pipeStream.Dispose();
