@@ -120,13 +120,22 @@ namespace Dalriria.Tests
             // own thread, as Explorer runs the extension.
             using (var mutex = new Mutex(true, "Dalriria.WindowsApp.Mutex.Lock"))
             {
-                int exitCode = -1;
-                var explorer = new Thread(() => exitCode = AppDomain.CurrentDomain.ExecuteAssembly(
-                    TestFolders.Built("ShellExtensionHost.exe"), new[] { image }));
+                object result = null;
+                var explorer = new Thread(() =>
+                {
+                    try
+                    {
+                        result = AppDomain.CurrentDomain.ExecuteAssembly(TestFolders.Built("ShellExtensionHost.exe"), new[] { image });
+                    }
+                    catch (Exception e)
+                    {
+                        result = e;
+                    }
+                });
                 explorer.SetApartmentState(ApartmentState.STA);
                 explorer.Start();
                 Assert.True(explorer.Join(30000));
-                Assert.Equal(0, exitCode);
+                Assert.Equal(0, result);
                 mutex.ReleaseMutex();
             }
 
