@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
+using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
 using Dalriria.Core.Utils;
@@ -15,8 +17,15 @@ namespace Dalriria.Tests
     /// <summary>
     /// The pipe "Dalriria.WindowsApp.Pipe": JSPipeClient (a second copy, the shell extension) to the
     /// running app's JSShellManager, registered as the program registers it. One manager listens for
-    /// the whole test run, so these tests share it and set the app state they need.
+    /// the whole test run, so these tests share it and set the app state they need, apart from the
+    /// other tests, which change the same settings.
     /// </summary>
+    [CollectionDefinition("Pipe", DisableParallelization = true)]
+    public class PipeCollection
+    {
+    }
+
+    [Collection("Pipe")]
     public class PipeTests
     {
         private const string PipeName = "Dalriria.WindowsApp.Pipe";
@@ -65,8 +74,10 @@ namespace Dalriria.Tests
             return shell;
         }
 
+        /// <summary>A verified account; the app in the given state.</summary>
         private static void SetState(JSApplicationState state)
         {
+            UserSettings.Default.Verified = true;
             int from = Heard.Count;
             MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.ApplicationState, state));
             Heard.Next(JSMessageNames.ApplicationState, from);
@@ -95,14 +106,14 @@ namespace Dalriria.Tests
             Send("[wakeup]");
             Assert.Equal("wakeup", Heard.Next(JSMessageNames.ToggleWindowVisibility, from));
 
-            // Ready, online and signed in: forwarded at once.
+            // Ready, online and signed in: forwarded at once, also when sent back to back.
             SetState(JSApplicationState.Ready | JSApplicationState.Internet | JSApplicationState.Login);
             from = Heard.Count;
             Send("[annotate]C:\\shot.png::C:\\other.png");
-            Assert.Equal("C:\\shot.png", Heard.Next(JSMessageNames.AnnotateImage, from));
             Send("[web-annotate]::item42");
-            Assert.Equal("item42", Heard.Next(JSMessageNames.GetItemDetailsDownloadAndAnnotateImage, from));
             Send("[upload]C:\\a.png");
+            Assert.Equal("C:\\shot.png", Heard.Next(JSMessageNames.AnnotateImage, from));
+            Assert.Equal("item42", Heard.Next(JSMessageNames.GetItemDetailsDownloadAndAnnotateImage, from));
             var upload = (Dictionary<string, object>)Heard.Next(JSMessageNames.FilesReceivedForUpload, from);
             Assert.Equal(new[] { "C:\\a.png" }, upload["FileList"]);
         }
@@ -128,11 +139,12 @@ namespace Dalriria.Tests
                 {
                     try
                     {
-                        result = AppDomain.CurrentDomain.ExecuteAssembly(TestFolders.Built("ShellExtensionHost.exe"), new[] { image });
+                        var main = Assembly.LoadFrom(TestFolders.Built("ShellExtensionHost.exe")).EntryPoint;
+                        result = main.Invoke(null, new object[] { new[] { image } });
                     }
-                    catch (Exception e)
+                    catch (TargetInvocationException e)
                     {
-                        result = e;
+                        result = e.InnerException;
                     }
                 });
                 explorer.SetApartmentState(ApartmentState.STA);

@@ -28,13 +28,18 @@ namespace Dalriria.Core.Helpers
 
         private void AcceptConnections(string pipeName)
         {
+            NamedPipeServerStream next = null;
             while (true)
             {
                 try
                 {
-                    using (var pipeStream = new NamedPipeServerStream(pipeName, PipeDirection.In, 1))
+                    using (var pipeStream = next ?? Open(pipeName))
                     {
+                        next = null;
                         pipeStream.WaitForConnection();
+                        // The next instance is open before this one closes, so a client that
+                        // connects meanwhile is taken by it rather than turned away or lost.
+                        next = Open(pipeName);
                         string message;
                         using (var reader = new StreamReader(pipeStream, Encoding.UTF8))
                         {
@@ -50,6 +55,11 @@ namespace Dalriria.Core.Helpers
                     Thread.Sleep(1000);
                 }
             }
+        }
+
+        private static NamedPipeServerStream Open(string pipeName)
+        {
+            return new NamedPipeServerStream(pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances);
         }
     }
 }
