@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using Dalriria.Core.Messenger;
+using Dalriria.Core.Utils;
 
 namespace Dalriria.Core.Helpers
 {
@@ -177,6 +180,89 @@ namespace Dalriria.Core.Helpers
                 return true;
             MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UIShowConfirmationWindow, JSNotifyMessageNames.DownloadNotAllowed));
             return false;
+        }
+
+        /// <summary>
+        /// The recording controls' hotkeys with their settings, registered while a recording or
+        /// scrolling capture (or the preferences) is open.
+        /// </summary>
+        private static readonly Dictionary<ShortcutType, string> RecordingShortcuts = new Dictionary<ShortcutType, string>
+        {
+            { ShortcutType.RecordingStartStop, "RecordingStartStop" },
+            { ShortcutType.RecordingPauseResume, "RecordingPauseResume" },
+            { ShortcutType.RecordingRestart, "RecordingRestart" },
+            { ShortcutType.RecordingCancel, "RecordingCancel" },
+            { ShortcutType.RecordingDraw, "RecordingDraw" },
+            { ShortcutType.RecordingBlurMode, "RecordingBlurMode" },
+            { ShortcutType.RecordingConfetti, "RecordingConfetti" },
+            { ShortcutType.RecordingPlayPauseSpeakerNotes, "RecordingPlayPauseSpeakerNotes" },
+            { ShortcutType.RecordingToggleSpeakerNotes, "RecordingToggleSpeakerNotes" }
+        };
+
+        /// <summary>
+        /// The annotation editor's save, copy and upload hotkeys, registered while it is active.
+        /// </summary>
+        private static readonly Dictionary<ShortcutType, string> AnnotationShortcuts = new Dictionary<ShortcutType, string>
+        {
+            { ShortcutType.SaveScreenshotShortcut, "SaveScreenshotShortcut" },
+            { ShortcutType.CopyScreenshotShortcut, "CopyScreenshotShortcut" },
+            { ShortcutType.UploadScreenshotShortcut, "UploadScreenshotShortcut" }
+        };
+
+        public static void RegisterRecordingScreenShortcuts()
+        {
+            RegisterSavedShortcuts(RecordingShortcuts);
+        }
+
+        public static void UnRegisterRecordingScreenShortcuts()
+        {
+            UnregisterShortcuts(RecordingShortcuts);
+        }
+
+        public static void RegisterAnnotaionShortcuts()
+        {
+            RegisterSavedShortcuts(AnnotationShortcuts);
+        }
+
+        public static void UnRegisterAnnotationShortcuts()
+        {
+            UnregisterShortcuts(AnnotationShortcuts);
+        }
+
+        /// <summary>
+        /// Sends RegisterShortcut for each saved, non-empty combination ("Alt + Shift + S").
+        /// </summary>
+        private static void RegisterSavedShortcuts(Dictionary<ShortcutType, string> shortcuts)
+        {
+            foreach (var shortcut in shortcuts)
+            {
+                var keys = (string)Settings.Default[shortcut.Value];
+                if (!string.IsNullOrEmpty(keys))
+                    MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.RegisterShortcut,
+                        new object[] { shortcut.Key, keys.Split(new[] { " + " }, StringSplitOptions.RemoveEmptyEntries) }));
+            }
+        }
+
+        private static void UnregisterShortcuts(Dictionary<ShortcutType, string> shortcuts)
+        {
+            foreach (var type in shortcuts.Keys)
+                MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UnregisterShortcut, type));
+        }
+
+        /// <summary>
+        /// True when the key names ("Ctrl", "Shift", "5") make one hotkey: modifiers and exactly
+        /// one key Windows knows, with at least one modifier unless the key is PrintScreen.
+        /// </summary>
+        public static bool ValidateKeys(string[] keys)
+        {
+            if (keys == null)
+                return false;
+            var modifiers = new[] { "Ctrl", "Alt", "Shift", "Win" };
+            if (keys.Count(key => !modifiers.Contains(key)) != 1)
+                return false;
+            var combination = new KeysCombination(keys);
+            return combination.Key != System.Windows.Forms.Keys.None
+                && (combination.Modifier != ModKeys.None || combination.Key == System.Windows.Forms.Keys.PrintScreen);
         }
     }
 }
