@@ -89,6 +89,17 @@ namespace Dalriria.UI.Controls.PreferencesV2
         }
 
         /// <summary>
+        /// The old preferences window shows this tab too and calls this each time the tab or the
+        /// window is shown: the link and theme may have changed on the server meanwhile. A pick in
+        /// one of the tab's own lists reaches the window as a selection change too; it is not undone.
+        /// </summary>
+        internal void VisibleChanged()
+        {
+            if (!IsKeyboardFocusWithin)
+                LoadSettings();
+        }
+
+        /// <summary>
         /// Sends a message only when the pick differs from the stored ShortUrl, so reselecting the
         /// same option does nothing.
         /// </summary>

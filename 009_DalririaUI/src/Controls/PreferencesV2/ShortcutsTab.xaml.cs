@@ -104,7 +104,7 @@ namespace Dalriria.UI.Controls.PreferencesV2
             };
 
             this.srUploadScreenshot.ShortcutChanged += (s, e) => {
-                ShortcutChanged(e.Shortcut, "UploadScreenshotShortcut", Core.Utils.ShortcutType.UploadScreenshot);
+                ShortcutChanged(e.Shortcut, "UploadScreenshotShortcut", Core.Utils.ShortcutType.UploadScreenshotShortcut);
             };
         }
 
