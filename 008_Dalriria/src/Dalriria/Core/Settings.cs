@@ -153,7 +153,7 @@ namespace Dalriria.Core
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("0.5")]
+        [DefaultSettingValue("50")]
         public float CameraBeautifyValue
         {
             get { return (float)this["CameraBeautifyValue"]; }

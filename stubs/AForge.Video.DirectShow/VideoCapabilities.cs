@@ -1,0 +1,18 @@
+// Stand-in for AForge.Video.DirectShow's VideoCapabilities: one capture mode a device offers.
+using System.Drawing;
+
+namespace AForge.Video.DirectShow
+{
+    public class VideoCapabilities
+    {
+        internal VideoCapabilities(int width, int height, int frameRate)
+        {
+            FrameSize = new Size(width, height);
+            AverageFrameRate = frameRate;
+        }
+
+        public Size FrameSize { get; }
+
+        internal int AverageFrameRate { get; }
+    }
+}
