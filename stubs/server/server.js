@@ -455,6 +455,28 @@ route('POST', '/api/feedback', true, c =>
     fs.writeFileSync(path.join(dir('feedback'), f.id + '.json'), JSON.stringify(f, null, 1));
     return ok({ id: f.id });
 });
+// The stock-image search ImageImport calls (setting StockImagesUrl): the PNG files in DIR/public/stock
+// whose names hold a word of the query, a page at a time, with next_page while more remain.
+route('GET', '/v1/search', false, c =>
+{
+    const words = String(c.query.query || '').toLowerCase().split(/\s+/).filter(w => w);
+    const folder = dir('public', 'stock');
+    const names = fs.readdirSync(folder).filter(n => words.some(w => n.toLowerCase().includes(w))).sort();
+    const per = Math.max(1, +c.query.per_page || 15), page = Math.max(1, +c.query.page || 1);
+    const photos = names.slice((page - 1) * per, page * per).map(n =>
+    {
+        const head = Buffer.alloc(24);
+        const fd = fs.openSync(path.join(folder, n), 'r');
+        fs.readSync(fd, head, 0, 24, 0);
+        fs.closeSync(fd);
+        const png = head.toString('latin1', 12, 16) === 'IHDR';
+        const url = `${c.base}/stock/${encodeURIComponent(n)}`;
+        return { width: png ? head.readUInt32BE(16) : 0, height: png ? head.readUInt32BE(20) : 0, src: { original: url, large: url, tiny: url } };
+    });
+    const next = page * per < names.length
+        ? `${c.base}/v1/search?query=${encodeURIComponent(c.query.query)}&per_page=${per}&page=${page + 1}` : undefined;
+    return { status: 200, body: { photos, next_page: next } };
+});
 
 const kind = m => m[1] === 'login/sso/' ? 'sso' : m[2] || m[1];
 route('GET', '/(login|signup|login/sso/|auth/(\\w+))', false, c => signInPage(kind(c.m), null));

@@ -156,7 +156,7 @@ namespace Dalriria.Tests
             return Model(Path.Combine(dir, "RVM.onnx"), graph.ToArray());
         }
 
-        private static string PPHumanSeg(string dir)
+        internal static string PPHumanSeg(string dir)
         {
             // Channels 0..1 of the RGB input: channel 1 (green) is the foreground probability.
             return Model(Path.Combine(dir, "PPHumanSeg.onnx"), Node("Slice", "out", "x", "zero", "two", "one"),

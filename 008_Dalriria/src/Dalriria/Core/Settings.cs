@@ -558,6 +558,17 @@ namespace Dalriria.Core
             set { this["WebBaseUrl"] = value; }
         }
 
+        /// <summary>
+        /// The stock-image search service ImageImport asks; a run or a test points it at the stand-in server.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://api.pexels.com")]
+        public string StockImagesUrl
+        {
+            get { return (string)this["StockImagesUrl"]; }
+            set { this["StockImagesUrl"] = value; }
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("Ctrl + Shift + J")]
         public string DalririaHotkey
