@@ -455,7 +455,7 @@ route('POST', '/api/feedback', true, c =>
     fs.writeFileSync(path.join(dir('feedback'), f.id + '.json'), JSON.stringify(f, null, 1));
     return ok({ id: f.id });
 });
-// The stock-image search ImageImport calls (setting StockImagesUrl): the PNG files in DIR/public/stock
+// The stock-image search ImageImport calls (setting StockImagesSearchUrl): the PNG files in DIR/public/stock
 // whose names hold a word of the query, a page at a time, with next_page while more remain.
 route('GET', '/v1/search', false, c =>
 {

@@ -387,6 +387,18 @@ namespace Dalriria.Core
             set { this["ScreenshotFormat"] = value; }
         }
 
+        /// <summary>
+        /// The stock image search that ImageImport asks (query, per_page and page are added); a run
+        /// or a test points it at the stand-in server.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://api.pexels.com/v1/search")]
+        public string StockImagesSearchUrl
+        {
+            get { return (string)this["StockImagesSearchUrl"]; }
+            set { this["StockImagesSearchUrl"] = value; }
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("")]
         public string SearchString
@@ -556,17 +568,6 @@ namespace Dalriria.Core
         {
             get { return (string)this["WebBaseUrl"]; }
             set { this["WebBaseUrl"] = value; }
-        }
-
-        /// <summary>
-        /// The stock-image search service ImageImport asks; a run or a test points it at the stand-in server.
-        /// </summary>
-        [UserScopedSetting]
-        [DefaultSettingValue("https://api.pexels.com")]
-        public string StockImagesUrl
-        {
-            get { return (string)this["StockImagesUrl"]; }
-            set { this["StockImagesUrl"] = value; }
         }
 
         [UserScopedSetting]
