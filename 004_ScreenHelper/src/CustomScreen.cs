@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 
+namespace Dalriria.Core.Helpers;
+
 [Serializable]
 public class CustomScreen
 {

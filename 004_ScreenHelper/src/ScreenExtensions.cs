@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
+namespace Dalriria.Core.Helpers;
+
 public static class ScreenExtensions
 {
     #region Methods

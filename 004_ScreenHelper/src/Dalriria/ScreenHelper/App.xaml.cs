@@ -1,4 +1,5 @@
 using Dalriria.ScreenHelper;
+using Dalriria.Core.Helpers;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;

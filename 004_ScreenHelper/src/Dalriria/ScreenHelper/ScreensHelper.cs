@@ -1,10 +1,12 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using System.Windows;
 
-namespace Dalriria.ScreenHelper
+namespace Dalriria.Core.Helpers
 {
     public class ScreensHelper
     {
@@ -21,6 +23,60 @@ namespace Dalriria.ScreenHelper
         public Collection<CustomScreen> CheckScreens()
         {
             return _CheckScreens();
+        }
+
+        /// <summary>
+        /// The screens as Dalriria.ScreenHelper.exe beside the app prints them; measured in this
+        /// process when the helper can't be run or its answer can't be read.
+        /// </summary>
+        public Collection<CustomScreen> GetScreens()
+        {
+            Collection<CustomScreen> screens = null;
+            try
+            {
+                var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dalriria.ScreenHelper.exe"), "DalririaApp")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    CreateNoWindow = true
+                };
+                using (var process = Process.Start(info))
+                {
+                    screens = DeSerializeScreens(process.StandardOutput.ReadToEnd());
+                    process.WaitForExit();
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("GetScreens :: " + e.Message);
+            }
+            return screens != null && screens.Count > 0 ? screens : CheckScreens();
+        }
+
+        /// <summary>
+        /// The monitor that holds the larger part of the window, in device pixels.
+        /// </summary>
+        public Screen CurrentScreen(Window window)
+        {
+            return Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(window).Handle);
+        }
+
+        /// <summary>
+        /// The entry of screens for the monitor that holds the window; the primary screen when none
+        /// matches its device name.
+        /// </summary>
+        public CustomScreen CurrentCustomScreen(Window window, Collection<CustomScreen> screens)
+        {
+            string name = CurrentScreen(window).DeviceName;
+            CustomScreen fallback = null;
+            foreach (var screen in screens)
+            {
+                if (screen.Name == name)
+                    return screen;
+                if (fallback == null || screen.IsPrimary)
+                    fallback = screen;
+            }
+            return fallback;
         }
 
         public string GetScreensSerialized(Collection<CustomScreen> screens)
