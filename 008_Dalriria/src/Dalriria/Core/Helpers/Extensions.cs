@@ -66,5 +66,14 @@ namespace Dalriria.Core.Helpers
                 }
             }
         }
+
+        /// <summary>
+        /// The same rectangle as a WPF Rect, e.g. a screen's device-pixel bounds for
+        /// JSBitmapHelper.SaveScreenRect.
+        /// </summary>
+        public static System.Windows.Rect ToRect(this System.Drawing.Rectangle rect)
+        {
+            return new System.Windows.Rect(rect.X, rect.Y, rect.Width, rect.Height);
+        }
     }
 }

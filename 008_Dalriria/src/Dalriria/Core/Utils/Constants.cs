@@ -29,6 +29,11 @@ namespace Dalriria.Core.Utils
         ActiveWindow = 1,
         RectSnap = 2,
         ActiveScreen = 3,
+
+        /// <summary>
+        /// The plain screenshot key's capture: the whole desktop.
+        /// </summary>
+        Default = FullScreen,
     }
 
 
