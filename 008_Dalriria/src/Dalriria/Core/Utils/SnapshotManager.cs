@@ -32,35 +32,43 @@ namespace Dalriria.Core.Utils
             }
             else if (msg.Name == JSMessageNames.CaptureScreenshot)
             {
-                Upload(captureScreenshot(msg.Data is SnapshotType ? (SnapshotType)msg.Data : SnapshotType.Default));
+                PassOn(msg.Name, captureScreenshot(msg.Data is SnapshotType ? (SnapshotType)msg.Data : SnapshotType.Default), msg.Message);
             }
             else if (msg.Name == JSMessageNames.CaptureActiveWindow)
             {
-                Upload(captureScreenshot(SnapshotType.ActiveWindow));
+                PassOn(msg.Name, captureScreenshot(SnapshotType.ActiveWindow), msg.Message);
             }
             else if ((msg.Name == JSMessageNames.CaptureRectSnap || msg.Name == JSMessageNames.CaptureAndAnnotateRectSnap || msg.Name == JSMessageNames.CaptureAndCopyRectSnap) && msg.Data is ScreenCaptureData)
             {
                 var data = (ScreenCaptureData)msg.Data;
-                string path = SaveScreenRect(data.Rect, data.Title);
+                string path = SaveScreenshot(data.Title, data.Rect);
                 // The snapper's windows show the frozen screen until the rectangle is taken;
                 // only then are they closed.
                 _messageManager.SendMessage(new JSMessage(JSMessageNames.DestroySnapper));
-                if (path == null)
-                    return;
+                PassOn(msg.Name, path, msg.Message);
+            }
+        }
 
-                if (msg.Name == JSMessageNames.CaptureAndAnnotateRectSnap)
-                {
-                    // The screen index the snapper sent opens the editor on that screen.
-                    _messageManager.SendMessage(new JSMessage(JSMessageNames.AnnotateImage, path, msg.Message));
-                }
-                else if (msg.Name == JSMessageNames.CaptureAndCopyRectSnap)
-                {
-                    _messageManager.SendMessage(new JSMessage(JSMessageNames.CopyImage, path));
-                }
-                else
-                {
-                    Upload(path);
-                }
+        /// <summary>
+        /// Opens the capture in the editor on the snapper's screen, copies it, or (any other
+        /// request) uploads it.
+        /// </summary>
+        private void PassOn(string request, string path, string screenIndex)
+        {
+            if (path == null)
+                return;
+
+            if (request == JSMessageNames.CaptureAndAnnotateRectSnap)
+            {
+                _messageManager.SendMessage(new JSMessage(JSMessageNames.AnnotateImage, path, screenIndex));
+            }
+            else if (request == JSMessageNames.CaptureAndCopyRectSnap)
+            {
+                _messageManager.SendMessage(new JSMessage(JSMessageNames.CopyImage, path));
+            }
+            else
+            {
+                Upload(path);
             }
         }
 
@@ -73,28 +81,23 @@ namespace Dalriria.Core.Utils
         {
             try
             {
-                Rect rect;
-                string title = "";
                 if (snapshotType == SnapshotType.ActiveWindow)
                 {
+                    string title = "";
                     IntPtr hWnd = NativeMethods.GetForegroundWindow();
                     NativeMethods.RECT windowRect = NativeMethods.GetWindowRectangle(hWnd);
-                    rect = new Rect(windowRect.Left, windowRect.Top, windowRect.Right - windowRect.Left, windowRect.Bottom - windowRect.Top);
                     // Named after the window as the snapper names its captures: not on the free plan.
                     if (Settings.Default.AutonameScreenshot && !UserSettings.Default.UserType.Equals("Free"))
                     {
                         title = JSPaths.ValidateFileName(NativeMethods.GetWindowText(hWnd));
                     }
+                    return SaveScreenshot(title, new Rect(windowRect.Left, windowRect.Top, windowRect.Right - windowRect.Left, windowRect.Bottom - windowRect.Top));
                 }
-                else if (snapshotType == SnapshotType.ActiveScreen)
+                if (snapshotType == SnapshotType.ActiveScreen)
                 {
-                    rect = Screen.FromPoint(Cursor.Position).Bounds.ToRect();
+                    return SaveScreenshot("", Screen.FromPoint(Cursor.Position).Bounds.ToRect());
                 }
-                else
-                {
-                    rect = SystemInformation.VirtualScreen.ToRect();
-                }
-                return SaveScreenRect(rect, title);
+                return SaveScreenshot("", null);
             }
             catch (Exception e)
             {
@@ -104,15 +107,25 @@ namespace Dalriria.Core.Utils
         }
 
         /// <summary>
-        /// Saves the rectangle (device pixels) as PNG or JPG, as ScreenshotFormat says, named after
-        /// title or, without one, "Screenshot &lt;date&gt; at &lt;time&gt;".
+        /// Saves the rectangle (device pixels), or the whole desktop without one, and returns the
+        /// file's path; null when it could not be saved.
         /// </summary>
-        private static string SaveScreenRect(Rect rect, string title)
+        private static string SaveScreenshot(string title, Rect? rect)
+        {
+            string path = GetScreenshotPath(title);
+            bool saved = rect.HasValue ? JSBitmapHelper.SaveScreenRect(path, rect.Value) : JSBitmapHelper.SaveScreenshot(path);
+            return saved ? path : null;
+        }
+
+        /// <summary>
+        /// A PNG or JPG, as ScreenshotFormat says, named after title or, without one,
+        /// "Screenshot &lt;date&gt; at &lt;time&gt;".
+        /// </summary>
+        private static string GetScreenshotPath(string title)
         {
             string extension = Settings.Default.ScreenshotFormat.Equals("JPG") ? ".jpg" : ".png";
             string name = string.IsNullOrEmpty(title) ? Path.GetFileNameWithoutExtension(JSHelperFuncs.GetScreenshotName()) : title;
-            string path = Path.Combine(GetScreenshotFolder(), name + extension);
-            return JSBitmapHelper.SaveScreenRect(path, rect) ? path : null;
+            return Path.Combine(GetScreenshotFolder(), name + extension);
         }
 
         /// <summary>
@@ -134,9 +147,6 @@ namespace Dalriria.Core.Utils
         /// </summary>
         private void Upload(string path)
         {
-            if (path == null)
-                return;
-
             var message = new JSMessage(JSMessageNames.TryUploadFiles, new Dictionary<string, object>
             {
                 { "File", path },
