@@ -19,6 +19,7 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
+using static Dalriria.Core.Helpers.RedactHelper;
 using static Dalriria.Core.Helpers.UserData;
 using Application = System.Windows.Application;
 using Bitmap = System.Drawing.Bitmap;

@@ -288,6 +288,18 @@ namespace Dalriria.Core
             set { this["NotificationCopy"] = value; }
         }
 
+        /// <summary>
+        /// The folder of Tesseract's language data (eng.traineddata) that redaction reads; a
+        /// relative path is taken from the program's folder.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("tessdata")]
+        public string OCRTessdataFolder
+        {
+            get { return (string)this["OCRTessdataFolder"]; }
+            set { this["OCRTessdataFolder"] = value; }
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("False")]
         public bool OpenBrowserAfterUpload
@@ -385,6 +397,18 @@ namespace Dalriria.Core
         {
             get { return (string)this["ScreenshotFormat"]; }
             set { this["ScreenshotFormat"] = value; }
+        }
+
+        /// <summary>
+        /// The stock image search that ImageImport asks (query, per_page and page are added); a run
+        /// or a test points it at the stand-in server.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://api.pexels.com/v1/search")]
+        public string StockImagesSearchUrl
+        {
+            get { return (string)this["StockImagesSearchUrl"]; }
+            set { this["StockImagesSearchUrl"] = value; }
         }
 
         [UserScopedSetting]
