@@ -310,6 +310,8 @@ namespace Dalriria
                                                   JSMessageNames.UIShowStats,
                                                   JSMessageNames.UIShowUpdateWindow,
                                                   JSMessageNames.UIShowUpdateDownloadWindow,
+                                                  JSMessageNames.AddPresetPopup,
+                                                  JSMessageNames.DeletePresetConfirmation,
                                                   JSMessageNames.SaveNewPreset,
                                                   JSMessageNames.DeletePresetConfirmed,
                                                   JSMessageNames.SetListSelection,

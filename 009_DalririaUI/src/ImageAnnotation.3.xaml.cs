@@ -2,6 +2,7 @@ using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
 using Dalriria.UI.Annotations;
+using Dalriria.UI.Helpers;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -180,7 +181,8 @@ namespace Dalriria.UI
         {
             var fileBar = new StackPanel { Orientation = Orientation.Horizontal };
 
-            txtFileName = new TextBox();
+            txtFileName = new TextBox { IsReadOnly = true };
+            txtFileName.SetBinding(TextBox.TextProperty, new Binding(nameof(FileNameToAnnotate)) { Source = this, Mode = BindingMode.OneWay });
             txtFileName.MouseDown += EditFileName_Click;
             txtFileName.KeyDown += txtFileName_KeyDown;
             txtFileName.LostFocus += txtFileName_LostFocus;
@@ -196,12 +198,13 @@ namespace Dalriria.UI
             btnSave = NewButton(Save_Click);
             btnUpload = NewButton(Upload_Click);
             uploadOptionsPickerButton = NewButton(UploadOptions_Click);
-            // Three options share UploadOptionsSelected, so that handler must tell them apart by
-            // sender. The last three reuse the same handlers as the main copy and save buttons.
+            // Three options share UploadOptionsSelected, which reads the after-upload action
+            // (JSPostUploadAction) from the Tag. The last three reuse the same handlers as the main
+            // copy and save buttons.
             uploadOptionsPicker = NewPopup(uploadOptionsPickerButton,
-                NewButton(UploadOptionsSelected),
-                NewButton(UploadOptionsSelected),
-                NewButton(UploadOptionsSelected),
+                NewButton(UploadOptionsSelected, "GenShareableLink"),
+                NewButton(UploadOptionsSelected, "GetRawFileLink"),
+                NewButton(UploadOptionsSelected, "Open"),
                 NewButton(CopySave_Click),
                 NewButton(Copy_Click),
                 NewButton(Save_Click));
@@ -328,6 +331,8 @@ namespace Dalriria.UI
             RedactIPAddress = NewToggle("IPAddress");
             RedactAPIKey = NewToggle("APIKey");
             btnRedact = NewButton(Redact_Click);
+            // Redaction can be applied once OCR found something to hide.
+            btnRedact.SetBinding(IsEnabledProperty, new Binding(nameof(RedactionAvailable)) { Source = this });
             redactPicker = NewPopup(redactPickerButton, RedactEmail, RedactPassword, RedactCreditCard, RedactIPAddress, RedactAPIKey, btnRedact);
 
             zoomPickerButton = NewButton(Zoom_Click);
@@ -348,10 +353,10 @@ namespace Dalriria.UI
             // know which state it is in.
             chkWatermarkPopup.Unchecked += chkWatermark_Checked;
 
-            // Both tabs share WatermarkTab_Click, which must tell them apart by sender.
-            var logoTab = new RadioButton();
+            // Both tabs share WatermarkTab_Click, which reads the WatermarkMode from the Tag.
+            var logoTab = new RadioButton { Tag = "Logo" };
             logoTab.Click += WatermarkTab_Click;
-            var textTab = new RadioButton();
+            var textTab = new RadioButton { Tag = "Text" };
             textTab.Click += WatermarkTab_Click;
 
             LogoSelectionAreaPopup = new Grid();
@@ -363,6 +368,7 @@ namespace Dalriria.UI
             LogoSelectionAreaPopup.Children.Add(logoPanel);
 
             txtWatermarkPopup = new TextBox();
+            txtWatermarkPopup.SetBinding(TextBox.TextProperty, new Binding(nameof(WatermarkText)) { Source = this, Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
             txtWatermarkPopup.LostFocus += txtWatermark_LostFocus;
             txtWatermarkPopup.TextChanged += txtWatermark_TextChanged;
             // Laid over the text box in the same cell and added after it, so it is drawn on top.
@@ -376,9 +382,15 @@ namespace Dalriria.UI
             // This slider's value is not handled through ValueChanged; only the press and release
             // of the left mouse button are wired.
             TextOpacitySliderPopup = NewSlider(null, WatermarkOpacitySlider_PreviewMouseLeftButtonDown, WatermarkOpacitySlider_PreviewMouseLeftButtonUp);
+            TextOpacitySliderPopup.Minimum = WatermarkOpacityMin;
+            TextOpacitySliderPopup.Maximum = 100;
+            TextOpacitySliderPopup.SetBinding(RangeBase.ValueProperty, new Binding(nameof(WatermarkOpacity)) { Source = this, Mode = BindingMode.TwoWay });
 
             WatermarkShadowSliderValue = new Border();
             TextShadowSliderPopup = NewSlider(WatermarkShadowSlider_ValueChanged, WatermarkShadowSlider_PreviewMouseLeftButtonDown, WatermarkShadowSlider_PreviewMouseLeftButtonUp);
+            TextShadowSliderPopup.Maximum = 3;
+            TextShadowSliderPopup.IsSnapToTickEnabled = true;
+            TextShadowSliderPopup.SetBinding(RangeBase.ValueProperty, new Binding(nameof(WatermarkShadow)) { Source = this, Mode = BindingMode.TwoWay });
 
             WatermarkFillNone = NewButton(WatermarkFillColor_Click);
             WatermarkFillCustom = NewButton(WatermarkFillColorCustom_Click);
@@ -386,11 +398,18 @@ namespace Dalriria.UI
             var watermarkPanel = new StackPanel();
             AddChildren(watermarkPanel, chkWatermarkPopup, logoTab, textTab, LogoSelectionAreaPopup, watermarkTextGrid,
                 WatermarkOpacitySliderValue, TextOpacitySliderPopup, WatermarkShadowSliderValue, TextShadowSliderPopup,
-                WatermarkFillNone, WatermarkFillCustom);
+                WatermarkFillNone);
+            // The preset fills name their colour in the Tag, as WatermarkFillColor_Click reads it.
+            foreach (string fill in PresetWatermarkFillColors)
+                watermarkPanel.Children.Add(NewButton(WatermarkFillColor_Click, fill));
+            watermarkPanel.Children.Add(WatermarkFillCustom);
 
             // Added after watermarkPanel in the same grid, so it covers the panel. Its tunnelling
             // PreviewMouseDown handler runs before any control inside gets the press.
-            var watermarkLockedOverlay = new Border();
+            // It covers the panel only while the watermark's customization is locked (free plan);
+            // a transparent background lets it take the presses.
+            var watermarkLockedOverlay = new Border { Background = Brushes.Transparent };
+            watermarkLockedOverlay.SetBinding(VisibilityProperty, new Binding(nameof(WatermarkCustomizationLocked)) { Source = this, Converter = new BooleanToVisibilityConverter() });
             watermarkLockedOverlay.PreviewMouseDown += WatermarkLockedOverlay_PreviewMouseDown;
 
             var watermarkGrid = new Grid();
@@ -467,7 +486,8 @@ namespace Dalriria.UI
             Grid.SetColumn(MainBackgroundToolsContainer, 0);
             MainGridContainer.Children.Add(MainBackgroundToolsContainer);
 
-            cmbPresets = new ComboBox();
+            // Editable (but not typed into) so that PresetModified can show the name with "*".
+            cmbPresets = new ComboBox { IsEditable = true, IsReadOnly = true };
             cmbPresets.SelectionChanged += Presets_SelectionChanged;
             btnDeletePreset = NewButton(DeletePreset_Click);
             btnSavePreset = NewButton(SavePreset_Click);
@@ -485,9 +505,11 @@ namespace Dalriria.UI
 
             BGPaddingSliderValue = new Border();
             BGPaddingSlider = NewSlider(BGPaddingSlider_ValueChanged, BGPaddingSlider_PreviewMouseLeftButtonDown, BGPaddingSlider_PreviewMouseLeftButtonUp);
+            BGPaddingSlider.Maximum = 200;
 
             BGInsetSliderValue = new Border();
             BGInsetSlider = NewSlider(BGInsetSlider_ValueChanged, BGInsetSlider_PreviewMouseLeftButtonDown, BGInsetSlider_PreviewMouseLeftButtonUp);
+            BGInsetSlider.Maximum = 100;
 
             chkAutoBalance = new CheckBox();
             chkAutoBalance.Checked += chkAutoBalance_Checked;
@@ -496,14 +518,32 @@ namespace Dalriria.UI
 
             BGRadiusSliderValue = new Border();
             BGRadiusSlider = NewSlider(BGRadiusSlider_ValueChanged, BGRadiusSlider_PreviewMouseLeftButtonDown, BGRadiusSlider_PreviewMouseLeftButtonUp);
+            BGRadiusSlider.Maximum = 50;
 
             BGShadowSliderValue = new Border();
             BGShadowSlider = NewSlider(BGShadowSlider_ValueChanged, BGShadowSlider_PreviewMouseLeftButtonDown, BGShadowSlider_PreviewMouseLeftButtonUp);
+            BGShadowSlider.Maximum = 100;
 
-            // Created empty here.
+            // Nine buttons in three rows and columns, each naming its alignment in the Tag.
             alignmentGrid = new Grid();
+            string[] rows = { "top", "mid", "bottom" }, columns = { "left", "center", "right" };
+            for (int i = 0; i < 3; i++)
+            {
+                alignmentGrid.RowDefinitions.Add(new RowDefinition());
+                alignmentGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            }
+            for (int row = 0; row < 3; row++)
+            {
+                for (int column = 0; column < 3; column++)
+                {
+                    var alignment = NewButton(BackgroundAlignment_Click, rows[row] + "_" + columns[column]);
+                    Grid.SetRow(alignment, row);
+                    Grid.SetColumn(alignment, column);
+                    alignmentGrid.Children.Add(alignment);
+                }
+            }
 
-            cmbRatio = new ComboBox();
+            cmbRatio = new ComboBox { ItemsSource = new[] { "Auto", "16:9", "4:3", "3:2", "1:1", "9:16", "3:4" } };
             cmbRatio.SelectionChanged += cmbRatio_SelectionChanged;
 
             chkShowSidebarByDefault = new CheckBox();

@@ -605,6 +605,11 @@ namespace Dalriria.UI
         /// </summary>
         private void Window_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (GrabMouse(e, true, false))
+            {
+                e.Handled = true;
+                return;
+            }
             if (!CropMode || imageElement.ActualWidth <= 0)
                 return;
             var point = e.GetPosition(imageElement);
@@ -630,6 +635,8 @@ namespace Dalriria.UI
 
         private void Window_PreviewMouseMove(object sender, MouseEventArgs e)
         {
+            if (GrabMouse(e, false, false))
+                return;
             if (!CropMode || !(dragAction || resizeAction))
                 return;
             var point = e.GetPosition(imageElement);
@@ -667,6 +674,11 @@ namespace Dalriria.UI
 
         private void Window_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
+            if (GrabMouse(e, false, true))
+            {
+                e.Handled = true;
+                return;
+            }
             if (!(dragAction || resizeAction))
                 return;
             dragAction = resizeAction = false;

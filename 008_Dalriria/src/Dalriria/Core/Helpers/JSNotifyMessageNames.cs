@@ -8,6 +8,11 @@ namespace Dalriria.Core.Helpers
     /// </summary>
     public static class JSNotifyMessageNames
     {
+        public static JSNotifyMessageItem AddPreset
+        {
+            get { return new JSNotifyMessageItem("New preset", "Name the preset that keeps the current background settings.", JSMessageNames.AddPresetPopup); }
+        }
+
         public static JSNotifyMessageItem AlreadyLatestAppVersion
         {
             get { return new JSNotifyMessageItem("Dalriria is up to date", "You already have the latest version of Dalriria.", JSMessageNames.DialogWindow); }
@@ -36,6 +41,11 @@ namespace Dalriria.Core.Helpers
         public static JSNotifyMessageItem CopyThumb
         {
             get { return new JSNotifyMessageItem("Thumbnail copied", "The embed thumbnail was copied to the clipboard."); }
+        }
+
+        public static JSNotifyMessageItem DeletePreset
+        {
+            get { return new JSNotifyMessageItem("Delete preset?", "The preset will be deleted. The images you made with it stay as they are.", JSMessageNames.DeletePresetConfirmation); }
         }
 
         public static JSNotifyMessageItem DownloadComplete
@@ -76,6 +86,11 @@ namespace Dalriria.Core.Helpers
         public static JSNotifyMessageItem EmailRecipientsExceededPlus
         {
             get { return new JSNotifyMessageItem("Too many recipients", "You can share with fewer recipients at once. Please remove some addresses."); }
+        }
+
+        public static JSNotifyMessageItem FreeActionsUsedUp
+        {
+            get { return new JSNotifyMessageItem("No free uses left", "Your free uses of backgrounds are used up. Upgrade to use backgrounds on every image."); }
         }
 
         public static JSNotifyMessageItem ImageCopiedSimple

@@ -75,6 +75,14 @@ namespace Dalriria.Core.Helpers
         }
 
         /// <summary>
+        /// The background images the user added to the annotation editor.
+        /// </summary>
+        public static string GetCustomBackgroundImagesFolder()
+        {
+            return GetFolder("CustomBackgrounds");
+        }
+
+        /// <summary>
         /// The custom logo of the user's plan, downloaded from the server.
         /// </summary>
         public static string GetWatermarkCustomPath()
