@@ -79,7 +79,7 @@ namespace Dalriria.UI
                 {
                     // A null query is sent as an empty string. The query is escaped because it
                     // comes from free user text.
-                    var apiUrl = $"https://api.pexels.com/v1/search?query={Uri.EscapeDataString(query ?? "")}&per_page={ImagesPerPage}&page=1";
+                    var apiUrl = $"{Dalriria.Core.Settings.Default.StockImagesSearchUrl}?query={Uri.EscapeDataString(query ?? "")}&per_page={ImagesPerPage}&page=1";
                     
                     if (!string.IsNullOrEmpty(nextPage))
                     {

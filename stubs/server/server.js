@@ -456,6 +456,31 @@ route('POST', '/api/feedback', true, c =>
     return ok({ id: f.id });
 });
 
+// Stock image search (ImageImport, through the StockImagesSearchUrl setting), in the shape of the outside
+// search service it stands in for: the images under DATA/public/stock whose names hold a word of the query.
+function imageSize(b)
+{
+    if (b.readUInt32BE(0) === 0x89504e47) return { width: b.readUInt32BE(16), height: b.readUInt32BE(20) };
+    for (let i = 2; b[i] === 0xff && i + 9 < b.length; i += 2 + b.readUInt16BE(i + 2))
+        if (b[i + 1] >= 0xc0 && b[i + 1] <= 0xc3) return { width: b.readUInt16BE(i + 7), height: b.readUInt16BE(i + 5) };
+    return { width: 0, height: 0 };
+}
+route('GET', '/stock/search', false, c =>
+{
+    const words = String(c.query.query || '').toLowerCase().split(/\s+/).filter(Boolean);
+    const page = Math.max(1, +c.query.page || 1), per = Math.max(1, +c.query.per_page || 15);
+    const names = fs.readdirSync(dir('public', 'stock')).filter(n => /\.(png|jpe?g)$/i.test(n))
+        .filter(n => !words.length || words.some(w => n.toLowerCase().includes(w))).sort();
+    const photos = names.slice((page - 1) * per, page * per).map(n =>
+    {
+        const url = c.base + '/stock/' + encodeURIComponent(n);
+        return { ...imageSize(fs.readFileSync(path.join(DATA, 'public', 'stock', n))), src: { original: url, large: url, tiny: url } };
+    });
+    const next = page * per < names.length
+        ? `${c.base}/stock/search?query=${encodeURIComponent(c.query.query || '')}&per_page=${per}&page=${page + 1}` : undefined;
+    return { status: 200, body: { photos, next_page: next } };
+});
+
 const kind = m => m[1] === 'login/sso/' ? 'sso' : m[2] || m[1];
 route('GET', '/(login|signup|login/sso/|auth/(\\w+))', false, c => signInPage(kind(c.m), null));
 route('POST', '/(login|signup|login/sso/|auth/(\\w+))', false, c =>
