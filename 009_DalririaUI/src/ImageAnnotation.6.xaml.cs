@@ -580,7 +580,8 @@ namespace Dalriria.UI
             InsetGrid = new Grid();
             ShadowBorder.Child = InsetGrid;
 
-            InsetBorder2 = new Border();
+            // Its fill makes the opacity mask (InsetBorder2_SizeChanged) that rounds the picture.
+            InsetBorder2 = new Border { Background = Brushes.White };
             InsetBorder2.SizeChanged += InsetBorder2_SizeChanged;
             InsetBorder = new Border();
             InsetBorder.SizeChanged += InsetBorder_SizeChanged;

@@ -107,9 +107,9 @@ namespace Dalriria.UI
             BackgroundContainer.Padding = final;
             InsetBorder.Padding = new Thickness(hasBackground ? BackgroundInset : 0);
             InsetBorder.CornerRadius = InsetBorder2.CornerRadius = ShadowBorder.CornerRadius = BackgroundRadius2;
-            // InsetBorder2 gives the rounded shape that clips the picture, and the inset's colour
-            // where the picture has none.
-            InsetBorder2.Background = hasBackground ? InsetBorder.Background ?? Brushes.White : null;
+            // InsetBorder2 gives the rounded shape that clips the picture (so it is never left
+            // without a fill), and the inset's colour where the picture has none.
+            InsetBorder2.Background = InsetBorder.Background ?? Brushes.White;
             InsetGrid.OpacityMask = hasBackground && BackgroundRadius > 0 && !CropMode ? new VisualBrush(InsetBorder2) : null;
             ShadowBorder.Effect = hasBackground && BackgroundShadow > 0
                 ? new DropShadowEffect { BlurRadius = BackgroundShadow, ShadowDepth = BackgroundShadow / 4, Direction = 270, Opacity = 0.45, Color = Colors.Black }

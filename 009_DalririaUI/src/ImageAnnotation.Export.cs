@@ -227,7 +227,7 @@ namespace Dalriria.UI
                 var drawing = new DrawingVisual();
                 using (DrawingContext context = drawing.RenderOpen())
                 {
-                    context.DrawRectangle(new VisualBrush(controlImage) { Stretch = Stretch.None, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top },
+                    context.DrawRectangle(new VisualBrush(controlImage) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, width, height), Stretch = Stretch.Fill },
                         null, new Rect(0, 0, width, height));
                     foreach (var annotation in annotations.Where(a => !a.IsDeleted && !a.IsHidden() && a.GetVisualAdorner != null).OrderBy(a => a.ZIndex).ToList())
                     {
