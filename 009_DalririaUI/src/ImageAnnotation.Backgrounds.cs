@@ -264,7 +264,7 @@ namespace Dalriria.UI
         {
             RemoveBackgroundChoices(tag => tag.StartsWith(CustomBackgroundPrefix));
             var files = Directory.GetFiles(JSPaths.GetCustomBackgroundImagesFolder())
-                .Where(f => !f.EndsWith("_thumb")).OrderBy(f => File.GetCreationTimeUtc(f)).ToList();
+                .Where(f => f.EndsWith(".png") || f.EndsWith(".jpg") || f.EndsWith(".jpeg")).OrderBy(f => f).ToList();
             foreach (string file in files)
                 BackgroundsWrapPanel.Children.Add(NewBackgroundChoice(CustomBackgroundPrefix + Path.GetFileName(file), File.Exists(file + "_thumb") ? file + "_thumb" : file));
             CustomBackgrounds = files.Count;
