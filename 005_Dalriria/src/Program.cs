@@ -311,6 +311,8 @@ namespace Dalriria
                                                   JSMessageNames.UIShowStats,
                                                   JSMessageNames.UIShowUpdateWindow,
                                                   JSMessageNames.UIShowUpdateDownloadWindow,
+                                                  JSMessageNames.AddPresetPopup,
+                                                  JSMessageNames.DeletePresetConfirmation,
                                                   JSMessageNames.SaveNewPreset,
                                                   JSMessageNames.DeletePresetConfirmed,
                                                   JSMessageNames.SetListSelection,
