@@ -242,6 +242,7 @@ namespace Dalriria
                                                  JSMessageNames.UploadProgress
                       };
                     msgManager.AddMessageListener(controller);
+                    msgManager.AddMessageListener(new JSOnBoardController { ListenTo = new string[] { JSMessageNames.GetCustomUserData, JSMessageNames.OnBoardFunction } });
 
                     // CancelUpload and ReplaceItem are also handled by the controller. Both
                     // managers see the same message.

@@ -100,7 +100,7 @@ function itemView(i, uid, base)
     const url = base + '/f/' + i.code + '/' + encodeURIComponent(i.name + ext);
     const image = /^(png|jpe?g|gif|bmp)$/i.test(i.file_ext || '');
     const v = { code: i.code, name: i.name, file_ext: i.file_ext || '', type: i.type, parent: i.parent,
-        workspace_id: i.workspace, state: i.state, size: i.size || 0, progress: i.progress || 0,
+        workspace_id: i.workspace, owner_id: i.owner, state: i.state, size: i.size || 0, progress: i.progress || 0,
         is_favorite: i.favorites.includes(uid), is_locked: !!i.password, self_destruct_at: i.destroy_at || null,
         is_streaming_manifest: !!i.stream, views: i.views || 0, created_at: i.created_at, updated_at: i.updated_at,
         share_url: base + (file ? '/v/' : '/b/') + i.code,
@@ -218,6 +218,15 @@ function finishUpload(i, base)
 
 function share(u, i, b, base)
 {
+    // A link share (sharePlatformType 1: the app's CopyLink) answers the link to hand out instead of mailing.
+    if (+b.sharePlatformType === 1)
+    {
+        const l = { id: id(), item: i.code, from: u.id, emails: [], schedule_date: b.schedule_date || '', expiry_count: b.expiry_count,
+            expiry_type: b.expiry_type, disable_download: b.disable_download === '1', created_at: now() };
+        db.shares[l.id] = l;
+        save('shares');
+        return ok({ url: itemView(i, u.id, base).share_url + '?s=' + l.id });
+    }
     const emails = String(b.emailsList || b.emails || '').split(',').map(e => e.trim().toLowerCase()).filter(Boolean);
     if (!emails.length) return fail(422, 'Add at least one email address.');
     const s = { id: id(), item: i.code, from: u.id, emails, message: b.message || '', schedule_date: b.schedule_date || '',

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace Dalriria.Core.Helpers
 {
@@ -31,6 +32,15 @@ namespace Dalriria.Core.Helpers
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// A JObject is both a dictionary and a list of tokens, so LINQ's ToDictionary cannot tell
+        /// which it is given; this one takes its properties.
+        /// </summary>
+        public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this JObject json, Func<KeyValuePair<string, JToken>, TKey> keySelector, Func<KeyValuePair<string, JToken>, TValue> valueSelector)
+        {
+            return Enumerable.ToDictionary((IEnumerable<KeyValuePair<string, JToken>>)json, keySelector, valueSelector);
         }
 
         public static int Remove<T>(this ObservableCollection<T> coll, Func<T, bool> condition)

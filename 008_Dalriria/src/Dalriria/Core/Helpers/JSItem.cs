@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Dalriria.Core.Messenger;
+using Newtonsoft.Json.Linq;
 
 namespace Dalriria.Core.Helpers
 {
@@ -152,6 +153,30 @@ namespace Dalriria.Core.Helpers
         }
 
         /// <summary>
+        /// For an upload: the local file or folder, or the address of a link.
+        /// </summary>
+        public string FilePath { get; set; }
+
+        public JSUploadType UploadType { get; set; }
+
+        /// <summary>
+        /// What follows the upload (copy the link, open it, delete the file, ...).
+        /// </summary>
+        public JSPostUploadAction PostUploadAction { get; set; }
+
+        public UploadSource UploadSource { get; set; }
+
+        /// <summary>
+        /// The folder name the upload was asked for ("My Uploads", "Desktop Uploads"), when given.
+        /// </summary>
+        public string Destination { get; set; }
+
+        /// <summary>
+        /// True for a recording whose chunks were streamed while it was made.
+        /// </summary>
+        public bool IsChunkRecording { get; set; }
+
+        /// <summary>
         /// Images of the item downloaded for its preview: their URL and the local file.
         /// </summary>
         public List<KeyValuePair<string, string>> DownloadedImages { get; set; } = new List<KeyValuePair<string, string>>();
@@ -160,6 +185,33 @@ namespace Dalriria.Core.Helpers
         /// Share messages waiting until the item is done processing.
         /// </summary>
         public List<JSMessage> ShareQueue { get; set; } = new List<JSMessage>();
+
+        /// <summary>
+        /// Fills this item from the server's item object (keys code, name, file_ext, type, parent,
+        /// state, is_favorite, is_locked, is_streaming_manifest, share_url, download_url, stats_url,
+        /// embed_thumb_url) and returns it. Only the Uploading flag of State follows the server's
+        /// state, so a rename or lock in progress is kept.
+        /// </summary>
+        public JSItem ParseItemInfo(JObject json)
+        {
+            bool isFile = (json.Value<string>("type") ?? "file") == "file";
+            Code = json.Value<string>("code");
+            Name = json.Value<string>("name") ?? "";
+            FileExt = json.Value<string>("file_ext") ?? "";
+            OriginalFileExt = FileExt;
+            Type = isFile ? JSListItemType.File : JSListItemType.JSListItemTypeFolder;
+            FileType = isFile ? "file" : "";
+            Parent = json.Value<string>("parent");
+            State = json.Value<string>("state") == "uploading" ? State | JSItemState.Uploading : State & ~JSItemState.Uploading;
+            IsFavorite = json.Value<bool?>("is_favorite") ?? false;
+            IsBucketLocked = json.Value<bool?>("is_locked") ?? false;
+            IsStreamingManifest = json.Value<bool?>("is_streaming_manifest") ?? false;
+            ShareURL = json.Value<string>("share_url") ?? "";
+            DownloadURL = json.Value<string>("download_url") ?? "";
+            StatsURL = json.Value<string>("stats_url") ?? "";
+            EmbedThumbUrl = json.Value<string>("embed_thumb_url") ?? "";
+            return this;
+        }
 
         public JSItem Copy()
         {

@@ -38,6 +38,11 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Thumbnail copied", "The embed thumbnail was copied to the clipboard."); }
         }
 
+        public static JSNotifyMessageItem DownloadFailed
+        {
+            get { return new JSNotifyMessageItem("Download failed", "[FILENAME] could not be downloaded. Please try again."); }
+        }
+
         public static JSNotifyMessageItem DownloadComplete
         {
             get { return new JSNotifyMessageItem("Download complete", "[FILENAME] was downloaded."); }
@@ -63,6 +68,11 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Upload limit reached", "You have used all the uploads of your plan. Upgrade to upload more."); }
         }
 
+        public static JSNotifyMessageItem EmbedCodeCopied
+        {
+            get { return new JSNotifyMessageItem("Embed code copied", "The embed code was copied to the clipboard."); }
+        }
+
         public static JSNotifyMessageItem EmailInvalid
         {
             get { return new JSNotifyMessageItem("Invalid e-mail address", "These e-mail addresses are not valid: [INVALID_EMAIL]"); }
@@ -78,14 +88,29 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Too many recipients", "You can share with fewer recipients at once. Please remove some addresses."); }
         }
 
+        public static JSNotifyMessageItem FeedbackSent
+        {
+            get { return new JSNotifyMessageItem("Thank you", "Your feedback was sent."); }
+        }
+
         public static JSNotifyMessageItem ImageCopiedSimple
         {
             get { return new JSNotifyMessageItem("Image copied", "The image was copied to the clipboard."); }
         }
 
+        public static JSNotifyMessageItem InviteSent
+        {
+            get { return new JSNotifyMessageItem("Invites sent", "Your invites were sent."); }
+        }
+
         public static JSNotifyMessageItem InvalidLink
         {
             get { return new JSNotifyMessageItem("Invalid link", "The link is not a valid web address."); }
+        }
+
+        public static JSNotifyMessageItem LinkCopied
+        {
+            get { return new JSNotifyMessageItem("Link copied", "The link was copied to the clipboard."); }
         }
 
         public static JSNotifyMessageItem MicNotResponding
@@ -113,6 +138,11 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Time has passed", "Please pick a time after "); }
         }
 
+        public static JSNotifyMessageItem PlanUpgradeRequired
+        {
+            get { return new JSNotifyMessageItem("Upgrade needed", "This needs a paid plan. Upgrade your plan to use it."); }
+        }
+
         public static JSNotifyMessageItem ProcessAudio
         {
             get { return new JSNotifyMessageItem("Processing audio", "Your audio recording is being processed and will upload soon."); }
@@ -133,6 +163,11 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Capture stopped", "The capture stopped because of an error."); }
         }
 
+        public static JSNotifyMessageItem RequestFailed
+        {
+            get { return new JSNotifyMessageItem("Something went wrong", "The request could not be completed. Please try again."); }
+        }
+
         public static JSNotifyMessageItem ScreenCastInitFailed
         {
             get { return new JSNotifyMessageItem("Recording failed to start", "The screen recording could not be started."); }
@@ -148,6 +183,11 @@ namespace Dalriria.Core.Helpers
             get { return new JSNotifyMessageItem("Server unreachable", "Dalriria cannot reach its server. Please check your connection."); }
         }
 
+        public static JSNotifyMessageItem ShareSent
+        {
+            get { return new JSNotifyMessageItem("Shared", "[NAME] was shared."); }
+        }
+
         public static JSNotifyMessageItem ShareUploadingFile
         {
             get { return new JSNotifyMessageItem("Still uploading", "The file is still uploading. It can be shared once the upload is done."); }
@@ -156,6 +196,16 @@ namespace Dalriria.Core.Helpers
         public static JSNotifyMessageItem ShareUploadingFolder
         {
             get { return new JSNotifyMessageItem("Still uploading", "The folder is still uploading. It can be shared once the upload is done."); }
+        }
+
+        public static JSNotifyMessageItem UploadComplete
+        {
+            get { return new JSNotifyMessageItem("Upload complete", "[FILENAME] was uploaded."); }
+        }
+
+        public static JSNotifyMessageItem UploadFailed
+        {
+            get { return new JSNotifyMessageItem("Upload failed", "[FILENAME] could not be uploaded. A copy was kept in the failed uploads folder."); }
         }
 
         public static JSNotifyMessageItem UnsupportedActionWhileRecording

@@ -69,6 +69,16 @@ namespace Dalriria.Core.Helpers
             return GetFolder("CameraBackgrounds");
         }
 
+        public static string GetBackgroundImagesCacheFolder()
+        {
+            return GetFolder("Backgrounds");
+        }
+
+        public static string GetTourCacheFolder()
+        {
+            return GetFolder("Tour");
+        }
+
         public static string GetCustomCameraBackgroundImagesFolder()
         {
             return GetFolder("CustomCameraBackgrounds");

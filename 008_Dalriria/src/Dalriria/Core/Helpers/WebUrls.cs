@@ -27,6 +27,21 @@ namespace Dalriria.Core.Helpers
         /// </summary>
         public static string URL_CAMERA_BACKGROUND_IMAGES => URL_BASE_REQUEST + "/camera-backgrounds/";
 
+        /// <summary>
+        /// The folder holding the annotation background images 01.png to 10.png.
+        /// </summary>
+        public static string URL_BACKGROUND_IMAGES => URL_BASE_REQUEST + "/backgrounds/";
+
+        /// <summary>
+        /// The folder holding the tour videos 1.mp4, 2.mp4, ...
+        /// </summary>
+        public static string URL_TOUR => URL_BASE_REQUEST + "/tour/";
+
+        /// <summary>
+        /// The ffmpeg program the recorder needs, downloaded when it is missing.
+        /// </summary>
+        public static string URL_FFMPEG => URL_BASE_REQUEST + "/ffmpeg/ffmpeg.exe";
+
         public static string URL_HELP => URL_BASE_REQUEST + "/help";
         public static string URL_AFFILIATE => URL_BASE_REQUEST + "/affiliate";
         public static string URL_TERMS => URL_BASE_REQUEST + "/terms";
