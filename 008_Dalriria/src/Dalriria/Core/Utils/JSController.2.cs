@@ -1216,11 +1216,9 @@ namespace Dalriria.Core.Utils
                 await HandleApiResponseAsync(true, () => WebAPI.GetItemList(ApiListName(listName), offset, ListPageSize), response =>
                 {
                     JObject json = JObject.Parse(response.Json);
+                    var items = ((JArray)json["data"]).OfType<JObject>().ToList();
                     var page = new FileItemList();
-                    foreach (JObject item in ((JArray)json["data"]).OfType<JObject>())
-                    {
-                        page.Add(new JSItem().ParseItemInfo(item));
-                    }
+                    items.ForEach(item => page.Add(new JSItem().ParseItemInfo(item)));
                     lock (_lock)
                     {
                         _listPages[listName] = new[] { json.Value<int?>("next_offset") ?? offset + page.Count, json.Value<int?>("total") ?? 0 };
@@ -1228,16 +1226,25 @@ namespace Dalriria.Core.Utils
                     FileItemList list = GetList(listName);
                     Invoke(() =>
                     {
+                        // Listed items take the server's values in place, so their views keep them.
                         if (!toUpdate)
                         {
-                            foreach (JSItem old in list.Where(i => !IsPending(i)).ToList())
+                            foreach (JSItem old in list.Where(i => !IsPending(i) && page.GetItem(i.Code) == null).ToList())
                             {
                                 list.Remove(old);
                             }
                         }
-                        foreach (JSItem item in page.Where(i => list.GetItem(i.Code) == null))
+                        for (int i = 0; i < items.Count; i++)
                         {
-                            list.Add(item);
+                            JSItem listed = list.GetItem(page[i].Code);
+                            if (listed != null)
+                            {
+                                listed.ParseItemInfo(items[i]);
+                            }
+                            else
+                            {
+                                list.Add(page[i]);
+                            }
                         }
                     });
                     if (listName == UserSettings.Default.ListSelected)
@@ -1342,7 +1349,17 @@ namespace Dalriria.Core.Utils
         /// </summary>
         private void Invoke(Action action)
         {
-            _dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
+            _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    JSLog.Log("JSController > List change failed: " + e, JSLog.LogType.Exception, JSLog.LogLevel.Error);
+                }
+            }));
         }
 
         /// <summary>

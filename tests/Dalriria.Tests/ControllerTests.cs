@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
+using Dalriria.Core;
+using Dalriria.Core.Helpers;
+using Dalriria.Core.Lib.Realtime;
+using Dalriria.Core.Messenger;
+using Dalriria.Core.Utils;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Dalriria.Tests
+{
+    /// <summary>JSController through the message bus, against the stand-in server.</summary>
+    [Collection(StandInServer.Collection)]
+    public sealed class ControllerTests : IDisposable
+    {
+        private static readonly string[] Sent =
+        {
+            JSMessageNames.LoginUser, JSMessageNames.SignUpUser, JSMessageNames.LogOutUser,
+            JSMessageNames.LoadList, JSMessageNames.RenameFileFolder, JSMessageNames.DeleteFile, JSMessageNames.SendShare,
+            JSMessageNames.FilesReceivedForUpload, JSMessageNames.FilesQueuedToUpload
+        };
+
+        private static readonly string[] Received =
+        {
+            JSMessageNames.LoginResult, JSMessageNames.SetupListSource, JSMessageNames.LoggedOut, JSMessageNames.ShowNotification,
+            JSMessageNames.UIShowControl, JSMessageNames.FilesReadyToUpload, JSMessageNames.UIShowConfirmationWindow
+        };
+
+        /// <summary>Mono runs one dispatcher loop per process: all the tests' controllers share it.</summary>
+        private static readonly Dispatcher ListThread = StartDispatcher();
+
+        private readonly StandInServer _server;
+        private readonly Inbox _inbox = new Inbox { ListenTo = Received };
+        private readonly JSController _controller;
+
+        public ControllerTests(StandInServer server)
+        {
+            _server = server;
+            UserData.SetAccessToken("");
+            UserSettings.Default.SelectedWorkspaceId = "";
+            UserSettings.Default.ListSelected = "Personal";
+            // The controller changes its lists on the dispatcher of the thread that made it.
+            var ready = new ManualResetEventSlim();
+            JSController controller = null;
+            ListThread.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                controller = new JSController { ListenTo = Sent };
+                ready.Set();
+            }));
+            ready.Wait();
+            _controller = controller;
+            MessageManager.Shared.AddMessageListener(_controller);
+            MessageManager.Shared.AddMessageListener(_inbox);
+        }
+
+        public void Dispose()
+        {
+            MessageManager.Shared.RemoveMessageListener(Sent, _controller);
+            MessageManager.Shared.RemoveMessageListener(Received, _inbox);
+            _controller.Dispose();
+        }
+
+        private static Dispatcher StartDispatcher()
+        {
+            Dispatcher dispatcher = null;
+            var ready = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                dispatcher = Dispatcher.CurrentDispatcher;
+                ready.Set();
+                Dispatcher.Run();
+            }) { IsBackground = true }.Start();
+            ready.Wait();
+            return dispatcher;
+        }
+
+        private static void Send(string name, object data = null)
+        {
+            MessageManager.Shared.SendMessage(new JSMessage(name, data));
+        }
+
+        /// <summary>Signs a new user up; answers the personal list shown.</summary>
+        private FileItemList SignUp(string email)
+        {
+            Send(JSMessageNames.SignUpUser, new[] { "Eve", "Ray", email, "secret1" });
+            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
+            return (FileItemList)_inbox.Take(JSMessageNames.SetupListSource).Data;
+        }
+
+        [Fact]
+        public void SignUpSignOutAndSignInWithTheRightPasswordOnly()
+        {
+            SignUp("eve@example.org");
+            Assert.NotEqual("", UserData.GetAccessToken());
+            // The free plan's limits come from the server's workspace.
+            Assert.Equal("Free", UserSettings.Default.UserType);
+            Assert.Equal(25, UserSettings.Default.UploadsAvailable);
+
+            Send(JSMessageNames.LogOutUser);
+            Assert.Equal(JSErrorCodes.ok, _inbox.Take(JSMessageNames.LoggedOut).Data);
+            Assert.Equal("", UserData.GetAccessToken());
+
+            Send(JSMessageNames.LoginUser, new[] { "eve@example.org", "wrong1" });
+            JSMessage failed = _inbox.Take(JSMessageNames.LoginResult);
+            Assert.Equal(JSErrorCodes.FAILURE, failed.Data);
+            Assert.Equal("Invalid email or password.", failed.Message);
+            Assert.Equal("", UserData.GetAccessToken());
+
+            Send(JSMessageNames.LoginUser, new[] { "eve@example.org", "secret1" });
+            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
+            Assert.IsType<FileItemList>(_inbox.Take(JSMessageNames.SetupListSource).Data);
+            Assert.Equal(SYVAVOControlNames.UIControlFilePanel, _inbox.Take(JSMessageNames.UIShowControl, m => (string)m.Data == SYVAVOControlNames.UIControlFilePanel).Data);
+        }
+
+        [Fact]
+        public void ItemsAreRenamedDeletedAndSharedAndFollowTheRealtimeChannel()
+        {
+            FileItemList list = SignUp("fay@example.org");
+            string keep = (string)JObject.Parse(WebAPI.CreateItem("keep", "txt", 1, null).Json)["data"]["code"];
+            string drop = (string)JObject.Parse(WebAPI.CreateItem("drop", "txt", 1, null).Json)["data"]["code"];
+            Send(JSMessageNames.LoadList, "Personal");
+            TestFolders.WaitFor(() => list.GetItem(keep) != null && list.GetItem(drop) != null);
+
+            // A change made elsewhere reaches the list over the realtime channel.
+            JSItem item = list.GetItem(keep);
+            TestFolders.WaitFor(() => RealtimeChannel.Shared.IsJoined);
+            WebAPI.RenameItem(keep, "renamed elsewhere");
+            TestFolders.WaitFor(() => item.Name == "renamed elsewhere");
+
+            Send(JSMessageNames.RenameFileFolder, new Dictionary<string, object> { { "JSItem", item }, { "name", "renamed" }, { "code", keep }, { "bucketType", "file" } });
+            TestFolders.WaitFor(() => item.Name == "renamed");
+
+            Send(JSMessageNames.DeleteFile, list.GetItem(drop));
+            TestFolders.WaitFor(() => list.GetItem(drop) == null);
+            var names = ((JArray)JObject.Parse(WebAPI.GetItemList("personal", 0, 10).Json)["data"]).Select(i => (string)i["name"]);
+            Assert.Equal(new[] { "renamed" }, names);
+
+
+            Send(JSMessageNames.SendShare, new Dictionary<string, object>
+            {
+                { "id", keep }, { "emailsList", "zed@example.org" }, { "message", "Look" }, { "sharePlatformType", SharePlatformType.Email },
+                { "type", "file" }, { "schedule_date", "" }
+            });
+            Assert.Equal(JSNotifyMessageNames.ShareSent.Title, ((JSNotifyMessage)_inbox.Take(JSMessageNames.ShowNotification, m => ((JSNotifyMessage)m.Data).Title == "Shared").Data).Title);
+            var share = JObject.Parse(File.ReadAllText(Path.Combine(_server.DataDir, "shares.json"))).Properties().Single().Value;
+            Assert.Equal(keep, (string)share["item"]);
+            Assert.Equal("zed@example.org", (string)share["emails"][0]);
+        }
+
+        [Fact]
+        public void AnUnreachableServerIsToldAndTheLoginShown()
+        {
+            string url = Settings.Default.WebBaseUrl;
+            Settings.Default.WebBaseUrl = "http://127.0.0.1:1";
+            try
+            {
+                Send(JSMessageNames.LoginUser, new[] { "gus@example.org", "secret1" });
+                var notice = (JSNotifyMessage)_inbox.Take(JSMessageNames.ShowNotification).Data;
+                Assert.Equal(JSNotifyMessageNames.ServerUnreachable.Title, notice.Title);
+                _inbox.Take(JSMessageNames.UIShowControl, m => (string)m.Data == SYVAVOControlNames.UIControlLogin);
+                Assert.Equal("", UserData.GetAccessToken());
+            }
+            finally
+            {
+                Settings.Default.WebBaseUrl = url;
+            }
+        }
+
+        [Fact]
+        public void ReceivedFilesAreQueuedAndSentOnOneAtATimeWithinTheFreePlan()
+        {
+            SignUp("hal@example.org");
+            string file = Path.Combine(TestFolders.Make(), "note.txt");
+            File.WriteAllText(file, "hello");
+            Send(JSMessageNames.FilesReceivedForUpload, new Dictionary<string, object>
+            {
+                { "FileList", new[] { file } }, { "PostAction", JSPostUploadAction.GetRawFileLink }, { "UploadSource", UploadSource.ManualUpload }
+            });
+            var ready = (JSItem)_inbox.Take(JSMessageNames.FilesReadyToUpload).Data;
+            Assert.Equal("processing", ready.Code);
+            Assert.Equal(file, ready.FilePath);
+            Assert.Equal("note", ready.Name);
+            Assert.Equal("txt", ready.FileExt);
+            Assert.Equal(JSPostUploadAction.GetRawFileLink, ready.PostUploadAction);
+
+            // With one upload left and one on its way, the next file is refused with the upgrade notice.
+            UserSettings.Default.UploadsAvailable = 1;
+            Send(JSMessageNames.FilesReceivedForUpload, new Dictionary<string, object> { { "FileList", new[] { file } } });
+            Assert.Equal(JSNotifyMessageNames.UploadsLimitReached.Title, ((JSNotifyMessageItem)_inbox.Take(JSMessageNames.UIShowConfirmationWindow).Data).Title);
+            Assert.Null(_inbox.TryTake(JSMessageNames.FilesReadyToUpload, 1000));
+        }
+
+        /// <summary>Keeps the messages it gets; Take waits for the first of a name not yet taken.</summary>
+        private sealed class Inbox : IMessageListener
+        {
+            private readonly List<JSMessage> _messages = new List<JSMessage>();
+
+            public string[] ListenTo { get; set; }
+
+            public void ReceiveMessage(JSMessage msg)
+            {
+                lock (_messages)
+                {
+                    _messages.Add(msg);
+                    Monitor.PulseAll(_messages);
+                }
+            }
+
+            public JSMessage TryTake(string name, int timeoutMs, Func<JSMessage, bool> match = null)
+            {
+                DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                lock (_messages)
+                {
+                    while (true)
+                    {
+                        JSMessage found = _messages.FirstOrDefault(m => m.Name == name && (match == null || match(m)));
+                        if (found != null)
+                        {
+                            _messages.Remove(found);
+                            return found;
+                        }
+                        TimeSpan left = end - DateTime.UtcNow;
+                        if (left <= TimeSpan.Zero)
+                        {
+                            return null;
+                        }
+                        Monitor.Wait(_messages, left);
+                    }
+                }
+            }
+
+            public JSMessage Take(string name, Func<JSMessage, bool> match = null)
+            {
+                return TryTake(name, 20000, match) ?? throw new TimeoutException("no " + name);
+            }
+        }
+    }
+}
