@@ -1118,24 +1118,7 @@ namespace Dalriria.Core.Utils
         /// </summary>
         private void RegisterShortcuts()
         {
-            var shortcuts = new Dictionary<ShortcutType, string>
-            {
-                { ShortcutType.CaptureArea, Settings.Default.CaptureArea },
-                { ShortcutType.CaptureAreaAndUpload, Settings.Default.CaptureAreaAndUpload },
-                { ShortcutType.CaptureScrollingArea, Settings.Default.CaptureScrollingArea },
-                { ShortcutType.RecordScreen, Settings.Default.RecordScreen },
-                { ShortcutType.RecordGifScreen, Settings.Default.RecordGifScreen },
-                { ShortcutType.RecordVoice, Settings.Default.RecordVoice },
-                { ShortcutType.ComposeNote, Settings.Default.ComposeNote },
-                { ShortcutType.UploadClipboard, Settings.Default.UploadClipboard },
-                { ShortcutType.DalririaHotkey, Settings.Default.DalririaHotkey }
-            };
-            foreach (var shortcut in shortcuts.Where(s => !string.IsNullOrEmpty(s.Value)))
-            {
-                // As ShortcutsTab sends it: the type and the key names ("Ctrl + Shift + 5").
-                messageManager.SendMessage(new JSMessage(JSMessageNames.RegisterShortcut,
-                    new object[] { shortcut.Key, shortcut.Value.Split(new[] { " + " }, StringSplitOptions.RemoveEmptyEntries) }));
-            }
+            JSHelperFuncs.RegisterAppShortcuts();
             if (Settings.Default.CaptureScreenShot)
             {
                 messageManager.SendMessage(new JSMessage(JSMessageNames.PrintScreenShortcut, true));
