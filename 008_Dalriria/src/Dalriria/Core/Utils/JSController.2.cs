@@ -663,14 +663,21 @@ namespace Dalriria.Core.Utils
                     item.State |= JSItemState.Uploading;
                     _streamingItems[args.BucketFileCode] = item;
                 }
-                if (isNew)
+                // A copy the realtime channel listed meanwhile goes.
+                Invoke(() =>
                 {
-                    Invoke(() =>
+                    foreach (FileItemList list in AllLists())
                     {
-                        RemoveEverywhere(item.Code);
+                        foreach (JSItem copy in list.Where(i => i.Code == item.Code && !ReferenceEquals(i, item)).ToList())
+                        {
+                            list.Remove(copy);
+                        }
+                    }
+                    if (isNew)
+                    {
                         _personalFileList.Insert(0, item);
-                    });
-                }
+                    }
+                });
                 UpdateAppState(JSApplicationState.Uploading, toUpdate: true);
             }
             else if (msg.Name == JSMessageNames.StreamingUploadProgress)
@@ -719,14 +726,23 @@ namespace Dalriria.Core.Utils
                 var item = (JSItem)data["JSItem"];
                 string location = (string)data["FileLocation"];
                 bool toClipboard = data.ContainsKey("CopyToClipboard") && (bool)data["CopyToClipboard"];
+                bool annotate = data.ContainsKey("Annotate") && (bool)data["Annotate"];
                 if (!JSHelperFuncs.CheckDownloadAllowed())
                 {
                     return;
                 }
-                if (Download(item, location, () => WebAPI.DownloadFile(item.DownloadURL, location), notify: !toClipboard) && toClipboard)
+                if (Download(item, location, () => WebAPI.DownloadFile(item.DownloadURL, location), notify: !toClipboard && !annotate))
                 {
-                    RunOnStaThread(() => JSHelperFuncs.CopyFileToClipboard(location));
-                    ShowNotification(JSNotifyMessageNames.ImageCopiedSimple, Info);
+                    if (toClipboard)
+                    {
+                        RunOnStaThread(() => JSHelperFuncs.CopyFileToClipboard(location));
+                        ShowNotification(JSNotifyMessageNames.ImageCopiedSimple, Info);
+                    }
+                    if (annotate)
+                    {
+                        messageManager.SendMessage(new JSMessage(JSMessageNames.AnnotateImage,
+                            new Dictionary<string, object> { { "JSItem", item }, { "Filepath", location }, { "Downloading", false } }));
+                    }
                 }
             }
             else if (msg.Name == JSMessageNames.DownloadHLSFile)
@@ -861,6 +877,12 @@ namespace Dalriria.Core.Utils
 
             if (UserData.GetAccessToken() != "")
             {
+                // A token the server no longer takes signs the user out, to the login form.
+                if (_isServerReachable && WebAPI.GetUserInformation().HttpStatusCode == HttpStatusCode.Unauthorized)
+                {
+                    PerformUserLogOut(false);
+                    return;
+                }
                 PerformPostLoginOperations();
                 messageManager.SendMessage(new JSMessage(isMinimized ? JSMessageNames.UISetWindowControl : JSMessageNames.UIShowControl, SYVAVOControlNames.UIControlFilePanel));
             }
