@@ -209,6 +209,27 @@ namespace Dalriria.Core.Helpers
             { ShortcutType.UploadScreenshotShortcut, "UploadScreenshotShortcut" }
         };
 
+        /// <summary>
+        /// The app's global hotkeys with their settings, registered after sign-in.
+        /// </summary>
+        private static readonly Dictionary<ShortcutType, string> AppShortcuts = new Dictionary<ShortcutType, string>
+        {
+            { ShortcutType.CaptureArea, "CaptureArea" },
+            { ShortcutType.CaptureAreaAndUpload, "CaptureAreaAndUpload" },
+            { ShortcutType.CaptureScrollingArea, "CaptureScrollingArea" },
+            { ShortcutType.RecordScreen, "RecordScreen" },
+            { ShortcutType.RecordGifScreen, "RecordGifScreen" },
+            { ShortcutType.RecordVoice, "RecordVoice" },
+            { ShortcutType.ComposeNote, "ComposeNote" },
+            { ShortcutType.UploadClipboard, "UploadClipboard" },
+            { ShortcutType.DalririaHotkey, "DalririaHotkey" }
+        };
+
+        public static void RegisterAppShortcuts()
+        {
+            RegisterSavedShortcuts(AppShortcuts);
+        }
+
         public static void RegisterRecordingScreenShortcuts()
         {
             RegisterSavedShortcuts(RecordingShortcuts);
