@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
+using JSPipeClientRecorder = Dalriria.ShellExtension.Helpers.JSPipeClient;
 
 namespace Dalriria.Core.Helpers.ScreenCapture
 {
