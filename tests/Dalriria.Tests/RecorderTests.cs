@@ -11,6 +11,7 @@ using Xunit;
 namespace Dalriria.Tests
 {
     /// <summary>Dalriria.Recorder.exe (with the ScreenRecorderLib stand-in) started as NativeWriter starts it.</summary>
+    [Collection(RecorderPipeCollection.RecorderPipe)]
     public class RecorderTests : IDisposable
     {
         private readonly List<string> _lines = new List<string>();
