@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -39,6 +40,7 @@ namespace Dalriria.Core.Utils
 
         private readonly object _lock = new object();
         private readonly ScreenCastTimer _timer;
+        private readonly ManualResetEventSlim _recorderEnded = new ManualResetEventSlim(true);
         private Recorder _recorder;
         private IRecordingUploader _uploader;
         private CaptureControllerType _type = CaptureControllerType.VideoWithAudio;
@@ -104,6 +106,8 @@ namespace Dalriria.Core.Utils
         public void Start(RecordingTypes captureType, Rectangle region, string screenName, string selectedAudioSource, bool recordSystemAudio,
             string stereoMixDeviceName, bool recordCursor, bool isNativeRecording)
         {
+            // A restart follows right after the last take was stopped: its recorder ends first.
+            _recorderEnded.Wait(TimeSpan.FromSeconds(10));
             lock (_lock)
             {
                 if (_recorder != null)
@@ -130,6 +134,7 @@ namespace Dalriria.Core.Utils
                     _recorder = new Recorder(_type, region, selectedAudioSource, recordSystemAudio, recordCursor, stereoMixDeviceName, _timer.GetMaxSeconds(),
                         Quality, _outputName, Recorder_OutputDataReceived, Recorder_Exited, _isNative, screenName);
                     _recorder.Start();
+                    _recorderEnded.Reset();
                 }
                 catch (Exception e)
                 {
@@ -203,6 +208,10 @@ namespace Dalriria.Core.Utils
         public void Stop()
         {
             Recorder recorder;
+            IRecordingUploader uploader;
+            CaptureControllerType type;
+            bool isNative;
+            string outputName;
             bool upload;
             lock (_lock)
             {
@@ -212,6 +221,10 @@ namespace Dalriria.Core.Utils
                 }
                 _stopping = true;
                 recorder = _recorder;
+                uploader = _uploader;
+                type = _type;
+                isNative = _isNative;
+                outputName = _outputName;
                 _timer.Stop();
                 upload = _toUpload && _timer.InTime();
                 isProcessing = true;
@@ -225,16 +238,12 @@ namespace Dalriria.Core.Utils
                 }
             }
 
-            JSLog.Log("ScreenCaptureController > stopped, " + (upload ? "uploading " : "dropping ") + _outputName, JSLog.LogType.Recorder, JSLog.LogLevel.General);
+            JSLog.Log("ScreenCaptureController > stopped, " + (upload ? "uploading " : "dropping ") + outputName, JSLog.LogType.Recorder, JSLog.LogLevel.General);
             JSApplicationStateHelper.UpdateStateRecording(false);
             JSApplicationStateHelper.UpdateStateRecordingPaused(false);
             JSApplicationStateHelper.UpdateStateRecordingStarting(false);
             MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.RecordingStopped));
 
-            var uploader = _uploader;
-            CaptureControllerType type = _type;
-            bool isNative = _isNative;
-            string outputName = _outputName;
             Task.Run(() => Finish(recorder, uploader, type, isNative, outputName, upload));
         }
 
@@ -346,6 +355,7 @@ namespace Dalriria.Core.Utils
             {
                 _recorder = null;
             }
+            _recorderEnded.Set();
 
             if (!upload)
             {
