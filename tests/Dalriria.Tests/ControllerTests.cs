@@ -32,7 +32,7 @@ namespace Dalriria.Tests
         };
 
         /// <summary>Mono runs one dispatcher loop per process: all the tests' controllers share it.</summary>
-        private static readonly Dispatcher ListThread = StartDispatcher();
+        internal static readonly Dispatcher ListThread = StartDispatcher();
 
         private readonly StandInServer _server;
         private readonly Inbox _inbox = new Inbox { ListenTo = Received };
@@ -196,7 +196,7 @@ namespace Dalriria.Tests
         }
 
         /// <summary>Keeps the messages it gets; Take waits for the first of a name not yet taken.</summary>
-        private sealed class Inbox : IMessageListener
+        internal sealed class Inbox : IMessageListener
         {
             private readonly List<JSMessage> _messages = new List<JSMessage>();
 

@@ -25,15 +25,14 @@ namespace Dalriria.UI.UIHelper
         /// </summary>
         public void ReceiveMessage(JSMessage msg)
         {
-            switch (msg.Name)
+            if (msg.Name == JSMessageNames.ApplicationState)
             {
-                case JSMessageNames.ApplicationState:
                     if (msg.Data.GetType() == typeof(JSApplicationState))
                     {
                         JSApplicationState state = (JSApplicationState)msg.Data;
                         _appState = state;
 
-                        if (EnumExt.HasFlag(_appState, JSApplicationState.ApplicationClosing) && EnumExt.HasFlag(_appState, JSApplicationState.Login) && EnumExt.HasFlag(_appState, JSApplicationState.PostLogout))
+                        if (EnumExt.HasFlag(_appState, JSApplicationState.Ready) && EnumExt.HasFlag(_appState, JSApplicationState.Internet) && EnumExt.HasFlag(_appState, JSApplicationState.Login))
                         {
                             _acceptFiles = true;
                         }
@@ -42,10 +41,11 @@ namespace Dalriria.UI.UIHelper
                             _acceptFiles = false;
                         }
                     }
-                    break;
-                // Values are cast directly, so a key that is present with the wrong type throws;
-                // only "JSItem" uses 'as' and becomes null instead.
-                case JSMessageNames.TryUploadFiles:
+            }
+            // Values are cast directly, so a key that is present with the wrong type throws;
+            // only "JSItem" uses 'as' and becomes null instead.
+            else if (msg.Name == JSMessageNames.TryUploadFiles)
+            {
                     if (msg.Data.GetType() == typeof(Dictionary<string, object>))
                     {
                         bool deleteAfterUpload = false;
@@ -92,9 +92,6 @@ namespace Dalriria.UI.UIHelper
                             uploadFile((string)data["File"], deleteAfterUpload, postUploadAction, jsItem, isChunkRecording, uploadSource);
                         }
                     }
-                    break;
-                default:
-                    break;
             }
         }
 
