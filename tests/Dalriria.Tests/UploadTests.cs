@@ -130,7 +130,7 @@ namespace Dalriria.Tests
         }
 
         [Fact]
-        public void AFileAFolderAndALinkAreUploadedIntoTheList()
+        public void AFileAFolderALinkAndADroppedNoteAreUploadedIntoTheList()
         {
             FileItemList list = SignUp("ida@example.org");
             string dir = TestFolders.Make();
@@ -143,10 +143,14 @@ namespace Dalriria.Tests
             TryUpload("File", file);
             TryUpload("FileList", new[] { folder }, "Destination", "My Uploads");
             TryUpload("URL", "https://example.org/page");
+            string note = Path.Combine(JSPaths.GetTempFolder(), "Note " + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(note, "dropped");
+            Send(JSMessageNames.UploadFileAndDelete, note);
             JSItem sent = Reported(JSMessageNames.UploadComplete, file);
             JSItem album = Reported(JSMessageNames.UploadComplete, folder);
             JSItem link = Reported(JSMessageNames.UploadComplete, "https://example.org/page");
-            TestFolders.WaitFor(() => new[] { sent, album, link }.All(i => list.Any(l => ReferenceEquals(l, i))));
+            JSItem dropped = Reported(JSMessageNames.UploadComplete, note);
+            TestFolders.WaitFor(() => new[] { sent, album, link, dropped }.All(i => list.Any(l => ReferenceEquals(l, i))));
             _inbox.Take(JSMessageNames.UploadProgress, m => (int)m.Data == 10);
 
             Assert.Equal(new[] { "report", "txt" }, new[] { sent.Name, sent.FileExt });
@@ -161,6 +165,9 @@ namespace Dalriria.Tests
             Assert.Equal("url", link.FileExt);
             Assert.Contains("URL=https://example.org/page", File.ReadAllText(Path.Combine(_server.DataDir, "files", link.Code)));
             Assert.Empty(Directory.GetFiles(JSPaths.GetTempFolder(), "*.url"));
+            // A dropped note is a temporary file: it goes once it is sent.
+            Assert.Equal("dropped", File.ReadAllText(Path.Combine(_server.DataDir, "files", dropped.Code)));
+            TestFolders.WaitFor(() => !File.Exists(note));
         }
 
         [Fact]

@@ -219,7 +219,8 @@ namespace Dalriria.Core.Lib.StreamingUpload
                 }
                 if (_cancel.IsCancellationRequested)
                 {
-                    return;
+                    // Reported as an error, so whoever waits for the end (crash recovery's queue) moves on.
+                    throw new OperationCanceledException("The upload was cancelled.");
                 }
 
                 JSWebApiResponse completed = WebAPI.CompleteStreamingUpload(BucketFileCode);
