@@ -95,7 +95,7 @@ namespace Dalriria.UI
             // A permission failure opens the upgrade window with a notice instead of returning to
             // login.
             JSNotifyMessageItem item = new JSNotifyMessageItem(JSNotifyMessageNames.Windows7PermissionDenied);
-            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UIShowUpgradeWindow, item));
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.UIShowConfirmationWindow, item));
         }
     }
 }

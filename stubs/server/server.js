@@ -240,29 +240,35 @@ const page = (title, body) => ({ status: 200, type: 'text/html', body: `<!doctyp
 const esc = s => String(s).replace(/[&<>"]/g, c => '&#' + c.charCodeAt(0) + ';');
 
 // The sign-in providers (e-mail, SSO, Google, Microsoft, Apple) are a plain form here: it signs the user in
-// or up on the free plan, issues a one-time code and sends the browser back to the app with it.
-function signInPage(kind, form, error)
+// or up on the free plan, issues a one-time code and sends the browser back to the app with it, or, for a
+// loopback sign-in (redirect_uri on this machine), to the app's listener as id_token (error=access_denied
+// when cancelled).
+function signInPage(kind, form, error, query = {})
 {
+    const loopback = /^http:\/\/(127\.0\.0\.1|localhost)(:\d+)?\//.test(query.redirect_uri || '') && query.redirect_uri;
+    const back = p => loopback + '?' + new URLSearchParams({ ...p, state: query.state || '' });
     const field = (n, t = 'text') => `<p><label>${n} <input name="${n}" type="${t}"></label></p>`;
     if (!form)
     {
         return page('Sign in to Dalriria', (error ? `<p>${esc(error)}</p>` : '') + '<form method="post">' + field('email') +
             (kind === 'signup' ? field('first_name') + field('last_name') : '') +
-            (kind === 'login' || kind === 'signup' ? field('password', 'password') : '') + '<button>Continue</button></form>');
+            (kind === 'login' || kind === 'signup' ? field('password', 'password') : '') + '<button>Continue</button></form>' +
+            (loopback ? `<p><a href="${esc(back({ error: 'access_denied' }))}">Cancel</a></p>` : ''));
     }
     let u;
     const email = String(form.email || '').trim().toLowerCase();
     if (kind === 'login')
     {
         u = Object.values(db.users).find(x => x.email === email);
-        if (!u || u.password !== hash(form.password, u.salt)) return signInPage(kind, null, 'Invalid email or password.');
+        if (!u || u.password !== hash(form.password, u.salt)) return signInPage(kind, null, 'Invalid email or password.', query);
     }
     else
     {
         u = kind !== 'signup' && Object.values(db.users).find(x => x.email === email);
         u = u || createUser(form.first_name, form.last_name, email, kind === 'signup' ? form.password : id());
-        if (typeof u === 'string') return signInPage(kind, null, u);
+        if (typeof u === 'string') return signInPage(kind, null, u, query);
     }
+    if (loopback) return { status: 302, headers: { Location: back({ id_token: issueCode(u, 'provider') }) }, body: '' };
     const token = Buffer.from(JSON.stringify({ provider: kind, code: issueCode(u, 'provider') })).toString('base64');
     const link = 'dalriria://oauth?token=' + token;
     return { status: 302, headers: { Location: link }, type: 'text/html', body: `<a href="${link}">Open Dalriria</a>` };
@@ -457,9 +463,9 @@ route('POST', '/api/feedback', true, c =>
 });
 
 const kind = m => m[1] === 'login/sso/' ? 'sso' : m[2] || m[1];
-route('GET', '/(login|signup|login/sso/|auth/(\\w+))', false, c => signInPage(kind(c.m), null));
+route('GET', '/(login|signup|login/sso/|auth/(\\w+))', false, c => signInPage(kind(c.m), null, null, c.query));
 route('POST', '/(login|signup|login/sso/|auth/(\\w+))', false, c =>
-    signInPage(kind(c.m), Object.fromEntries(new URLSearchParams(c.raw.toString()))));
+    signInPage(kind(c.m), Object.fromEntries(new URLSearchParams(c.raw.toString())), null, c.query));
 route('GET', '/redirect', false, c =>
 {
     const to = String(c.query.url || '/');

@@ -206,6 +206,27 @@ namespace Xceed.Wpf.Toolkit
             set { SetValue(ValueMemberPathProperty, value); }
         }
 
+        /// <summary>
+        /// The scroll bars of the text area (PART_ContentHost) in the template.
+        /// </summary>
+        public static readonly DependencyProperty VerticalScrollBarVisibilityProperty =
+            ScrollViewer.VerticalScrollBarVisibilityProperty.AddOwner(typeof(TokenizedTextBox));
+
+        public static readonly DependencyProperty HorizontalScrollBarVisibilityProperty =
+            ScrollViewer.HorizontalScrollBarVisibilityProperty.AddOwner(typeof(TokenizedTextBox));
+
+        public ScrollBarVisibility VerticalScrollBarVisibility
+        {
+            get { return (ScrollBarVisibility)GetValue(VerticalScrollBarVisibilityProperty); }
+            set { SetValue(VerticalScrollBarVisibilityProperty, value); }
+        }
+
+        public ScrollBarVisibility HorizontalScrollBarVisibility
+        {
+            get { return (ScrollBarVisibility)GetValue(HorizontalScrollBarVisibilityProperty); }
+            set { SetValue(HorizontalScrollBarVisibilityProperty, value); }
+        }
+
 
         /// <summary>
         /// Detaches handlers from the previous template parts before attaching to the new ones, so

@@ -1,0 +1,18 @@
+using System;
+using Newtonsoft.Json.Linq;
+
+namespace Dalriria.GoogleOAuth
+{
+    /// <summary>
+    /// The answer of a completed sign-in: its fields as the provider sent them (id_token, state).
+    /// </summary>
+    public class JSONEventArgs : EventArgs
+    {
+        public JObject JSON { get; }
+
+        public JSONEventArgs(JObject json)
+        {
+            JSON = json;
+        }
+    }
+}
