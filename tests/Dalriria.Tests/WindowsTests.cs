@@ -1,0 +1,90 @@
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using System.Net;
+using AurelienRibon.Ui.SyntaxHighlightBox;
+using Dalriria.Core;
+using Dalriria.Core.Helpers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Dalriria.Tests
+{
+    /// <summary>The logic beneath the note composer's highlighting.</summary>
+    public class HighlighterTests
+    {
+        private static string Coloured(string style, string text)
+        {
+            return string.Join(" | ", HighlighterManager.Instance.Highlighters[style].Highlight(text)
+                .Select(s => text.Substring(s.Start, s.Length) + " " + s.Color));
+        }
+
+        [Fact]
+        public void EachComposerStyleColoursItsSample()
+        {
+            Assert.Equal("https://x.io/a #2F76FF | me@x.io #2F76FF", Coloured("Text", "see https://x.io/a or mail me@x.io"));
+            Assert.Equal("// if 1 #008000 | int #0000FF | 42 #098658 | var #0000FF | \"if\" #A31515",
+                Coloured("Code", "// if 1\nint n = 42; var s = \"if\";"));
+            Assert.Equal("# Title #0000FF | - #800080 | `if` #A31515 | [link](http://x) #2F76FF | **bold** #B8860B",
+                Coloured("Markdown", "# Title\n- item `if` [link](http://x) and **bold**"));
+        }
+    }
+
+    /// <summary>File requests and the destination folder list against the stand-in server.</summary>
+    [Collection(StandInServer.Collection)]
+    public class RequestApiTests
+    {
+        private readonly StandInServer _server;
+
+        public RequestApiTests(StandInServer server)
+        {
+            _server = server;
+        }
+
+        /// <summary>
+        /// RequestApi is internal: it is reached by reflection (a friend assembly check would make
+        /// Mono read Dalriria.UI's WPF assembly attributes, which it cannot).
+        /// </summary>
+        private static object Call(string method, params object[] args)
+        {
+            return Assembly.Load("Dalriria.UI").GetType("Dalriria.UI.RequestApi").GetMethod(method).Invoke(null, args);
+        }
+
+        private static T Get<T>(object result, string property)
+        {
+            return (T)result.GetType().GetProperty(property).GetValue(result);
+        }
+
+        [Fact]
+        public void CreatesARequestIntoAFolderAndListsOnlyFolders()
+        {
+            string code = (string)JObject.Parse(WebAPI.PerformUserSignUp("Di", "Ng", "di@example.org", "secret1").Json)["data"]["code"];
+            UserData.SetAccessToken((string)JObject.Parse(WebAPI.GetAccessToken(code).Json)["data"]["access_token"]);
+            UserSettings.Default.SelectedWorkspaceId = (string)JObject.Parse(WebAPI.GetUserInformation().Json)["data"]["workspaces"][0]["id"];
+
+            object folder = Call("CreateFolder", "Inbox", null, false);
+            Assert.True(Get<bool>(folder, "Ok"));
+            Assert.Equal(HttpStatusCode.OK, WebAPI.CreateItem("note", "txt", 4, null).HttpStatusCode);
+
+            object page = Call("ListFolders", "personal", null, 0);
+            Assert.True(Get<bool>(page, "Ok"));
+            var folders = Get<IList>(page, "Folders");
+            Assert.Equal(1, folders.Count);
+            Assert.Equal("Inbox", Get<string>(folders[0], "Name"));
+            Assert.Equal(Get<string>(folder, "Code"), Get<string>(folders[0], "Code"));
+            Assert.False(Get<bool>(page, "HasMore"));
+            Assert.Equal(2, Get<int>(page, "NextOffset"));
+
+            object request = Call("CreateRequest", "Send me files", "upload", Get<string>(folder, "Code"));
+            Assert.True(Get<bool>(request, "Ok"));
+            Assert.Equal("Send me files", Get<string>(request, "Name"));
+            Assert.StartsWith(_server.Url + "/r/", Get<string>(request, "Url"));
+
+            UserData.SetAccessToken("");
+            object refused = Call("CreateRequest", "Again", "upload", "x");
+            Assert.False(Get<bool>(refused, "Ok"));
+            Assert.Equal("Unauthenticated.", Get<string>(refused, "Message"));
+            Assert.False(Get<bool>(Call("ListFolders", "personal", null, 0), "Ok"));
+        }
+    }
+}
