@@ -58,7 +58,7 @@ namespace Dalriria.Tests
         [Fact]
         public void CreatesARequestIntoAFolderAndListsOnlyFolders()
         {
-            string code = (string)JObject.Parse(WebAPI.PerformUserSignUp("Di", "Ng", "di@example.org", "secret1").Json)["data"]["code"];
+            string code = (string)JObject.Parse(WebAPI.PerformUserSignUp("Ro", "Ng", "requests@example.org", "secret1").Json)["data"]["code"];
             UserData.SetAccessToken((string)JObject.Parse(WebAPI.GetAccessToken(code).Json)["data"]["access_token"]);
             UserSettings.Default.SelectedWorkspaceId = (string)JObject.Parse(WebAPI.GetUserInformation().Json)["data"]["workspaces"][0]["id"];
 

@@ -7,16 +7,12 @@ using Dalriria.Core.Helpers;
 namespace Dalriria.UI.UIHelper
 {
     /// <summary>
-    /// Sets how a WPF WebBrowser behaves as a host: without the browser's context menu and without
-    /// script error dialogs, as the app's windows that show web pages want.
+    /// Gives a WPF WebBrowser the host options its WinForms counterpart has: no context menu and no
+    /// script error dialogs. Both are applied to every page the browser shows.
     /// </summary>
     public class WebBrowserHostUIHandler
     {
         private readonly WebBrowser _browser;
-
-        public bool IsWebBrowserContextMenuEnabled { get; set; } = true;
-
-        public bool ScriptErrorsSuppressed { get; set; }
 
         public WebBrowserHostUIHandler(WebBrowser browser)
         {
@@ -25,23 +21,27 @@ namespace Dalriria.UI.UIHelper
             _browser.LoadCompleted += Browser_LoadCompleted;
         }
 
+        public bool IsWebBrowserContextMenuEnabled { get; set; } = true;
+
+        public bool ScriptErrorsSuppressed { get; set; }
+
         /// <summary>
-        /// The browser control exists from the first navigation on; its Silent flag turns off the
-        /// script error dialogs.
+        /// The browser's ActiveX object exists once it has navigated; its Silent property keeps
+        /// script errors from showing dialogs.
         /// </summary>
         private void Browser_Navigated(object sender, NavigationEventArgs e)
         {
-            if (!ScriptErrorsSuppressed)
+            try
             {
-                return;
+                object activeX = typeof(WebBrowser).GetField("_axIWebBrowser2", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(_browser);
+                activeX?.GetType().InvokeMember("Silent", BindingFlags.SetProperty, null, activeX, new object[] { ScriptErrorsSuppressed });
             }
-            object activeX = typeof(WebBrowser).GetField("_axIWebBrowser2", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(_browser);
-            activeX?.GetType().InvokeMember("Silent", BindingFlags.SetProperty, null, activeX, new object[] { true });
+            catch (Exception ex)
+            {
+                JSLog.Log("WebBrowserHostUIHandler Silent " + ex.Message);
+            }
         }
 
-        /// <summary>
-        /// Each loaded page gets a handler that cancels its context menu.
-        /// </summary>
         private void Browser_LoadCompleted(object sender, NavigationEventArgs e)
         {
             if (IsWebBrowserContextMenuEnabled)
@@ -52,9 +52,9 @@ namespace Dalriria.UI.UIHelper
             {
                 _browser.InvokeScript("eval", "document.oncontextmenu = function () { return false; };");
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                JSLog.Log("WebBrowserHostUIHandler > context menu not turned off: " + x.Message, JSLog.LogType.Exception);
+                JSLog.Log("WebBrowserHostUIHandler context menu " + ex.Message);
             }
         }
     }
