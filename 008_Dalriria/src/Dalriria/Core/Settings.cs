@@ -153,7 +153,7 @@ namespace Dalriria.Core
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("0.5")]
+        [DefaultSettingValue("50")]
         public float CameraBeautifyValue
         {
             get { return (float)this["CameraBeautifyValue"]; }
@@ -385,6 +385,18 @@ namespace Dalriria.Core
         {
             get { return (string)this["ScreenshotFormat"]; }
             set { this["ScreenshotFormat"] = value; }
+        }
+
+        /// <summary>
+        /// The stock image search that ImageImport asks (query, per_page and page are added); a run
+        /// or a test points it at the stand-in server.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("https://api.pexels.com/v1/search")]
+        public string StockImagesSearchUrl
+        {
+            get { return (string)this["StockImagesSearchUrl"]; }
+            set { this["StockImagesSearchUrl"] = value; }
         }
 
         [UserScopedSetting]
