@@ -243,6 +243,7 @@ namespace Dalriria
                                                  JSMessageNames.UploadProgress
                       };
                     msgManager.AddMessageListener(controller);
+                    msgManager.AddMessageListener(new JSOnBoardController { ListenTo = new string[] { JSMessageNames.GetCustomUserData, JSMessageNames.OnBoardFunction } });
 
                     // CancelUpload and ReplaceItem are also handled by the controller. Both
                     // managers see the same message.
@@ -311,6 +312,8 @@ namespace Dalriria
                                                   JSMessageNames.UIShowStats,
                                                   JSMessageNames.UIShowUpdateWindow,
                                                   JSMessageNames.UIShowUpdateDownloadWindow,
+                                                  JSMessageNames.AddPresetPopup,
+                                                  JSMessageNames.DeletePresetConfirmation,
                                                   JSMessageNames.SaveNewPreset,
                                                   JSMessageNames.DeletePresetConfirmed,
                                                   JSMessageNames.SetListSelection,

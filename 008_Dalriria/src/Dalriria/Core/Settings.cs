@@ -288,6 +288,18 @@ namespace Dalriria.Core
             set { this["NotificationCopy"] = value; }
         }
 
+        /// <summary>
+        /// The folder of Tesseract's language data (eng.traineddata) that redaction reads; a
+        /// relative path is taken from the program's folder.
+        /// </summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("tessdata")]
+        public string OCRTessdataFolder
+        {
+            get { return (string)this["OCRTessdataFolder"]; }
+            set { this["OCRTessdataFolder"] = value; }
+        }
+
         [UserScopedSetting]
         [DefaultSettingValue("False")]
         public bool OpenBrowserAfterUpload

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace Dalriria.Core.Helpers
 {
@@ -31,6 +32,15 @@ namespace Dalriria.Core.Helpers
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// A JObject is both a dictionary and a list of tokens, so LINQ's ToDictionary cannot tell
+        /// which it is given; this one takes its properties.
+        /// </summary>
+        public static Dictionary<TKey, TValue> ToDictionary<TKey, TValue>(this JObject json, Func<KeyValuePair<string, JToken>, TKey> keySelector, Func<KeyValuePair<string, JToken>, TValue> valueSelector)
+        {
+            return Enumerable.ToDictionary((IEnumerable<KeyValuePair<string, JToken>>)json, keySelector, valueSelector);
         }
 
         public static int Remove<T>(this ObservableCollection<T> coll, Func<T, bool> condition)
@@ -65,6 +75,15 @@ namespace Dalriria.Core.Helpers
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The same rectangle as a WPF Rect, e.g. a screen's device-pixel bounds for
+        /// JSBitmapHelper.SaveScreenRect.
+        /// </summary>
+        public static System.Windows.Rect ToRect(this System.Drawing.Rectangle rect)
+        {
+            return new System.Windows.Rect(rect.X, rect.Y, rect.Width, rect.Height);
         }
     }
 }

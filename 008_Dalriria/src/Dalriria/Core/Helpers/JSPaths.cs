@@ -69,9 +69,27 @@ namespace Dalriria.Core.Helpers
             return GetFolder("CameraBackgrounds");
         }
 
+        public static string GetBackgroundImagesCacheFolder()
+        {
+            return GetFolder("Backgrounds");
+        }
+
+        public static string GetTourCacheFolder()
+        {
+            return GetFolder("Tour");
+        }
+
         public static string GetCustomCameraBackgroundImagesFolder()
         {
             return GetFolder("CustomCameraBackgrounds");
+        }
+
+        /// <summary>
+        /// The background images the user added to the annotation editor.
+        /// </summary>
+        public static string GetCustomBackgroundImagesFolder()
+        {
+            return GetFolder("CustomBackgrounds");
         }
 
         /// <summary>
