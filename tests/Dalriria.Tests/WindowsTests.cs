@@ -1,4 +1,5 @@
 using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Net;
@@ -85,6 +86,39 @@ namespace Dalriria.Tests
             Assert.False(Get<bool>(refused, "Ok"));
             Assert.Equal("Unauthenticated.", Get<string>(refused, "Message"));
             Assert.False(Get<bool>(Call("ListFolders", "personal", null, 0), "Ok"));
+        }
+    }
+
+    /// <summary>The tour window's videos, downloaded from the stand-in server.</summary>
+    [Collection(StandInServer.Collection)]
+    public class TourCacheTests
+    {
+        private readonly StandInServer _server;
+
+        public TourCacheTests(StandInServer server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void EachTourStepsVideoIsDownloadedToItsNumberedFile()
+        {
+            string tour = Directory.CreateDirectory(Path.Combine(_server.DataDir, "public", "tour")).FullName;
+            for (int i = 1; i <= 4; i++)
+            {
+                File.WriteAllBytes(Path.Combine(tour, i + ".mp4"), new byte[] { (byte)i, 7 });
+                File.Delete(JSTourCache.GetTourLocalPath(i));
+            }
+
+            JSTourCache.InitiateSync();
+            Assert.Equal(4, JSTourCache.Content.Count);
+            Assert.All(JSTourCache.Content, step => Assert.NotEmpty(step.title + step.message));
+            JSTourCache.DoSync();
+
+            for (int i = 1; i <= 4; i++)
+            {
+                Assert.Equal(new byte[] { (byte)i, 7 }, File.ReadAllBytes(JSTourCache.GetTourLocalPath(i)));
+            }
         }
     }
 }
