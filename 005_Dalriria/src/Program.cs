@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Dalriria;
-using Dalriria.CustomNotifyIcon.Core;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
