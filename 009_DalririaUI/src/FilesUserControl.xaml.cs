@@ -1121,7 +1121,9 @@ namespace Dalriria.UI
             }
             if (item != null && !item.StatsURL.Equals(""))
             {
-                WebAPI.RedirectToURLWithToken(WebUrls.GetRelativeUrl(item.StatsURL));
+                // The stats page opens, signed in, in the stats window.
+                _uiManager.UIMessageHandler(new JSMessage(JSMessageNames.UIShowStats, new Dictionary<string, string>
+                    { { "Filename", item.Name + (item.FileExt.Length > 0 ? "." + item.FileExt : "") }, { "URL", WebUrls.GetRelativeUrl(item.StatsURL) } }));
             }
         }
 

@@ -17,9 +17,6 @@ namespace Dalriria.Core.Helpers
         /// </summary>
         public static void InitiateSync()
         {
-            // Ask the tray to download the background images
-            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.DownloadBackgroundImagesCache));
-
             // The list holds 10 images, named 01.png to 10.png under the base URL.
             string path = WebUrls.URL_BACKGROUND_IMAGES;
             var content = new List<BackgroundImage>();
@@ -28,6 +25,9 @@ namespace Dalriria.Core.Helpers
                 content.Add(new BackgroundImage() { url = path + num.ToString("00") + ".png" });
             }
             Content = content;
+
+            // Ask the tray to download the background images, now that the list is there
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.DownloadBackgroundImagesCache));
         }
 
         /// <summary>

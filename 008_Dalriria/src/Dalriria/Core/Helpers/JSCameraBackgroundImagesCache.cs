@@ -16,9 +16,6 @@ namespace Dalriria.Core.Helpers
         /// </summary>
         public static void InitiateSync()
         {
-            // Ask the tray to download the camera background images
-            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.DownloadCameraBackgroundImagesCache));
-
             // Prepare the available image URLs
             string path = WebUrls.URL_CAMERA_BACKGROUND_IMAGES;
             // The list holds exactly 14 images, named 01.png to 14.png under the base URL.
@@ -47,6 +44,9 @@ namespace Dalriria.Core.Helpers
                 // entries, not 28.
                 Content.Add(new BackgroundImage() { url = url });
             }
+
+            // Ask the tray to download the camera background images, now that the list is there
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.DownloadCameraBackgroundImagesCache));
         }
 
         /// <summary>

@@ -17,9 +17,6 @@ namespace Dalriria.Core.Helpers
         /// </summary>
         public static void InitiateSync()
         {
-            // Ask the tray to download the tour videos
-            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.DownloadTourCache));
-
             // The steps name the user's own shortcuts, so they are built anew on every sync.
             string path = WebUrls.URL_TOUR;
             var content = new List<TourStep>
@@ -34,6 +31,9 @@ namespace Dalriria.Core.Helpers
                     message = "Click the tray icon to see your uploads, your team's files and your favorites." }
             };
             Content = content;
+
+            // Ask the tray to download the tour videos, now that the list is there
+            MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.DownloadTourCache));
         }
 
         private static string Shortcut(string keys)

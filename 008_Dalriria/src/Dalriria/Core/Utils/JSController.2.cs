@@ -350,8 +350,9 @@ namespace Dalriria.Core.Utils
                 {
                     _listPages.TryGetValue(UserSettings.Default.ListSelected, out page);
                 }
-                // Only a list with more items than loaded gets another page.
-                if (page != null && page[0] < page[1])
+                // Only a list with more items than loaded gets another page; search results (the
+                // list shown while searching) are not the selected list and get none.
+                if (page != null && page[0] < page[1] && !_appState.HasFlag(JSApplicationState.SearchList))
                 {
                     HandleServerReachable(() =>
                     {

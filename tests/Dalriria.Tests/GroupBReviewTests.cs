@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Threading;
+using Dalriria.Core;
+using Dalriria.Core.Helpers;
+using Dalriria.Core.Messenger;
+using Dalriria.Core.Utils;
+using Xunit;
+
+namespace Dalriria.Tests
+{
+    /// <summary>Review group B: the file lists through JSController and the stand-in server.</summary>
+    [Collection(StandInServer.Collection)]
+    public sealed class GroupBReviewTests : IDisposable
+    {
+        private static readonly string[] Sent =
+        {
+            JSMessageNames.SignUpUser, JSMessageNames.LoadList, JSMessageNames.LoadMoreOnList, JSMessageNames.Search,
+            JSMessageNames.UpdateApplicationStates
+        };
+
+        private static readonly string[] Received =
+        {
+            JSMessageNames.LoginResult, JSMessageNames.SetupListSource, JSMessageNames.UpdateListSource, JSMessageNames.ApplicationState
+        };
+
+        private readonly ControllerTests.Inbox _inbox = new ControllerTests.Inbox { ListenTo = Received };
+        private readonly JSController _controller;
+
+        public GroupBReviewTests(StandInServer server)
+        {
+            UserData.SetAccessToken("");
+            UserSettings.Default.SelectedWorkspaceId = "";
+            UserSettings.Default.ListSelected = "Personal";
+            var ready = new ManualResetEventSlim();
+            JSController controller = null;
+            ControllerTests.ListThread.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                controller = new JSController { ListenTo = Sent };
+                ready.Set();
+            }));
+            ready.Wait();
+            _controller = controller;
+            MessageManager.Shared.AddMessageListener(_controller);
+            MessageManager.Shared.AddMessageListener(_inbox);
+        }
+
+        public void Dispose()
+        {
+            MessageManager.Shared.RemoveMessageListener(Sent, _controller);
+            MessageManager.Shared.RemoveMessageListener(Received, _inbox);
+            _controller.Dispose();
+        }
+
+        private static void Send(string name, object data = null)
+        {
+            MessageManager.Shared.SendMessage(new JSMessage(name, data));
+        }
+
+        private void SetSearching(bool searching)
+        {
+            while (_inbox.TryTake(JSMessageNames.ApplicationState, 0) != null)
+            {
+            }
+            Send(JSMessageNames.UpdateApplicationStates, new List<KeyValuePair<object, bool>>
+            {
+                new KeyValuePair<object, bool>(JSApplicationState.SearchMode, searching),
+                new KeyValuePair<object, bool>(JSApplicationState.SearchList, searching)
+            });
+            _inbox.Take(JSMessageNames.ApplicationState, m => ((JSApplicationState)m.Data).HasFlag(JSApplicationState.SearchList) == searching);
+        }
+
+        [Fact]
+        public void ScrollingToTheEndOfSearchResultsAddsNoPageOfTheSelectedList()
+        {
+            Send(JSMessageNames.SignUpUser, new[] { "Ike", "Lo", "ike@example.org", "secret1" });
+            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
+            var personal = (FileItemList)_inbox.Take(JSMessageNames.SetupListSource).Data;
+            for (int i = 0; i < 51; i++)
+            {
+                WebAPI.CreateLibraryFolder("f" + i, null, false);
+            }
+            // The list shown at once, then its first page of 50 from the server.
+            Send(JSMessageNames.LoadList, "Personal");
+            _inbox.Take(JSMessageNames.SetupListSource);
+            _inbox.Take(JSMessageNames.SetupListSource);
+
+            Send(JSMessageNames.Search, "f1");
+            Assert.NotSame(personal, _inbox.Take(JSMessageNames.SetupListSource).Data);
+            SetSearching(true);
+            Send(JSMessageNames.LoadMoreOnList);
+            Assert.Null(_inbox.TryTake(JSMessageNames.UpdateListSource, 2000));
+
+            // Back on the list, its next page comes.
+            SetSearching(false);
+            Send(JSMessageNames.LoadMoreOnList);
+            Assert.Single((FileItemList)_inbox.Take(JSMessageNames.UpdateListSource).Data);
+        }
+    }
+}
