@@ -210,6 +210,35 @@ namespace Dalriria.Tests
         }
 
         [Fact]
+        public void TheFileExistsPreferenceAnswersForTheUser()
+        {
+            SignUp("kai@example.org");
+            string file = Path.Combine(TestFolders.Make(), "memo.txt");
+            File.WriteAllText(file, "one");
+            TryUpload("File", file);
+            Reported(JSMessageNames.UploadComplete, file);
+            try
+            {
+                // Replace, then keep both: no question either time.
+                Settings.Default.FileExists = 1;
+                File.WriteAllText(file, "two");
+                TryUpload("File", file);
+                JSItem replaced = Reported(JSMessageNames.UploadComplete, file);
+                Assert.Equal("two", File.ReadAllText(Path.Combine(_server.DataDir, "files", Children(null).Single()["code"].ToString())));
+                Settings.Default.FileExists = 2;
+                TryUpload("File", file);
+                Reported(JSMessageNames.UploadComplete, file);
+                Assert.Equal(2, Children(null).Length);
+                Assert.Null(_inbox.TryTake(JSMessageNames.UIShowReplaceDuplicate, 0));
+                Assert.Contains(Children(null), c => (string)c["code"] == replaced.Code);
+            }
+            finally
+            {
+                Settings.Default.FileExists = 0;
+            }
+        }
+
+        [Fact]
         public void ARecordingIsStreamedInChunksWhileItIsMade()
         {
             FileItemList list = SignUp("kim@example.org");

@@ -16,7 +16,8 @@ namespace Dalriria.Core.Utils
     /// Destination folder when one is named. The same item, filled with the server's values, is
     /// reported by exactly one of UploadComplete, UploadFailed (the reason in Message) or
     /// UploadCancelled; UploadProgress carries tenths (0-10), the tray's frames. A name that already
-    /// exists there is asked about first (UIShowReplaceDuplicate), then replaced or duplicated.
+    /// exists there is asked about first (UIShowReplaceDuplicate) unless the FileExists preference
+    /// answers, then replaced or duplicated.
     /// </summary>
     public class UploadManager : IMessageListener, IDisposable
     {
@@ -150,7 +151,11 @@ namespace Dalriria.Core.Utils
                         {
                             _existing = existing;
                         }
-                        _messageManager.SendMessage(new JSMessage(JSMessageNames.UIShowReplaceDuplicate, item));
+                        // The "When a file already exists" preference: 0 asks, 1 replaces, 2 keeps both,
+                        // each as the user's answer would.
+                        int fileExists = Settings.Default.FileExists;
+                        _messageManager.SendMessage(new JSMessage(fileExists == 1 ? JSMessageNames.ReplaceItem
+                            : fileExists == 2 ? JSMessageNames.DuplicateItem : JSMessageNames.UIShowReplaceDuplicate, item));
                         return;
                     }
                 }
