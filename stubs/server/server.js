@@ -113,7 +113,9 @@ function itemView(i, uid, base)
 
 function emitItem(i, action, base)
 {
-    io.to('workspace:' + i.workspace).emit('items_updated', { items: [{ ...itemView(i, i.owner, base), action }] });
+    // Each socket of the room gets the item as its user sees it (is_favorite is the user's own).
+    io.in('workspace:' + i.workspace).fetchSockets().then(sockets => sockets.forEach(s =>
+        s.emit('items_updated', { items: [{ ...itemView(i, s.data.uid, base), action }] })));
 }
 
 function removeItem(i, base)
