@@ -48,7 +48,7 @@ namespace Dalriria.UI
 
         private ScheduleUserControl _scheduleControl;
 
-        private PreferenceWindow _preferenceWindow;
+        private PreferencesWindowV2 _preferenceWindow;
 
         private UpgradeWindow _confirmationWindow;
 
@@ -239,13 +239,13 @@ namespace Dalriria.UI
             }
         }
 
-        public PreferenceWindow PrefWindow
+        public PreferencesWindowV2 PrefWindow
         {
             get
             {
                 if (_preferenceWindow == null)
                 {
-                    _preferenceWindow = new PreferenceWindow();
+                    _preferenceWindow = new PreferencesWindowV2();
                     _preferenceWindow.Closed += PrefWindow_Closed;
                 }
                 return _preferenceWindow;
