@@ -1286,7 +1286,7 @@ namespace Dalriria.UI
                             _WebCamWidth = MaskWidth;
                             _WebCamHeight = Math.Ceiling(MaskWidth / pixelRatio);
 
-                            if (_WebCamHeight > MaskWidth) // out of height
+                            if (_WebCamHeight > MaskHeight) // out of height
                             {
                                 _WebCamWidth = Math.Ceiling(MaskHeight * pixelRatio);
                                 _WebCamHeight = MaskHeight;

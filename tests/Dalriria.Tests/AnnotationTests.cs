@@ -27,6 +27,14 @@ namespace Dalriria.Tests
             Assert.NotEqual(ShapeType.Polyline, ShapeType.Pencil);
             Assert.Equal(ArrowShapeType.Curved, ArrowShapeType.Arc);
             Assert.Equal(TextShapeType.Outlined, TextShapeType.TextOutline);
+            // The text style picker sets these; the text control makes text mono, boxed or
+            // outlined under its own names for them.
+            Assert.Equal(TextShapeType.Mono, TextShapeType.SmallMono);
+            Assert.Equal(TextShapeType.Box, TextShapeType.SmallBoxed);
+            Assert.Equal(TextShapeType.MonoBox, TextShapeType.SmallBoxedMono);
+            Assert.Equal(TextShapeType.RoundedBox, TextShapeType.MediumBoxed);
+            Assert.Equal(TextShapeType.Outlined, TextShapeType.OutlinedTextSelected);
+            Assert.Equal(TextShapeType.OutlinedInverse, TextShapeType.TransparentTextSelected);
             // Undo checks ShowHide for the step that added a shape.
             Assert.Equal(AnnotationActions.Add, AnnotationActions.ShowHide);
         }

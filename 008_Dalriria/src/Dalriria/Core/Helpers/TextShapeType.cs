@@ -19,13 +19,7 @@ namespace Dalriria.Core.Helpers
         Checkpoint,
         FileCreationDate,
         FileNumbering,
-        MediumBoxed,
-        SmallBoxed,
-        SmallBoxedMono,
-        SmallMono,
         SmallRegular,
-        OutlinedTextSelected,
-        TransparentTextSelected,
         Standard = standard,
         Rounded = rounded,
         Round = rounded,
@@ -39,6 +33,12 @@ namespace Dalriria.Core.Helpers
         RoundedBox = roundedBox,
         Emoji = emoji,
         NumberBadge = numberBadge,
-        LogoWatermark = logoWatermark
+        LogoWatermark = logoWatermark,
+        OutlinedTextSelected = outlined,
+        TransparentTextSelected = inverseOutlined,
+        SmallMono = mono,
+        SmallBoxed = box,
+        SmallBoxedMono = monoBox,
+        MediumBoxed = roundedBox
     }
 }
