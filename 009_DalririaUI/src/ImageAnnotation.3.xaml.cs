@@ -648,6 +648,9 @@ namespace Dalriria.UI
 
         public void PrepareForShow()
         {
+            // An editor already open takes the new image after ClearAnnotations, which took the
+            // forced watermark away with the rest; it is added again.
+            AutoAddForcedWatermarkIfNeeded();
             if (OriginalImage == null || Downloading || CropMode) return;
 
             SetMaxWindowSize();

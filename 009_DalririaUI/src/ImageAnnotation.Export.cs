@@ -213,6 +213,10 @@ namespace Dalriria.UI
         /// </summary>
         private BitmapSource RenderAnnotatedImage()
         {
+            // Crop mode hides the annotations (the watermark with them) and the background; an
+            // export leaves it, as Cancel does.
+            if (CropMode)
+                CropMode = false;
             unSelectAllControls();
             _adornerLayer?.Remove(drawCanvasAdorner);
             drawCanvasRemoved = true;
