@@ -1121,9 +1121,7 @@ namespace Dalriria.UI
             }
             if (item != null && !item.StatsURL.Equals(""))
             {
-                // The stats page opens, signed in, in the stats window.
-                _uiManager.UIMessageHandler(new JSMessage(JSMessageNames.UIShowStats, new Dictionary<string, string>
-                    { { "Filename", item.Name + (item.FileExt.Length > 0 ? "." + item.FileExt : "") }, { "URL", WebUrls.GetRelativeUrl(item.StatsURL) } }));
+                WebAPI.RedirectToURLWithToken(WebUrls.GetRelativeUrl(item.StatsURL));
             }
         }
 
