@@ -103,27 +103,38 @@ namespace Dalriria.Tests
             Assert.Equal(Path.Combine(dir, "rec" + extension), argv.Last());
         }
 
-        [Fact]
-        public void Controller_StopsAndUploadsARecordingAtThePlansTimeLimit()
+        [Theory]
+        [InlineData(RecordingTypes.Video, "Video", "Screen Recording ", UploadSource.ScreenRecording, 4, "ftyp")]
+        [InlineData(RecordingTypes.Gif, "GIF", "GIF Recording ", UploadSource.GifRecording, 0, "GIF89a")]
+        public void Controller_StopsAndUploadsARecordingAtThePlansTimeLimit(RecordingTypes type, string limit, string name, UploadSource source, int at,
+            string magic)
         {
             var inbox = new Inbox(JSMessageNames.RecordingStopped, JSMessageNames.TryUploadFiles, JSMessageNames.UpdateApplicationState);
             MessageManager.Shared.AddMessageListener(inbox);
-            TimeSpan free = Settings.Default.TimeLimitFreeVideo, plus = Settings.Default.TimeLimitPlusVideo;
-            Settings.Default.TimeLimitFreeVideo = Settings.Default.TimeLimitPlusVideo = TimeSpan.FromSeconds(2);
+            object free = Settings.Default["TimeLimitFree" + limit], plus = Settings.Default["TimeLimitPlus" + limit];
+            Settings.Default["TimeLimitFree" + limit] = Settings.Default["TimeLimitPlus" + limit] = TimeSpan.FromSeconds(2);
+            // The native GIF's frames become the GIF through cmd.exe (a script running what follows /c) and ffmpeg.exe (the system's).
+            string bin = TestFolders.Make(), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\nshift\nexec \"$@\"\n");
+            File.WriteAllText(Path.Combine(bin, "ffmpeg.exe"), "#!/bin/sh\nexec ffmpeg \"$@\"\n");
+            TestFolders.MakeExecutable(Path.Combine(bin, "cmd.exe"));
+            TestFolders.MakeExecutable(Path.Combine(bin, "ffmpeg.exe"));
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
             try
             {
                 var ticks = new BlockingCollection<TimeSpan>();
                 ScreenCaptureController controller = null;
+                // Messages come through the thread pool, late while it grows: the limit is timed from before the start.
+                var started = DateTime.UtcNow;
                 OnDispatcher(() =>
                 {
                     controller = new ScreenCaptureController();
                     controller.AddTimerHandler((s, e) => ticks.Add(e.TimeSpan));
                     controller.SetToUpload(true);
-                    controller.Start(RecordingTypes.Video, Area, "\\\\.\\DISPLAY1", "none", false, "", true, true);
+                    controller.Start(type, Area, "\\\\.\\DISPLAY1", "none", false, "", true, true);
                 });
 
                 inbox.Take(JSMessageNames.UpdateApplicationState, m => State(m, JSApplicationState.Recording) == true);
-                var started = DateTime.UtcNow;
                 Assert.True(ticks.TryTake(out _, 5000));
                 inbox.Take(JSMessageNames.RecordingStopped);
                 Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(1.5));
@@ -131,9 +142,9 @@ namespace Dalriria.Tests
 
                 var upload = (Dictionary<string, object>)inbox.Take(JSMessageNames.TryUploadFiles).Data;
                 var file = (string)upload["File"];
-                Assert.StartsWith(Path.Combine(JSPaths.GetTempFolder(), "Screen Recording "), file);
-                Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(file), 4, 4));
-                Assert.Equal(UploadSource.ScreenRecording, upload["UploadSource"]);
+                Assert.StartsWith(Path.Combine(JSPaths.GetTempFolder(), name), file);
+                Assert.Equal(magic, Encoding.ASCII.GetString(File.ReadAllBytes(file), at, magic.Length));
+                Assert.Equal(source, upload["UploadSource"]);
                 Assert.Equal(!Settings.Default.SaveRecordings, upload["Delete"]);
                 TestFolders.WaitFor(() => !controller.isProcessing);
                 File.Delete(file);
@@ -141,8 +152,9 @@ namespace Dalriria.Tests
             finally
             {
                 MessageManager.Shared.RemoveMessageListener(inbox.ListenTo, inbox);
-                Settings.Default.TimeLimitFreeVideo = free;
-                Settings.Default.TimeLimitPlusVideo = plus;
+                Environment.SetEnvironmentVariable("PATH", path);
+                Settings.Default["TimeLimitFree" + limit] = free;
+                Settings.Default["TimeLimitPlus" + limit] = plus;
             }
         }
 

@@ -374,7 +374,7 @@ namespace Dalriria.Core.Utils
             }
 
             string recorded = outputName + (type == CaptureControllerType.Audio ? ".m4a" : ".mp4");
-            if (!(isNative && type == CaptureControllerType.GIF) && !File.Exists(recorded))
+            if (!(isNative && type == CaptureControllerType.GIF ? Directory.Exists(JSPaths.ConvertGifFolderName(recorded)) : File.Exists(recorded)))
             {
                 Failed(uploader, "no recording was written: " + recorded);
                 return;

@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Dalriria.Core.Messenger;
@@ -52,10 +54,11 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             process.StartInfo.FileName = "cmd.exe";
             if (isNativeRecording)
             {
-                string gifFolderPath = JSPaths.ConvertGifFolderName(inputName) + @"\*.gif";
-                // Native recordings are joined from the per-frame GIFs in a folder; gifsicle
-                // writes to stdout, and cmd redirects that into the output file.
-                process.StartInfo.Arguments = " /c gifsicle.exe --colors=256 --optimize=2 --color-method=blend-diversity --gamma=srgb --loopcount=forever  --no-conserve-memory \"" + gifFolderPath + "\" > \"" + outputName2 + "\" ";
+                // Native recordings leave the recorder's JPEG frames (one each 100 ms) in a folder;
+                // ffmpeg reads them from a list in the order they were taken, sets 10 frames a
+                // second and makes the GIF with the palette the ffmpeg branches use.
+                string framesList = WriteFramesList(JSPaths.ConvertGifFolderName(inputName));
+                process.StartInfo.Arguments = string.Format(" /c {3} -safe 0 -f concat -i \"{0}\" -vf \"setpts=N/10/TB,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y ", framesList, gifQuality, outputName2, FilesHelper.GetFFMPEGFileName());
             }
             else if ((bool)UserData.GetSettingsForKey("GifOptimization"))
             {
@@ -79,6 +82,18 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             process.EnableRaisingEvents = true;
             process.Exited += onFinish;
             return process;
+        }
+
+        /// <summary>
+        /// Writes "frames.txt" (ffmpeg's concat list) into the frames folder. Frames are named by
+        /// their number, padded or not: shorter names first, so "9.jpg" comes before "10.jpg".
+        /// </summary>
+        private static string WriteFramesList(string folder)
+        {
+            var frames = Directory.GetFiles(folder, "*.jp*g").Select(Path.GetFileName).OrderBy(n => n.Length).ThenBy(n => n, StringComparer.Ordinal);
+            string list = Path.Combine(folder, "frames.txt");
+            File.WriteAllLines(list, frames.Select(n => "file '" + n + "'"));
+            return list;
         }
 
         private static void ProcessOutputHandler(object sendingProcess, DataReceivedEventArgs outLine)
