@@ -21,9 +21,40 @@ namespace Dalriria.Tests
 {
     /// <summary>Tests that start Dalriria.Recorder.exe: they share its pipe "Dalriria.Recorder.Pipe", so they never run at once.</summary>
     [CollectionDefinition(RecorderPipe, DisableParallelization = true)]
-    public class RecorderPipeCollection
+    public class RecorderPipeCollection : ICollectionFixture<RecorderPipeCollection.MachineLock>
     {
         public const string RecorderPipe = "Recorder pipe";
+
+        /// <summary>
+        /// The pipe is one socket file in the machine's temp folder: a recorder that another test run starts takes it over
+        /// and gets this run's [pause] and [end]. Runs take turns by a lock on a file there (released when a process ends).
+        /// </summary>
+        public sealed class MachineLock : IDisposable
+        {
+            private readonly FileStream _file = new FileStream(Path.Combine(Path.GetTempPath(), "Dalriria.Recorder.Pipe.lock"), FileMode.OpenOrCreate,
+                FileAccess.ReadWrite, FileShare.ReadWrite);
+
+            public MachineLock()
+            {
+                TestFolders.WaitFor(() =>
+                {
+                    try
+                    {
+                        _file.Lock(0, 1);
+                        return true;
+                    }
+                    catch (IOException)
+                    {
+                        return false;
+                    }
+                }, 600000);
+            }
+
+            public void Dispose()
+            {
+                _file.Dispose();
+            }
+        }
     }
 
     /// <summary>

@@ -231,7 +231,8 @@ namespace Dalriria.Tests
             string manifest = new WebClient().DownloadString(_server.Url + "/f/" + done.BucketFileCode + "/index.m3u8");
             Assert.Contains("#EXTINF:4.000,", manifest);
             Assert.Contains("#EXTINF:2.500,", manifest);
-            Assert.False(Directory.Exists(folder));
+            // The folder goes after the completion is announced (the message comes through the thread pool meanwhile).
+            TestFolders.WaitFor(() => !Directory.Exists(folder));
             TestFolders.WaitFor(() => list.Any(i => i.Code == done.BucketFileCode && !i.State.HasFlag(JSItemState.Uploading)));
         }
 
