@@ -129,9 +129,9 @@ namespace Dalriria.Recorder {
             if (RecorderOptions.OutputOptions.RecorderMode == RecorderMode.Video) {
                 
                 // Initialize recordable audio inputs
-                AudioInputList = ScreenRecorderLib.Recorder.GetSystemAudioDevices(AudioDeviceSource.OutputDevices);
-                // The list comes from output devices, so the selected source is matched by
-                // friendly name against those; no match leaves the input device off.
+                AudioInputList = ScreenRecorderLib.Recorder.GetSystemAudioDevices(AudioDeviceSource.InputDevices);
+                // The selected microphone is matched by friendly name; no match leaves the input
+                // device off.
                 AudioDevice deviceCaptured = AudioInputList.FirstOrDefault(d => d.FriendlyName.Equals(SelectedAudioSource));
                 bool AudioInputFound = deviceCaptured != null;
 

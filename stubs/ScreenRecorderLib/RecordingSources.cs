@@ -91,6 +91,7 @@ namespace ScreenRecorderLib
     public enum AudioDeviceSource
     {
         OutputDevices,
+        InputDevices,
     }
 
     public class AudioDevice
