@@ -230,29 +230,27 @@ namespace Dalriria.Recorder {
                     // never upscaled.
                     if (SourceRect.Height <= 720) return newOutputSize;
                     else {
-                        // Both operands are int, so the quotient is truncated before it is widened
-                        // to double: a 1440-high source gives 1440 / 720 = 2, while 1000 high
-                        // gives 1, leaving the width unscaled even though the height is forced to
-                        // 720.
-                        outputScale = SourceRect.Height / 720;
+                        // The width shrinks by the same factor as the height: 1920x1080 gives
+                        // 1280x720.
+                        outputScale = (double)SourceRect.Height / 720;
                         return new ScreenSize(SourceRect.Width / outputScale, 720); 
                     }
                 case "1080p": 
                     if (SourceRect.Height <= 1080) return newOutputSize;
                     else {
-                        outputScale = SourceRect.Height / 1080;
+                        outputScale = (double)SourceRect.Height / 1080;
                         return new ScreenSize(SourceRect.Width / outputScale, 1080); 
                     }
                 case "1440p":
                     if (SourceRect.Height <= 1440) return newOutputSize;
                     else {
-                        outputScale = SourceRect.Height / 1440;
+                        outputScale = (double)SourceRect.Height / 1440;
                         return new ScreenSize(SourceRect.Width / outputScale, 1440); 
                     }
                 case "4k":
                     if (SourceRect.Height <= 2160) return newOutputSize;
                     else {
-                        outputScale = SourceRect.Height / 2160;
+                        outputScale = (double)SourceRect.Height / 2160;
                         return new ScreenSize(SourceRect.Width / outputScale, 2160); 
                     }
                 // Unknown quality strings keep the source size.

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using Dalriria.Recorder;
 using Xunit;
@@ -100,6 +102,18 @@ namespace Dalriria.Tests
         public void Arguments_RejectBadValuesAndAMissingPath(string arguments)
         {
             Assert.Throws<ArgumentException>(() => RecorderArguments.Parse(arguments.Split(' ')));
+        }
+
+        [Theory]
+        [InlineData("720p", 1920, 1080, 1280, 720)]
+        [InlineData("1080p", 2560, 1440, 1920, 1080)]
+        [InlineData("720p", 1280, 600, 1280, 600)]
+        public void Recorder_ScalesTheOutputDownToTheQualityKeepingItsShape(string quality, int width, int height, double outWidth, double outHeight)
+        {
+            var recorder = FormatterServices.GetUninitializedObject(typeof(JSRecorder));
+            var size = (ScreenRecorderLib.ScreenSize)typeof(JSRecorder).GetMethod("OutputScale", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(recorder, new object[] { quality, new ScreenRecorderLib.ScreenRect(0, 0, width, height) });
+            Assert.Equal((outWidth, outHeight), (size.Width, size.Height));
         }
 
         private Process Start(string arguments, string dir)
