@@ -92,6 +92,7 @@ namespace Dalriria.Tests
                 var upload = (Dictionary<string, object>)listener.Take(JSMessageNames.TryUploadFiles, d => FileOf(d) == path).Data;
                 Assert.Equal(false, upload["Delete"]);
                 Assert.Equal(UploadSource.Screenshot, upload["UploadSource"]);
+                Assert.Equal((JSPostUploadAction)settings.SecondaryUploadAction, upload["PostUpload"]);
                 Call(manager, "PassOn", JSMessageNames.CaptureAndAnnotateRectSnap, path, "1");
                 Assert.Equal("1", listener.Take(JSMessageNames.AnnotateImage, d => (string)d == path).Message);
                 Call(manager, "PassOn", JSMessageNames.CaptureAndCopyRectSnap, path, "1");

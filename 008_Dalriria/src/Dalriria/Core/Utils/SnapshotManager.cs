@@ -151,6 +151,8 @@ namespace Dalriria.Core.Utils
             {
                 { "File", path },
                 { "Delete", !Settings.Default.SaveScreenShot },
+                // The preferences' "Screenshots" column.
+                { "PostUpload", (JSPostUploadAction)Settings.Default.SecondaryUploadAction },
                 { "UploadSource", UploadSource.Screenshot }
             });
             if (_appState.HasFlag(JSApplicationState.Ready) && _appState.HasFlag(JSApplicationState.Internet) && _appState.HasFlag(JSApplicationState.Login))
