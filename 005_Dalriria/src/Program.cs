@@ -162,6 +162,7 @@ namespace Dalriria
                     controller.ListenTo = new string[]{JSMessageNames.InitApplication,
                                                  JSMessageNames.LoginUser,
                                                  JSMessageNames.SignUpUser,
+                                                 JSMessageNames.SignUpUserSSO,
                                                  JSMessageNames.SignUpUserGoogle,
                                                  JSMessageNames.SignUpUserMicrosoft,
                                                  JSMessageNames.SignUpUserApple,

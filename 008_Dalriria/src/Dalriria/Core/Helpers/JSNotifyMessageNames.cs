@@ -200,7 +200,7 @@ namespace Dalriria.Core.Helpers
 
         public static JSNotifyMessageItem ShareSent
         {
-            get { return new JSNotifyMessageItem("Shared", "[NAME] was shared."); }
+            get { return new JSNotifyMessageItem("Shared", "The share was sent."); }
         }
 
         public static JSNotifyMessageItem ShareUploadingFile
