@@ -1799,7 +1799,7 @@ namespace Dalriria.UI
                     this.JSVerificationWindow.ResendMailDone();
                 }));
             }
-            else if (msg.Name == JSMessageNames.UserInformationRefreshed)
+            else if (msg.Name == JSMessageNames.UserInformationRefreshed || msg.Name == JSMessageNames.UserInformationNotRefreshed)
             {
                 _dispatcher.BeginInvoke((Action)(() =>
                 {
