@@ -81,7 +81,7 @@ namespace Dalriria.Tests
         [Fact]
         public void TheChecklistFollowsTheStepsDoneAndIsSavedOnTheServerUntilItEnds()
         {
-            SignUp("ann@example.org");
+            SignUp("onboard@example.org");
             _inbox.Take(JSMessageNames.GetCustomUserData);
             // No inactivity reminder, so each step saves the record once.
             Assert.Equal(200, (int)WebAPI.SetCustomUserData(new JObject { ["desktop_onboarding"] = ServerOnboarding(), ["show_no_activity_popup"] = false }.ToString()).HttpStatusCode);
@@ -109,14 +109,14 @@ namespace Dalriria.Tests
         [Fact]
         public void FeedbackReachesTheServerWithTheLogsZipped()
         {
-            SignUp("bea@example.org");
+            SignUp("feedback@example.org");
             JSLog.Log("a line the logs carry");
             Send(JSMessageNames.SendFeedback, new Dictionary<string, string> { { "message", "Works well" }, { "send_logs", "true" } });
             Assert.Equal(JSNotifyMessageNames.FeedbackSent.Title, ((JSNotifyMessage)_inbox.Take(JSMessageNames.ShowNotification).Data).Title);
 
             string folder = Path.Combine(_server.DataDir, "feedback");
             JObject feedback = Directory.GetFiles(folder, "*.json").Select(f => JObject.Parse(File.ReadAllText(f)))
-                .Single(f => (string)f["email"] == "bea@example.org");
+                .Single(f => (string)f["email"] == "feedback@example.org");
             Assert.Equal("Works well", (string)feedback["message"]);
             Assert.False(string.IsNullOrEmpty((string)feedback["app_version"]));
             using (var zip = new ZipArchive(File.OpenRead(Path.Combine(folder, (string)feedback["logs_file"]))))
