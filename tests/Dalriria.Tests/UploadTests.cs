@@ -210,6 +210,35 @@ namespace Dalriria.Tests
         }
 
         [Fact]
+        public void TheFileExistsPreferenceAnswersForTheUser()
+        {
+            SignUp("kai@example.org");
+            string file = Path.Combine(TestFolders.Make(), "memo.txt");
+            File.WriteAllText(file, "one");
+            TryUpload("File", file);
+            Reported(JSMessageNames.UploadComplete, file);
+            try
+            {
+                // Replace, then keep both: no question either time.
+                Settings.Default.FileExists = 1;
+                File.WriteAllText(file, "two");
+                TryUpload("File", file);
+                JSItem replaced = Reported(JSMessageNames.UploadComplete, file);
+                Assert.Equal("two", File.ReadAllText(Path.Combine(_server.DataDir, "files", Children(null).Single()["code"].ToString())));
+                Settings.Default.FileExists = 2;
+                TryUpload("File", file);
+                Reported(JSMessageNames.UploadComplete, file);
+                Assert.Equal(2, Children(null).Length);
+                Assert.Null(_inbox.TryTake(JSMessageNames.UIShowReplaceDuplicate, 0));
+                Assert.Contains(Children(null), c => (string)c["code"] == replaced.Code);
+            }
+            finally
+            {
+                Settings.Default.FileExists = 0;
+            }
+        }
+
+        [Fact]
         public void ARecordingIsStreamedInChunksWhileItIsMade()
         {
             FileItemList list = SignUp("kim@example.org");
@@ -231,7 +260,8 @@ namespace Dalriria.Tests
             string manifest = new WebClient().DownloadString(_server.Url + "/f/" + done.BucketFileCode + "/index.m3u8");
             Assert.Contains("#EXTINF:4.000,", manifest);
             Assert.Contains("#EXTINF:2.500,", manifest);
-            Assert.False(Directory.Exists(folder));
+            // The folder goes after the completion is announced (the message comes through the thread pool meanwhile).
+            TestFolders.WaitFor(() => !Directory.Exists(folder));
             TestFolders.WaitFor(() => list.Any(i => i.Code == done.BucketFileCode && !i.State.HasFlag(JSItemState.Uploading)));
         }
 
