@@ -1466,6 +1466,8 @@ namespace Dalriria.Core.Utils
         private void RealtimeNotificationReceived(JObject json)
         {
             ShowNotification(new JSNotifyMessage("Dalriria", json.Value<string>("message") ?? "", json.Value<string>("link"), Info));
+            // The files panel shows it too.
+            messageManager.SendMessage(new JSMessage(JSMessageNames.Notification, new JSNotification("Dalriria", json.Value<string>("message") ?? "")));
             GetSharedBucketList(false, 0, false).ContinueWith(task => { });
         }
 
