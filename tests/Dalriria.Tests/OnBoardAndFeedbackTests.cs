@@ -19,7 +19,7 @@ namespace Dalriria.Tests
     /// JSController and the stand-in server, registered as the program registers them.
     /// </summary>
     [Collection(StandInServer.Collection)]
-    public sealed class GroupAReviewTests : IDisposable
+    public sealed class OnBoardAndFeedbackTests : IDisposable
     {
         private static readonly string[] Sent =
         {
@@ -37,7 +37,7 @@ namespace Dalriria.Tests
         private readonly ControllerTests.Inbox _inbox = new ControllerTests.Inbox { ListenTo = Received };
         private readonly JSController _controller;
 
-        public GroupAReviewTests(StandInServer server)
+        public OnBoardAndFeedbackTests(StandInServer server)
         {
             _server = server;
             UserData.SetAccessToken("");

@@ -12,7 +12,7 @@ namespace Dalriria.Tests
 {
     /// <summary>Review group B: the file lists through JSController and the stand-in server.</summary>
     [Collection(StandInServer.Collection)]
-    public sealed class GroupBReviewTests : IDisposable
+    public sealed class SearchTests : IDisposable
     {
         private static readonly string[] Sent =
         {
@@ -28,7 +28,7 @@ namespace Dalriria.Tests
         private readonly ControllerTests.Inbox _inbox = new ControllerTests.Inbox { ListenTo = Received };
         private readonly JSController _controller;
 
-        public GroupBReviewTests(StandInServer server)
+        public SearchTests(StandInServer server)
         {
             UserData.SetAccessToken("");
             UserSettings.Default.SelectedWorkspaceId = "";
