@@ -15,7 +15,6 @@ namespace Dalriria.UI.Annotations
         protected AbstractAnnotationAdorner _adorner;
 
         private readonly FrameworkElement _elementThatAdorned;
-        private readonly FrameworkElement _imageElement;
         private readonly EventHandler _deleteEvent;
         private AdornerLayer _adornerLayer;
         private Point _location;
@@ -43,7 +42,6 @@ namespace Dalriria.UI.Annotations
         protected AbstractAnnotation(FrameworkElement elementThatAdorned, FrameworkElement imageElement, Point location, EventHandler deleteEvent)
         {
             _elementThatAdorned = elementThatAdorned;
-            _imageElement = imageElement;
             _location = location;
             _deleteEvent = deleteEvent;
         }

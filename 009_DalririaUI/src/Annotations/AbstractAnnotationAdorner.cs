@@ -21,8 +21,6 @@ namespace Dalriria.UI.Annotations
 
         public FrameworkElement GetControl => _control;
 
-        public Point Location => _location;
-
         public void UpdateLocation(Point location)
         {
             _location = location;

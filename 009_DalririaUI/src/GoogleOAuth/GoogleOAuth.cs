@@ -18,7 +18,6 @@ namespace Dalriria.GoogleOAuth
         private const int ERROR_ACCESS_DENIED = 5;
 
         private readonly string _clientId;
-        private readonly string _clientSecret;
         private HttpListener _listener;
         private string _state;
 
@@ -39,7 +38,6 @@ namespace Dalriria.GoogleOAuth
         public GoogleOAuth(string clientId, string clientSecret)
         {
             _clientId = clientId;
-            _clientSecret = clientSecret;
         }
 
         /// <summary>
@@ -105,7 +103,7 @@ namespace Dalriria.GoogleOAuth
             }
             else
             {
-                SuccessResponse?.Invoke(this, new JSONEventArgs(new JObject { ["id_token"] = query["id_token"], ["state"] = query["state"] }));
+                SuccessResponse?.Invoke(this, new JSONEventArgs(new JObject { ["id_token"] = query["id_token"] }));
             }
         }
     }

@@ -4,7 +4,7 @@ using Newtonsoft.Json.Linq;
 namespace Dalriria.GoogleOAuth
 {
     /// <summary>
-    /// The answer of a completed sign-in: its fields as the provider sent them (id_token, state).
+    /// The answer of a completed sign-in: its id_token.
     /// </summary>
     public class JSONEventArgs : EventArgs
     {
