@@ -10,6 +10,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Dalriria.Core.Helpers;
 using Dalriria.UI.Annotations;
+using HitType = Dalriria.UI.ScreencastWindowContainer.HitType;
 
 namespace Dalriria.UI
 {
@@ -19,14 +20,6 @@ namespace Dalriria.UI
     /// </summary>
     public partial class ImageAnnotation : Window, INotifyPropertyChanged
     {
-        /// <summary>
-        /// Which part of the crop area the mouse took hold of.
-        /// </summary>
-        private enum HitType
-        {
-            None, Body, UL, UR, LR, LL, L, R, T, B
-        }
-
         private const double CropHandleSize = 10;
         private const double CropGrip = 8;
 

@@ -1,4 +1,5 @@
 using Dalriria.UI.Annotations;
+using HitType = Dalriria.UI.ScreencastWindowContainer.HitType;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
