@@ -77,8 +77,8 @@ namespace Dalriria.CustomNotifyIcon
                     hWnd = window.Handle,
                     uID = (uint)id
                 };
-                Marshal.ThrowExceptionForHR(Shell_NotifyIconGetRect(ref identifier, out RECT rect));
-                return new Rect(rect.left, rect.top, rect.right - rect.left, rect.bottom - rect.top);
+                Marshal.ThrowExceptionForHR(Shell_NotifyIconGetRect(ref identifier, out Dalriria.Core.Helpers.NativeMethods.RECT rect));
+                return new Rect(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);
             }
         }
 
@@ -178,15 +178,6 @@ namespace Dalriria.CustomNotifyIcon
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int left;
-            public int top;
-            public int right;
-            public int bottom;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
         private struct NOTIFYICONIDENTIFIER
         {
             public uint cbSize;
@@ -196,6 +187,6 @@ namespace Dalriria.CustomNotifyIcon
         }
 
         [DllImport("shell32.dll")]
-        private static extern int Shell_NotifyIconGetRect(ref NOTIFYICONIDENTIFIER identifier, out RECT iconLocation);
+        private static extern int Shell_NotifyIconGetRect(ref NOTIFYICONIDENTIFIER identifier, out Dalriria.Core.Helpers.NativeMethods.RECT iconLocation);
     }
 }

@@ -39,22 +39,13 @@ namespace Dalriria.UI.Helpers
         private const int ABM_GETTASKBARPOS = 5;
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int left;
-            public int top;
-            public int right;
-            public int bottom;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
         private struct APPBARDATA
         {
             public int cbSize;
             public IntPtr hWnd;
             public uint uCallbackMessage;
             public uint uEdge;
-            public RECT rc;
+            public Dalriria.Core.Helpers.NativeMethods.RECT rc;
             public IntPtr lParam;
         }
 
@@ -74,7 +65,7 @@ namespace Dalriria.UI.Helpers
             return new TaskBarInfo
             {
                 Alignment = (TaskBarAlignment)data.uEdge,
-                Position = new Rect(data.rc.left, data.rc.top, data.rc.right - data.rc.left, data.rc.bottom - data.rc.top)
+                Position = new Rect(data.rc.Left, data.rc.Top, data.rc.Right - data.rc.Left, data.rc.Bottom - data.rc.Top)
             };
         }
 
