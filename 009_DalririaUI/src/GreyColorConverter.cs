@@ -6,8 +6,8 @@ using System.Windows.Media;
 namespace Dalriria.UI
 {
     /// <summary>
-    /// Values: a text and a foreground brush. Gives the brush while the text is empty (a greyed
-    /// placeholder otherwise shows) and the given brush at full strength once text is typed.
+    /// Values: a text and a foreground brush. Grey while the text is empty, else the brush (black
+    /// when none).
     /// </summary>
     public class GreyColorConverter : IMultiValueConverter
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
+using Dalriria.Core.Helpers;
 using Dalriria.CustomNotifyIcon;
 using Dalriria.UI.Helpers;
 
@@ -114,7 +115,7 @@ namespace Dalriria.UI
             }
             catch (Exception ex)
             {
-                Console.WriteLine("MainWindow placement failed: " + ex.Message);
+                JSLog.Log("MainWindow placement failed: " + ex.Message);
             }
         }
 
