@@ -101,19 +101,10 @@ namespace Dalriria.UI
         }
 
         /// <summary>
-        /// Uploads the picture with the after-upload action of the settings, then closes the
-        /// editor.
-        /// </summary>
-        public void UploadAnnotation()
-        {
-            UploadAnnotation(JSPostUploadAction.Default);
-        }
-
-        /// <summary>
         /// The picture goes to the upload queue as a temp file that is deleted once uploaded; an
-        /// item opened from the list goes with it (ItemDetails).
+        /// item opened from the list goes with it (ItemDetails). Then the editor closes.
         /// </summary>
-        private void UploadAnnotation(JSPostUploadAction postUpload)
+        public void UploadAnnotation(JSPostUploadAction postUpload = JSPostUploadAction.Default)
         {
             string file = ExportTo(JSPaths.GetTempFolder(), Settings.Default.ScreenshotFormat, false);
             if (file == null)
