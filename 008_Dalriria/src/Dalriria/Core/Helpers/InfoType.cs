@@ -2,15 +2,6 @@ namespace Dalriria.Core.Helpers
 {
     public enum InfoType
     {
-        None,
-        Email,
-        CreditCard,
-        IPAddress,
-        Password,
-        APIKey,
-        Name,
-        Phone,
-        Address,
-        Time
+        None, Email, CreditCard, IPAddress, Password, APIKey
     }
 }

@@ -38,7 +38,6 @@ namespace Dalriria.Core.Helpers
         SearchMode = 1 << 24,
         SearchList = 1 << 25,
         ApplicationClosing = 1 << 26,
-        PostLogout = 1 << 27,
 
         Closed = None,
         NOT_RECORDING = None,

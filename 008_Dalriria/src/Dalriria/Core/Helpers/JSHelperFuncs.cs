@@ -107,8 +107,6 @@ namespace Dalriria.Core.Helpers
         /// </summary>
         public static void CopyPropertiesTo<T>(T source, T destination)
         {
-            if (source == null || destination == null)
-                return;
             foreach (PropertyInfo property in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (!property.CanRead || !property.CanWrite || property.GetIndexParameters().Length > 0)
@@ -276,8 +274,6 @@ namespace Dalriria.Core.Helpers
         /// </summary>
         public static bool ValidateKeys(string[] keys)
         {
-            if (keys == null)
-                return false;
             var modifiers = new[] { "Ctrl", "Alt", "Shift", "Win" };
             if (keys.Count(key => !modifiers.Contains(key)) != 1)
                 return false;

@@ -12,19 +12,12 @@ namespace Dalriria.Core.Helpers
     {
         private static readonly char[] _invalidFileNameChars = "\\/:*?\"<>|".ToCharArray();
 
-        public static string GetAppDataFolder()
-        {
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dalriria");
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         /// <summary>
         /// The named folder inside the app's data folder, created on demand.
         /// </summary>
         public static string GetFolder(string name)
         {
-            string folder = Path.Combine(GetAppDataFolder(), name);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dalriria", name);
             Directory.CreateDirectory(folder);
             return folder;
         }

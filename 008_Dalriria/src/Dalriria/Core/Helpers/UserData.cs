@@ -94,26 +94,14 @@ namespace Dalriria.Core.Helpers
 
         /// <summary>
         /// Puts back the values last copied by <see cref="SaveSettings(JSSettingsType, bool)"/> for
-        /// the type (All restores both) and saves them. Empty when no copy exists.
+        /// the type (User or Application) and saves them. Empty when no copy exists.
         /// </summary>
         public static SettingsRestoreResult RestoreAllSettings(JSSettingsType type)
         {
             lock (_lock)
             {
-                var result = SettingsRestoreResult.Empty;
-                if (type != JSSettingsType.User)
-                    result = Combine(result, ReadCopy(Settings.Default));
-                if (type != JSSettingsType.Application)
-                    result = Combine(result, ReadCopy(UserSettings.Default));
-                return result;
+                return ReadCopy(type == JSSettingsType.User ? (ApplicationSettingsBase)UserSettings.Default : Settings.Default);
             }
-        }
-
-        private static SettingsRestoreResult Combine(SettingsRestoreResult a, SettingsRestoreResult b)
-        {
-            return a == SettingsRestoreResult.Failed || b == SettingsRestoreResult.Failed ? SettingsRestoreResult.Failed
-                : a == SettingsRestoreResult.Success || b == SettingsRestoreResult.Success ? SettingsRestoreResult.Success
-                : SettingsRestoreResult.Empty;
         }
 
         private static string CopyPath(ApplicationSettingsBase settings)

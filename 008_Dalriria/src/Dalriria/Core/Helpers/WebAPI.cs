@@ -280,10 +280,10 @@ namespace Dalriria.Core.Helpers
         /// <summary>
         /// Sends feedback fields, and the log archive at logsPath when given.
         /// </summary>
-        public static JSWebApiResponse SendFeedback(IDictionary<string, string> fields, string logsPath = null)
+        public static JSWebApiResponse SendFeedback(IDictionary<string, string> fields, string logsPath)
         {
-            JObject body = JObject.FromObject(fields ?? new Dictionary<string, string>());
-            if (!string.IsNullOrEmpty(logsPath) && File.Exists(logsPath))
+            JObject body = JObject.FromObject(fields);
+            if (logsPath != null)
             {
                 body["logs"] = Convert.ToBase64String(File.ReadAllBytes(logsPath));
                 body["logs_name"] = Path.GetFileName(logsPath);

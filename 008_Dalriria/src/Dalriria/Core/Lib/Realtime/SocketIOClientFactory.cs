@@ -18,7 +18,7 @@ namespace Dalriria.Core.Lib.Realtime
             {
                 Reconnection = false,
                 ConnectionTimeout = connectTimeout,
-                ExtraHeaders = new Dictionary<string, string>(headers ?? new Dictionary<string, string>())
+                ExtraHeaders = new Dictionary<string, string>(headers)
             };
             return new Socket(new SocketIO(url, options));
         }
@@ -68,7 +68,7 @@ namespace Dalriria.Core.Lib.Realtime
 
             public Task EmitAsync(string eventName, object payload, Action<string> ack)
             {
-                return ack == null ? _io.EmitAsync(eventName, payload) : _io.EmitAsync(eventName, response => ack(First(response)), payload);
+                return _io.EmitAsync(eventName, response => ack(First(response)), payload);
             }
 
             public void Dispose()
