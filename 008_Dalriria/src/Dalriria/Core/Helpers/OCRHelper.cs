@@ -54,7 +54,7 @@ namespace Dalriria.Core.Helpers
                 // Tesseract ends the process when its language data is missing, so that is
                 // checked first.
                 string tessdata = GetTessdataFolder();
-                if (_image == null || _image.Empty() || !File.Exists(Path.Combine(tessdata, "eng.traineddata")))
+                if (_image.Empty() || !File.Exists(Path.Combine(tessdata, "eng.traineddata")))
                 {
                     JSLog.Log("OCRHelper: no image or no eng.traineddata in " + tessdata, JSLog.LogType.Info, JSLog.LogLevel.General);
                     return new List<OCRInfo>();
