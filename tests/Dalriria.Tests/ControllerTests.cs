@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Windows.Threading;
+using System.Net;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Lib.Realtime;
@@ -16,7 +15,7 @@ namespace Dalriria.Tests
 {
     /// <summary>JSController through the message bus, against the stand-in server.</summary>
     [Collection(StandInServer.Collection)]
-    public sealed class ControllerTests : IDisposable
+    public sealed class ControllerTests : ControllerTestBase
     {
         private static readonly string[] Sent =
         {
@@ -31,65 +30,8 @@ namespace Dalriria.Tests
             JSMessageNames.UIShowControl, JSMessageNames.FilesReadyToUpload, JSMessageNames.UIShowConfirmationWindow
         };
 
-        /// <summary>Mono runs one dispatcher loop per process: all the tests' controllers share it.</summary>
-        internal static readonly Dispatcher ListThread = StartDispatcher();
-
-        private readonly StandInServer _server;
-        private readonly Inbox _inbox = new Inbox { ListenTo = Received };
-        private readonly JSController _controller;
-
-        public ControllerTests(StandInServer server)
+        public ControllerTests(StandInServer server) : base(server, Sent, Received)
         {
-            _server = server;
-            UserData.SetAccessToken("");
-            UserSettings.Default.SelectedWorkspaceId = "";
-            UserSettings.Default.ListSelected = "Personal";
-            // The controller changes its lists on the dispatcher of the thread that made it.
-            var ready = new ManualResetEventSlim();
-            JSController controller = null;
-            ListThread.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                controller = new JSController { ListenTo = Sent };
-                ready.Set();
-            }));
-            ready.Wait();
-            _controller = controller;
-            MessageManager.Shared.AddMessageListener(_controller);
-            MessageManager.Shared.AddMessageListener(_inbox);
-        }
-
-        public void Dispose()
-        {
-            MessageManager.Shared.RemoveMessageListener(Sent, _controller);
-            MessageManager.Shared.RemoveMessageListener(Received, _inbox);
-            _controller.Dispose();
-        }
-
-        private static Dispatcher StartDispatcher()
-        {
-            Dispatcher dispatcher = null;
-            var ready = new ManualResetEventSlim();
-            new Thread(() =>
-            {
-                dispatcher = Dispatcher.CurrentDispatcher;
-                ready.Set();
-                Dispatcher.Run();
-            }) { IsBackground = true }.Start();
-            ready.Wait();
-            return dispatcher;
-        }
-
-        private static void Send(string name, object data = null)
-        {
-            MessageManager.Shared.SendMessage(new JSMessage(name, data));
-        }
-
-        /// <summary>Signs a new user up; answers the personal list shown.</summary>
-        private FileItemList SignUp(string email)
-        {
-            Send(JSMessageNames.SignUpUser, new[] { "Eve", "Ray", email, "secret1" });
-            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
-            return (FileItemList)_inbox.Take(JSMessageNames.SetupListSource).Data;
         }
 
         [Fact]
@@ -97,6 +39,7 @@ namespace Dalriria.Tests
         {
             SignUp("eve@example.org");
             Assert.NotEqual("", UserData.GetAccessToken());
+            Assert.Equal(HttpStatusCode.Unauthorized, WebAPI.PerformUserSignUp("A", "B", "eve@example.org", "secret1").HttpStatusCode);
             // The free plan's limits come from the server's workspace.
             Assert.Equal("Free", UserSettings.Default.UserType);
             Assert.Equal(25, UserSettings.Default.UploadsAvailable);
@@ -140,7 +83,6 @@ namespace Dalriria.Tests
             var names = ((JArray)JObject.Parse(WebAPI.GetItemList("personal", 0, 10).Json)["data"]).Select(i => (string)i["name"]);
             Assert.Equal(new[] { "renamed" }, names);
 
-
             Send(JSMessageNames.SendShare, new Dictionary<string, object>
             {
                 { "id", keep }, { "emailsList", "zed@example.org" }, { "message", "Look" }, { "sharePlatformType", SharePlatformType.Email },
@@ -159,6 +101,8 @@ namespace Dalriria.Tests
             Settings.Default.WebBaseUrl = "http://127.0.0.1:1";
             try
             {
+                // WebAPI answers 417 for a network failure.
+                Assert.Equal(HttpStatusCode.ExpectationFailed, WebAPI.PerformUserLogin("a@example.org", "secret1").HttpStatusCode);
                 Send(JSMessageNames.LoginUser, new[] { "gus@example.org", "secret1" });
                 var notice = (JSNotifyMessage)_inbox.Take(JSMessageNames.ShowNotification).Data;
                 Assert.Equal(JSNotifyMessageNames.ServerUnreachable.Title, notice.Title);
@@ -193,51 +137,6 @@ namespace Dalriria.Tests
             Send(JSMessageNames.FilesReceivedForUpload, new Dictionary<string, object> { { "FileList", new[] { file } } });
             Assert.Equal(JSNotifyMessageNames.UploadsLimitReached.Title, ((JSNotifyMessageItem)_inbox.Take(JSMessageNames.UIShowConfirmationWindow).Data).Title);
             Assert.Null(_inbox.TryTake(JSMessageNames.FilesReadyToUpload, 1000));
-        }
-
-        /// <summary>Keeps the messages it gets; Take waits for the first of a name not yet taken.</summary>
-        internal sealed class Inbox : IMessageListener
-        {
-            private readonly List<JSMessage> _messages = new List<JSMessage>();
-
-            public string[] ListenTo { get; set; }
-
-            public void ReceiveMessage(JSMessage msg)
-            {
-                lock (_messages)
-                {
-                    _messages.Add(msg);
-                    Monitor.PulseAll(_messages);
-                }
-            }
-
-            public JSMessage TryTake(string name, int timeoutMs, Func<JSMessage, bool> match = null)
-            {
-                DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-                lock (_messages)
-                {
-                    while (true)
-                    {
-                        JSMessage found = _messages.FirstOrDefault(m => m.Name == name && (match == null || match(m)));
-                        if (found != null)
-                        {
-                            _messages.Remove(found);
-                            return found;
-                        }
-                        TimeSpan left = end - DateTime.UtcNow;
-                        if (left <= TimeSpan.Zero)
-                        {
-                            return null;
-                        }
-                        Monitor.Wait(_messages, left);
-                    }
-                }
-            }
-
-            public JSMessage Take(string name, Func<JSMessage, bool> match = null)
-            {
-                return TryTake(name, 20000, match) ?? throw new TimeoutException("no " + name);
-            }
         }
     }
 }

@@ -7,6 +7,7 @@ using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
 using Dalriria.Core.Utils;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -221,17 +222,19 @@ namespace Dalriria.Tests
             AnnotationPresets.InsertPreset(new AnnotationPreset { PresetName = a, BackgroundColor = "#112233", Padding = 40, Watermark = true });
             AnnotationPresets.InsertPreset(new AnnotationPreset { PresetName = b, Padding = 10 });
 
-            AnnotationPresets.UpdatePreset(a, new AnnotationPreset { PresetName = "ignored", BackgroundColor = "#445566", Padding = 8 });
+            // An update replaces every field but the name.
+            var update = new AnnotationPreset { PresetName = "ignored", BackgroundImage = "bg_3", BackgroundColor = "#445566", Padding = 8, Inset = 5,
+                AutoBalance = true, CornerRadius = 12, Shadow = 30, Alignment = "top_left", Ratio = "16:9", WatermarkText = "Mine" };
+            AnnotationPresets.UpdatePreset(a, update);
             AnnotationPresets.DeletePreset(b);
 
             var saved = AnnotationPresets.ReadPresets();
-            var preset = saved.Single(p => p.PresetName == a);
-            Assert.Equal("#445566", preset.BackgroundColor);
-            Assert.Equal(8, preset.Padding);
-            Assert.False(preset.Watermark);
+            update.PresetName = a;
+            Assert.Equal(JsonConvert.SerializeObject(update), JsonConvert.SerializeObject(saved.Single(p => p.PresetName == a)));
             Assert.Null(AnnotationPresets.GetPreset(b));
             Assert.Null(saved.FirstOrDefault(p => p.PresetName == "ignored"));
             AnnotationPresets.DeletePreset(a);
+            Assert.Null(AnnotationPresets.GetPreset(a));
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Threading;
-using System.Windows.Threading;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
@@ -19,7 +17,7 @@ namespace Dalriria.Tests
     /// JSController and the stand-in server, registered as the program registers them.
     /// </summary>
     [Collection(StandInServer.Collection)]
-    public sealed class OnBoardAndFeedbackTests : IDisposable
+    public sealed class OnBoardAndFeedbackTests : ControllerTestBase
     {
         private static readonly string[] Sent =
         {
@@ -30,47 +28,18 @@ namespace Dalriria.Tests
 
         private static readonly string[] Received =
         {
-            JSMessageNames.LoginResult, JSMessageNames.ShowOnBoard, JSMessageNames.ShowNotification, JSMessageNames.GetCustomUserData
+            JSMessageNames.LoginResult, JSMessageNames.SetupListSource, JSMessageNames.ShowOnBoard, JSMessageNames.ShowNotification,
+            JSMessageNames.GetCustomUserData
         };
 
-        private readonly StandInServer _server;
-        private readonly ControllerTests.Inbox _inbox = new ControllerTests.Inbox { ListenTo = Received };
-        private readonly JSController _controller;
-
-        public OnBoardAndFeedbackTests(StandInServer server)
+        public OnBoardAndFeedbackTests(StandInServer server) : base(server, Sent, Received)
         {
-            _server = server;
-            UserData.SetAccessToken("");
-            UserSettings.Default.SelectedWorkspaceId = "";
-            var ready = new ManualResetEventSlim();
-            JSController controller = null;
-            ControllerTests.ListThread.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                controller = new JSController { ListenTo = Sent };
-                ready.Set();
-            }));
-            ready.Wait();
-            _controller = controller;
-            MessageManager.Shared.AddMessageListener(_controller);
-            MessageManager.Shared.AddMessageListener(_inbox);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            MessageManager.Shared.RemoveMessageListener(Sent.Concat(OnBoard).ToArray(), _controller);
-            MessageManager.Shared.RemoveMessageListener(Received, _inbox);
-            _controller.Dispose();
-        }
-
-        private static void Send(string name, object data = null)
-        {
-            MessageManager.Shared.SendMessage(new JSMessage(name, data));
-        }
-
-        private void SignUp(string email)
-        {
-            Send(JSMessageNames.SignUpUser, new[] { "Ann", "Lee", email, "secret1" });
-            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
+            MessageManager.Shared.RemoveMessageListener(OnBoard, _controller);
+            base.Dispose();
         }
 
         private static JObject ServerOnboarding()

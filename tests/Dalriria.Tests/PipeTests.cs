@@ -126,9 +126,7 @@ namespace Dalriria.Tests
             SetState(JSApplicationState.Ready | JSApplicationState.Internet | JSApplicationState.Login);
             int from = Heard.Count;
 
-            // Mono's WinForms reads the desktop's colours through GTK 2 unless the session is KDE;
-            // GTK 2 aborts the process once OpenCV (CamHelperTests) has loaded GTK 3.
-            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+            TestFolders.UseKdeSession();
             // This thread is the running app: it holds the mutex the extension probes. Named
             // mutexes are process-local under Mono, so the example runs in this process, on its
             // own thread, as Explorer runs the extension.

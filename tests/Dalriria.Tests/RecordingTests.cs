@@ -209,22 +209,14 @@ namespace Dalriria.Tests
         }
 
         /// <summary>
-        /// Runs the action on a dispatcher loop of its own (a frame, as Mono runs a single Dispatcher.Run per process), where
-        /// ScreenCastTimer ticks. WPF's Application is absent under Mono: a test-made PresentationFramework says that no WPF
-        /// application runs (Application.Current is null), so the timer takes the current dispatcher, as it would in one.
+        /// Runs the action on a dispatcher loop of its own, where ScreenCastTimer ticks. WPF's Application is absent under Mono:
+        /// a test-made PresentationFramework says that no WPF application runs (Application.Current is null), so the timer
+        /// takes the current dispatcher, as it would in one.
         /// </summary>
         private static void OnDispatcher(Action action)
         {
             AppDomain.CurrentDomain.AssemblyResolve += NoWpfApplication;
-            Dispatcher dispatcher = null;
-            var ready = new ManualResetEventSlim();
-            new Thread(() =>
-            {
-                dispatcher = Dispatcher.CurrentDispatcher;
-                ready.Set();
-                Dispatcher.PushFrame(new DispatcherFrame());
-            }) { IsBackground = true }.Start();
-            ready.Wait();
+            Dispatcher dispatcher = TestFolders.StartDispatcher();
             Exception error = null;
             var done = new ManualResetEventSlim();
             dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
@@ -266,50 +258,6 @@ namespace Dalriria.Tests
                     _presentationFramework = assembly;
                 }
                 return _presentationFramework;
-            }
-        }
-
-        /// <summary>Keeps the messages it gets; Take waits for the first of a name that matches, not yet taken.</summary>
-        private sealed class Inbox : IMessageListener
-        {
-            private readonly List<JSMessage> _messages = new List<JSMessage>();
-
-            public Inbox(params string[] names)
-            {
-                ListenTo = names;
-            }
-
-            public string[] ListenTo { get; set; }
-
-            public void ReceiveMessage(JSMessage msg)
-            {
-                lock (_messages)
-                {
-                    _messages.Add(msg);
-                    Monitor.PulseAll(_messages);
-                }
-            }
-
-            public JSMessage Take(string name, Func<JSMessage, bool> match = null)
-            {
-                var end = DateTime.UtcNow.AddSeconds(20);
-                lock (_messages)
-                {
-                    while (true)
-                    {
-                        var found = _messages.FirstOrDefault(m => m.Name == name && (match == null || match(m)));
-                        if (found != null)
-                        {
-                            _messages.Remove(found);
-                            return found;
-                        }
-                        if (DateTime.UtcNow >= end)
-                        {
-                            throw new TimeoutException("no " + name);
-                        }
-                        Monitor.Wait(_messages, end - DateTime.UtcNow);
-                    }
-                }
             }
         }
     }

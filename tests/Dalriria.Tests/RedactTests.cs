@@ -10,8 +10,8 @@ using Xunit;
 namespace Dalriria.Tests
 {
     /// <summary>
-    /// Redaction's OCR (Tesseract data from Debian's tesseract-ocr-eng), the rules that tell
-    /// sensitive words, and the background presets' stored data.
+    /// Redaction's OCR (Tesseract data from Debian's tesseract-ocr-eng) and the rules that tell
+    /// sensitive words.
     /// </summary>
     public class RedactTests
     {
@@ -69,24 +69,6 @@ namespace Dalriria.Tests
             Assert.Equal(boxes[12], found[2].Coordinates);
             Assert.Equal(boxes[14], found[3].Coordinates);
             Assert.Equal(InfoType.None, RedactHelper.GetInfoType("999.1.1.1"));
-        }
-
-        [Fact]
-        public void Presets_RoundTripThroughTheirFile()
-        {
-            string name = "test-" + System.Guid.NewGuid().ToString("N");
-            var preset = new AnnotationPreset { PresetName = name, BackgroundImage = "bg_3", BackgroundColor = "", Padding = 40, Inset = 5,
-                AutoBalance = true, CornerRadius = 12, Shadow = 30, Alignment = "top_left", Ratio = "16:9", Watermark = true, WatermarkText = "Mine" };
-            AnnotationPresets.InsertPreset(preset);
-            preset.Padding = 60;
-            preset.BackgroundColor = "#FF112233";
-            AnnotationPresets.UpdatePreset(name, preset);
-
-            var read = AnnotationPresets.GetPreset(name);
-            AnnotationPresets.DeletePreset(name);
-
-            Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(preset), Newtonsoft.Json.JsonConvert.SerializeObject(read));
-            Assert.Null(AnnotationPresets.GetPreset(name));
         }
 
         private static Rectangle InkBounds(string text, Font font, int x, int y)

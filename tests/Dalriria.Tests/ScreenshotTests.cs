@@ -20,38 +20,12 @@ namespace Dalriria.Tests
     {
         static ScreenshotTests()
         {
-            // Mono's WinForms reads the desktop colours through GTK 2 unless the session is KDE's,
-            // and GTK 2 cannot share the test process with OpenCV's GTK 3 (CamHelperTests).
-            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+            TestFolders.UseKdeSession();
         }
 
-        private class Listener : IMessageListener
+        private static Inbox Listen(params string[] names)
         {
-            private readonly List<JSMessage> _received = new List<JSMessage>();
-            public string[] ListenTo { get; set; }
-
-            public void ReceiveMessage(JSMessage msg)
-            {
-                lock (_received) _received.Add(msg);
-            }
-
-            /// <summary>Waits for a message of that name whose data passes the test, and takes it.</summary>
-            public JSMessage Take(string name, Func<object, bool> match, int timeoutMs = 20000)
-            {
-                JSMessage found = null;
-                TestFolders.WaitFor(() =>
-                {
-                    lock (_received) found = _received.FirstOrDefault(m => m.Name == name && match(m.Data));
-                    return found != null;
-                }, timeoutMs);
-                lock (_received) _received.Remove(found);
-                return found;
-            }
-        }
-
-        private static Listener Listen(params string[] names)
-        {
-            var listener = new Listener { ListenTo = names };
+            var listener = new Inbox(names);
             MessageManager.Shared.AddMessageListener(listener);
             return listener;
         }
@@ -89,14 +63,14 @@ namespace Dalriria.Tests
                 var manager = new SnapshotManager();
                 manager.ReceiveMessage(new JSMessage(JSMessageNames.ApplicationState, JSApplicationState.Ready | JSApplicationState.Internet | JSApplicationState.Login));
                 Call(manager, "PassOn", JSMessageNames.CaptureRectSnap, path, "1");
-                var upload = (Dictionary<string, object>)listener.Take(JSMessageNames.TryUploadFiles, d => FileOf(d) == path).Data;
+                var upload = (Dictionary<string, object>)listener.Take(JSMessageNames.TryUploadFiles, m => FileOf(m.Data) == path).Data;
                 Assert.Equal(false, upload["Delete"]);
                 Assert.Equal(UploadSource.Screenshot, upload["UploadSource"]);
                 Assert.Equal((JSPostUploadAction)settings.SecondaryUploadAction, upload["PostUpload"]);
                 Call(manager, "PassOn", JSMessageNames.CaptureAndAnnotateRectSnap, path, "1");
-                Assert.Equal("1", listener.Take(JSMessageNames.AnnotateImage, d => (string)d == path).Message);
+                Assert.Equal("1", listener.Take(JSMessageNames.AnnotateImage, m => (string)m.Data == path).Message);
                 Call(manager, "PassOn", JSMessageNames.CaptureAndCopyRectSnap, path, "1");
-                listener.Take(JSMessageNames.CopyImage, d => (string)d == path);
+                listener.Take(JSMessageNames.CopyImage, m => (string)m.Data == path);
 
                 // The chosen folder gone: the Desktop.
                 settings.SaveAnnotationsLoc = Path.Combine(dir, "gone");
@@ -111,7 +85,7 @@ namespace Dalriria.Tests
                 Assert.Matches(@"^Screenshot \d{4}-\d\d-\d\d at \d\d\.\d\d\.\d\d\.png$", Path.GetFileName(temp));
                 manager.ReceiveMessage(new JSMessage(JSMessageNames.ApplicationState, JSApplicationState.Ready | JSApplicationState.Internet));
                 Call(manager, "PassOn", JSMessageNames.CaptureScreenshot, temp, "");
-                var queued = (JSMessage)listener.Take(JSMessageNames.PostLoginQueue, d => d is JSMessage m && FileOf(m.Data) == temp).Data;
+                var queued = (JSMessage)listener.Take(JSMessageNames.PostLoginQueue, x => x.Data is JSMessage m && FileOf(m.Data) == temp).Data;
                 Assert.Equal(JSMessageNames.TryUploadFiles, queued.Name);
                 Assert.Equal(true, ((Dictionary<string, object>)queued.Data)["Delete"]);
             }
@@ -173,11 +147,11 @@ namespace Dalriria.Tests
                 WithClipboard(image, () =>
                 {
                     manager.ReceiveMessage(new JSMessage(JSMessageNames.UploadFromClipboard));
-                    var upload = (Dictionary<string, object>)listener.Take(JSMessageNames.TryUploadFiles, d => FileOf(d)?.EndsWith(".png") == true).Data;
+                    var upload = (Dictionary<string, object>)listener.Take(JSMessageNames.TryUploadFiles, m => FileOf(m.Data)?.EndsWith(".png") == true).Data;
                     uploaded = (string)upload["File"];
                     Assert.Equal(true, upload["Delete"]);
                     manager.ReceiveMessage(new JSMessage(JSMessageNames.AnnotateFromClipboard));
-                    listener.Take(JSMessageNames.AnnotateImage, d => ((string)d).EndsWith(".png"));
+                    listener.Take(JSMessageNames.AnnotateImage, m => ((string)m.Data).EndsWith(".png"));
                 });
                 using (var saved = new Bitmap(uploaded))
                 {
@@ -189,13 +163,13 @@ namespace Dalriria.Tests
                 WithClipboard(new DataObject(DataFormats.Text, "Call Anna at 5"), () =>
                 {
                     manager.ReceiveMessage(new JSMessage(JSMessageNames.UploadFromClipboard));
-                    string note = FileOf(listener.Take(JSMessageNames.TryUploadFiles, d => FileOf(d)?.EndsWith(".txt") == true).Data);
+                    string note = FileOf(listener.Take(JSMessageNames.TryUploadFiles, m => FileOf(m.Data)?.EndsWith(".txt") == true).Data);
                     Assert.Equal("Call Anna at 5", File.ReadAllText(note));
                 });
                 WithClipboard(new DataObject(DataFormats.Text, "https://example.com/page"), () =>
                 {
                     manager.ReceiveMessage(new JSMessage(JSMessageNames.UploadFromClipboard));
-                    listener.Take(JSMessageNames.TryUploadFiles, d => d is Dictionary<string, object> u && u.ContainsKey("URL") && (string)u["URL"] == "https://example.com/page");
+                    listener.Take(JSMessageNames.TryUploadFiles, m => m.Data is Dictionary<string, object> u && u.ContainsKey("URL") && (string)u["URL"] == "https://example.com/page");
                 });
             }
             finally
@@ -241,7 +215,7 @@ namespace Dalriria.Tests
             {
                 // No automation host runs here: the manager reports it and sends no upload.
                 new CaptureApplicationManager().ReceiveMessage(new JSMessage(JSMessageNames.CaptureCurrentApp));
-                Assert.Throws<TimeoutException>(() => listener.Take(JSMessageNames.TryUploadFiles, d => true, 1000));
+                Assert.Null(listener.TryTake(JSMessageNames.TryUploadFiles, 1000));
             }
             finally
             {

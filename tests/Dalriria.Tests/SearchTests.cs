@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Threading;
-using System.Windows.Threading;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Messenger;
@@ -12,7 +9,7 @@ namespace Dalriria.Tests
 {
     /// <summary>Review group B: the file lists through JSController and the stand-in server.</summary>
     [Collection(StandInServer.Collection)]
-    public sealed class SearchTests : IDisposable
+    public sealed class SearchTests : ControllerTestBase
     {
         private static readonly string[] Sent =
         {
@@ -25,37 +22,8 @@ namespace Dalriria.Tests
             JSMessageNames.LoginResult, JSMessageNames.SetupListSource, JSMessageNames.UpdateListSource, JSMessageNames.ApplicationState
         };
 
-        private readonly ControllerTests.Inbox _inbox = new ControllerTests.Inbox { ListenTo = Received };
-        private readonly JSController _controller;
-
-        public SearchTests(StandInServer server)
+        public SearchTests(StandInServer server) : base(server, Sent, Received)
         {
-            UserData.SetAccessToken("");
-            UserSettings.Default.SelectedWorkspaceId = "";
-            UserSettings.Default.ListSelected = "Personal";
-            var ready = new ManualResetEventSlim();
-            JSController controller = null;
-            ControllerTests.ListThread.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                controller = new JSController { ListenTo = Sent };
-                ready.Set();
-            }));
-            ready.Wait();
-            _controller = controller;
-            MessageManager.Shared.AddMessageListener(_controller);
-            MessageManager.Shared.AddMessageListener(_inbox);
-        }
-
-        public void Dispose()
-        {
-            MessageManager.Shared.RemoveMessageListener(Sent, _controller);
-            MessageManager.Shared.RemoveMessageListener(Received, _inbox);
-            _controller.Dispose();
-        }
-
-        private static void Send(string name, object data = null)
-        {
-            MessageManager.Shared.SendMessage(new JSMessage(name, data));
         }
 
         private void SetSearching(bool searching)
@@ -74,9 +42,7 @@ namespace Dalriria.Tests
         [Fact]
         public void ScrollingToTheEndOfSearchResultsAddsNoPageOfTheSelectedList()
         {
-            Send(JSMessageNames.SignUpUser, new[] { "Ike", "Lo", "ike@example.org", "secret1" });
-            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
-            var personal = (FileItemList)_inbox.Take(JSMessageNames.SetupListSource).Data;
+            FileItemList personal = SignUp("ike@example.org");
             for (int i = 0; i < 51; i++)
             {
                 WebAPI.CreateLibraryFolder("f" + i, null, false);

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Threading;
+using Dalriria.Core.Messenger;
 
 namespace Dalriria.Tests
 {
@@ -50,12 +54,86 @@ namespace Dalriria.Tests
             }
         }
 
+        /// <summary>
+        /// Before the first WinForms call: Mono's WinForms reads the desktop colours through GTK 2 unless the session is KDE's,
+        /// and GTK 2 cannot share the test process with OpenCV's GTK 3 (CamHelperTests).
+        /// </summary>
+        public static void UseKdeSession()
+        {
+            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+        }
+
+        /// <summary>A thread running a dispatcher loop of its own (a frame, as Mono runs a single Dispatcher.Run per process).</summary>
+        public static Dispatcher StartDispatcher()
+        {
+            Dispatcher dispatcher = null;
+            var ready = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                dispatcher = Dispatcher.CurrentDispatcher;
+                ready.Set();
+                Dispatcher.PushFrame(new DispatcherFrame());
+            }) { IsBackground = true }.Start();
+            ready.Wait();
+            return dispatcher;
+        }
+
         private static void Assert(bool condition, string message)
         {
             if (!condition)
             {
                 throw new TimeoutException(message);
             }
+        }
+    }
+
+    /// <summary>Keeps the messages it gets; Take waits for the first of a name (that matches) not yet taken.</summary>
+    public sealed class Inbox : IMessageListener
+    {
+        private readonly List<JSMessage> _messages = new List<JSMessage>();
+
+        public Inbox(params string[] names)
+        {
+            ListenTo = names;
+        }
+
+        public string[] ListenTo { get; set; }
+
+        public void ReceiveMessage(JSMessage msg)
+        {
+            lock (_messages)
+            {
+                _messages.Add(msg);
+                Monitor.PulseAll(_messages);
+            }
+        }
+
+        public JSMessage TryTake(string name, int timeoutMs, Func<JSMessage, bool> match = null)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            lock (_messages)
+            {
+                while (true)
+                {
+                    JSMessage found = _messages.FirstOrDefault(m => m.Name == name && (match == null || match(m)));
+                    if (found != null)
+                    {
+                        _messages.Remove(found);
+                        return found;
+                    }
+                    TimeSpan left = end - DateTime.UtcNow;
+                    if (left <= TimeSpan.Zero)
+                    {
+                        return null;
+                    }
+                    Monitor.Wait(_messages, left);
+                }
+            }
+        }
+
+        public JSMessage Take(string name, Func<JSMessage, bool> match = null)
+        {
+            return TryTake(name, 20000, match) ?? throw new TimeoutException("no " + name);
         }
     }
 }

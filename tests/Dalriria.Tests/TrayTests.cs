@@ -18,9 +18,7 @@ namespace Dalriria.Tests
 
         static TrayTests()
         {
-            // Mono's WinForms reads the desktop colours through GTK 2 unless the session is KDE;
-            // GTK 2 cannot share the test process with the GTK 3 that OpenCV (CamHelper) loads.
-            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
+            TestFolders.UseKdeSession();
         }
 
         [Fact]

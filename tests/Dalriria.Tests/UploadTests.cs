@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
-using System.Windows.Threading;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Lib.StreamingUpload;
@@ -14,7 +13,6 @@ using Dalriria.Core.Utils;
 using Dalriria.UI.UIHelper;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using Inbox = Dalriria.Tests.ControllerTests.Inbox;
 
 namespace Dalriria.Tests
 {
@@ -23,7 +21,7 @@ namespace Dalriria.Tests
     /// UploadManager) and streamed recordings, against the stand-in server.
     /// </summary>
     [Collection(StandInServer.Collection)]
-    public sealed class UploadTests : IDisposable
+    public sealed class UploadTests : ControllerTestBase
     {
         private static readonly string[] ToController =
         {
@@ -40,9 +38,6 @@ namespace Dalriria.Tests
             JSMessageNames.UIShowConfirmationWindow, JSMessageNames.StreamingUploadCompleted
         };
 
-        private readonly StandInServer _server;
-        private readonly Inbox _inbox = new Inbox { ListenTo = Received };
-        private JSController _controller;
         private readonly UploadManager _uploads = new UploadManager
         {
             ListenTo = new[]
@@ -53,41 +48,24 @@ namespace Dalriria.Tests
         };
         private readonly SYVAVOUploaderHelper _helper = new SYVAVOUploaderHelper { ListenTo = new[] { JSMessageNames.ApplicationState, JSMessageNames.TryUploadFiles } };
 
-        public UploadTests(StandInServer server)
+        static UploadTests()
         {
-            // The post-upload action copies the link with WinForms (see TrayTests).
-            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
-            _server = server;
-            UserData.SetAccessToken("");
-            UserSettings.Default.SelectedWorkspaceId = "";
-            UserSettings.Default.ListSelected = "Personal";
-            // The controller changes its lists on the dispatcher of the thread that made it.
-            var made = new ManualResetEventSlim();
-            ControllerTests.ListThread.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                _controller = new JSController { ListenTo = ToController };
-                made.Set();
-            }));
-            made.Wait();
-            foreach (IMessageListener listener in new IMessageListener[] { _controller, _uploads, _helper, _inbox })
-            {
-                MessageManager.Shared.AddMessageListener(listener);
-            }
+            // The post-upload action copies the link with WinForms.
+            TestFolders.UseKdeSession();
         }
 
-        public void Dispose()
+        public UploadTests(StandInServer server) : base(server, ToController, Received)
         {
-            foreach (IMessageListener listener in new IMessageListener[] { _controller, _uploads, _helper, _inbox })
-            {
-                MessageManager.Shared.RemoveMessageListener(listener.ListenTo, listener);
-            }
+            MessageManager.Shared.AddMessageListener(_uploads);
+            MessageManager.Shared.AddMessageListener(_helper);
+        }
+
+        public override void Dispose()
+        {
+            MessageManager.Shared.RemoveMessageListener(_uploads.ListenTo, _uploads);
+            MessageManager.Shared.RemoveMessageListener(_helper.ListenTo, _helper);
             _uploads.Dispose();
-            _controller.Dispose();
-        }
-
-        private static void Send(string name, object data = null)
-        {
-            MessageManager.Shared.SendMessage(new JSMessage(name, data));
+            base.Dispose();
         }
 
         private static void TryUpload(string key, object value, string key2 = null, object value2 = null)
@@ -98,13 +76,6 @@ namespace Dalriria.Tests
                 data[key2] = value2;
             }
             Send(JSMessageNames.TryUploadFiles, data);
-        }
-
-        private FileItemList SignUp(string email)
-        {
-            Send(JSMessageNames.SignUpUser, new[] { "Ida", "Lund", email, "secret1" });
-            Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
-            return (FileItemList)_inbox.Take(JSMessageNames.SetupListSource).Data;
         }
 
         private JSItem Reported(string name, string path)

@@ -6,7 +6,6 @@ using System.Net;
 using AurelienRibon.Ui.SyntaxHighlightBox;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Dalriria.Tests
@@ -59,9 +58,7 @@ namespace Dalriria.Tests
         [Fact]
         public void CreatesARequestIntoAFolderAndListsOnlyFolders()
         {
-            string code = (string)JObject.Parse(WebAPI.PerformUserSignUp("Ro", "Ng", "requests@example.org", "secret1").Json)["data"]["code"];
-            UserData.SetAccessToken((string)JObject.Parse(WebAPI.GetAccessToken(code).Json)["data"]["access_token"]);
-            UserSettings.Default.SelectedWorkspaceId = (string)JObject.Parse(WebAPI.GetUserInformation().Json)["data"]["workspaces"][0]["id"];
+            StandInServer.SignUp("requests@example.org");
 
             object folder = Call("CreateFolder", "Inbox", null, false);
             Assert.True(Get<bool>(folder, "Ok"));
