@@ -85,8 +85,7 @@ function wsView(w)
 
 function userView(u, base)
 {
-    return { id: u.id, first_name: u.first_name, last_name: u.last_name, name: (u.first_name + ' ' + u.last_name).trim(),
-        email: u.email, verified: u.verified, short_url: u.short_url, theme: u.theme, avatar_url: '',
+    return { id: u.id, name: (u.first_name + ' ' + u.last_name).trim(), email: u.email, verified: u.verified, short_url: u.short_url, theme: u.theme, avatar_url: '',
         team_invite_url: base + '/w/' + u.workspaces[0] + '/invite', custom_data: u.custom_data,
         workspaces: u.workspaces.map(w => db.workspaces[w]).filter(Boolean).map(wsView) };
 }
@@ -100,9 +99,8 @@ function itemView(i, uid, base)
     const url = base + '/f/' + i.code + '/' + encodeURIComponent(i.name + ext);
     const image = /^(png|jpe?g|gif|bmp)$/i.test(i.file_ext || '');
     const v = { code: i.code, name: i.name, file_ext: i.file_ext || '', type: i.type, parent: i.parent,
-        workspace_id: i.workspace, owner_id: i.owner, state: i.state, size: i.size || 0, progress: i.progress || 0,
-        is_favorite: i.favorites.includes(uid), is_locked: !!i.password, self_destruct_at: i.destroy_at || null,
-        is_streaming_manifest: !!i.stream, views: i.views || 0, created_at: i.created_at, updated_at: i.updated_at,
+        owner_id: i.owner, state: i.state, progress: i.progress || 0, is_favorite: i.favorites.includes(uid),
+        is_locked: !!i.password, is_streaming_manifest: !!i.stream,
         share_url: base + (file ? '/v/' : '/b/') + i.code,
         download_url: !file ? '' : i.stream ? base + '/f/' + i.code + '/index.m3u8' : url,
         stats_url: file ? base + '/v/' + i.code + '/stats' : '',
@@ -239,10 +237,10 @@ function share(u, i, b, base)
     const name = (u.first_name + ' ' + u.last_name).trim() || u.email;
     for (const r of Object.values(db.users).filter(x => emails.includes(x.email)))
     {
-        io.to('user:' + r.id).emit('notification', { notification: { id: s.id, message: `${name} shared ${i.name} with you`,
-            link: itemView(i, r.id, base).share_url, item_code: i.code, created_at: s.created_at } });
+        io.to('user:' + r.id).emit('notification', { notification: { message: `${name} shared ${i.name} with you`,
+            link: itemView(i, r.id, base).share_url } });
     }
-    return ok({ sent: emails.length });
+    return ok({});
 }
 
 // ---- browser pages ---------------------------------------------------------------------------------
@@ -340,7 +338,7 @@ route('POST', '/api/auth/token', false, c =>
     const token = id(16);
     db.tokens[token] = u.id;
     save('tokens');
-    return ok({ access_token: token, token_type: 'bearer' });
+    return ok({ access_token: token });
 });
 route('POST', '/api/auth/logout', true, c =>
 {
@@ -352,14 +350,8 @@ route('GET', '/api/user', true, c => ok(userView(c.user, c.base)));
 route('PUT', '/api/user', true, c =>
 {
     const u = c.user, b = c.body;
-    for (const k of ['first_name', 'last_name', 'theme']) if (k in b) u[k] = String(b[k]);
+    if ('theme' in b) u.theme = String(b.theme);
     if ('short_url' in b) u.short_url = !!b.short_url;
-    if (b.email && b.email !== u.email)
-    {
-        if (Object.values(db.users).some(x => x.email === b.email)) return fail(422, 'The email has already been taken.');
-        u.email = String(b.email).toLowerCase();
-        u.verified = false;
-    }
     save('users');
     io.to('user:' + u.id).emit('user_update', { user: userView(u, c.base) });
     return ok(userView(u, c.base));
@@ -372,11 +364,11 @@ route('PUT', '/api/user/custom_data', true, c =>
 });
 route('POST', '/api/user/verification', true, c =>
 {
-    if (c.user.verified) return ok({ sent: false });
+    if (c.user.verified) return ok({});
     const code = id(16);
     db.mail[code] = { to: c.user.email, subject: 'Verify your email', link: c.base + '/verify/' + code, user: c.user.id, sent_at: now() };
     save('mail');
-    return ok({ sent: true });
+    return ok({});
 });
 route('GET', '/api/items', true, c => list(c.user, c.query, c.base));
 route('POST', '/api/items', true, c => createItem(c.user, c.body, c.base));
@@ -387,7 +379,7 @@ route('DELETE', '/api/items/(\\w+)', true, c =>
     if (!c.mine) return fail(404, 'Not found.');
     removeItem(c.item, c.base);
     save('items');
-    return ok({ code: c.item.code });
+    return ok({});
 });
 route('POST', '/api/items/(\\w+)/share', true, c => c.mine ? share(c.user, c.item, c.body, c.base) : fail(404, 'Not found.'));
 route('PUT', '/api/upload/(\\w+)', true, c =>
@@ -443,7 +435,7 @@ route('POST', '/api/workspaces/(\\w+)/invite', true, c =>
         }
     }
     save('mail', 'users');
-    return ok({ invited: emails });
+    return ok({});
 });
 route('POST', '/api/workspaces/(\\w+)/free_actions', true, c =>
 {
@@ -470,7 +462,7 @@ route('POST', '/api/feedback', true, c =>
         fs.writeFileSync(path.join(dir('feedback'), f.logs_file), Buffer.from(c.body.logs, 'base64'));
     }
     fs.writeFileSync(path.join(dir('feedback'), f.id + '.json'), JSON.stringify(f, null, 1));
-    return ok({ id: f.id });
+    return ok({});
 });
 // The stock-image search ImageImport calls (setting StockImagesSearchUrl): the PNG files in DIR/public/stock
 // whose names hold a word of the query, a page at a time, with next_page while more remain.
@@ -502,9 +494,7 @@ route('POST', '/(login|signup|login/sso/|auth/(\\w+))', false, c =>
 route('GET', '/redirect', false, c =>
 {
     const to = String(c.query.url || '/');
-    const headers = { Location: to.startsWith('/') ? to : '/' };
-    if (db.tokens[c.query.token]) headers['Set-Cookie'] = 'dalriria_session=' + c.query.token + '; HttpOnly; Path=/';
-    return { status: 302, headers, body: '' };
+    return { status: 302, headers: { Location: to.startsWith('/') ? to : '/' }, body: '' };
 });
 route('GET', '/verify/(\\w+)', false, c =>
 {
@@ -586,7 +576,7 @@ const server = http.createServer((req, res) =>
 });
 
 // The realtime channel: a client authenticates with its access token, then joins its workspace's room.
-const io = new Server(server, { cors: { origin: '*' } });
+const io = new Server(server);
 io.on('connection', s =>
 {
     s.on('authentication', (p, ack) =>
