@@ -5,14 +5,11 @@ namespace AForge.Video.DirectShow
 {
     public class VideoCapabilities
     {
-        internal VideoCapabilities(int width, int height, int frameRate)
+        internal VideoCapabilities(int width, int height)
         {
             FrameSize = new Size(width, height);
-            AverageFrameRate = frameRate;
         }
 
         public Size FrameSize { get; }
-
-        internal int AverageFrameRate { get; }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for AForge.Video.DirectShow's VideoCaptureDevice (a camera opened through DirectShow).
 // The one camera of this machine generates its frames: a person-like figure (head and shoulders)
-// swaying in front of a moving colour gradient, at the chosen mode's size and frame rate, raised
+// swaying in front of a moving colour gradient, at the chosen mode's size and 30 frames a second, raised
 // through NewFrame from a thread of its own. A moniker of no listed device offers no modes and
 // delivers no frames.
 using System;
@@ -25,7 +25,7 @@ namespace AForge.Video.DirectShow
         {
             _moniker = deviceMoniker;
             VideoCapabilities = deviceMoniker == StandInMoniker
-                ? new[] { new VideoCapabilities(640, 480, 30), new VideoCapabilities(1280, 720, 30), new VideoCapabilities(1920, 1080, 30) }
+                ? new[] { new VideoCapabilities(640, 480), new VideoCapabilities(1280, 720), new VideoCapabilities(1920, 1080) }
                 : new VideoCapabilities[0];
         }
 
@@ -62,7 +62,7 @@ namespace AForge.Video.DirectShow
 
         private void Run(VideoCapabilities mode)
         {
-            int period = 1000 / Math.Max(1, mode.AverageFrameRate);
+            const int period = 1000 / 30;
             for (int index = 0; !_stop; index++)
             {
                 DateTime started = DateTime.UtcNow;

@@ -1,7 +1,6 @@
 // Stand-in for the SyntaxHighlightBox library's HighlighterManager: the named highlighters
 // ("Text", "Code", "Markdown") TextWindow picks from.
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 namespace AurelienRibon.Ui.SyntaxHighlightBox
 {

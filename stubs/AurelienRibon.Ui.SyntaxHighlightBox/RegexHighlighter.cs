@@ -16,19 +16,19 @@ namespace AurelienRibon.Ui.SyntaxHighlightBox
         /// <summary>
         /// Adds a rule; a pattern with a group named "v" colours only that group.
         /// </summary>
-        public RegexHighlighter Add(string pattern, string color, RegexOptions options = RegexOptions.None)
+        public RegexHighlighter Add(string pattern, string color)
         {
-            _rules.Add(new KeyValuePair<Regex, string>(new Regex(pattern, options | RegexOptions.Multiline), color));
+            _rules.Add(new KeyValuePair<Regex, string>(new Regex(pattern, RegexOptions.Multiline), color));
             return this;
         }
 
         public IList<HighlightSpan> Highlight(string text)
         {
             var spans = new List<HighlightSpan>();
-            var taken = new bool[(text ?? "").Length];
+            var taken = new bool[text.Length];
             foreach (var rule in _rules)
             {
-                foreach (Match m in rule.Key.Matches(text ?? ""))
+                foreach (Match m in rule.Key.Matches(text))
                 {
                     Group g = m.Groups["v"].Success ? m.Groups["v"] : m.Groups[0];
                     if (g.Length == 0 || Enumerable.Range(g.Index, g.Length).Any(i => taken[i]))

@@ -14,7 +14,7 @@ namespace MediaCaptureWPF
 
         public CapturePreview(MediaCapture capture)
         {
-            _capture = capture ?? throw new ArgumentNullException(nameof(capture));
+            _capture = capture;
         }
 
         public Task StartAsync()

@@ -16,9 +16,6 @@ namespace OpenCvSharp.Extensions
         /// </summary>
         public static unsafe Mat ToMat(this Bitmap src)
         {
-            if (src == null)
-                throw new ArgumentNullException(nameof(src));
-
             var mat = new Mat(src.Height, src.Width, MatType.CV_8UC3);
             BitmapData data = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
             try
@@ -37,9 +34,6 @@ namespace OpenCvSharp.Extensions
         /// </summary>
         public static unsafe Bitmap ToBitmap(this Mat src)
         {
-            if (src == null)
-                throw new ArgumentNullException(nameof(src));
-
             using (var bgr = new Mat())
             {
                 if (src.Channels() == 1)

@@ -39,19 +39,12 @@ namespace ScreenRecorderLib
             return new Recorder(options);
         }
 
-        /// <summary>The displays of this desktop; none where no display can be opened.</summary>
+        /// <summary>The displays of this desktop.</summary>
         public static List<RecordableDisplay> GetDisplays()
         {
-            try
-            {
-                return Screen.AllScreens
-                    .Select(s => new RecordableDisplay(s.DeviceName, new ScreenRect(s.Bounds.Left, s.Bounds.Top, s.Bounds.Width, s.Bounds.Height)))
-                    .ToList();
-            }
-            catch (Exception)
-            {
-                return new List<RecordableDisplay>();
-            }
+            return Screen.AllScreens
+                .Select(s => new RecordableDisplay(s.DeviceName, new ScreenRect(s.Bounds.Left, s.Bounds.Top, s.Bounds.Width, s.Bounds.Height)))
+                .ToList();
         }
 
         /// <summary>This stand-in reaches no sound device, so it lists none.</summary>
@@ -123,10 +116,9 @@ namespace ScreenRecorderLib
         {
             try
             {
-                var source = _options.SourceOptions.RecordingSources?.FirstOrDefault();
+                var source = _options.SourceOptions.RecordingSources[0];
                 bool slideshow = _options.OutputOptions.RecorderMode == RecorderMode.Slideshow;
-                string error = source == null ? "No recording source was given."
-                    : source.SourceRect == null || source.SourceRect.Width <= 0 || source.SourceRect.Height <= 0 ? "The source rectangle is empty."
+                string error = source.SourceRect.Width <= 0 || source.SourceRect.Height <= 0 ? "The source rectangle is empty."
                     : !slideshow && _options.VideoEncoderOptions.IsHardwareEncodingEnabled ? "No hardware video encoder was found on this system. If the problem persists, disabling hardware encoding may improve stability."
                     : null;
                 if (error != null)
@@ -140,8 +132,7 @@ namespace ScreenRecorderLib
                 {
                     Directory.CreateDirectory(_path);
                 }
-                int interval = slideshow ? Math.Max(1, _options.SnapshotOptions.SnapshotsIntervalMillis)
-                    : 1000 / Math.Max(1, _options.VideoEncoderOptions.Framerate);
+                int interval = slideshow ? _options.SnapshotOptions.SnapshotsIntervalMillis : 1000 / _options.VideoEncoderOptions.Framerate;
                 int frames = 0;
 
                 lock (_lock)
@@ -182,23 +173,22 @@ namespace ScreenRecorderLib
             }
         }
 
-        private void SaveSnapshot(ScreenRect area, string name)
+        private static void SaveSnapshot(ScreenRect area, string name)
         {
-            bool png = _options.SnapshotOptions.SnapshotFormat == ImageFormat.PNG;
             using (var bitmap = new System.Drawing.Bitmap(area.Width, area.Height))
             {
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
                 {
                     graphics.CopyFromScreen(area.Left, area.Top, 0, 0, bitmap.Size);
                 }
-                bitmap.Save(name + (png ? ".png" : ".jpg"), png ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg);
+                bitmap.Save(name + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
             }
         }
 
         private void Fail(string error)
         {
             RaiseStatus(RecorderStatus.Idle);
-            OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(error, _path));
+            OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(error));
         }
 
         private void RaiseStatus(RecorderStatus status)

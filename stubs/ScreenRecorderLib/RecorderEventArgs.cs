@@ -33,14 +33,12 @@ namespace ScreenRecorderLib
 
     public class RecordingFailedEventArgs : EventArgs
     {
-        public RecordingFailedEventArgs(string error, string filePath)
+        public RecordingFailedEventArgs(string error)
         {
             Error = error;
-            FilePath = filePath;
         }
 
         public string Error { get; }
-        public string FilePath { get; }
     }
 
     public class FrameRecordedEventArgs : EventArgs

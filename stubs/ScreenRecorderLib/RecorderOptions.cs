@@ -11,7 +11,6 @@ namespace ScreenRecorderLib
 
     public enum LogLevel
     {
-        Info,
         Debug,
     }
 
@@ -23,7 +22,6 @@ namespace ScreenRecorderLib
 
     public enum ImageFormat
     {
-        PNG,
         JPEG,
     }
 
@@ -37,11 +35,7 @@ namespace ScreenRecorderLib
         High,
     }
 
-    public interface IVideoEncoder
-    {
-    }
-
-    public class H264VideoEncoder : IVideoEncoder
+    public class H264VideoEncoder
     {
         public H264BitrateControlMode BitrateMode { get; set; }
         public H264Profile EncoderProfile { get; set; }
@@ -50,7 +44,7 @@ namespace ScreenRecorderLib
     public class LogOptions
     {
         public string LogFilePath { get; set; }
-        public LogLevel LogSeverityLevel { get; set; } = LogLevel.Info;
+        public LogLevel LogSeverityLevel { get; set; }
     }
 
     public class OutputOptions
@@ -69,7 +63,7 @@ namespace ScreenRecorderLib
         public bool IsLowLatencyEnabled { get; set; }
         public bool IsFragmentedMp4Enabled { get; set; }
         public bool IsMp4FastStartEnabled { get; set; }
-        public IVideoEncoder Encoder { get; set; } = new H264VideoEncoder();
+        public H264VideoEncoder Encoder { get; set; }
     }
 
     public class MouseOptions
@@ -90,7 +84,7 @@ namespace ScreenRecorderLib
     {
         public bool SnapshotsWithVideo { get; set; }
         public string SnapshotsDirectory { get; set; }
-        public ImageFormat SnapshotFormat { get; set; } = ImageFormat.PNG;
+        public ImageFormat SnapshotFormat { get; set; }
         public int SnapshotsIntervalMillis { get; set; } = 1000;
     }
 

@@ -90,18 +90,12 @@ namespace ScreenRecorderLib
 
     public enum AudioDeviceSource
     {
-        OutputDevices,
         InputDevices,
     }
 
+    /// <summary>A sound device; this stand-in lists none.</summary>
     public class AudioDevice
     {
-        public AudioDevice(string deviceName, string friendlyName)
-        {
-            DeviceName = deviceName;
-            FriendlyName = friendlyName;
-        }
-
         public string DeviceName { get; }
         public string FriendlyName { get; }
     }

@@ -10,11 +10,8 @@ namespace Syroot.Windows.IO
     {
         private static readonly Guid Downloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
 
-        public KnownFolderType Type { get; }
-
         public KnownFolder(KnownFolderType type)
         {
-            Type = type;
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 // Stand-in for Windows.Media.Devices.VideoDeviceController: the opened camera's stream formats.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -27,10 +26,6 @@ namespace Windows.Media.Devices
 
         public Task SetMediaStreamPropertiesAsync(MediaStreamType mediaStreamType, IMediaEncodingProperties mediaEncodingProperties)
         {
-            if (mediaEncodingProperties == null)
-            {
-                throw new ArgumentNullException(nameof(mediaEncodingProperties));
-            }
             return Task.CompletedTask;
         }
     }
