@@ -34,10 +34,10 @@ namespace Dalriria.Core.Utils
         }
 
         /// <summary>
-        /// The clipboard can only be read from a single-threaded apartment; messages arrive on pool
+        /// The clipboard can only be used from a single-threaded apartment; messages arrive on pool
         /// threads.
         /// </summary>
-        private static void RunOnStaThread(Action action)
+        internal static void RunOnStaThread(Action action)
         {
             var thread = new Thread(() =>
             {

@@ -7,8 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Threading;
@@ -104,14 +102,6 @@ namespace Dalriria.Core.Utils
             RealtimeChannel.Shared.NotificationReceived += RealtimeNotificationReceived;
         }
 
-        /// <summary>
-        /// The state the controller last broadcast as ApplicationState.
-        /// </summary>
-        public JSApplicationState AppState
-        {
-            get { return _appState; }
-        }
-
         public void Dispose()
         {
             RealtimeChannel.Shared.ItemUpdated -= RealtimeItemUpdated;
@@ -122,11 +112,6 @@ namespace Dalriria.Core.Utils
             {
                 StopRealtime();
             }
-        }
-
-        private void OnPropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         public void ReceiveMessage(JSMessage msg)
@@ -420,12 +405,7 @@ namespace Dalriria.Core.Utils
                 // The list has already shown the new state; it is put back if the server refuses.
                 var item = (JSItem)msg.Data;
                 bool favorite = item.IsFavorite;
-                doWorkDelegate undo = () => item.IsFavorite = !favorite;
-                HandleServerReachable(() => HandleApiResponse(false, () => WebAPI.SetFavorite(item.Code, favorite), response =>
-                {
-                    JObject json = Data(response);
-                    Invoke(() => UpdateEverywhere(json));
-                }, undo), undo);
+                ChangeItem(() => WebAPI.SetFavorite(item.Code, favorite), () => item.IsFavorite = !favorite);
             }
             else if (msg.Name == JSMessageNames.SetItemLockState)
             {
@@ -433,43 +413,26 @@ namespace Dalriria.Core.Utils
                 var item = (JSItem)data["JSItem"];
                 bool locked = (bool)data["bucketLockState"];
                 string password = (string)data["password"];
-                HandleServerReachable(() => HandleApiResponse(false, () => WebAPI.SetItemLockState(item.Code, locked, password), response =>
-                {
-                    JObject json = Data(response);
-                    Invoke(() => UpdateEverywhere(json));
-                }));
+                ChangeItem(() => WebAPI.SetItemLockState(item.Code, locked, password));
             }
             else if (msg.Name == JSMessageNames.SetItemSelfDestruct)
             {
                 var data = (Dictionary<string, object>)msg.Data;
                 var item = (JSItem)data["JSItem"];
                 string timeduration = (string)data["timeduration"];
-                HandleServerReachable(() => HandleApiResponse(false, () => WebAPI.SetItemSelfDestruct(item.Code, timeduration), response =>
-                {
-                    JObject json = Data(response);
-                    Invoke(() => UpdateEverywhere(json));
-                }));
+                ChangeItem(() => WebAPI.SetItemSelfDestruct(item.Code, timeduration));
             }
-            else if (msg.Name == JSMessageNames.CopyLink)
+            else if (msg.Name == JSMessageNames.CopyLink || msg.Name == JSMessageNames.CopyDirectLink)
             {
                 var item = (JSItem)msg.Data;
+                bool direct = msg.Name == JSMessageNames.CopyDirectLink;
                 // An upload still running copies its link when it is done.
                 if (IsPending(item))
                 {
-                    item.PostUploadAction = JSPostUploadAction.GenShareableLink;
+                    item.PostUploadAction = direct ? JSPostUploadAction.GetRawFileLink : JSPostUploadAction.GenShareableLink;
                     return;
                 }
-                CopyToClipboard(item.ShareURL, JSNotifyMessageNames.LinkCopied);
-            }
-            else if (msg.Name == JSMessageNames.CopyDirectLink)
-            {
-                var item = (JSItem)msg.Data;
-                if (IsPending(item))
-                {
-                    item.PostUploadAction = JSPostUploadAction.GetRawFileLink;
-                    return;
-                }
-                CopyToClipboard(item.DownloadURL, JSNotifyMessageNames.LinkCopied);
+                CopyToClipboard(direct ? item.DownloadURL : item.ShareURL, JSNotifyMessageNames.LinkCopied);
             }
             else if (msg.Name == JSMessageNames.CopyEmbedCode)
             {
@@ -560,7 +523,7 @@ namespace Dalriria.Core.Utils
                 {
                     JSLog.Log("JSController > Failed upload not kept: " + e.Message, JSLog.LogType.Info);
                 }
-                ShowNotification(Named(JSNotifyMessageNames.UploadFailed, "[FILENAME]", FileName(item)), Error);
+                ShowNotification(Named(JSNotifyMessageNames.UploadFailed, FileName(item)), Error);
             }
             else if (msg.Name == JSMessageNames.UploadCancelled)
             {
@@ -736,7 +699,7 @@ namespace Dalriria.Core.Utils
                 {
                     if (toClipboard)
                     {
-                        RunOnStaThread(() => JSHelperFuncs.CopyFileToClipboard(location));
+                        JSClipboardManager.RunOnStaThread(() => JSHelperFuncs.CopyFileToClipboard(location));
                         ShowNotification(JSNotifyMessageNames.ImageCopiedSimple, Info);
                     }
                     if (annotate)
@@ -975,7 +938,6 @@ namespace Dalriria.Core.Utils
                 }
                 _appState = newState;
             }
-            OnPropertyChanged(nameof(AppState));
             messageManager.SendMessage(new JSMessage(JSMessageNames.ApplicationState, newState));
         }
 
@@ -1475,6 +1437,19 @@ namespace Dalriria.Core.Utils
 
         #region items
 
+        /// <summary>
+        /// Sends a change of an item; every listed copy takes the server's answer. undo puts the
+        /// list's state back when the server is out of reach or refuses the change.
+        /// </summary>
+        private void ChangeItem(callDelegate call, doWorkDelegate undo = null)
+        {
+            HandleServerReachable(() => HandleApiResponse(false, call, response =>
+            {
+                JObject json = Data(response);
+                Invoke(() => UpdateEverywhere(json));
+            }, undo), undo);
+        }
+
         private void SendShare(Dictionary<string, object> share)
         {
             bool isLink = share.ContainsKey("sharePlatformType") && share["sharePlatformType"] is SharePlatformType type && type == SharePlatformType.CopyLink;
@@ -1503,29 +1478,11 @@ namespace Dalriria.Core.Utils
                 ShowNotification(JSNotifyMessageNames.CannotGenerateLink, Error);
                 return;
             }
-            RunOnStaThread(() => System.Windows.Forms.Clipboard.SetText(text));
+            JSClipboardManager.RunOnStaThread(() => System.Windows.Forms.Clipboard.SetText(text));
             if (Settings.Default.NotificationCopy)
             {
                 ShowNotification(notice, Info);
             }
-        }
-
-        private static void RunOnStaThread(Action action)
-        {
-            var thread = new Thread(() =>
-            {
-                try
-                {
-                    action();
-                }
-                catch (Exception e)
-                {
-                    JSLog.Log("JSController > Clipboard: " + e.Message, JSLog.LogType.Exception);
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
         }
 
         private void ShowNotification(JSNotifyMessageItem item, System.Windows.Forms.ToolTipIcon icon)
@@ -1538,10 +1495,10 @@ namespace Dalriria.Core.Utils
             messageManager.SendMessage(new JSMessage(JSMessageNames.ShowNotification, notice));
         }
 
-        private static JSNotifyMessageItem Named(JSNotifyMessageItem item, string placeholder, string name)
+        private static JSNotifyMessageItem Named(JSNotifyMessageItem item, string name)
         {
             var named = new JSNotifyMessageItem(item);
-            named.Message = named.Message.Replace(placeholder, name);
+            named.Message = named.Message.Replace("[FILENAME]", name);
             return named;
         }
 
@@ -1761,7 +1718,7 @@ namespace Dalriria.Core.Utils
             }
             else
             {
-                ShowNotification(Named(JSNotifyMessageNames.UploadComplete, "[FILENAME]", FileName(item)), Info);
+                ShowNotification(Named(JSNotifyMessageNames.UploadComplete, FileName(item)), Info);
             }
             if (Settings.Default.OpenBrowserAfterUpload && action != JSPostUploadAction.Open && !string.IsNullOrEmpty(item.ShareURL))
             {
@@ -1803,17 +1760,17 @@ namespace Dalriria.Core.Utils
             UpdateAppState(JSApplicationState.DownloadingFile, toUpdate: true);
             if (notify)
             {
-                ShowNotification(Named(JSNotifyMessageNames.DownloadStarting, "[FILENAME]", Path.GetFileName(location)), Info);
+                ShowNotification(Named(JSNotifyMessageNames.DownloadStarting, Path.GetFileName(location)), Info);
             }
             bool downloaded = download();
             UpdateAppState(JSApplicationState.DownloadingFile, toUpdate: false);
             if (!downloaded)
             {
-                ShowNotification(Named(JSNotifyMessageNames.DownloadFailed, "[FILENAME]", Path.GetFileName(location)), Error);
+                ShowNotification(Named(JSNotifyMessageNames.DownloadFailed, Path.GetFileName(location)), Error);
             }
             else if (notify)
             {
-                ShowNotification(Named(JSNotifyMessageNames.DownloadComplete, "[FILENAME]", Path.GetFileName(location)), Info);
+                ShowNotification(Named(JSNotifyMessageNames.DownloadComplete, Path.GetFileName(location)), Info);
             }
             return downloaded;
         }
