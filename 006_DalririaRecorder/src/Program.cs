@@ -31,7 +31,7 @@ namespace Dalriria.Recorder
                 return 1;
             }
 
-            var server = new RecorderPipeServer();
+            var server = new JSPipeServer();
             server.PipeMessage += OnPipeMessage;
             server.Listen(PipeName);
             try

@@ -16,24 +16,14 @@ namespace Dalriria.Core.Utils
         public string[] ListenTo { get; set; }
 
         /// <summary>
-        /// Data may name the program ("photoshop" or "illustrator"); otherwise Photoshop is tried
-        /// first.
+        /// Photoshop is tried first.
         /// </summary>
         public void ReceiveMessage(JSMessage msg)
         {
             if (msg.Name != JSMessageNames.CaptureCurrentApp)
                 return;
 
-            string app = msg.Data as string;
-            string path = null;
-            if (app != "illustrator")
-            {
-                path = ExportPhotoshopDocument();
-            }
-            if (path == null && app != "photoshop")
-            {
-                path = ExportIllustratorDocument();
-            }
+            string path = ExportPhotoshopDocument() ?? ExportIllustratorDocument();
 
             if (path == null)
             {

@@ -44,7 +44,6 @@ namespace Dalriria.Core.Utils
         private Recorder _recorder;
         private IRecordingUploader _uploader;
         private CaptureControllerType _type = CaptureControllerType.VideoWithAudio;
-        private string _outputName;
         private bool _isNative;
         private bool _toUpload = true;
         private bool _paused;
@@ -120,19 +119,19 @@ namespace Dalriria.Core.Utils
                     : captureType == RecordingTypes.Audio ? CaptureControllerType.Audio
                     : selectedAudioSource == "none" ? CaptureControllerType.VideoWithoutAudio : CaptureControllerType.VideoWithAudio;
                 _isNative = isNativeRecording && _type != CaptureControllerType.Audio;
-                _outputName = NewOutputName(_type);
+                string outputName = NewOutputName(_type);
                 _paused = false;
                 _stopping = false;
                 _gifCancelled = false;
                 _take++;
                 SetTimer();
-                JSLog.Log("ScreenCaptureController > start " + _type + (_isNative ? " (native) " : " (ffmpeg) ") + region + " " + _outputName, JSLog.LogType.Recorder, JSLog.LogLevel.General);
+                JSLog.Log("ScreenCaptureController > start " + _type + (_isNative ? " (native) " : " (ffmpeg) ") + region + " " + outputName, JSLog.LogType.Recorder, JSLog.LogLevel.General);
 
                 JSApplicationStateHelper.UpdateStateRecordingStarting(true);
                 try
                 {
                     _recorder = new Recorder(_type, region, selectedAudioSource, recordSystemAudio, recordCursor, stereoMixDeviceName, _timer.GetMaxSeconds(),
-                        Quality, _outputName, Recorder_OutputDataReceived, Recorder_Exited, _isNative, screenName);
+                        Quality, outputName, Recorder_OutputDataReceived, Recorder_Exited, _isNative, screenName);
                     _recorder.Start();
                     _recorderEnded.Reset();
                 }
@@ -149,7 +148,7 @@ namespace Dalriria.Core.Utils
                 // A streamed recording (HLS segments in the folder named after the file) is
                 // uploaded while it is made; any other goes up as one file when it is done.
                 bool streaming = _recorder.IsChunkRecording;
-                var uploader = _uploader = RecordingUploaderService.CreateUploader(streaming, streaming ? _outputName : FinalFile(_outputName, _type), _type);
+                var uploader = _uploader = RecordingUploaderService.CreateUploader(streaming, streaming ? outputName : FinalFile(outputName, _type), _type);
                 Task.Run(() =>
                 {
                     (uploader as StreamingRecordingUploader)?.Prepare(false);
@@ -211,7 +210,6 @@ namespace Dalriria.Core.Utils
             IRecordingUploader uploader;
             CaptureControllerType type;
             bool isNative;
-            string outputName;
             bool upload;
             lock (_lock)
             {
@@ -224,7 +222,6 @@ namespace Dalriria.Core.Utils
                 uploader = _uploader;
                 type = _type;
                 isNative = _isNative;
-                outputName = _outputName;
                 _timer.Stop();
                 upload = _toUpload && _timer.InTime();
                 isProcessing = true;
@@ -238,13 +235,13 @@ namespace Dalriria.Core.Utils
                 }
             }
 
-            JSLog.Log("ScreenCaptureController > stopped, " + (upload ? "uploading " : "dropping ") + outputName, JSLog.LogType.Recorder, JSLog.LogLevel.General);
+            JSLog.Log("ScreenCaptureController > stopped, " + (upload ? "uploading " : "dropping ") + recorder.GetOutputName(), JSLog.LogType.Recorder, JSLog.LogLevel.General);
             JSApplicationStateHelper.UpdateStateRecording(false);
             JSApplicationStateHelper.UpdateStateRecordingPaused(false);
             JSApplicationStateHelper.UpdateStateRecordingStarting(false);
             MessageManager.Shared.SendMessage(new JSMessage(JSMessageNames.RecordingStopped));
 
-            Task.Run(() => Finish(recorder, uploader, type, isNative, outputName, upload));
+            Task.Run(() => Finish(recorder, uploader, type, isNative, upload));
         }
 
         /// <summary>
@@ -340,8 +337,9 @@ namespace Dalriria.Core.Utils
         /// <summary>
         /// Waits for the recorder to end, then makes the file and uploads it, or drops it.
         /// </summary>
-        private void Finish(Recorder recorder, IRecordingUploader uploader, CaptureControllerType type, bool isNative, string outputName, bool upload)
+        private void Finish(Recorder recorder, IRecordingUploader uploader, CaptureControllerType type, bool isNative, bool upload)
         {
+            string outputName = recorder.GetOutputName();
             try
             {
                 recorder.Dispose();

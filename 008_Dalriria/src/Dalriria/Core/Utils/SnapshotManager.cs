@@ -22,23 +22,23 @@ namespace Dalriria.Core.Utils
 
         public void ReceiveMessage(JSMessage msg)
         {
-            if (msg.Name == JSMessageNames.ApplicationState && msg.Data is JSApplicationState)
+            if (msg.Name == JSMessageNames.ApplicationState)
             {
                 _appState = (JSApplicationState)msg.Data;
             }
-            else if (msg.Name == JSMessageNames.AutonameScreenshot && msg.Data is bool)
+            else if (msg.Name == JSMessageNames.AutonameScreenshot)
             {
                 UserData.SetSettingsForKey("AutonameScreenshot", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.CaptureScreenshot)
             {
-                PassOn(msg.Name, captureScreenshot(msg.Data is SnapshotType ? (SnapshotType)msg.Data : SnapshotType.Default), msg.Message);
+                PassOn(msg.Name, captureScreenshot((SnapshotType)msg.Data), msg.Message);
             }
             else if (msg.Name == JSMessageNames.CaptureActiveWindow)
             {
                 PassOn(msg.Name, captureScreenshot(SnapshotType.ActiveWindow), msg.Message);
             }
-            else if ((msg.Name == JSMessageNames.CaptureRectSnap || msg.Name == JSMessageNames.CaptureAndAnnotateRectSnap || msg.Name == JSMessageNames.CaptureAndCopyRectSnap) && msg.Data is ScreenCaptureData)
+            else if (msg.Name == JSMessageNames.CaptureRectSnap || msg.Name == JSMessageNames.CaptureAndAnnotateRectSnap || msg.Name == JSMessageNames.CaptureAndCopyRectSnap)
             {
                 var data = (ScreenCaptureData)msg.Data;
                 string path = SaveScreenshot(data.Title, data.Rect);
