@@ -776,37 +776,36 @@ namespace Dalriria.Core.Utils
             }
             else if (msg.Name == JSMessageNames.ToggleNoiseCancellation)
             {
-                ToggleSetting("NoiseCancellation", msg.Data);
+                UserData.SetSettingsForKey("NoiseCancellation", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.ToggleMonoRecording)
             {
-                ToggleSetting("MonoRecording", msg.Data);
+                UserData.SetSettingsForKey("MonoRecording", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.ToggleGifOptimization)
             {
-                ToggleSetting("GifOptimization", msg.Data);
+                UserData.SetSettingsForKey("GifOptimization", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.TogglePreserveRecordingPosition)
             {
-                ToggleSetting("PreserveRecordingPosition", msg.Data);
+                UserData.SetSettingsForKey("PreserveRecordingPosition", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.ToggleShowRecordingCountdown)
             {
-                ToggleSetting("ShowRecordingCountdown", msg.Data);
+                UserData.SetSettingsForKey("ShowRecordingCountdown", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.ToggleUseSystemAudio)
             {
-                ToggleSetting("UseSystemAudio", msg.Data);
+                UserData.SetSettingsForKey("UseSystemAudio", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.ToggleOpenBrowserAfterUpload)
             {
-                ToggleSetting("OpenBrowserAfterUpload", msg.Data);
+                UserData.SetSettingsForKey("OpenBrowserAfterUpload", (bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.ToggleHideFullScreenRecordingControls)
             {
                 // The toolbox reads "Hidden" (or "Exclude") as hidden.
-                bool hide = msg.Data is bool value ? value : Settings.Default.ControlsVisibility == "Show";
-                UserData.SetSettingsForKey("ControlsVisibility", hide ? "Hidden" : "Show");
+                UserData.SetSettingsForKey("ControlsVisibility", (bool)msg.Data ? "Hidden" : "Show");
             }
             else if (msg.Name == JSMessageNames.TogglePrintScreen)
             {
@@ -1862,14 +1861,6 @@ namespace Dalriria.Core.Utils
                     run.DeleteValue("Dalriria");
                 }
             }
-        }
-
-        /// <summary>
-        /// Sets the boolean setting to the value sent, or turns it over when none is, and saves it.
-        /// </summary>
-        private static void ToggleSetting(string key, object value)
-        {
-            UserData.SetSettingsForKey(key, value is bool on ? on : !(bool)UserData.GetSettingsForKey(key));
         }
 
         #endregion

@@ -37,16 +37,10 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.StandardOutputEncoding = Encoding.UTF8;
             process.StartInfo.StandardErrorEncoding = Encoding.UTF8;
-            if (outputHandler != null)
-            {
-                process.OutputDataReceived += outputHandler.Invoke;
-                process.ErrorDataReceived += outputHandler.Invoke;
-            }
-            if (exitHandler != null)
-            {
-                process.EnableRaisingEvents = true;
-                process.Exited += exitHandler.Invoke;
-            }
+            process.OutputDataReceived += outputHandler.Invoke;
+            process.ErrorDataReceived += outputHandler.Invoke;
+            process.EnableRaisingEvents = true;
+            process.Exited += exitHandler.Invoke;
             JSLog.Log("Starting " + process.StartInfo.FileName + " " + args, JSLog.LogType.Recorder, JSLog.LogLevel.General);
             return process;
         }
