@@ -132,7 +132,7 @@ namespace Dalriria.Core.Utils
             #region start and state
             if (msg.Name == JSMessageNames.InitApplication)
             {
-                InitApplication(msg.Data is bool minimized && minimized);
+                InitApplication((bool)msg.Data);
             }
             else if (msg.Name == JSMessageNames.UpdateApplicationState)
             {
@@ -236,7 +236,8 @@ namespace Dalriria.Core.Utils
             else if (msg.Name == JSMessageNames.GoogleOAuthResponse)
             {
                 RecheckConnectivity();
-                string idToken = msg.Data is JObject json ? (string)json["id_token"] ?? (string)json["code"] : msg.Data as string;
+                var json = (JObject)msg.Data;
+                string idToken = (string)json["id_token"] ?? (string)json["code"];
                 if (PerformGoogleLogin(idToken))
                 {
                     messageManager.SendMessage(new JSMessage(JSMessageNames.UIShowControl, SYVAVOControlNames.UIControlFilePanel));
@@ -246,7 +247,7 @@ namespace Dalriria.Core.Utils
             {
                 // The site's answer, decoded from the dalriria:// link: a JSON object.
                 RecheckConnectivity();
-                JObject json = msg.Data as JObject ?? JObject.Parse((string)msg.Data);
+                JObject json = JObject.Parse((string)msg.Data);
                 if (PerformOAuthLogin(json))
                 {
                     messageManager.SendMessage(new JSMessage(JSMessageNames.UIShowControl, SYVAVOControlNames.UIControlFilePanel));
@@ -1111,7 +1112,7 @@ namespace Dalriria.Core.Utils
 
         private void SendFeedback(Dictionary<string, string> data)
         {
-            var fields = new Dictionary<string, string>(data ?? new Dictionary<string, string>())
+            var fields = new Dictionary<string, string>(data)
             {
                 ["app_version"] = JSHelperFuncs.GetAppVersion(),
                 ["windows_version"] = JSHelperFuncs.GetWindowsVersion()
