@@ -236,9 +236,7 @@ namespace Dalriria.Core.Utils
             else if (msg.Name == JSMessageNames.GoogleOAuthResponse)
             {
                 RecheckConnectivity();
-                var json = (JObject)msg.Data;
-                string idToken = (string)json["id_token"] ?? (string)json["code"];
-                if (PerformGoogleLogin(idToken))
+                if (PerformGoogleLogin((string)((JObject)msg.Data)["id_token"]))
                 {
                     messageManager.SendMessage(new JSMessage(JSMessageNames.UIShowControl, SYVAVOControlNames.UIControlFilePanel));
                 }
