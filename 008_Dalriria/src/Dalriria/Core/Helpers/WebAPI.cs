@@ -73,7 +73,7 @@ namespace Dalriria.Core.Helpers
         }
 
         /// <summary>
-        /// Changes the user's first_name, last_name, email, short_url or theme: the properties of changes.
+        /// Changes the user's short_url or theme: the properties of changes.
         /// </summary>
         public static JSWebApiResponse UpdateUserInformation(object changes)
         {

@@ -84,7 +84,7 @@ namespace Dalriria.Core.Utils
                 if (snapshotType == SnapshotType.ActiveWindow)
                 {
                     string title = "";
-                    IntPtr hWnd = NativeMethods.GetForegroundWindow();
+                    IntPtr hWnd = NativeMethods.GetActiveWindow();
                     NativeMethods.RECT windowRect = NativeMethods.GetWindowRectangle(hWnd);
                     // Named after the window as the snapper names its captures: not on the free plan.
                     if (Settings.Default.AutonameScreenshot && !UserSettings.Default.UserType.Equals("Free"))
