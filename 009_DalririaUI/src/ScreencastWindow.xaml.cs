@@ -324,7 +324,7 @@ namespace Dalriria.UI
             SelectionStarted = false;
             WindowSelectionMode = false;
             SetCursor();
-            TimeCountDown = ScreenCaptureController.Instance.GetTimeSpan();
+            TimeCountDown = ScreenCaptureController.Instance.GetTimeSpan(_ParentContainerWindow.CaptureType);
 
             Loaded += ScreencastWindow_Loaded;
             KeyDown += Window_KeyDown;

@@ -95,6 +95,27 @@ namespace Dalriria.Tests
         }
 
         [Fact]
+        public void AnItemActionTheServerDoesNotAnswerIsToldAsUnreachable()
+        {
+            FileItemList list = SignUp("ned@example.org");
+            string code = (string)JObject.Parse(WebAPI.CreateItem("note", "txt", 1, null).Json)["data"]["code"];
+            Send(JSMessageNames.LoadList, "Personal");
+            TestFolders.WaitFor(() => list.GetItem(code) != null);
+            string url = Settings.Default.WebBaseUrl;
+            Settings.Default.WebBaseUrl = "http://127.0.0.1:1";
+            try
+            {
+                Send(JSMessageNames.RenameFileFolder, new Dictionary<string, object> { { "JSItem", list.GetItem(code) }, { "name", "n" }, { "code", code }, { "bucketType", "file" } });
+                var notice = (JSNotifyMessage)_inbox.Take(JSMessageNames.ShowNotification).Data;
+                Assert.Equal(JSNotifyMessageNames.ServerUnreachable.Title, notice.Title);
+            }
+            finally
+            {
+                Settings.Default.WebBaseUrl = url;
+            }
+        }
+
+        [Fact]
         public void AnUnreachableServerIsToldAndTheLoginShown()
         {
             string url = Settings.Default.WebBaseUrl;

@@ -189,6 +189,24 @@ namespace Dalriria.Tests
             }
         }
 
+        [Fact]
+        public void Controller_ShowsTheLimitOfTheOverlaysTypeBeforeARecording()
+        {
+            string userType = UserSettings.Default.UserType;
+            UserSettings.Default.UserType = "Free";
+            try
+            {
+                ScreenCaptureController controller = null;
+                OnDispatcher(() => controller = new ScreenCaptureController());
+                Assert.Equal(Settings.Default.TimeLimitFreeVideo, controller.GetTimeSpan(RecordingTypes.Video));
+                Assert.Equal(Settings.Default.TimeLimitFreeGIF, controller.GetTimeSpan(RecordingTypes.Gif));
+            }
+            finally
+            {
+                UserSettings.Default.UserType = userType;
+            }
+        }
+
         private static void Next(BlockingCollection<string> lines, string line)
         {
             var end = DateTime.UtcNow.AddSeconds(20);

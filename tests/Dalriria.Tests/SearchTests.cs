@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Dalriria.Tests
 {
-    /// <summary>Review group B: the file lists through JSController and the stand-in server.</summary>
+    /// <summary>The file lists through JSController and the stand-in server.</summary>
     [Collection(StandInServer.Collection)]
     public sealed class SearchTests : ControllerTestBase
     {

@@ -127,7 +127,7 @@ namespace Dalriria.Tests
                 ("CopyScreenshotShortcut", "Ctrl + C", JSMessageNames.AnnotateImageActions, ShortcutType.ANNOTATE_COPY_EVENT),
                 ("UploadScreenshotShortcut", "Ctrl + U", JSMessageNames.AnnotateImageActions, ShortcutType.ANNOTATE_UPLOAD_EVENT),
             };
-            // The app's own, as JSController registers them after login, and the PrintScreen key.
+            // The app's own, as JSController registers them after login (OEM keys in ShortcutRecorder's spelling), and the PrintScreen key.
             var app = new (ShortcutType Type, string Keys, string Message, object Data)[]
             {
                 (ShortcutType.CaptureArea, "Ctrl + Win + F1", JSMessageNames.UIUploadScreenshot, null),
@@ -136,8 +136,8 @@ namespace Dalriria.Tests
                 (ShortcutType.RecordScreen, "Ctrl + Win + F4", JSMessageNames.UIUploadScreencast, null),
                 (ShortcutType.RecordGifScreen, "Ctrl + Win + F5", JSMessageNames.UIUploadGif, null),
                 (ShortcutType.RecordVoice, "Ctrl + Win + F6", JSMessageNames.UIUploadAudioNew, null),
-                (ShortcutType.ComposeNote, "Ctrl + Win + F7", JSMessageNames.UIUploadText, null),
-                (ShortcutType.UploadClipboard, "Ctrl + Win + F8", JSMessageNames.UploadFromClipboard, null),
+                (ShortcutType.ComposeNote, "Ctrl + Win + OemPlus", JSMessageNames.UIUploadText, null),
+                (ShortcutType.UploadClipboard, "Ctrl + Win + OemTilde", JSMessageNames.UploadFromClipboard, null),
                 (ShortcutType.DalririaHotkey, "Ctrl + Win + F9", JSMessageNames.ToggleWindowVisibility, null),
                 (ShortcutType.Snapshot, "PrintScreen", JSMessageNames.UIUploadScreenshot, null),
             };

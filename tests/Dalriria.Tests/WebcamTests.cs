@@ -9,7 +9,7 @@ using Xunit;
 namespace Dalriria.Tests
 {
     /// <summary>
-    /// Webcam overlay (J22) beneath its WPF windows: the camera WebCamController lists, opened as
+    /// Webcam overlay beneath its WPF windows: the camera WebCamController lists, opened as
     /// WebcamWindow opens it, hands its frames to CamHelper, which gives them back with the new background.
     /// </summary>
     public class WebcamTests

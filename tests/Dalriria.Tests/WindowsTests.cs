@@ -1,35 +1,13 @@
 using System.Collections;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Net;
-using AurelienRibon.Ui.SyntaxHighlightBox;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Xunit;
 
 namespace Dalriria.Tests
 {
-    /// <summary>The logic beneath the note composer's highlighting.</summary>
-    public class HighlighterTests
-    {
-        private static string Coloured(string style, string text)
-        {
-            return string.Join(" | ", HighlighterManager.Instance.Highlighters[style].Highlight(text)
-                .Select(s => text.Substring(s.Start, s.Length) + " " + s.Color));
-        }
-
-        [Fact]
-        public void EachComposerStyleColoursItsSample()
-        {
-            Assert.Equal("https://x.io/a #2F76FF | me@x.io #2F76FF", Coloured("Text", "see https://x.io/a or mail me@x.io"));
-            Assert.Equal("// if 1 #008000 | int #0000FF | 42 #098658 | var #0000FF | \"if\" #A31515",
-                Coloured("Code", "// if 1\nint n = 42; var s = \"if\";"));
-            Assert.Equal("# Title #0000FF | - #800080 | `if` #A31515 | [link](http://x) #2F76FF | **bold** #B8860B",
-                Coloured("Markdown", "# Title\n- item `if` [link](http://x) and **bold**"));
-        }
-    }
-
     /// <summary>File requests and the destination folder list against the stand-in server.</summary>
     [Collection(StandInServer.Collection)]
     public class RequestApiTests

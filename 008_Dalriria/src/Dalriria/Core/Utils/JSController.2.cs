@@ -231,7 +231,7 @@ namespace Dalriria.Core.Utils
                 // The sign-in window opens the site; its answer comes back as OAuthResponse or
                 // GoogleOAuthResponse. Without the server there is nothing to open.
                 RecheckConnectivity();
-                HandleServerReachable(() => JSLog.Log("JSController > Browser sign-in started: " + msg.Name), ShowServerUnreachable);
+                HandleServerReachable(() => JSLog.Log("JSController > Browser sign-in started: " + msg.Name), ShowLoginControl);
             }
             else if (msg.Name == JSMessageNames.GoogleOAuthResponse)
             {
@@ -261,7 +261,7 @@ namespace Dalriria.Core.Utils
                 RecheckConnectivity();
                 if (UserData.GetAccessToken() != "")
                 {
-                    HandleServerReachable(PerformPostLoginOperations, ShowServerUnreachable);
+                    HandleServerReachable(PerformPostLoginOperations, ShowLoginControl);
                 }
                 else
                 {
@@ -914,9 +914,11 @@ namespace Dalriria.Core.Utils
             }
         }
 
-        private void ShowServerUnreachable()
+        /// <summary>
+        /// After HandleServerReachable's unreachable notice: back to the login control.
+        /// </summary>
+        private void ShowLoginControl()
         {
-            messageManager.SendMessage(new JSMessage(JSMessageNames.ShowNotification, new JSNotifyMessage(JSNotifyMessageNames.ServerUnreachable, Warning)));
             messageManager.SendMessage(new JSMessage(JSMessageNames.UIShowControl, SYVAVOControlNames.UIControlLogin));
         }
 

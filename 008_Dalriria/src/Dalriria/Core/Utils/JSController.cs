@@ -167,6 +167,8 @@ namespace Dalriria.Core.Utils
 
         private void SentServerUnreachableMessage()
         {
+            messageManager.SendMessage(new JSMessage(JSMessageNames.ShowNotification,
+                new JSNotifyMessage(JSNotifyMessageNames.ServerUnreachable, Warning)));
         }
         
         /// <summary>

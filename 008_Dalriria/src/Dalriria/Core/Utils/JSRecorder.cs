@@ -1,6 +1,5 @@
 using Dalriria.Core.Messenger;
 using static Dalriria.Core.Messenger.JSMessageNames;
-using static Dalriria.Core.Helpers.ExtensionsByte;
 using Dalriria.Core.Helpers;
 using System.Collections.Immutable;
 using System.Linq.Expressions;

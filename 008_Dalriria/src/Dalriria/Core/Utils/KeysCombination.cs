@@ -42,7 +42,7 @@ namespace Dalriria.Core.Utils
                         if (System.Enum.TryParse("D" + key, out Keys parsed) == true)
                             _key = parsed;
                     }
-                    else if (System.Enum.TryParse(key, out Keys parsed) == true)
+                    else if (System.Enum.TryParse(key, true, out Keys parsed) == true)
                         _key = parsed;
                 }
             }

@@ -82,16 +82,16 @@ namespace Dalriria.Core.Utils
         }
 
         /// <summary>
-        /// The time shown: before a recording the plan's limit (counting down) or zero (counting
-        /// up), during it the timer's time.
+        /// The time shown: before a recording the plan's limit for captureType (counting down) or
+        /// zero (counting up), during it the timer's time.
         /// </summary>
-        public TimeSpan GetTimeSpan()
+        public TimeSpan GetTimeSpan(RecordingTypes captureType = RecordingTypes.Video)
         {
             lock (_lock)
             {
                 if (_recorder == null)
                 {
-                    SetTimer();
+                    SetTimer(captureType == RecordingTypes.Gif ? CaptureControllerType.GIF : CaptureControllerType.VideoWithAudio);
                 }
             }
             return _timer.GetTimeSpan();
@@ -124,7 +124,7 @@ namespace Dalriria.Core.Utils
                 _stopping = false;
                 _gifCancelled = false;
                 _take++;
-                SetTimer();
+                SetTimer(_type);
                 JSLog.Log("ScreenCaptureController > start " + _type + (_isNative ? " (native) " : " (ffmpeg) ") + region + " " + outputName, JSLog.LogType.Recorder, JSLog.LogLevel.General);
 
                 JSApplicationStateHelper.UpdateStateRecordingStarting(true);
@@ -264,11 +264,11 @@ namespace Dalriria.Core.Utils
         /// Free plans count down from their limit, paid ones count up to theirs; GIFs have their
         /// own limits, audio shares the video ones.
         /// </summary>
-        private void SetTimer()
+        private void SetTimer(CaptureControllerType type)
         {
             string userType = UserSettings.Default.UserType;
             bool countUp = userType == "Plus" || userType == "Business" || userType == "Enterprise";
-            string limitName = "TimeLimit" + (UserData.IsFreeUser() ? "Free" : "Plus") + (_type == CaptureControllerType.GIF ? "GIF" : "Video");
+            string limitName = "TimeLimit" + (UserData.IsFreeUser() ? "Free" : "Plus") + (type == CaptureControllerType.GIF ? "GIF" : "Video");
             _timer.Set(countUp, (long)((TimeSpan)Settings.Default[limitName]).TotalSeconds);
         }
 

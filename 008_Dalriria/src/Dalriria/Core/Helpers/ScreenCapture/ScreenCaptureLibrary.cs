@@ -1,4 +1,3 @@
-using Dalriria.Core.Properties;
 using System;
 using System.Drawing.Imaging;
 using System.Windows;
@@ -13,10 +12,8 @@ using Bitmap = System.Drawing.Bitmap;
 using Color = System.Drawing.Color;
 using System.IO.Compression;
 using PixelFormat = System.Windows.Media.PixelFormat;
-using Dalriria.Core.Helpers.ScreenRecord;
 using Microsoft.Win32.SafeHandles;
 using System.Windows.Automation;
-using Dalriria.Core.Helpers.ScreenCapture.JSRegionSelection;
 using Dalriria.Core.Lib;
 using Shell32;
 
