@@ -82,8 +82,10 @@ namespace Dalriria.Recorder
                 disableHE = disableHE || recorder.DisableHE == true;
             }
 
-            // Chunk recordings are written as HLS segments into a folder named after the file.
-            string output = a.IsChunkRecording ? Path.ChangeExtension(a.Path, null) : a.Path;
+            // Chunk video recordings are written as HLS segments into a folder named after the file: written once its
+            // playlist (the file's name with .m3u8) is there.
+            string output = a.IsChunkRecording && a.Type == "video"
+                ? Path.Combine(Path.ChangeExtension(a.Path, null), Path.ChangeExtension(Path.GetFileName(a.Path), ".m3u8")) : a.Path;
             return _ended && (File.Exists(output) || Directory.Exists(output));
         }
 

@@ -1,15 +1,20 @@
 // Stand-in for ScreenRecorderLib's Recorder (a screen capture device with its encoder). It records on a
-// thread of its own and raises the status, completion and failure events as the real one does. Video
-// output is a small MP4 (ftyp + moov with the recorded duration, no encoded frames: this stand-in has no
-// video encoder and, like a machine without one, fails when asked for hardware encoding). Slideshow
-// output is real: the screen area is captured into image files in the output folder.
+// thread of its own and raises the status, completion and failure events as the real one does. Video:
+// the screen area is captured at the frame rate and its frames, none while paused, are encoded by ffmpeg
+// (ffmpeg.exe found as the app finds it: working folder, the app's folder, PATH; else the system's ffmpeg)
+// with libx264 at the output size into the MP4 file, or as fragmented MP4 into the stream. It has no
+// hardware encoder and, like a machine without one, fails when asked for hardware encoding. Slideshow:
+// the screen area is captured into image files in the output folder.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Text;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace ScreenRecorderLib
@@ -127,12 +132,14 @@ namespace ScreenRecorderLib
                     return;
                 }
 
-                Stream output = slideshow ? null : _stream ?? new FileStream(_path, FileMode.Create, FileAccess.Write);
+                int fps = _options.VideoEncoderOptions.Framerate;
+                Process encoder = slideshow ? null : StartEncoder(source, fps);
+                Task copy = _stream == null ? null : encoder.StandardOutput.BaseStream.CopyToAsync(_stream);
                 if (slideshow)
                 {
                     Directory.CreateDirectory(_path);
                 }
-                int interval = slideshow ? _options.SnapshotOptions.SnapshotsIntervalMillis : 1000 / _options.VideoEncoderOptions.Framerate;
+                int interval = slideshow ? _options.SnapshotOptions.SnapshotsIntervalMillis : 1000 / fps;
                 int frames = 0;
 
                 lock (_lock)
@@ -152,17 +159,32 @@ namespace ScreenRecorderLib
                         {
                             SaveSnapshot(source.SourceRect, Path.Combine(_path, (++frames).ToString("D5")));
                         }
+                        else if (!_paused)
+                        {
+                            byte[] frame = Capture(source.SourceRect);
+                            // Frame n shows the recorded (unpaused) time n / fps: a slow capture repeats the last frame.
+                            for (; frames <= _recorded.ElapsedMilliseconds * fps / 1000; frames++)
+                            {
+                                encoder.StandardInput.BaseStream.Write(frame, 0, frame.Length);
+                            }
+                        }
                         Monitor.Wait(_lock, interval);
                     }
                 }
                 _recorded.Stop();
 
                 RaiseStatus(RecorderStatus.Finishing);
-                if (output != null)
+                if (encoder != null)
                 {
-                    // The output stream is finalized with the recording.
-                    WriteMp4(output, _recorded.ElapsedMilliseconds);
-                    output.Close();
+                    // The end of its input makes ffmpeg finish the video; the output stream is closed with it.
+                    encoder.StandardInput.Close();
+                    copy?.Wait();
+                    encoder.WaitForExit();
+                    _stream?.Close();
+                    if (encoder.ExitCode != 0)
+                    {
+                        throw new IOException("Video encoding failed: ffmpeg exit code " + encoder.ExitCode);
+                    }
                 }
                 RaiseStatus(RecorderStatus.Idle);
                 OnRecordingComplete?.Invoke(this, new RecordingCompleteEventArgs(_path));
@@ -173,15 +195,82 @@ namespace ScreenRecorderLib
             }
         }
 
+        /// <summary>
+        /// ffmpeg, taking raw frames of the source area on its input and encoding them with libx264 at the output
+        /// size (even, as it needs) into the MP4 file, or as fragmented MP4 on its output for a stream.
+        /// </summary>
+        private Process StartEncoder(RecordingSourceBase source, int fps)
+        {
+            var area = source.SourceRect;
+            int segment = _options.VideoEncoderOptions.HlsTargetSegmentSeconds;
+            string args = string.Format(
+                "-hide_banner -loglevel error -y -f rawvideo -pix_fmt bgr24 -s {0}x{1} -framerate {2} -i pipe:0 -vf scale={3}:{4} -c:v libx264 -pix_fmt yuv420p{5} {6}",
+                area.Width, area.Height, fps, (int)(source.OutputSize?.Width ?? area.Width) & ~1, (int)(source.OutputSize?.Height ?? area.Height) & ~1,
+                segment > 0 ? " -g " + segment * fps : "",
+                _stream != null ? "-movflags frag_keyframe+empty_moov+default_base_moof -f mp4 pipe:1" : "\"" + _path + "\"");
+            var encoder = new Process
+            {
+                StartInfo = new ProcessStartInfo(FindEncoder(), args)
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = _stream != null,
+                },
+            };
+            encoder.Start();
+            return encoder;
+        }
+
+        /// <summary>ffmpeg.exe as the app finds it (working folder, the app's folder, PATH), else the system's ffmpeg.</summary>
+        private static string FindEncoder()
+        {
+            string appFolder = Path.GetDirectoryName(new Uri(typeof(Recorder).Assembly.CodeBase).LocalPath);
+            var folders = new[] { Environment.CurrentDirectory, appFolder }
+                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator));
+            foreach (string folder in folders)
+            {
+                string path = Path.Combine(folder, "ffmpeg.exe");
+                if (File.Exists(path))
+                {
+                    return path;
+                }
+            }
+            return "ffmpeg";
+        }
+
+        private static Bitmap Grab(ScreenRect area)
+        {
+            var bitmap = new Bitmap(area.Width, area.Height, PixelFormat.Format24bppRgb);
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.CopyFromScreen(area.Left, area.Top, 0, 0, bitmap.Size);
+            }
+            return bitmap;
+        }
+
         private static void SaveSnapshot(ScreenRect area, string name)
         {
-            using (var bitmap = new System.Drawing.Bitmap(area.Width, area.Height))
+            using (var bitmap = Grab(area))
             {
-                using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-                {
-                    graphics.CopyFromScreen(area.Left, area.Top, 0, 0, bitmap.Size);
-                }
                 bitmap.Save(name + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+        }
+
+        /// <summary>The area's pixels as rawvideo bgr24 rows (the bitmap's rows without their stride padding).</summary>
+        private static byte[] Capture(ScreenRect area)
+        {
+            using (var bitmap = Grab(area))
+            {
+                var data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, bitmap.PixelFormat);
+                int row = area.Width * 3;
+                var frame = new byte[row * area.Height];
+                for (int y = 0; y < area.Height; y++)
+                {
+                    Marshal.Copy(data.Scan0 + y * data.Stride, frame, y * row, row);
+                }
+                bitmap.UnlockBits(data);
+                return frame;
             }
         }
 
@@ -199,45 +288,6 @@ namespace ScreenRecorderLib
             }
             _status = status;
             OnStatusChanged?.Invoke(this, new RecordingStatusEventArgs(status));
-        }
-
-        /// <summary>An MP4 holding a file type box and a movie header with the duration (milliseconds).</summary>
-        private static void WriteMp4(Stream output, long durationMs)
-        {
-            var mvhd = new byte[100];
-            Put(mvhd, 12, 1000);
-            Put(mvhd, 16, (uint)durationMs);
-            Put(mvhd, 20, 0x00010000);
-            mvhd[24] = 1;
-            foreach (var at in new[] { 36, 52 })
-            {
-                Put(mvhd, at, 0x00010000);
-            }
-            Put(mvhd, 68, 0x40000000);
-            Put(mvhd, 96, 1);
-            var ftyp = Encoding.ASCII.GetBytes("isom\0\0\x02\0isomiso2mp41");
-            WriteBox(output, "ftyp", ftyp);
-            var moov = new MemoryStream();
-            WriteBox(moov, "mvhd", mvhd);
-            WriteBox(output, "moov", moov.ToArray());
-            output.Flush();
-        }
-
-        private static void WriteBox(Stream output, string type, byte[] body)
-        {
-            var header = new byte[8];
-            Put(header, 0, (uint)(body.Length + 8));
-            Encoding.ASCII.GetBytes(type, 0, 4, header, 4);
-            output.Write(header, 0, 8);
-            output.Write(body, 0, body.Length);
-        }
-
-        private static void Put(byte[] buffer, int at, uint value)
-        {
-            buffer[at] = (byte)(value >> 24);
-            buffer[at + 1] = (byte)(value >> 16);
-            buffer[at + 2] = (byte)(value >> 8);
-            buffer[at + 3] = (byte)value;
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Threading;
 using Dalriria.Recorder;
 using Xunit;
 
@@ -38,34 +39,55 @@ namespace Dalriria.Tests
             // hardware encoder, fail once: the recorder says so and records again without it.
             var recorder = Start($"screen=\\\\.\\DISPLAY1 area=0,0,320,200 fps=10 q=720p type=video cr=0 a=\"\" sa=0 rc=1 dhe=0 path=\"{path}\"", dir);
             WaitForLine("RECORDER STATUS ::: Recording");
+            var recording = Stopwatch.StartNew();
+            Thread.Sleep(1000);
             Send("[pause]");
             WaitForLine("RECORDER STATUS ::: Paused");
+            Thread.Sleep(1500);
             Send("[resume]");
             TestFolders.WaitFor(() => Lines().Count(l => l == "RECORDER STATUS ::: Recording") == 2);
+            Thread.Sleep(1000);
             Send("[end]");
+            double unpaused = recording.Elapsed.TotalSeconds - 1.5;
 
             Assert.Equal(0, ExitCode(recorder));
             Assert.Contains("MSG::HardwareEncoding=false", Lines());
             Assert.DoesNotContain("MSG::RecordingFailed", Lines());
-            Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(path), 4, 4));
+            var video = TestFolders.Probe(path);
+            Assert.Equal((320, 200), (video.Width, video.Height));
+            Assert.InRange(video.Duration, unpaused - 0.6, unpaused + 0.3);
         }
 
         [Fact]
         public void Recorder_ChunkRecordingFeedsTheStreamToFfmpegForHls()
         {
             var dir = TestFolders.Make();
-            // A script stands in for ffmpeg: it keeps its arguments and what it reads.
+            // ffmpeg.exe in the working folder, where the recorder looks first, is the system's ffmpeg.
             var ffmpeg = Path.Combine(dir, "ffmpeg.exe");
-            File.WriteAllText(ffmpeg, "#!/bin/sh\necho \"$@\" > args.txt\ncat > input.bin\n");
+            File.WriteAllText(ffmpeg, "#!/bin/sh\nexec ffmpeg \"$@\"\n");
             TestFolders.MakeExecutable(ffmpeg);
             var recorder = Start($"area=0,0,320,200 fps=10 type=video cr=1 dhe=1 path=\"{Path.Combine(dir, "rec.mp4")}\"", dir);
             WaitForLine("RECORDER STATUS ::: Recording");
             Send("[end]");
             Assert.Equal(0, ExitCode(recorder));
             var hls = Path.Combine(dir, "rec");
-            Assert.Contains("-f hls -hls_time 4", File.ReadAllText(Path.Combine(hls, "args.txt")));
-            Assert.Contains("rec.m3u8", File.ReadAllText(Path.Combine(hls, "args.txt")));
-            Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(hls, "input.bin")), 4, 4));
+            var segments = Directory.GetFiles(hls, "segment_*.m4s").Select(Path.GetFileName).OrderBy(n => n).ToList();
+            Assert.True(File.Exists(Path.Combine(hls, "init.mp4")));
+            Assert.NotEmpty(segments);
+            Assert.Equal(segments, File.ReadAllLines(Path.Combine(hls, "rec.m3u8")).Where(l => l.StartsWith("segment_")).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void Recorder_FailsAChunkRecordingWhoseFfmpegWritesNoPlaylist()
+        {
+            var dir = TestFolders.Make();
+            var ffmpeg = Path.Combine(dir, "ffmpeg.exe");
+            File.WriteAllText(ffmpeg, "#!/bin/sh\ncat > /dev/null\n");
+            TestFolders.MakeExecutable(ffmpeg);
+            var recorder = Start($"area=0,0,320,200 fps=10 type=video cr=1 dhe=1 path=\"{Path.Combine(dir, "rec.mp4")}\"", dir);
+            WaitForLine("RECORDER STATUS ::: Recording");
+            Send("[end]");
+            Assert.Equal(1, ExitCode(recorder));
         }
 
         [Theory]

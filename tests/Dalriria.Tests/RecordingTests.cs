@@ -85,7 +85,8 @@ namespace Dalriria.Tests
 
             TestFolders.WaitFor(() => exitCode != -1);
             Assert.Equal(0, exitCode);
-            Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(dir, "rec.mp4")), 4, 4));
+            var video = TestFolders.Probe(Path.Combine(dir, "rec.mp4"));
+            Assert.Equal((Area.Width, Area.Height), (video.Width, video.Height));
         }
 
         [Theory]

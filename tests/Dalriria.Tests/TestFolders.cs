@@ -44,6 +44,22 @@ namespace Dalriria.Tests
             }
         }
 
+        /// <summary>What ffprobe reads of a video: its frame size and duration (seconds).</summary>
+        public static (int Width, int Height, double Duration) Probe(string video)
+        {
+            var info = new ProcessStartInfo("ffprobe", $"-v error -select_streams v:0 -show_entries stream=width,height:format=duration -of csv=p=0 \"{video}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            using (var process = Process.Start(info))
+            {
+                var values = process.StandardOutput.ReadToEnd().Split(new[] { ',', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                process.WaitForExit();
+                return (int.Parse(values[0]), int.Parse(values[1]), double.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture));
+            }
+        }
+
         public static void WaitFor(Func<bool> condition, int timeoutMs = 20000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
