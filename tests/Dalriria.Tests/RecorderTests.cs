@@ -61,16 +61,7 @@ namespace Dalriria.Tests
         [Fact]
         public void Recorder_ChunkRecordingFeedsTheStreamToFfmpegForHls()
         {
-            var dir = TestFolders.Make();
-            // ffmpeg.exe in the working folder, where the recorder looks first, is the system's ffmpeg.
-            var ffmpeg = Path.Combine(dir, "ffmpeg.exe");
-            File.WriteAllText(ffmpeg, "#!/bin/sh\nexec ffmpeg \"$@\"\n");
-            TestFolders.MakeExecutable(ffmpeg);
-            var recorder = Start($"area=0,0,320,200 fps=10 type=video cr=1 dhe=1 path=\"{Path.Combine(dir, "rec.mp4")}\"", dir);
-            WaitForLine("RECORDER STATUS ::: Recording");
-            Send("[end]");
-            Assert.Equal(0, ExitCode(recorder));
-            var hls = Path.Combine(dir, "rec");
+            var hls = RecordChunks("exec ffmpeg \"$@\"", 0);
             var segments = Directory.GetFiles(hls, "segment_*.m4s").Select(Path.GetFileName).OrderBy(n => n).ToList();
             Assert.True(File.Exists(Path.Combine(hls, "init.mp4")));
             Assert.NotEmpty(segments);
@@ -80,14 +71,7 @@ namespace Dalriria.Tests
         [Fact]
         public void Recorder_FailsAChunkRecordingWhoseFfmpegWritesNoPlaylist()
         {
-            var dir = TestFolders.Make();
-            var ffmpeg = Path.Combine(dir, "ffmpeg.exe");
-            File.WriteAllText(ffmpeg, "#!/bin/sh\ncat > /dev/null\n");
-            TestFolders.MakeExecutable(ffmpeg);
-            var recorder = Start($"area=0,0,320,200 fps=10 type=video cr=1 dhe=1 path=\"{Path.Combine(dir, "rec.mp4")}\"", dir);
-            WaitForLine("RECORDER STATUS ::: Recording");
-            Send("[end]");
-            Assert.Equal(1, ExitCode(recorder));
+            RecordChunks("cat > /dev/null", 1);
         }
 
         [Theory]
@@ -136,6 +120,23 @@ namespace Dalriria.Tests
             var size = (ScreenRecorderLib.ScreenSize)typeof(JSRecorder).GetMethod("OutputScale", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(recorder, new object[] { quality, new ScreenRecorderLib.ScreenRect(0, 0, width, height) });
             Assert.Equal((outWidth, outHeight), (size.Width, size.Height));
+        }
+
+        /// <summary>
+        /// A chunk recording ended at once, the script being the ffmpeg.exe in its working folder (where the recorder looks
+        /// first); checks its exit code and gives its HLS folder.
+        /// </summary>
+        private string RecordChunks(string ffmpegScript, int exitCode)
+        {
+            var dir = TestFolders.Make();
+            var ffmpeg = Path.Combine(dir, "ffmpeg.exe");
+            File.WriteAllText(ffmpeg, "#!/bin/sh\n" + ffmpegScript + "\n");
+            TestFolders.MakeExecutable(ffmpeg);
+            var recorder = Start($"area=0,0,320,200 fps=10 type=video cr=1 dhe=1 path=\"{Path.Combine(dir, "rec.mp4")}\"", dir);
+            WaitForLine("RECORDER STATUS ::: Recording");
+            Send("[end]");
+            Assert.Equal(exitCode, ExitCode(recorder));
+            return Path.Combine(dir, "rec");
         }
 
         private Process Start(string arguments, string dir)
