@@ -65,7 +65,7 @@ public class DalririaAnnotateExt : SharpContextMenu
             }
             catch (System.Threading.AbandonedMutexException)
             {
-
+                lockWasTaken = true;
             }
             finally
             {
