@@ -63,7 +63,7 @@ public class DalririaUploadExt : SharpContextMenu
             }
             catch (System.Threading.AbandonedMutexException)
             {
-
+                lockWasTaken = true;
             }
             finally
             {
