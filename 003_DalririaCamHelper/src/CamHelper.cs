@@ -399,7 +399,10 @@ public class CamHelper : IDisposable
         using (Mat frame = Cv2.ImRead(imagePath, ImreadModes.Color))
         {
             // Process image
-            return ProcessFrame(frame, returnMaskOnly).ToBitmap();
+            using (Mat result = ProcessFrame(frame, returnMaskOnly))
+            {
+                return result.ToBitmap();
+            }
         }
     }
 
@@ -412,7 +415,7 @@ public class CamHelper : IDisposable
         using (Mat frame = Cv2.ImRead(inputPath, ImreadModes.Color))
         {
             // Process image
-            Mat result = ProcessFrame(frame, returnMaskOnly);
+            using Mat result = ProcessFrame(frame, returnMaskOnly);
             
             // Save result
             Cv2.ImWrite(outputPath, result);
@@ -426,7 +429,7 @@ public class CamHelper : IDisposable
 
         using (Mat frameMat = frame.ToMat())
         {
-            Mat result = ProcessFrame(frameMat, returnMaskOnly);
+            using Mat result = ProcessFrame(frameMat, returnMaskOnly);
             Cv2.ImWrite(outputPath, result);
         }
     }
@@ -550,6 +553,7 @@ public class CamHelper : IDisposable
                 CLAHE clahe = Cv2.CreateCLAHE(2.0, new Size(8, 8));
                 Mat clahedL = new Mat();
                 clahe.Apply(labChannels[0], clahedL);
+                labChannels[0].Dispose();
                 labChannels[0] = clahedL;
                 
                 // Merge back
