@@ -16,8 +16,8 @@ public class MatPool
     /// </summary>
     public Mat Rent(Size size, MatType type)
     {
-        // Mats of the wrong size or type are dequeued and dropped without disposal. Only Mats that
-        // throw on inspection are disposed.
+        // Mats of the wrong size or type, and Mats that throw on inspection, are dequeued and
+        // disposed.
         while (_pool.TryDequeue(out Mat? mat))
         {
             try
@@ -26,6 +26,7 @@ public class MatPool
                 {
                     return mat;
                 }
+                mat?.Dispose();
             }
             catch
             {
