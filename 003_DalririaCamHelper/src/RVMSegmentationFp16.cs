@@ -831,10 +831,10 @@ namespace Dalriria.CamHelper
                 int modelWidth = _modelInputWidth;
                 int modelHeight = _modelInputHeight;
                 
-                // Calculate appropriate downsampling ratio to preserve resolution
-                _downsampleRatio = Math.Min(
-                    (float)modelWidth / frame.Width, 
-                    (float)modelHeight / frame.Height);
+                // The frame is resized to the model size before inference, so no further
+                // downsampling is applied inside the model; the fixed ratio also keeps the saved
+                // recurrent states' sizes when the frame size changes.
+                _downsampleRatio = 1f;
                 // A new single-element tensor is built for each frame instead of writing into the
                 // old one, so the value Process passes to the session is always the ratio computed
                 // for this frame.
