@@ -291,7 +291,8 @@ namespace Dalriria
                 try
                 {
                     // The done icon shows for 4 seconds. timer_Tick then restores the state icon.
-                    // A new timer replaces any earlier reference without stopping it.
+                    // A new timer replaces any earlier one, which is disposed first.
+                    doneIconTimer?.Dispose();
                     doneIconTimer = new System.Timers.Timer();
                     doneIconTimer.Elapsed += timer_Tick;
                     doneIconTimer.Interval = 4000;
@@ -320,6 +321,7 @@ namespace Dalriria
             {
                 try
                 {
+                    doneIconTimer?.Dispose();
                     doneIconTimer = new System.Timers.Timer();
                     doneIconTimer.Elapsed += timer_Tick;
                     doneIconTimer.Interval = 4000;
@@ -420,21 +422,19 @@ namespace Dalriria
         {
             _dispatcher.BeginInvoke(new Action(() =>
             {
-                //only navigate back to old-icon if user won't drag stuff
-                if (_dragTooltip != null && DragTooltip.Visibility != Visibility.Visible)
-                    SetIconForAppState();
-            }));
-            
-            // Elapsed runs on a thread-pool thread, so this block runs off the UI thread. Clearing
-            // doneIconTimer is what lets ReceiveMessageCore and theme changes go back to setting
-            // the state icon themselves.
-            if (doneIconTimer != null)
-            {
+                // Elapsed runs on a thread-pool thread, so this block is marshalled to the UI
+                // thread. Clearing doneIconTimer is what lets ReceiveMessageCore and theme changes
+                // go back to setting the state icon themselves.
+                if (doneIconTimer == null || !ReferenceEquals(sender, doneIconTimer))
+                    return;
                 doneIconTimer.Stop();
+                doneIconTimer.Dispose();
                 doneIconTimer = null;
 
-                SetIconForAppState();
-            }
+                //only navigate back to old-icon if user won't drag stuff
+                if (_dragTooltip == null || DragTooltip.Visibility != Visibility.Visible)
+                    SetIconForAppState();
+            }));
         }
 
         private static Icon GetNotifyIcon(string iconResourcePath)
@@ -473,7 +473,7 @@ namespace Dalriria
             MouseHook.MouseUp += new EventHandler<MouseHook.MSLLHOOKSTRUCTEventArgs>(notifyIcon.MouseUp);
 
             //Start MouseHook after inject is done running
-            Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => { if (!disableMouseHook) { System.Threading.Thread.Sleep(5000); MouseHook.Start(); } }));
+            Dispatcher.CurrentDispatcher.BeginInvoke(new Action(async () => { if (!disableMouseHook) { await System.Threading.Tasks.Task.Delay(5000); MouseHook.Start(); } }));
                 
     	}
 
