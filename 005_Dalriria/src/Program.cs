@@ -47,7 +47,7 @@ namespace Dalriria
             var version = Assembly.GetEntryAssembly().GetName().Version;
             var versionString = $"Version: {version.Major}.{version.Minor}.{version.Build}{(version.Revision > 0 ? $".{version.Revision}" : "")}";
             JSLog.Log("Launching Dalriria " + versionString);
-            JSLog.Log("Launch Arguments: " + (args.Length > 0 ? args[0] : ""));
+            JSLog.Log("Launch Arguments: " + (args.Length > 0 ? (args[0].StartsWith("dalriria://") && args[0].IndexOf('?') >= 0 ? args[0].Substring(0, args[0].IndexOf('?')) : args[0]) : ""));
 
             using (Mutex mutex = new Mutex(false, appMutexName))
             {
