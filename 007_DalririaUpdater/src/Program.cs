@@ -32,9 +32,10 @@ namespace Dalriria.Updater
                 if (args.Length != 0 && args[0] == "True")
                     restartApp();
             }
-            catch
+            catch (Exception e)
             {
-                // ignored
+                Console.Error.WriteLine("Update failed: " + e.Message);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -43,14 +44,18 @@ namespace Dalriria.Updater
             try
             {
                 var destFile = Path.Combine(targetDir, Path.GetFileName(file));
+                var tempFile = destFile + ".new";
 
+                File.Copy(file, tempFile, true);
                 File.Delete(destFile);
-                File.Copy(file, destFile, true);
+                File.Move(tempFile, destFile);
                 File.Delete(file);
             }
-            catch
+            catch (Exception e)
             {
-                // ignored
+                // The other files are still copied and the app restarted.
+                Console.Error.WriteLine("Update of " + Path.GetFileName(file) + " failed: " + e.Message);
+                Environment.ExitCode = 1;
             }
         }
 
