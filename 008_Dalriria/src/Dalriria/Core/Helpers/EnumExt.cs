@@ -21,7 +21,7 @@ namespace Dalriria.Core.Helpers
                 throw new ArgumentNullException(nameof(value));
 
             // Not as good as the .NET 4 version of this function, but should be good enough
-            if (!Enum.IsDefined(variable.GetType(), value))
+            if (value.GetType() != variable.GetType())
             {
                 throw new ArgumentException(string.Format(
                     "Enumeration type mismatch.  The flag is of type '{0}', was expecting '{1}'.",
