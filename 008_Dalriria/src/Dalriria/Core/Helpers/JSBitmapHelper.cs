@@ -545,7 +545,8 @@ namespace Dalriria.Core.Helpers
 				// stream.
 				enc.Frames.Add(BitmapFrame.Create(bitmapsource));
 				enc.Save(outStream);
-				bitmap = new System.Drawing.Bitmap(outStream);
+				using (var decoded = new System.Drawing.Bitmap(outStream))
+					bitmap = new System.Drawing.Bitmap(decoded);
 			}
 			return bitmap;
 		}
