@@ -60,7 +60,7 @@ namespace Dalriria.Core.Helpers
 				// The file is decoded and re-encoded to memory; OnLoad reads the stream fully
 				// during EndInit, so the image stays usable after the stream is disposed. Freezing
 				// lets it cross threads.
-				var bmp = new System.Drawing.Bitmap(path);
+				using (var bmp = new System.Drawing.Bitmap(path))
 				using (MemoryStream memory = new MemoryStream())
 				{
 					bmp.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
