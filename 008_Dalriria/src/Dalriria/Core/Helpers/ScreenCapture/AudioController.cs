@@ -89,7 +89,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             for (int index = 0; index < args.BytesRecorded; index += bytesPerSample)
             {
                 var value = BitConverter.ToInt16(args.Buffer, index);
-                maxPeak = Math.Max(maxPeak, Math.Abs(value));
+                maxPeak = Math.Max(maxPeak, Math.Abs((int)value));
             }
             // The square root lifts quiet input on the meter. A peak of 8192 gives
             // sqrt(8192/32767) ≈ 0.5, so 50 percent; a full-scale peak gives 100.
