@@ -39,13 +39,12 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                     {
                         audioDeviceName = selectedAudioSource;
                     }
-                    // With microphones present but none selected, Video becomes VideoWithoutAudio,
-                    // so no microphone dshow input is added. If no microphones exist at all, the
-                    // type stays Video and an empty device name is passed.
-                    if (type == CaptureControllerType.Video && audioDeviceName == "")
-                    {
-                        type = CaptureControllerType.VideoWithoutAudio;
-                    }
+                }
+                // With no microphone present or selected, Video becomes VideoWithoutAudio,
+                // so no microphone dshow input is added.
+                if (type == CaptureControllerType.Video && audioDeviceName == "")
+                {
+                    type = CaptureControllerType.VideoWithoutAudio;
                 }
             }
             string filterComplexStr = "";
@@ -79,7 +78,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                     // audio streams are merged into [a], and the video is mapped from input 2.
                     systemAudioFilterComplex = "-filter_complex \"[0:a][1:a]amerge=inputs=2[a]\" -map 2 -map \"[a]\" ";
                 }
-                else if (type == CaptureControllerType.Audio)
+                else if (type == CaptureControllerType.Audio && audioDeviceName != "")
                 {
                     // For Audio the two device streams are mixed, and the result ends when the
                     // shorter one ends.
@@ -98,7 +97,8 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             if (type == CaptureControllerType.Audio)
             {
                 args = string.Format(
-                    "-threads 4 -rtbufsize "+ audioRtOffset + " -f dshow -i audio=\"{0}\"  " +
+                    "-threads 4 -rtbufsize "+ audioRtOffset + " " +
+                    (audioDeviceName != "" ? "-f dshow -i audio=\"{0}\"  " : "") +
                     (stereoMixUsed ? "-f dshow -i audio=\"{1}\" " : "") +
                     "-preset ultrafast -tune zerolatency " +
                     systemAudioFilterComplex +
