@@ -104,7 +104,14 @@ namespace Dalriria.Core.Helpers.ScreenCapture
 
         internal static void Dispose()
         {
-            aviToGifProcess?.Kill();
+            try
+            {
+                aviToGifProcess?.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+                // The process has already exited or was never started.
+            }
         }
 
     }
