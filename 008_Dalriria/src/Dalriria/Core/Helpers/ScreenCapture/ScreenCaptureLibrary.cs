@@ -61,12 +61,12 @@ namespace Dalriria.Core.Helpers.ScreenCapture
     }
 
     /// <summary>
-    /// Bit flags meant to be OR-ed, for example NoActivate | ShowWindow gives 0x0410.
+    /// Bit flags meant to be OR-ed, for example NoActivate | ShowWindow gives 0x0050.
     /// </summary>
     public enum SetWindowPositionFlags : int
     {
         NoActivate = 0x0010,
-        ShowWindow = 0x0400
+        ShowWindow = 0x0040
     }
     #endregion
 }
