@@ -159,8 +159,8 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         internal static void RemoveParts(string inputName, int? parts)
         {
             // Returns for 0 or 1. A null parts compares false here, so execution goes on: the loop
-            // runs zero times, but the list file is still deleted and the join output is still
-            // moved.
+            // runs zero times, but when the join output exists the list file is still deleted and
+            // the join output is still moved.
             if (parts <= 1)
             {
                 return;
@@ -168,6 +168,10 @@ namespace Dalriria.Core.Helpers.ScreenCapture
 
             string ext = inputName.Substring(inputName.Length - 4);
             string filename = inputName.Replace(ext, ".txt");
+            if (!File.Exists(inputName.Replace(ext, "-join" + ext)))
+            {
+                return;
+            }
             string currentVideo = inputName;
             for (int i = 1; i <= parts; i++)
             {
@@ -189,7 +193,13 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         internal static void Dispose()
         {
             // Only the join process is killed here.
-            joinVideoProcess?.Kill();
+            try
+            {
+                joinVideoProcess?.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
     }
 }
