@@ -55,7 +55,7 @@ namespace Dalriria.Core.Lib.StreamingUpload
         /// </summary>
         public string BucketFileCode { get; private set; }
 
-        private string TempId => Path.GetFileName(FolderPath.TrimEnd('\\', '/'));
+        internal string TempId => Path.GetFileName(FolderPath.TrimEnd('\\', '/'));
 
         /// <summary>
         /// Lists the recording: as waiting (forceQueued, when others go first) or by creating its

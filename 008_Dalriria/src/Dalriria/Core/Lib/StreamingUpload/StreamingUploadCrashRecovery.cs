@@ -221,7 +221,7 @@ namespace Dalriria.Core.Lib.StreamingUpload
             lock (_lock)
             {
                 // 1. Stop if currently active
-                if (_currentUploader != null && (_currentUploader.BucketFileCode == tempIdOrCode || _currentUploader.BucketFileCode == tempIdOrCode))
+                if (_currentUploader != null && (_currentUploader.BucketFileCode == tempIdOrCode || _currentUploader.TempId == tempIdOrCode))
                 {
                     JSLog.Log($"CrashRecovery :: Cancelling active recovery upload.", JSLog.LogType.Info, JSLog.LogLevel.General);
                     string folderPath = _currentUploader.FolderPath;
