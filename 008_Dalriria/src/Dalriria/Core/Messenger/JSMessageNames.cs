@@ -1013,7 +1013,7 @@ namespace Dalriria.Core.Messenger
 
         public static string SetCustomUserData
         {
-            get { return "SetCustomUserData "; }
+            get { return "SetCustomUserData"; }
         }
 
         public static string ShowOnBoard
