@@ -59,6 +59,16 @@ namespace Dalriria.Tests
 
             Assert.Equal("pong", MessageManager.Shared.GetMessageResponse(new JSMessage(name)));
             Assert.Equal(false, MessageManager.Shared.GetMessageResponse(new JSMessage("CoreTests.NoOneAnswers")));
+
+            // A listener that leaves a name leaves the others on it.
+            var leaving = new Listener { SynchronousListenTo = new[] { name } };
+            MessageManager.Shared.AddSynchronusMessageListener(leaving);
+            MessageManager.Shared.RemoveSynchronusMessageListener(leaving.SynchronousListenTo, leaving);
+            MessageManager.Shared.RemoveMessageListener(blocked.ListenTo, blocked);
+            MessageManager.Shared.SendMessage(new JSMessage(name, 43));
+            TestFolders.WaitFor(() => second.Received.Count == 2);
+            Assert.Single(blocked.Received);
+            Assert.Equal("pong", MessageManager.Shared.GetMessageResponse(new JSMessage(name)));
         }
 
         [Fact]

@@ -141,7 +141,7 @@ namespace Dalriria.Core.Messenger
 
                 if (listeners.TryGetValue(msg, out curListeners))
                 {
-                    listeners.Remove(msg);
+                    curListeners.Remove(listener);
                 }
             }
         }
@@ -154,7 +154,7 @@ namespace Dalriria.Core.Messenger
 
                 if (syncListeners.TryGetValue(msg, out curListeners))
                 {
-                    syncListeners.Remove(msg);
+                    curListeners.Remove(listener);
                 }
             }
         }
