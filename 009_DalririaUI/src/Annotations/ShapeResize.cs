@@ -146,8 +146,8 @@ namespace Dalriria.UI.Annotations {
         }
 
         /// <summary>
-        /// Moves the font one point per call, whatever the drag size: a negative change grows it
-        /// and a positive change shrinks it, never below 1. Returns how much the content height
+        /// Moves the font one point per call, whatever the drag size: a negative change grows it,
+        /// a positive change shrinks it, never below 1, and zero leaves it. Returns how much the content height
         /// changed, or 0 when growth is undone.
         /// </summary>
         private double UpdateFontSize(double change, Size containerSize) {
@@ -155,7 +155,7 @@ namespace Dalriria.UI.Annotations {
             var prevFontSize = textblock != null ? textblock.FontSize : emojiTextblock != null ? emojiTextblock.FontSize : textbox != null ? textbox.FontSize : parent.CurrentFontSize;
             var newFontSize = prevFontSize;
             var oldFontSize = prevFontSize;
-            newFontSize -= change < 0 ? -1 : 1;
+            newFontSize -= change < 0 ? -1 : change > 0 ? 1 : 0;
             if (newFontSize <= 0)
                 newFontSize = 1;
             parent.CurrentFontSize = newFontSize;
