@@ -5,7 +5,7 @@ namespace Dalriria.UI
 {
     public static class DateTimeHelper
     {
-        public static DateTime Tomorrow => DateTime.Today.AddDays(10);
+        public static DateTime Tomorrow => DateTime.Today.AddDays(1);
         public static DateTime Yesterday => DateTime.Today.AddDays(-1);
 
         /// <summary>
