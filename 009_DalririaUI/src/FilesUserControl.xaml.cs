@@ -997,8 +997,8 @@ namespace Dalriria.UI
 
         private void CopyEmbedThumbWB(string title, string link, string thumbUrl)
         {
-            var image = string.IsNullOrEmpty(thumbUrl) ? "" : $@"<img src=""{thumbUrl}"" style=""box-sizing: border-box; text-size-adjust: none; border: 0px;vertical-align: middle;max-width:400px;"">";
-            var newText = $@"<a href=""{link}"" style=""box-sizing:border-box;background:transparent;color:rgb(16,16,16);text-decoration-line:none;font-family:&quot;Cerebri Sans&quot;,Arial,sans-serif;font-size:14.5px"" ><p style=""box-sizing:border-box;margin:0px"">{title}</p>{image}</a>";
+            var image = string.IsNullOrEmpty(thumbUrl) ? "" : $@"<img src=""{System.Net.WebUtility.HtmlEncode(thumbUrl)}"" style=""box-sizing: border-box; text-size-adjust: none; border: 0px;vertical-align: middle;max-width:400px;"">";
+            var newText = $@"<a href=""{System.Net.WebUtility.HtmlEncode(link)}"" style=""box-sizing:border-box;background:transparent;color:rgb(16,16,16);text-decoration-line:none;font-family:&quot;Cerebri Sans&quot;,Arial,sans-serif;font-size:14.5px"" ><p style=""box-sizing:border-box;margin:0px"">{System.Net.WebUtility.HtmlEncode(title)}</p>{image}</a>";
             var htmlDoc = $@"<html><body>{newText}</body></html>";
             // The snippet is loaded into the hidden 1×1 WebBrowser, and the copy happens in
             // LoadCompleted. The clipboard therefore receives rendered HTML with a link and image,
