@@ -26,8 +26,9 @@ namespace Dalriria.UI
             // The handlers are detached on a later dispatcher pass; the window itself stays open
             // because the close was cancelled.
             Dispatcher.BeginInvoke(new Action(() => {
-                // If Refresh was never called, httpServer is null here and this dereference
-                // throws.
+                // If Refresh was never called, httpServer is null here and there is nothing
+                // to detach.
+                if (httpServer == null) return;
                 httpServer.SuccessResponse -= HttpServer_SuccessResponse;
                 httpServer.PermissionDenied -= HttpServer_PermissionDenied;
                 httpServer.UserDenied -= HttpServer_UserDenied;
