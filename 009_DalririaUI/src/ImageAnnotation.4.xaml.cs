@@ -222,7 +222,7 @@ namespace Dalriria.UI
 
 		private void StrokeSelected(object sender, RoutedEventArgs e)
 		{
-			string val = (sender as Button).Tag.ToString();
+			string val = (sender as FrameworkElement).Tag.ToString();
 			CurrentStrokeThickness = val;
 			// Blur annotations have no stroke, so a thickness change for them is neither applied
 			// nor recorded.
@@ -713,13 +713,13 @@ namespace Dalriria.UI
 							To = 0,
 							Duration = TimeSpan.FromSeconds(0.2)
 						};
-						hintContainer.BeginAnimation(OpacityProperty, animation2);
-						// Completed is attached after BeginAnimation has started, so the container
+						// Completed is attached before BeginAnimation starts, so the container
 						// collapses only when the fade ends.
 						animation2.Completed += delegate
 						{
 							hintContainer.Visibility = Visibility.Collapsed;
 						};
+						hintContainer.BeginAnimation(OpacityProperty, animation2);
 					}), null);
 				}
 			});
