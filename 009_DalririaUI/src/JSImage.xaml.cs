@@ -297,8 +297,10 @@ namespace Dalriria.UI
                         try
                         {
                             // Network call ON BACKGROUND THREAD
+                            var imgKey = jsImage.ImagesList[0].Key;
+                            var itemCode = ((JSItem) jsImage.DataContext).Code;
                             img = await Task.Run(() =>
-                                ImageFromUrl(jsImage.ImagesList[0].Key, ((JSItem) jsImage.DataContext).Code));
+                                ImageFromUrl(imgKey, itemCode));
                         }
                         catch (WebException)
                         {
