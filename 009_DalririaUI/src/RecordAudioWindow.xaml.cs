@@ -179,7 +179,7 @@ namespace Dalriria.UI
 
                 if (TimeCountDown >= getTimeSpan())
                 {
-                    _myTimer.Stop();
+                    StopRecording(true);
                     this.Close();
                 }
             }
@@ -189,7 +189,7 @@ namespace Dalriria.UI
 
                 if (TimeCountDown.Ticks <= 0)
                 {
-                    _myTimer.Stop();
+                    StopRecording(true);
                     this.Close();
                 }
             }
@@ -559,10 +559,10 @@ namespace Dalriria.UI
 
             var selectedValue = this.MicsComboBox.SelectedValue; // Store selection
             this.Mics = new ObservableCollection<Mic>(new AudioController().Mics);// Reload and recreate everything
-            // The selection is matched by ProductName. Two mics with the same name make
-            // SingleOrDefault throw. With no earlier selection nothing matches and the first mic
+            // The selection is matched by ProductName. With two mics of the same name the first
+            // is taken. With no earlier selection nothing matches and the first mic
             // is picked.
-            this.MicsComboBox.SelectedItem = Mics.SingleOrDefault(i => i.ProductName.Equals(selectedValue));// Restore the selection
+            this.MicsComboBox.SelectedItem = Mics.FirstOrDefault(i => i.ProductName.Equals(selectedValue));// Restore the selection
 
             if (this.MicsComboBox.SelectedItem == null && Mics.Count > 0)// pick the first device in case the previous one can't be found
             {
