@@ -221,7 +221,7 @@ namespace Dalriria.UI
                 if (!string.IsNullOrWhiteSpace(message))
                     return message;
 
-                message = ReadErrorList(root["data"]?["errors"]);
+                message = ReadErrorList((root["data"] as JObject)?["errors"]);
                 if (!string.IsNullOrWhiteSpace(message))
                     return message;
 
