@@ -30,7 +30,7 @@ namespace Dalriria.UI
 
             for (int i = 0; i < 60; i++)
             {
-                MinuteComboBox.Items.Add((i + 1).ToString("00"));
+                MinuteComboBox.Items.Add(i.ToString("00"));
             }
 
             IsVisibleChanged += ScheduleUserControl_IsVisibleChanged;
@@ -98,7 +98,7 @@ namespace Dalriria.UI
             // ("12"), hour 13 to index 0 ("01").
             HourComboBox.SelectedIndex = (scheduleTime.Hour + 11) % 12;
             MinuteComboBox.SelectedIndex = scheduleTime.Minute;
-            TimeStyle.IsChecked = scheduleTime.Hour > 12;
+            TimeStyle.IsChecked = scheduleTime.Hour > 12 || scheduleTime.Hour == 0;
         }
 
         private void SetSchedule_Click(object sender, RoutedEventArgs e)
@@ -107,7 +107,7 @@ namespace Dalriria.UI
             int month = SchedCalendar.SelectedDate.Value.Month;
             int day = SchedCalendar.SelectedDate.Value.Day;
             // Unchecked means hour = index + 1. Checked maps index i to (i + 13) % 24, so "01"
-            // gives 14 and "11" gives 0.
+            // gives 13 and "12" gives 0.
             int hour = (TimeStyle.IsChecked == false) ? HourComboBox.SelectedIndex + 1 : (HourComboBox.SelectedIndex + 13) % 24;
             int minute = MinuteComboBox.SelectedIndex;
 
