@@ -696,7 +696,7 @@ namespace Dalriria.UI
                 {
                     // Choosing the camera that is already active only closes the popup, so the
                     // webcam is not restarted.
-                    if (tag.Equals(SelectedWebCamSource)) { WebcamPopup.IsOpen = false; return; }
+                    if (tag.Equals(SelectedWebCamSource) && RecordWebCam) { WebcamPopup.IsOpen = false; return; }
                     SelectedWebCamSource = tag;
                     RecordWebCam = true;
                     WebCamToggle();
@@ -2040,20 +2040,20 @@ namespace Dalriria.UI
             }
         }
         /// <summary>
-        /// Only a taskbar at the top or left shifts the usable area's start, so only those cases
-        /// return its height.
+        /// Only a taskbar at the top shifts the usable area's vertical start, so only that case
+        /// returns its height.
         /// </summary>
         private double TaskBarHeight()
         {
             var gap = (double)0;
-            if (tbi.Alignment == WindowPositioning.TaskBarAlignment.Top || tbi.Alignment == WindowPositioning.TaskBarAlignment.Left)
+            if (tbi.Alignment == WindowPositioning.TaskBarAlignment.Top)
             {
                 gap = tbi.Position.Height;
             }
             return gap;
         }
         /// <summary>
-        /// Centers vertically on the parent, leaving out a top or left taskbar. For example, parent
+        /// Centers vertically on the parent, leaving out a top taskbar. For example, parent
         /// Top 0, height 1080, taskbar 40, toolbar 450 gives Top (1080 − 40) / 2 − 225 = 295.
         /// </summary>
         public void CenterToolbar()
