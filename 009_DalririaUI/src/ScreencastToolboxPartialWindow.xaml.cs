@@ -745,19 +745,19 @@ new FrameworkPropertyMetadata(HorizontalAlignment.Center));
       ButtonsPosition Position;
       if (MaskWidth > DockPanelHorizontalMinWidth || MaskHeight < DockPanelVerticalMinHeight)
       {
-        if (DockPanelHorizontalMinHeight + GAP + MaskY + MaskHeight < _ParentWindow.ActualHeight)
+        if (DockPanelHorizontalMinHeight + GAP + _ParentWindow.MaskY + MaskHeight < _ParentWindow.ActualHeight)
         {
           Position = ButtonsPosition.BOTTOM;
         }
-        else if (DockPanelHorizontalMinHeight + GAP < MaskY)
+        else if (DockPanelHorizontalMinHeight + GAP < _ParentWindow.MaskY)
         {
           Position = ButtonsPosition.TOP;
         }
-        else if (DockPanelVerticalMinWidth + GAP < MaskX)
+        else if (DockPanelVerticalMinWidth + GAP < _ParentWindow.MaskX)
         {
           Position = ButtonsPosition.LEFT;
         }
-        else if (DockPanelVerticalMinWidth + GAP + MaskX + MaskWidth < _ParentWindow.ActualWidth)
+        else if (DockPanelVerticalMinWidth + GAP + _ParentWindow.MaskX + MaskWidth < _ParentWindow.ActualWidth)
         {
           Position = ButtonsPosition.RIGHT;
         }
@@ -768,11 +768,11 @@ new FrameworkPropertyMetadata(HorizontalAlignment.Center));
       }
       else
       {
-        if (DockPanelVerticalMinWidth + GAP + MaskX + MaskWidth < _ParentWindow.ActualWidth)
+        if (DockPanelVerticalMinWidth + GAP + _ParentWindow.MaskX + MaskWidth < _ParentWindow.ActualWidth)
         {
           Position = ButtonsPosition.RIGHT;
         }
-        else if (DockPanelVerticalMinWidth + GAP < MaskX)
+        else if (DockPanelVerticalMinWidth + GAP < _ParentWindow.MaskX)
         {
           Position = ButtonsPosition.LEFT;
         }
@@ -1030,7 +1030,7 @@ new FrameworkPropertyMetadata(HorizontalAlignment.Center));
 
       if (!hasSelectedAudioSource && SelectedAudioSource != "none" && Mics.Count > 0)
       {
-        SelectedAudioSource = Mics[0].ProductName;
+        SelectedAudioSource = Mics[0].ProductId;
       }
       else if (!hasSelectedAudioSource)
       {
