@@ -37,7 +37,10 @@ namespace Dalriria.UI
             UserData.SetSettingsForKey("CaptureScreenShot", false);
             // Also reached with the "skip-screenshot" sentinel or a null path when neither
             // TakeScreenshot nor SkipScreenshot ran first.
-            File.Delete(screenshotPath);
+            if (screenshotPath != null)
+            {
+                File.Delete(screenshotPath);
+            }
             Close();
             // Declining also unregisters the snapshot shortcut, which is sent after the window is
             // closed.
@@ -51,7 +54,7 @@ namespace Dalriria.UI
            
             // The "skip-screenshot" sentinel means no capture was taken, so Yes only saves the
             // setting and closes without uploading or requesting a capture.
-            if (!screenshotPath.Equals("skip-screenshot"))
+            if (!"skip-screenshot".Equals(screenshotPath))
             {
                 // A path that no longer exists triggers a fresh default capture request instead of
                 // an upload.
