@@ -759,6 +759,7 @@ namespace Dalriria.UI
                         if (curPos.X >= _startPos.X)
                         {
                             MaskWidth = Math.Abs(curPos.X - _startPos.X);
+                            MaskX = _startPos.X;
                         }
 
                         // DRAG LEFT
@@ -777,6 +778,7 @@ namespace Dalriria.UI
                         if (curPos.Y >= _startPos.Y)
                         {
                             MaskHeight = Math.Abs(curPos.Y - _startPos.Y);
+                            MaskY = _startPos.Y;
                         }
 
                         // DRAG UP
@@ -799,7 +801,7 @@ namespace Dalriria.UI
                     if (MaskY + MaskHeight < curPos.Y)
                     {
                         var adjr = curPos.Y - (MaskY + MaskHeight);
-                        MaskWidth += (int)adjr;
+                        MaskHeight += (int)adjr;
                         MaskY += (int)adjr;
                     }
                 }
