@@ -248,7 +248,7 @@ namespace Dalriria.UI
 
             try
             {
-                // Only plain or Unicode text is inserted by hand at the caret; any other clipboard
+                // Only plain or Unicode text is put in by hand over the selection; any other clipboard
                 // data is refused outright.
                 if (e.DataObject.GetDataPresent(DataFormats.Text) || e.DataObject.GetDataPresent(DataFormats.UnicodeText))
                 {
@@ -257,8 +257,7 @@ namespace Dalriria.UI
 
                     if (pastedText != null)
                     {
-                        TextPointer caretPosition = richTextBox.CaretPosition;
-                        var textRange = new TextRange(caretPosition, caretPosition);
+                        var textRange = new TextRange(richTextBox.Selection.Start, richTextBox.Selection.End);
 
                         // Replace \r\n with \r to ensure only one line break is registered
                         textRange.Text = pastedText.Replace("\r\n", "\r");
@@ -267,7 +266,7 @@ namespace Dalriria.UI
                         richTextBox.CaretPosition = textRange.End;
 
                         // The default paste is cancelled only after the text has already been
-                        // inserted at the caret, which also keeps the source formatting out.
+                        // put in over the selection, which also keeps the source formatting out.
                         e.CancelCommand(); // Cancel the paste operation
                     }
                 }
