@@ -484,6 +484,19 @@ namespace Xceed.Wpf.Toolkit
                 {
                     OnCopyCommand(this, null);
                     _rtb.Selection.Text = "";
+                    String remainingText = "";
+                    foreach (Paragraph cutParagraph in _rtb.Document.Blocks.OfType<Paragraph>())
+                    {
+                        foreach (InlineUIContainer cutContainer in cutParagraph.Inlines.OfType<InlineUIContainer>())
+                        {
+                            TokenItem cutItem = cutContainer.Child as TokenItem;
+                            if (cutItem != null)
+                            {
+                                remainingText += cutItem.TokenKey;
+                            }
+                        }
+                    }
+                    SetTextInternal(remainingText);
                     e.Handled = true;
                 }
                 return;
@@ -500,11 +513,13 @@ namespace Xceed.Wpf.Toolkit
 
             // Resets the text on both sides of the caret to black. ResolveTokenBySearchMemberPath
             // paints it red again if it is still invalid when committed.
+            TextPointer selectionStart = _rtb.Selection.Start;
+            TextPointer selectionEnd = _rtb.Selection.End;
             _rtb.Selection.Select(caretPosition, previousPosition);
             _rtb.Selection.ApplyPropertyValue(Inline.ForegroundProperty, Brushes.Black);
             _rtb.Selection.Select(caretPosition, nextPosition);
             _rtb.Selection.ApplyPropertyValue(Inline.ForegroundProperty, Brushes.Black);
-            _rtb.Selection.Select(caretPosition, caretPosition);
+            _rtb.Selection.Select(selectionStart, selectionEnd);
 
             // allow the Escape key to escape out of the pop-up
             if (_popup != null && _popup.IsOpen && _suggestionBox.Items.Count > 0)
