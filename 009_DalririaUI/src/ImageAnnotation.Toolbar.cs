@@ -513,9 +513,9 @@ namespace Dalriria.UI
 						var zoomByWidth = (width/imageWidth) * 100;
 						var zoomByHeight = (height/imageHeight) * 100;
 						var val2 = Math.Min(zoomByWidth, zoomByHeight);
-						// Fit zoom is capped at 100 and floored at WatermarkOpacityMin, so fitting
+						// Fit zoom is capped at 100 and floored at MinFitZoom, so fitting
 						// never enlarges a small image.
-						CurrentZoom = val2 > 100 ? 100 : (val2 < WatermarkOpacityMin ? WatermarkOpacityMin : val2);
+						CurrentZoom = val2 > 100 ? 100 : (val2 < MinFitZoom ? MinFitZoom : val2);
 					}
 				}
 

@@ -142,14 +142,14 @@ namespace Dalriria.UI
                     else if (Keyboard.IsKeyDown(Key.OemPlus) || Keyboard.IsKeyDown(Key.Add))
                     {
                         // The zoom step is capped at 100. The minus branch below stops at 25.
-                        var val = CurrentZoom + WatermarkOpacityMin;
+                        var val = CurrentZoom + ZoomStep;
                         if (val > 100) val = 100;
                         SetZoom(Convert.ToString(val));
 
                     }
                     else if (Keyboard.IsKeyDown(Key.OemMinus) || Keyboard.IsKeyDown(Key.Subtract))
                     {
-                        var val = CurrentZoom - WatermarkOpacityMin;
+                        var val = CurrentZoom - ZoomStep;
                         if (val < 25) val = 25;
                         SetZoom(Convert.ToString(val));
                     }

@@ -23,6 +23,9 @@ namespace Dalriria.UI
 {
     public partial class ImageAnnotation : Window, INotifyPropertyChanged
     {
+        private const double ZoomStep = 10;
+        private const double MinFitZoom = 10;
+
         // -------------------- Watermark controls (image area) --------------------
         private const double WatermarkOpacityMin = 10;
 
