@@ -1355,8 +1355,7 @@ namespace Dalriria.UI
         private void SetDefaultAnnotationColor()
         {
             Settings.Default.VideoAnnotationColor.ToLower();
-            var defaultColor = "#fef333";
-            SelectedDrawColor = defaultColor;
+            SelectedDrawColor = "#fef333";
         }
 
         /// <summary>
@@ -2012,7 +2011,7 @@ namespace Dalriria.UI
                     }
                     else if (FullScreen)
                     {
-                        Left = (double)_ParentWindow.Screen.BoundsScaled.Left + GAP;
+                        Left = _ParentWindow.Screen.BoundsScaled.Left + GAP;
                     }
                     else
                     {
@@ -2045,12 +2044,12 @@ namespace Dalriria.UI
         /// </summary>
         private double TaskBarHeight()
         {
-            var gap = (double)0;
+            double height = 0;
             if (tbi.Alignment == WindowPositioning.TaskBarAlignment.Top)
             {
-                gap = tbi.Position.Height;
+                height = tbi.Position.Height;
             }
-            return gap;
+            return height;
         }
         /// <summary>
         /// Centers vertically on the parent, leaving out a top taskbar. For example, parent
@@ -2251,7 +2250,7 @@ namespace Dalriria.UI
         /// Opens the webcam, audio or cursor popup for the pressed button, rebuilding its content
         /// from the current devices each time.
         /// </summary>
-        private void RRDD_Click(object sender, RoutedEventArgs e)
+        private void PopupButton_Click(object sender, RoutedEventArgs e)
         {
             var button = sender as Button;
             if (button == vbtnWebcamListing)
