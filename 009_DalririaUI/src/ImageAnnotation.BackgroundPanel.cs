@@ -133,7 +133,7 @@ namespace Dalriria.UI
                     ClearBackground(true);
                     // First-time setup starts with the default watermark text. Free users also
                     // never see the placeholder popup.
-                    WatermarkText = "Captured with Dalriria";
+                    WatermarkText = DefaultWatermarkText;
 
                     if (IsFreeUser())
                     {
@@ -169,7 +169,7 @@ namespace Dalriria.UI
                     // Free users always get the watermark, whatever the preset says. A null or
                     // empty preset text falls back to the default text.
                     WatermarkVisible = IsFreeUser() || CurrentPreset.Watermark;
-                    WatermarkText = IsFreeUser() ? "Captured with Dalriria" : CurrentPreset.WatermarkText == null || CurrentPreset.WatermarkText.Equals("") ? "Captured with Dalriria" : CurrentPreset.WatermarkText;
+                    WatermarkText = IsFreeUser() ? DefaultWatermarkText : CurrentPreset.WatermarkText == null || CurrentPreset.WatermarkText.Equals("") ? DefaultWatermarkText : CurrentPreset.WatermarkText;
                     
                     // Layout controls are only usable when the preset has a background image or
                     // colour. With neither, there is no background for them to act on.

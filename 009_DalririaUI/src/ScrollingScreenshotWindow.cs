@@ -698,14 +698,14 @@ namespace Dalriria.UI {
                 // window if the minimum size would run past the right or bottom edge.
                 if (Width <= CaptureSpaceMinWidth) {
                     newPoint.X = _startPos.X + CaptureSpaceMinWidth;
-                    MaskWidth = (int)CaptureSpaceMinWidth;
+                    MaskWidth = CaptureSpaceMinWidth;
                     if (MaskX + MaskWidth > this.Width) {
                         MaskX = this.Width - MaskWidth;
                     }
                 }
                 if (Height <= CaptureSpaceMinHeight) {
                     newPoint.Y = _startPos.X + CaptureSpaceMinHeight;
-                    MaskHeight = (int)CaptureSpaceMinHeight;
+                    MaskHeight = CaptureSpaceMinHeight;
                     if (MaskY + MaskHeight > this.Height) {
                         MaskY = this.Height - MaskHeight;
                     }

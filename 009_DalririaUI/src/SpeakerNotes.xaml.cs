@@ -183,10 +183,8 @@ namespace Dalriria.UI
                 Point p2 = e.GetPosition(this);
                 // The anchor is window-relative and the window moves with the pointer, so each
                 // move shifts the window by the pointer's offset from that anchor.
-                double i1 = this.Left + p2.X - anchorPoint.X;
-                double i2 = this.Top + p2.Y - anchorPoint.Y;
-                this.Left = i1;
-                this.Top = i2;
+                this.Left += p2.X - anchorPoint.X;
+                this.Top += p2.Y - anchorPoint.Y;
             }
         }
 

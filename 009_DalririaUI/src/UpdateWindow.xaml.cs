@@ -94,9 +94,8 @@ namespace Dalriria.UI
         }
         private void Skip_Click(object sender, RoutedEventArgs e)
         {
-            string jsversion = installerVersionData;
             // The full version string is stored, not the three-part one shown in the text.
-            UserSettings.Default.SkippedVersion = jsversion;
+            UserSettings.Default.SkippedVersion = installerVersionData;
             this.Close();
         }
         private void Browser_Navigating(object sender, NavigatingCancelEventArgs e)

@@ -1182,7 +1182,7 @@ namespace Dalriria.UI
         private void ApplyRingState()
         {
             if (_showWebCamRing)
-                SetWebCamRing(WebCamRingColor, 2.0);
+                SetWebCamRing(WebCamRingColor, WebCamRingThickness);
             else
                 SetWebCamRing(null, 0.0);
         }
@@ -1367,8 +1367,8 @@ namespace Dalriria.UI
                     //circle player
 
 
-                    WebCamPlayerCircleContainer.Width = WebCamPlayerRectContainer.Width = (double)WebCamVisibleWidth;
-                    WebCamPlayerCircleContainer.Height = WebCamPlayerCircleContainer.Width = (double)WebCamVisibleHeight;
+                    WebCamPlayerCircleContainer.Width = WebCamPlayerRectContainer.Width = WebCamVisibleWidth;
+                    WebCamPlayerCircleContainer.Height = WebCamPlayerCircleContainer.Width = WebCamVisibleHeight;
 
                     // Placement has to come before the Rect and FullScreen clips below, because
                     // those clips are computed from the new WebCamLeft and WebCamTop.
@@ -1834,7 +1834,7 @@ namespace Dalriria.UI
                     // dispatcher and this thread waits for it.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        ScreenRatio = Math.Round((double)_ParentWindow.Width / _ParentWindow.Height, 2);
+                        ScreenRatio = Math.Round(_ParentWindow.Width / _ParentWindow.Height, 2);
                         log = log + "Webcam Init... Screen: " + _ParentWindow.Width.ToString() + "x" + _ParentWindow.Height.ToString() + Environment.NewLine;
                     });
 

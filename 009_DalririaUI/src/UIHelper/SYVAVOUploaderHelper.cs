@@ -29,8 +29,7 @@ namespace Dalriria.UI.UIHelper
             {
                     if (msg.Data.GetType() == typeof(JSApplicationState))
                     {
-                        JSApplicationState state = (JSApplicationState)msg.Data;
-                        _appState = state;
+                        _appState = (JSApplicationState)msg.Data;
 
                         if (EnumExt.HasFlag(_appState, JSApplicationState.Ready) && EnumExt.HasFlag(_appState, JSApplicationState.Internet) && EnumExt.HasFlag(_appState, JSApplicationState.Login))
                         {
