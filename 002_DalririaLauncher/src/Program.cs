@@ -16,18 +16,18 @@ namespace Dalriria.Launcher
                 return;
             }
 
-            var demuxProcess = new Process();
-            demuxProcess.StartInfo.FileName = dalririaPath;
+            var dalririaProcess = new Process();
+            dalririaProcess.StartInfo.FileName = dalririaPath;
             // Aggregate throws on an empty sequence, so arguments are only set when at least one
             // was passed.
             if (args.Length > 0)
             {
-                demuxProcess.StartInfo.Arguments = args.Aggregate((i, j) => i + " " + j);
+                dalririaProcess.StartInfo.Arguments = args.Aggregate((i, j) => i + " " + j);
             }
             // CreateNoWindow only takes effect when the shell is not used to start the process.
-            demuxProcess.StartInfo.UseShellExecute = false;
-            demuxProcess.StartInfo.CreateNoWindow = true;
-            demuxProcess.Start();
+            dalririaProcess.StartInfo.UseShellExecute = false;
+            dalririaProcess.StartInfo.CreateNoWindow = true;
+            dalririaProcess.Start();
         }
     }
 }

@@ -542,30 +542,30 @@ public class CamHelper : IDisposable
             // 2. Apply subtle CLAHE for local contrast enhancement (only for high intensity)
             if (intensity > 0.6f)
             {
-                Mat lab = new Mat();
-                Cv2.CvtColor(enhanced, lab, ColorConversionCodes.BGR2YUV);
+                Mat yuv = new Mat();
+                Cv2.CvtColor(enhanced, yuv, ColorConversionCodes.BGR2YUV);
                 
                 // Split YUV channels
-                Mat[] labChannels;
-                Cv2.Split(lab, out labChannels);
+                Mat[] yuvChannels;
+                Cv2.Split(yuv, out yuvChannels);
                 
                 // Apply CLAHE only to Y channel
                 CLAHE clahe = Cv2.CreateCLAHE(2.0, new Size(8, 8));
-                Mat clahedL = new Mat();
-                clahe.Apply(labChannels[0], clahedL);
-                labChannels[0].Dispose();
-                labChannels[0] = clahedL;
+                Mat clahedY = new Mat();
+                clahe.Apply(yuvChannels[0], clahedY);
+                yuvChannels[0].Dispose();
+                yuvChannels[0] = clahedY;
                 
                 // Merge back
-                Cv2.Merge(labChannels, lab);
+                Cv2.Merge(yuvChannels, yuv);
                 Mat result = new Mat();
-                Cv2.CvtColor(lab, result, ColorConversionCodes.YUV2BGR);
+                Cv2.CvtColor(yuv, result, ColorConversionCodes.YUV2BGR);
                 
                 // Clean up and set enhanced
                 enhanced.Dispose();
-                lab.Dispose();
-                foreach (var ch in labChannels) ch?.Dispose();
-                clahedL.Dispose();
+                yuv.Dispose();
+                foreach (var ch in yuvChannels) ch?.Dispose();
+                clahedY.Dispose();
                 clahe.Dispose();
                 enhanced = result;
             }

@@ -110,8 +110,8 @@ namespace Dalriria.CamHelper
             try
             {
                 // Check for DirectML support
-                var modelDir = Path.GetDirectoryName(typeof(InferenceSession).Assembly.Location);
-                var directMLPath = Path.Combine(modelDir, "DirectML.dll");
+                var runtimeDir = Path.GetDirectoryName(typeof(InferenceSession).Assembly.Location);
+                var directMLPath = Path.Combine(runtimeDir, "DirectML.dll");
                 capabilities.HasDirectML = File.Exists(directMLPath);
 
                 // Check for CUDA support

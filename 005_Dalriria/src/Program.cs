@@ -625,10 +625,10 @@ namespace Dalriria
         static string ProcessAnnotate(string param)
         {
             string protocolText = "dalriria://annotate/";
-            int indexOfQS = param.IndexOf(protocolText);
-            if (indexOfQS >= 0)
+            int prefixIndex = param.IndexOf(protocolText);
+            if (prefixIndex >= 0)
             {
-                string guid = param.Substring(indexOfQS + protocolText.Length);
+                string guid = param.Substring(prefixIndex + protocolText.Length);
                 JSLog.Log("Web Annotate: " + guid, JSLog.LogType.Info, JSLog.LogLevel.Verbose);
                 return guid;
             }

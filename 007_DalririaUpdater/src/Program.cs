@@ -15,10 +15,10 @@ namespace Dalriria.Updater
                 var updateDir = Directory.GetCurrentDirectory() + @"\update\";
                 var targetDir = Directory.GetCurrentDirectory();
 
-                var installer = Directory.GetFiles(updateDir, "Dalriria.exe");
-                if (installer.Length > 0)
+                var appExe = Directory.GetFiles(updateDir, "Dalriria.exe");
+                if (appExe.Length > 0)
                 {
-                    copyFile(targetDir, installer[0]);
+                    copyFile(targetDir, appExe[0]);
                 }
 
                 var files = Directory.GetFiles(updateDir);
