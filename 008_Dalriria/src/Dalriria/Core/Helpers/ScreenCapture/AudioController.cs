@@ -32,7 +32,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         private readonly bool defaultInAsWasapi = false;
         private WaveInEvent waveIn;
         private Func<int, int> _callBack;
-        private bool audioTime;
+        private bool inAudioSection;
 
         public AudioController()
         {
@@ -141,7 +141,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             {
                 // Reset so device names are collected only after the "(audio)" section header
                 // shows up in ffmpeg's output.
-                audioTime = false;
+                inAudioSection = false;
 
                 Mics.Clear();
 
@@ -206,9 +206,9 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 if (outLine.Data == null) return;
                 if (outLine.Data.Contains("(audio)"))
                 {
-                    audioTime = true;
+                    inAudioSection = true;
                 }
-                if (audioTime)
+                if (inAudioSection)
                 {
                     MatchCollection Matches_altName = Regex.Matches(outLine.Data, "Alternative name \\\"(.*?)\\\"");
                     if (Matches_altName.Count > 0)
@@ -222,7 +222,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                                 Mics[Mics.Count - 1].ProductId = m.Groups[1].Value;
                             }
                         }
-                        audioTime = false;
+                        inAudioSection = false;
                     }
                     else
                     {

@@ -10,10 +10,10 @@ namespace Dalriria.Core.Helpers.ScreenCapture
     {
         private readonly Process _ffmpegProcess;
         private StreamWriter inputWriter;
-        private string _argsFile = "";
+        private string _outputArg = "";
 
         public FFmpegWriter(
-            Rectangle imageProvider,
+            Rectangle region,
             CaptureControllerType type,
             string selectedAudioSource,
             bool useSystemAudio,
@@ -27,10 +27,10 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         )
         {
             bool stereoMixUsed = false;
-            // _argsFile keeps the quoted output path with its leading space, so it can be appended
+            // _outputArg keeps the quoted output path with its leading space, so it can be appended
             // to the arguments and also named in stop logs. Audio-only captures get .m4a and every
             // other type gets .mp4.
-            string videoExtension = _argsFile = type == CaptureControllerType.Audio ? " \"" + outputName + ".m4a\"" : " \"" + outputName + ".mp4\"";
+            _outputArg = type == CaptureControllerType.Audio ? " \"" + outputName + ".m4a\"" : " \"" + outputName + ".mp4\"";
             string audioDeviceName = "";
             if (type == CaptureControllerType.Video || type == CaptureControllerType.Audio)
             {
@@ -91,13 +91,13 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             // Used as both -itsoffset and -ss, so audio is shifted by 0.5 s and the first 0.5 s of
             // output is skipped.
             string audioChunkOffset = "0.5";
-            string audioRtOffset = "256M";
+            string rtBufferSize = "256M";
 
             string args;
             if (type == CaptureControllerType.Audio)
             {
                 args = string.Format(
-                    "-threads 4 -rtbufsize "+ audioRtOffset + " " +
+                    "-threads 4 -rtbufsize "+ rtBufferSize + " " +
                     (audioDeviceName != "" ? "-f dshow -i audio=\"{0}\"  " : "") +
                     (stereoMixUsed ? "-f dshow -i audio=\"{1}\" " : "") +
                     "-preset ultrafast -tune zerolatency " +
@@ -113,7 +113,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 // positions because of it. The order of the dshow inputs must match the
                 // [0:a]/[1:a]/-map 2 indices set above.
                 args = string.Format(
-                    "-threads 4 -rtbufsize "+ audioRtOffset + " " +
+                    "-threads 4 -rtbufsize "+ rtBufferSize + " " +
                     (type == CaptureControllerType.Video
                         ? "-f dshow -i audio=\"{0}\" -thread_queue_size 512 "
                         : "") +
@@ -141,17 +141,17 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                     "-movflags +faststart" +
                     " -ss {7} -force_key_frames 00:00:03.500 ",
                     audioDeviceName,
-                    imageProvider.Left,
-                    imageProvider.Top,
-                    imageProvider.Width,
-                    imageProvider.Height,
+                    region.Left,
+                    region.Top,
+                    region.Width,
+                    region.Height,
                     FPS,
                     1,
                     audioChunkOffset,
                     _stereoMixDeviceName);
             }
             // The output path must come last, after every option.
-            _ffmpegProcess = ScreenCaptureHelper.GetCaptureProcess(args + " " + videoExtension, videoOutputHandler, videoExitHandler);
+            _ffmpegProcess = ScreenCaptureHelper.GetCaptureProcess(args + " " + _outputArg, videoOutputHandler, videoExitHandler);
             _ffmpegProcess.Start();
             _ffmpegProcess.BeginOutputReadLine();
             _ffmpegProcess.BeginErrorReadLine();
@@ -210,7 +210,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 catch (Exception e)
                 {
                     failed = true;
-                    JSLog.Log("Stop Failed: " + _argsFile + " - " + e.ToString(), JSLog.LogType.Exception, JSLog.LogLevel.Debug);
+                    JSLog.Log("Stop Failed: " + _outputArg + " - " + e.ToString(), JSLog.LogType.Exception, JSLog.LogLevel.Debug);
                 }
                 finally
                 {
@@ -218,11 +218,11 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 }
                 if (!failed)
                 {
-                    JSLog.Log("Stop Successfull: " + _argsFile, JSLog.LogType.Info, JSLog.LogLevel.Debug);
+                    JSLog.Log("Stop Successfull: " + _outputArg, JSLog.LogType.Info, JSLog.LogLevel.Debug);
                 }
             }
             else {
-                JSLog.Log("No attempt to stop: " + _argsFile, JSLog.LogType.Info, JSLog.LogLevel.General);
+                JSLog.Log("No attempt to stop: " + _outputArg, JSLog.LogType.Info, JSLog.LogLevel.General);
             }
         }
 

@@ -14,13 +14,13 @@ namespace Dalriria.Core.Helpers.ScreenCapture
     /// </summary>
     class GifController
     {
-        private static Process aviToGifProcess;
+        private static Process gifProcess;
        
 
         internal static void Convert(string filename, bool isNativeRecording, EventHandler onFinish)
         {
             // The output path replaces "mp4" with "gif" in the input name.
-            aviToGifProcess = GetGIFProcess(isNativeRecording, Settings.Default.GifQuality, filename, filename.Replace("mp4", "gif"), ProcessOutputHandler, onFinish);
+            gifProcess = GetGIFProcess(isNativeRecording, Settings.Default.GifQuality, filename, filename.Replace("mp4", "gif"), ProcessOutputHandler, onFinish);
             if (isNativeRecording)
             {
                 StartGifProcess(filename);
@@ -40,16 +40,15 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         {
             // One-second pause before the converter is launched.
             Thread.Sleep(1000);
-            aviToGifProcess.Start();
-            aviToGifProcess.BeginOutputReadLine();
-            aviToGifProcess.BeginErrorReadLine();
+            gifProcess.Start();
+            gifProcess.BeginOutputReadLine();
+            gifProcess.BeginErrorReadLine();
             MessageManager.Shared.SendMessage(new Messenger.JSMessage(JSMessageNames.ShowNotification, new JSNotifyMessage(JSNotifyMessageNames.ProcessGIF, ToolTipIcon.Info)));
             MessageManager.Shared.SendMessage(new Messenger.JSMessage(JSMessageNames.FileIsBeingProcessed, filename.Replace("mp4", "gif")));
         }
 
         private static Process GetGIFProcess(bool isNativeRecording, int gifQuality, string inputName, string outputName, Action<object, DataReceivedEventArgs> processOutputHandler, EventHandler onFinish)
         {
-            string outputName2 = outputName;
             Process process = new Process();
             process.StartInfo.FileName = "cmd.exe";
             if (isNativeRecording)
@@ -58,18 +57,18 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 // ffmpeg reads them from a list in the order they were taken, sets 10 frames a
                 // second and makes the GIF with the palette the ffmpeg branches use.
                 string framesList = WriteFramesList(JSPaths.ConvertGifFolderName(inputName));
-                process.StartInfo.Arguments = string.Format(" /c {3} -safe 0 -f concat -i \"{0}\" -vf \"setpts=N/10/TB,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y ", framesList, gifQuality, outputName2, FilesHelper.GetFFMPEGFileName());
+                process.StartInfo.Arguments = string.Format(" /c {3} -safe 0 -f concat -i \"{0}\" -vf \"setpts=N/10/TB,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y ", framesList, gifQuality, outputName, FilesHelper.GetFFMPEGFileName());
             }
             else if ((bool)UserData.GetSettingsForKey("GifOptimization"))
             {
                 // Palette generation followed by paletteuse gives better colors. setpts=0.8 plays
                 // the clip 1.25× faster, and the quality setting serves as the GIF fps. After
                 // that, gifsicle shrinks the result in place.
-                process.StartInfo.Arguments = string.Format(" /c {4} -i \"{0}\" -vf \"setpts=0.8*PTS,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y && ", inputName, gifQuality, outputName2, outputName, FilesHelper.GetFFMPEGFileName()) + "gifsicle.exe -O3 --lossy=30 -i -o \"" + outputName + "\" \"" + outputName2 + "\" ";
+                process.StartInfo.Arguments = string.Format(" /c {4} -i \"{0}\" -vf \"setpts=0.8*PTS,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y && ", inputName, gifQuality, outputName, outputName, FilesHelper.GetFFMPEGFileName()) + "gifsicle.exe -O3 --lossy=30 -i -o \"" + outputName + "\" \"" + outputName + "\" ";
             }
             else
             {
-                process.StartInfo.Arguments = string.Format(" /c {4} -i \"{0}\" -vf \"setpts=0.8*PTS,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y ", inputName, gifQuality, outputName, outputName2, FilesHelper.GetFFMPEGFileName());
+                process.StartInfo.Arguments = string.Format(" /c {4} -i \"{0}\" -vf \"setpts=0.8*PTS,fps={1},scale=0:-1:flags=lanczos,split[s0][s1];[s0]palettegen[p];[s1][p]paletteuse\" \"{2}\" -y ", inputName, gifQuality, outputName, outputName, FilesHelper.GetFFMPEGFileName());
             }
             JSLog.Log("Starting GIF Conversion with arguments : " + Environment.NewLine + process.StartInfo.Arguments + Environment.NewLine, JSLog.LogType.Recorder);
             process.StartInfo.UseShellExecute = false;
@@ -106,7 +105,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         {
             try
             {
-                aviToGifProcess?.Kill();
+                gifProcess?.Kill();
             }
             catch (InvalidOperationException)
             {

@@ -15,7 +15,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         private string _outputFile = "";
 
         public NativeWriter(
-            Rectangle imageProvider,
+            Rectangle region,
             string ScreenName,
             CaptureControllerType type,
             bool IsChunkRecording,
@@ -30,8 +30,8 @@ namespace Dalriria.Core.Helpers.ScreenCapture
         )
         {
             // _outputFile always keeps the .mp4 path for logging, even when a GIF path replaces
-            // the extension below.
-            string extension = _outputFile = outputName + ".mp4";
+            // outputPath below.
+            string outputPath = _outputFile = outputName + ".mp4";
             string audioDeviceName = "";
             if (type == CaptureControllerType.Video || type == CaptureControllerType.Audio)
             {
@@ -50,13 +50,13 @@ namespace Dalriria.Core.Helpers.ScreenCapture
             }
             string recordingType = type == CaptureControllerType.GIF ? "gif" : "video";
             if (recordingType == "gif") {
-                extension = JSPaths.ConvertGifFolderName(_outputFile);
+                outputPath = JSPaths.ConvertGifFolderName(_outputFile);
             }
             string bounds = string.Format("{0},{1},{2},{3}",
-                imageProvider.Left,
-                imageProvider.Top,
-                imageProvider.Width,
-                imageProvider.Height);
+                region.Left,
+                region.Top,
+                region.Width,
+                region.Height);
             // Flags are passed as key=value pairs. The dhe value inverts the HardwareEncoding
             // setting, so enabled hardware encoding gives dhe=0.
             string args = string.Format(
@@ -70,7 +70,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 (IsChunkRecording != false ? 1 : 0) + " a=\"" + audioDeviceName + "\" sa=" + (useSystemAudio != false ? 1 : 0) +
                 (RecordCursor ? " rc=1" : " rc=0") +
                 (Settings.Default.HardwareEncoding ? " dhe=0" : " dhe=1") +
-                " path=\"" + extension + "\"";
+                " path=\"" + outputPath + "\"";
             _recorderProcess = ScreenCaptureHelper.GetNativeCaptureProcess(args, videoOutputHandler, videoExitHandler);
             _recorderProcess.Start();
             _recorderProcess.BeginOutputReadLine();
