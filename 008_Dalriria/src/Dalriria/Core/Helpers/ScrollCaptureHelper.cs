@@ -89,7 +89,7 @@ namespace Dalriria.Core.Helpers
             SendMessage(hWnd, WM_HSCROLL, IntPtr.Zero, IntPtr.Zero);
         }
 
-        public static void SetVerticalScrollPosition1(IntPtr hWnd, int position)
+        public static void SetVerticalScrollBarPosition(IntPtr hWnd, int position)
         {
             SetScrollPos(hWnd, SB_VERT, position, true);
             SendMessage(hWnd, WM_VSCROLL, IntPtr.Zero, IntPtr.Zero);
@@ -103,7 +103,7 @@ namespace Dalriria.Core.Helpers
         {
             int pos = GetVerticalScrollPosition(hWnd);
             int step = position - pos;
-            int down = step > 0 ? 1 : 0;
+            int down = step > 0 ? SB_LINEDOWN : SB_LINEUP;
             for (int i = 0; i < Math.Abs(step); i++)
                 SendMessage(hWnd, WM_VSCROLL, (IntPtr)down, IntPtr.Zero);
         }

@@ -49,18 +49,18 @@ namespace Dalriria.Core.Utils
                         var json = msg.Data as JToken;
                         var json0 = json.First;
                         var json1 = json.Last;
-                        JObject jCtrl;
+                        JObject onboardingJson;
 
                         // Whichever entry contains "show_onboard" is taken as the onboarding
                         // object, so the other one must be the popup flag.
                         if (json0.First.ToString().Contains("show_onboard"))
                         {
-                            jCtrl = json0.First as JObject;
+                            onboardingJson = json0.First as JObject;
                             customUserData.ShowNoActivityPopup = json1.First.ToString().ToBoolean();
                         }
                         else
                         {
-                            jCtrl = json1.First as JObject;
+                            onboardingJson = json1.First as JObject;
                             customUserData.ShowNoActivityPopup = json0.First.ToString().ToBoolean();
                         }
 
@@ -68,16 +68,16 @@ namespace Dalriria.Core.Utils
 
                         // Inside the onboarding object the steps object may come first or last;
                         // the same key test picks it.
-                        if (jCtrl.First.ToString().Contains("steps_completed_status"))
+                        if (onboardingJson.First.ToString().Contains("steps_completed_status"))
                         {
-                            jsonSteps = jCtrl.First.First as JObject;
+                            jsonSteps = onboardingJson.First.First as JObject;
                         }
                         else
                         {
-                            jsonSteps = jCtrl.Last.First as JObject;
+                            jsonSteps = onboardingJson.Last.First as JObject;
                         }
 
-                        customUserData.DesktopOnBoarding.ShowOnBoard = jCtrl.Value<string>("show_onboard").ToBoolean();
+                        customUserData.DesktopOnBoarding.ShowOnBoard = onboardingJson.Value<string>("show_onboard").ToBoolean();
                         customUserData.DesktopOnBoarding.StepsCompletedStatus.Screenshot = jsonSteps.Value<string>("screenshot").ToBoolean();
                         customUserData.DesktopOnBoarding.StepsCompletedStatus.Screencast = jsonSteps.Value<string>("screencast").ToBoolean();
                         customUserData.DesktopOnBoarding.StepsCompletedStatus.DragAndDrop = jsonSteps.Value<string>("drag_and_drop").ToBoolean();
