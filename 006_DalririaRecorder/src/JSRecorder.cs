@@ -42,14 +42,13 @@ namespace Dalriria.Recorder {
             JSLog.Log($"Starting Native Recorder", JSLog.LogType.Recorder);
             RecorderOptions.LogOptions.LogFilePath = JSLog.GetLogFilePath();
             RecorderOptions.LogOptions.LogSeverityLevel = LogLevel.Debug;
-            var outputFile = outputName;
 
             // destroy existing file if its still there, for retries
             if (RetryCount != 0) {
                 try {
-                    if (File.Exists(outputFile)) {
+                    if (File.Exists(outputName)) {
                         System.Threading.Thread.Sleep(500);
-                        File.Delete(outputFile);
+                        File.Delete(outputName);
                     }
                 } catch (Exception e) {
                     JSLog.Log($"The file exists and unable to delete right now. {e.Message}", JSLog.LogType.Recorder, JSLog.LogLevel.Critical);
@@ -57,7 +56,7 @@ namespace Dalriria.Recorder {
             }
             
             // Initialize RecorderOptions
-            if (!InitializeRecorderOptions(outputFile, type, isChunkRecording, RecordingArea, ScreenName, quality, SelectedAudioSource, SystemAudio, RecordCursor, FPS, IsStandaloneRecording, PrefApi, disableHE)) return;
+            if (!InitializeRecorderOptions(outputName, type, isChunkRecording, RecordingArea, ScreenName, quality, SelectedAudioSource, SystemAudio, RecordCursor, FPS, IsStandaloneRecording, PrefApi, disableHE)) return;
             
             JSLog.Log($"Recorder Initialized", JSLog.LogType.Recorder);
             
@@ -70,14 +69,14 @@ namespace Dalriria.Recorder {
             }
 
             // Start recording
-            JSLog.Log($"Starting Native Recorder:: {outputFile}", JSLog.LogType.Recorder, JSLog.LogLevel.Critical);
+            JSLog.Log($"Starting Native Recorder:: {outputName}", JSLog.LogType.Recorder, JSLog.LogLevel.Critical);
 
             // A stream is set only when chunk recording created one during option setup, in which
             // case output goes through it instead of straight to the file.
             if (_stream != null) 
                 ScreenRecorder.Record(_stream);
             else
-                ScreenRecorder.Record(outputFile);
+                ScreenRecorder.Record(outputName);
 
             // Non-standalone recordings start paused, so the caller decides when capture actually
             // begins via ResumeRecording.
@@ -155,12 +154,10 @@ namespace Dalriria.Recorder {
                         EncoderProfile = H264Profile.High
                     };
 
-                    var hlsFile = outputFile;
-
                     // An existing HLS stream is kept across calls so a second initialization does
                     // not open another writer on the same file.
                     if (_stream == null || !(_stream is HLSStreamFFMPEG))
-                        _stream = new HLSStreamFFMPEG(hlsFile, Path.GetFileName(outputFile));
+                        _stream = new HLSStreamFFMPEG(outputFile, Path.GetFileName(outputFile));
                 }
             }
             // snapshot options for GIF

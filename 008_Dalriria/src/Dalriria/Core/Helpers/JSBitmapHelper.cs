@@ -73,7 +73,6 @@ namespace Dalriria.Core.Helpers
 		{
 			if (bitmap == null) return null;
 			System.Windows.Thickness borders = GetBorderSizes();
-			var iter = iterations;
 			balancedBitmap = AdjustImageSize(borders);
 			return ConvertBitmapToSource(balancedBitmap);
 		}
@@ -339,7 +338,7 @@ namespace Dalriria.Core.Helpers
 			using (Graphics graphics = Graphics.FromImage(newImage))
 			{
 				graphics.DrawImage(bitmap, new Rectangle(0, 0, newWidth, newHeight),
-					new Rectangle((int)borderSizes.Left, (int)borderSizes.Top, (int)newWidth, (int)newHeight), GraphicsUnit.Pixel);
+					new Rectangle((int)borderSizes.Left, (int)borderSizes.Top, newWidth, newHeight), GraphicsUnit.Pixel);
 			}
 			return newImage;
 		}

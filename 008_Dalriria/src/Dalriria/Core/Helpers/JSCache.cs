@@ -20,9 +20,7 @@ namespace Dalriria.Core.Helpers
                 // same file and overwrites it.
                 string key = FileManager.GetMD5HashFromString(imageUrl);
 
-                string fileName = key;
-
-                using (var filestream = new FileStream(Path.Combine(JSPaths.GetThumbFolder(), fileName), FileMode.Create))
+                using (var filestream = new FileStream(Path.Combine(JSPaths.GetThumbFolder(), key), FileMode.Create))
                     encoder.Save(filestream);
 
                 return true;

@@ -106,8 +106,7 @@ namespace Dalriria.Core.Helpers
                         {
                             // Only the first moov is inspected; null from it is returned without
                             // looking further.
-                            var info = await ParseMoovForVideo(fs, reader, boxSize - 8);
-                            return info;
+                            return await ParseMoovForVideo(fs, reader, boxSize - 8);
                         }
                         else
                         {

@@ -68,26 +68,22 @@ namespace Dalriria.Core.Utils
             // only the one named in ListSelected.
             if (initialCall || UserSettings.Default.ListSelected.Equals("Personal"))
             {
-                var getPersonalItemListTask = GetPersonalBucketList(toUpdate, offset, initialCall);
-                taskList.Add(getPersonalItemListTask);
+                taskList.Add(GetPersonalBucketList(toUpdate, offset, initialCall));
             }
             
             if (initialCall || UserSettings.Default.ListSelected.Equals("Team"))
             {
-                var getTeamItemListTask = GetTeamBucketList(toUpdate, offset, initialCall);
-                taskList.Add(getTeamItemListTask);
+                taskList.Add(GetTeamBucketList(toUpdate, offset, initialCall));
             }
 
             if (initialCall || UserSettings.Default.ListSelected.Equals("Favorites"))
             {
-                var getFavoriteItemListTask = GetFavoriteBucketList(toUpdate, loadOffset, initialCall);
-                taskList.Add(getFavoriteItemListTask);
+                taskList.Add(GetFavoriteBucketList(toUpdate, loadOffset, initialCall));
             }
             
             if (initialCall || UserSettings.Default.ListSelected.Equals("Shared"))
             {
-                var getSharedItemListTask = GetSharedBucketList(toUpdate, offset, initialCall);
-                taskList.Add(getSharedItemListTask);
+                taskList.Add(GetSharedBucketList(toUpdate, offset, initialCall));
             }
 
             // If no list name matched, taskList is empty. WhenAll then finishes at once as

@@ -386,7 +386,7 @@ namespace Dalriria.Core.Helpers.ScreenCapture
                 MediaFoundationApi.Startup();
                 using (var reader = new WaveFileReader(_wavPath))
                 {
-                    MediaFoundationEncoder.EncodeToAac((IWaveProvider)reader, _m4aPath, 192000);
+                    MediaFoundationEncoder.EncodeToAac(reader, _m4aPath, 192000);
                 }
                 File.Delete(_wavPath);
                 OutputPath = _m4aPath;
