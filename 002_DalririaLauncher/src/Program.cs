@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Dalriria.Launcher
 {
@@ -19,10 +20,12 @@ namespace Dalriria.Launcher
             var dalririaProcess = new Process();
             dalririaProcess.StartInfo.FileName = dalririaPath;
             // Aggregate throws on an empty sequence, so arguments are only set when at least one
-            // was passed.
+            // was passed. Each is quoted, with the backslashes before a quote or its end doubled,
+            // so one holding spaces reaches the app whole.
             if (args.Length > 0)
             {
-                dalririaProcess.StartInfo.Arguments = args.Aggregate((i, j) => i + " " + j);
+                dalririaProcess.StartInfo.Arguments = args.Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")
+                    .Aggregate((i, j) => i + " " + j);
             }
             // CreateNoWindow only takes effect when the shell is not used to start the process.
             dalririaProcess.StartInfo.UseShellExecute = false;

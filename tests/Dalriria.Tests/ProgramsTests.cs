@@ -12,16 +12,16 @@ namespace Dalriria.Tests
         {
             var dir = TestFolders.Make();
             File.Copy(TestFolders.Built("Dalriria.Launcher.exe"), Path.Combine(dir, "Dalriria.Launcher.exe"));
-            // A script stands in for the app: it writes the arguments it was started with.
+            // A script stands in for the app: it writes the arguments it was started with, one a line.
             var fake = Path.Combine(dir, "Dalriria.exe");
-            File.WriteAllText(fake, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+            File.WriteAllText(fake, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
             TestFolders.MakeExecutable(fake);
 
-            TestFolders.Run(Path.Combine(dir, "Dalriria.Launcher.exe"), "/minimized [upload]a.png", dir);
+            TestFolders.Run(Path.Combine(dir, "Dalriria.Launcher.exe"), "/minimized [upload]a.png \"my shots/b c.png\"", dir);
 
             var args = Path.Combine(dir, "args.txt");
             TestFolders.WaitFor(() => File.Exists(args) && File.ReadAllText(args).Length > 0);
-            Assert.Equal("/minimized [upload]a.png", File.ReadAllText(args).Trim());
+            Assert.Equal(new[] { "/minimized", "[upload]a.png", "my shots/b c.png" }, File.ReadAllLines(args));
         }
 
         [Fact]
