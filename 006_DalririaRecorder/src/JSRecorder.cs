@@ -104,9 +104,8 @@ namespace Dalriria.Recorder {
                 JSLog.Log($"High-resolution recording ({RecordingArea.Width}x{RecordingArea.Height} = {totalPixels/1000000.0:F1}MP). Capping FPS to {adjustedFPS}", JSLog.LogType.Recorder);
             }
             
-            // Integer division runs first, so 24 fps gives 2 and 1920x1080 gives 2 * 2,073,600 =
-            // 4,147,200; any rate under 10 fps yields a bitrate of 0.
-            RecorderOptions.VideoEncoderOptions.Bitrate = adjustedFPS / 10 * RecordingArea.Width * RecordingArea.Height;
+            // A tenth of the pixels per second: 24 fps at 1920x1080 gives 4,976,640.
+            RecorderOptions.VideoEncoderOptions.Bitrate = adjustedFPS * RecordingArea.Width * RecordingArea.Height / 10;
             RecorderOptions.VideoEncoderOptions.Framerate = adjustedFPS;
             RecorderOptions.VideoEncoderOptions.IsFixedFramerate = false;
             RecorderOptions.VideoEncoderOptions.Quality = 90;
@@ -195,11 +194,11 @@ namespace Dalriria.Recorder {
                 IsCursorCaptureEnabled = RecordCursor
             };
             JSLog.Log("Recording API: " + DisplayRecording.RecorderApi + " with Hardware encoding " + (RecorderOptions.VideoEncoderOptions.IsHardwareEncodingEnabled ? "enabled." : "disabled."), JSLog.LogType.Recorder);
-            // Set source size and resolution if present and record audio devices for recording video only
+            // Set the resolution if a quality is given; the source area is set either way
             if (sourceSize != null && !OutputSize.Equals("")) {
                 DisplayRecording.OutputSize = OutputScale(OutputSize, sourceSize);
-                DisplayRecording.SourceRect = sourceSize;
             }
+            DisplayRecording.SourceRect = sourceSize;
             RecorderOptions.SourceOptions.RecordingSources = new List<RecordingSourceBase> { DisplayRecording };
             return true;
         }

@@ -59,6 +59,19 @@ namespace Dalriria.Tests
         }
 
         [Fact]
+        public void Recorder_RecordsTheGivenAreaWhenNoQualityIsGiven()
+        {
+            var dir = TestFolders.Make();
+            var path = Path.Combine(dir, "a.mp4");
+            var recorder = Start($"area=0,0,320,200 fps=5 type=video cr=0 dhe=1 path=\"{path}\"", dir);
+            WaitForLine("RECORDER STATUS ::: Recording");
+            Send("[end]");
+            Assert.Equal(0, ExitCode(recorder));
+            var video = TestFolders.Probe(path);
+            Assert.Equal((320, 200), (video.Width, video.Height));
+        }
+
+        [Fact]
         public void Recorder_ChunkRecordingFeedsTheStreamToFfmpegForHls()
         {
             var hls = RecordChunks("exec ffmpeg \"$@\"", 0);
