@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using Dalriria.Core;
 using Dalriria.Core.Helpers;
 using Dalriria.Core.Lib.Realtime;
@@ -58,6 +59,20 @@ namespace Dalriria.Tests
             Assert.Equal(JSErrorCodes.SUCCESS, _inbox.Take(JSMessageNames.LoginResult).Data);
             Assert.IsType<FileItemList>(_inbox.Take(JSMessageNames.SetupListSource).Data);
             Assert.Equal(SYVAVOControlNames.UIControlFilePanel, _inbox.Take(JSMessageNames.UIShowControl, m => (string)m.Data == SYVAVOControlNames.UIControlFilePanel).Data);
+        }
+
+        [Fact]
+        public void ACallAnswered417IsMadeAgainAndTheSecondAnswerIsHandled()
+        {
+            var handle = typeof(JSController).GetMethod("HandleApiResponse", BindingFlags.NonPublic | BindingFlags.Instance);
+            Type[] delegates = handle.GetParameters().Select(p => p.ParameterType).ToArray();
+            var answers = new Queue<HttpStatusCode>(new[] { HttpStatusCode.ExpectationFailed, HttpStatusCode.OK });
+            Func<JSWebApiResponse> call = () => new JSWebApiResponse(answers.Dequeue(), "{}");
+            JSWebApiResponse handled = null;
+            Action<JSWebApiResponse> afterCall = response => handled = response;
+
+            handle.Invoke(_controller, new object[] { true, call.Method.CreateDelegate(delegates[1], call.Target), afterCall.Method.CreateDelegate(delegates[2], afterCall.Target), null });
+            Assert.Equal(HttpStatusCode.OK, handled?.HttpStatusCode);
         }
 
         [Fact]

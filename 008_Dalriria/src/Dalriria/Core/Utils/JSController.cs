@@ -201,8 +201,8 @@ namespace Dalriria.Core.Utils
         }
 
         /// <summary>
-        /// When recheck is set and the first call returns 417, the call runs a second time and the
-        /// method returns at once. No handler below sees either response.
+        /// When recheck is set and the first call returns 417, the call runs a second time and its
+        /// response goes through the handlers below.
         /// </summary>
         private void HandleApiResponse(bool recheck, callDelegate call, doWorkWithResponseDelegate afterCall, doWorkDelegate afterCallFailed = null)
         {
@@ -212,7 +212,6 @@ namespace Dalriria.Core.Utils
             {
                 // retry
                 webApiResponse = call();
-                return;
             }
 
             // 400 and 403 log the user out without sending a login result. 401 sends a login
@@ -251,8 +250,8 @@ namespace Dalriria.Core.Utils
         }
 
         /// <summary>
-        /// Unlike the sync version, a retried response here flows on through the checks below. 400
-        /// and 403 go to HandleHttpStatusCode instead of logging the user out.
+        /// As in the sync version, a retried response flows on through the checks below. Unlike it,
+        /// 400 and 403 go to HandleHttpStatusCode instead of logging the user out.
         /// </summary>
         private async Task HandleApiResponseAsync(bool recheck, callDelegate call, doWorkWithResponseAsyncDelegate afterCall)
         {
