@@ -47,9 +47,10 @@ namespace Dalriria.UI
             anim_fadeout_info.Begin();
             string strURL = WebAPI.GetRedirectURLWithToken(URL);
             
-            // Combines the executable's directory with the returned URL; when that URL is
-            // absolute, Path.Combine returns it unchanged.
-            string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), strURL);
+            // An absolute URL is navigated as it is; any other is combined with the executable's
+            // directory.
+            string path = System.Uri.TryCreate(strURL, System.UriKind.Absolute, out _) ? strURL
+                : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), strURL);
             browser.Navigate(path);
         }
     }
