@@ -424,7 +424,7 @@ namespace Dalriria.UI.Annotations
                     
                     textbox.Text = text1 + Environment.NewLine + rtext2;
 
-                    textbox.SelectionStart = text1.Length + 1;
+                    textbox.SelectionStart = text1.Length + Environment.NewLine.Length;
 
                 }
 
